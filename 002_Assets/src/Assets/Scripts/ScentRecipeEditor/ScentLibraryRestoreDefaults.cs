@@ -1,0 +1,14 @@
+using UnityEngine;
+
+public class ScentLibraryRestoreDefaults : MonoBehaviour
+{
+    void Start()
+    {
+        
+    }
+
+    void Update()
+    {
+        
+    }
+}
