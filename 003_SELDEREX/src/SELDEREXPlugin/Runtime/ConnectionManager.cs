@@ -720,7 +720,7 @@ namespace SELDEREX
 
             if (WinBLEManager != null)
             {
-                WinBLEManager.CancelPendingOperations(stopScan: true);
+                WinBLEManager.CancelPendingOperations(disconnectSelectedDevice: false);
             }
 
             _serialManager?.Disconnect();

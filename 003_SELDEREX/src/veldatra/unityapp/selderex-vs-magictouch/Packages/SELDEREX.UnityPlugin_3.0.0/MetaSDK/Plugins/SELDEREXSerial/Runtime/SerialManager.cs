@@ -1069,7 +1069,7 @@ namespace SELDEREX
         private bool RequestDeviceState()
         {
             LogDebug("TX DEVICE_STATE_REQUEST");
-            byte[] message = SELDEREXMessage.CreateMessage(MessageTypes.DEVICE_STATE_REQUEST, -1, null);
+            byte[] message = SELDEREXMessage.CreateMessage(MessageTypes.DEVICE_STATE_REQUEST, -1, (byte[])null);
             return SendRaw(message);
         }
 

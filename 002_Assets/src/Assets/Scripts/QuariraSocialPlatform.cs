@@ -1,0 +1,10 @@
+public enum QuariraSocialPlatform
+{
+    X,
+    LinkedIn,
+    Instagram,
+    YouTube,
+    TikTok,
+    Discord,
+    Bluesky
+}

@@ -1,0 +1,8 @@
+public enum QuariraReleasePlatform
+{
+    Unknown = 0,
+    Android,
+    IOS,
+    Windows,
+    MacOS
+}

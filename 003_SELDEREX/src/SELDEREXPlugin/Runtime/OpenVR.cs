@@ -1,0 +1,4 @@
+// The SELDEREX.OpenVR namespace holds no type here; scripts only import it.
+namespace SELDEREX.OpenVR
+{
+}

@@ -1,0 +1,248 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Text;
+using Quarira.Stubs.Device;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace Quarira.Host
+{
+    // Does Unity's part for one run: configures the stand-in, loads the scene and carries out the user's commands.
+    public sealed class HostSession
+    {
+        public HostOptions Options { get; private set; }
+
+        public static HostSession Start(HostOptions options, bool virtualClock)
+        {
+            Scenes.SceneDefinition scene = Scenes.Find(options.Scene ?? string.Empty);
+            if (scene == null)
+            {
+                throw new ArgumentException("unknown scene '" + options.Scene + "'");
+            }
+
+            UnityHost.Reset();
+            UnityHost.VirtualClock = virtualClock;
+            string dataPath = options.DataPath ?? Path.Combine(Path.GetTempPath(), "quarira-data");
+            UnityHost.Configure(
+                options.Platform ?? scene.Platform,
+                dataPath,
+                options.ScreenWidth > 0 ? options.ScreenWidth : scene.Width,
+                options.ScreenHeight > 0 ? options.ScreenHeight : scene.Height);
+            if (options.NoDevice)
+            {
+                SimulatedIonDevice.Remove();
+            }
+            else
+            {
+                SimulatedIonDevice.Install();
+            }
+
+            Scenes.RegisterAll();
+            UnityHost.LoadScene(scene.Name);
+            return new HostSession { Options = options };
+        }
+
+        // Runs one command line; false once the session should end.
+        public bool Run(string line)
+        {
+            string trimmed = (line ?? string.Empty).Trim();
+            if (trimmed.Length == 0)
+            {
+                return true;
+            }
+
+            string[] parts = trimmed.Split(new[] { ' ' }, 2);
+            string argument = parts.Length > 1 ? parts[1].Trim() : string.Empty;
+            switch (parts[0])
+            {
+                case "wait":
+                    UnityHost.RunFor(float.Parse(argument, CultureInfo.InvariantCulture));
+                    break;
+                case "click":
+                    Click(argument);
+                    break;
+                case "type":
+                    string[] nameAndText = argument.Split(new[] { ' ' }, 2);
+                    Type(nameAndText[0], nameAndText.Length > 1 ? nameAndText[1] : string.Empty);
+                    break;
+                case "key":
+                    UnityHost.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), argument, true));
+                    UnityHost.Step();
+                    break;
+                case "screen":
+                    UnityHost.Print(Screen());
+                    break;
+                case "quit":
+                    return false;
+                default:
+                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, key, screen, quit)");
+                    break;
+            }
+
+            return !UnityHost.QuitRequested;
+        }
+
+        public void Click(string name)
+        {
+            GameObject target = FindActive(name);
+            if (target == null)
+            {
+                UnityHost.Print("click: no active object named " + name);
+                return;
+            }
+
+            var eventData = new PointerEventData(EventSystem.current) { position = Vector2.zero };
+            GameObject pressed = ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.pointerDownHandler);
+            eventData.pointerPress = ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
+            ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.pointerUpHandler);
+            if (eventData.pointerPress != null)
+            {
+                ExecuteEvents.Execute(eventData.pointerPress, eventData, ExecuteEvents.pointerClickHandler);
+            }
+            else if (pressed == null)
+            {
+                UnityHost.Print("click: " + name + " does not take clicks");
+            }
+
+            UnityHost.Step();
+        }
+
+        public void Type(string name, string text)
+        {
+            GameObject target = FindActive(name);
+            TMP_InputField tmpField = target != null ? target.GetComponentInChildren<TMP_InputField>() : null;
+            if (tmpField != null)
+            {
+                tmpField.text = text;
+                tmpField.onEndEdit.Invoke(tmpField.text);
+            }
+            else
+            {
+                UnityHost.Print("type: no input field named " + name);
+            }
+
+            UnityHost.Step();
+        }
+
+        // The active object with that exact name, or at that hierarchy path ("Canvas/Panel/Button").
+        public static GameObject FindActive(string nameOrPath)
+        {
+            foreach (GameObject root in UnityHost.RootObjects)
+            {
+                GameObject found = FindActive(root.transform, nameOrPath, root.name);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+
+            return null;
+        }
+
+        private static GameObject FindActive(Transform node, string nameOrPath, string path)
+        {
+            if (!node.gameObject.activeInHierarchy)
+            {
+                return null;
+            }
+
+            if (node.name == nameOrPath || path == nameOrPath)
+            {
+                return node.gameObject;
+            }
+
+            for (int i = 0; i < node.childCount; i++)
+            {
+                Transform child = node.GetChild(i);
+                GameObject found = FindActive(child, nameOrPath, path + "/" + child.name);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+
+            return null;
+        }
+
+        // What a person would see: the active objects showing text, input, toggle, slider or image state, indented by depth.
+        public static string Screen()
+        {
+            var output = new StringBuilder();
+            foreach (GameObject root in UnityHost.RootObjects)
+            {
+                AppendVisible(root.transform, 0, output);
+            }
+
+            return output.ToString().TrimEnd('\n');
+        }
+
+        private static void AppendVisible(Transform node, int depth, StringBuilder output)
+        {
+            if (!node.gameObject.activeInHierarchy)
+            {
+                return;
+            }
+
+            string state = DescribeState(node.gameObject);
+            if (state != null)
+            {
+                output.Append(' ', depth * 2).Append(node.name).Append(": ").Append(state).Append('\n');
+            }
+
+            for (int i = 0; i < node.childCount; i++)
+            {
+                AppendVisible(node.GetChild(i), depth + 1, output);
+            }
+        }
+
+        private static string DescribeState(GameObject gameObject)
+        {
+            var input = gameObject.GetComponent<TMP_InputField>();
+            if (input != null)
+            {
+                return "[input] \"" + input.text + "\"";
+            }
+
+            var text = gameObject.GetComponent<TMP_Text>();
+            if (text != null && text.enabled && !string.IsNullOrEmpty(text.text))
+            {
+                return "\"" + text.text + "\"";
+            }
+
+            var legacyText = gameObject.GetComponent<Text>();
+            if (legacyText != null && legacyText.enabled && !string.IsNullOrEmpty(legacyText.text))
+            {
+                return "\"" + legacyText.text + "\"";
+            }
+
+            var toggle = gameObject.GetComponent<Toggle>();
+            if (toggle != null)
+            {
+                return "[toggle " + (toggle.isOn ? "on" : "off") + "]";
+            }
+
+            var slider = gameObject.GetComponent<Slider>();
+            if (slider != null)
+            {
+                return "[slider " + slider.value.ToString("0.##", CultureInfo.InvariantCulture) + "]";
+            }
+
+            var image = gameObject.GetComponent<Image>();
+            if (image != null && image.enabled && image.type == Image.Type.Filled)
+            {
+                return "[image fill " + image.fillAmount.ToString("0.##", CultureInfo.InvariantCulture) + "]";
+            }
+
+            if (image != null && image.enabled && image.sprite != null)
+            {
+                return "[image " + image.sprite.name + "]";
+            }
+
+            return null;
+        }
+    }
+}

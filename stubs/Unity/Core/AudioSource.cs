@@ -1,0 +1,18 @@
+// Stand-in for UnityEngine's AudioSource (Unity does not run here): keeps its settings; no sound is played.
+namespace UnityEngine
+{
+    public class AudioSource : Behaviour
+    {
+        private float m_Volume = 1f;
+
+        public bool playOnAwake { get; set; } = true;
+
+        public bool mute { get; set; }
+
+        public float volume
+        {
+            get => m_Volume;
+            set => m_Volume = Mathf.Clamp01(value);
+        }
+    }
+}

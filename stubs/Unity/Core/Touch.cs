@@ -1,0 +1,22 @@
+// Stand-in for UnityEngine's Touch (Unity does not run here): one finger's state as the host sets it.
+namespace UnityEngine
+{
+    public struct Touch
+    {
+        public int fingerId { get; set; }
+
+        public Vector2 position { get; set; }
+
+        public Vector2 rawPosition { get; set; }
+
+        public Vector2 deltaPosition { get; set; }
+
+        public float deltaTime { get; set; }
+
+        public int tapCount { get; set; }
+
+        public TouchPhase phase { get; set; }
+
+        public float pressure { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+// Stand-in for UnityEngine's WaitWhile (Unity does not run here): waits while the predicate is true.
+using System;
+
+namespace UnityEngine
+{
+    public sealed class WaitWhile : CustomYieldInstruction
+    {
+        private readonly Func<bool> m_Predicate;
+
+        public WaitWhile(Func<bool> predicate) => m_Predicate = predicate;
+
+        public override bool keepWaiting => m_Predicate();
+    }
+}

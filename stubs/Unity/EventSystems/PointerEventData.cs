@@ -1,0 +1,98 @@
+// Stand-in for UnityEngine.EventSystems' PointerEventData (Unity does not run here).
+using System.Collections.Generic;
+
+namespace UnityEngine.EventSystems
+{
+    public class PointerEventData : BaseEventData
+    {
+        public enum InputButton
+        {
+            Left = 0,
+            Right = 1,
+            Middle = 2
+        }
+
+        public enum FramePressState
+        {
+            Pressed,
+            Released,
+            PressedAndReleased,
+            NotChanged
+        }
+
+        public PointerEventData(EventSystem eventSystem)
+            : base(eventSystem)
+        {
+            eligibleForClick = false;
+            pointerId = -1;
+            position = Vector2.zero;
+            delta = Vector2.zero;
+            pressPosition = Vector2.zero;
+            clickTime = 0f;
+            clickCount = 0;
+            scrollDelta = Vector2.zero;
+            useDragThreshold = true;
+            dragging = false;
+            button = InputButton.Left;
+        }
+
+        public GameObject pointerEnter { get; set; }
+        public GameObject lastPress { get; private set; }
+        public GameObject rawPointerPress { get; set; }
+        public GameObject pointerDrag { get; set; }
+        public GameObject pointerClick { get; set; }
+        public RaycastResult pointerCurrentRaycast { get; set; }
+        public RaycastResult pointerPressRaycast { get; set; }
+        public List<GameObject> hovered = new List<GameObject>();
+        public bool eligibleForClick { get; set; }
+        public int pointerId { get; set; }
+        public Vector2 position { get; set; }
+        public Vector2 delta { get; set; }
+        public Vector2 pressPosition { get; set; }
+        public float clickTime { get; set; }
+        public int clickCount { get; set; }
+        public Vector2 scrollDelta { get; set; }
+        public bool useDragThreshold { get; set; }
+        public bool dragging { get; set; }
+        public InputButton button { get; set; }
+        public float pressure { get; set; } = 1f;
+
+        private GameObject m_PointerPress;
+
+        public GameObject pointerPress
+        {
+            get { return m_PointerPress; }
+            set
+            {
+                if (m_PointerPress == value)
+                {
+                    return;
+                }
+                lastPress = m_PointerPress;
+                m_PointerPress = value;
+            }
+        }
+
+        public GameObject selectedObjectUnderPointer => pointerCurrentRaycast.gameObject;
+
+        public Camera enterEventCamera => pointerCurrentRaycast.module != null ? pointerCurrentRaycast.module.eventCamera : null;
+        public Camera pressEventCamera => pointerPressRaycast.module != null ? pointerPressRaycast.module.eventCamera : null;
+
+        public bool IsPointerMoving()
+        {
+            return delta.sqrMagnitude > 0f;
+        }
+
+        public bool IsScrolling()
+        {
+            return scrollDelta.sqrMagnitude > 0f;
+        }
+
+        public override string ToString()
+        {
+            return "<b>Position</b>: " + position + "\n<b>delta</b>: " + delta + "\n<b>eligibleForClick</b>: " + eligibleForClick
+                + "\n<b>pointerEnter</b>: " + pointerEnter + "\n<b>pointerPress</b>: " + pointerPress + "\n<b>pointerDrag</b>: " + pointerDrag
+                + "\n<b>Use Drag Threshold</b>: " + useDragThreshold;
+        }
+    }
+}

@@ -1,0 +1,24 @@
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+
+namespace Quarira.Tests
+{
+    // Starts each test on a fresh Unity stand-in with a virtual clock, a new data folder and the printed lines captured.
+    public static class TestWorld
+    {
+        public static readonly List<string> Printed = new List<string>();
+
+        public static string Start(RuntimePlatform platform = RuntimePlatform.Android, int width = 1080, int height = 2340)
+        {
+            UnityHost.Reset();
+            UnityHost.VirtualClock = true;
+            UnityHost.Quiet = true;
+            Printed.Clear();
+            UnityHost.Print = Printed.Add;
+            string dataPath = Path.Combine(Path.GetTempPath(), "quarira-tests", Path.GetRandomFileName());
+            UnityHost.Configure(platform, dataPath, width, height);
+            return dataPath;
+        }
+    }
+}
