@@ -8,6 +8,7 @@ using SELDEREX;
 using SELDEREX.API;
 using SELDEREX.Data;
 using UnityEngine;
+using UnityEngine.Events;
 using Xunit;
 
 namespace Quarira.Tests
@@ -104,10 +105,24 @@ namespace Quarira.Tests
             Assert.True(manager.BeginBleAutoConnectToDevice(device.BleDeviceId, device.Name));
             Assert.True(RunUntil(() => manager.isConnected && manager.CanAcceptNextOdorCommand), "no reconnect after the restart");
             byte[] answer = null;
-            MessageQueueManager.OnRequestCompleted.AddListener((request, response) => answer = response[1] == (byte)MessageTypes.FirmwareVersion ? response : answer);
-            manager.SendData(MessageTypes.FIRMWARE_VERSION_REQUEST);
-            Assert.True(RunUntil(() => answer != null));
-            Assert.Equal("3.5.1", Encoding.UTF8.GetString(answer, 4, answer[2]));
+            UnityAction<byte[], byte[]> completed = (request, response) =>
+            {
+                if (response != null && response.Length > 4 && response[1] == (byte)MessageTypes.FirmwareVersion)
+                {
+                    answer = response;
+                }
+            };
+            MessageQueueManager.OnRequestCompleted.AddListener(completed);
+            try
+            {
+                manager.SendData(MessageTypes.FIRMWARE_VERSION_REQUEST);
+                Assert.True(RunUntil(() => answer != null));
+                Assert.Equal("3.5.1", Encoding.UTF8.GetString(answer, 4, answer[2]));
+            }
+            finally
+            {
+                MessageQueueManager.OnRequestCompleted.RemoveListener(completed);
+            }
         }
 
         [Fact]

@@ -9,9 +9,12 @@ namespace UnityEngine
 {
     public static class JsonUtility
     {
-        private static readonly JsonSerializerSettings s_Settings = new JsonSerializerSettings
+        private static readonly JsonSerializerSettings s_Settings = CreateSettings(false);
+        private static readonly JsonSerializerSettings s_AssetSettings = CreateSettings(true);
+
+        private static JsonSerializerSettings CreateSettings(bool withReferences) => new JsonSerializerSettings
         {
-            ContractResolver = new UnityContractResolver(),
+            ContractResolver = new UnityContractResolver(withReferences),
             ObjectCreationHandling = ObjectCreationHandling.Replace,
             MissingMemberHandling = MissingMemberHandling.Ignore,
             ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
@@ -77,11 +80,17 @@ namespace UnityEngine
             }
         }
 
-        private static void Populate(string json, object target)
+        // An asset file (Resources): like FromJsonOverwrite, but its Object references are read too, each written inline.
+        internal static void FromAssetJsonOverwrite(string json, object asset)
+        {
+            Populate(json, asset, s_AssetSettings);
+        }
+
+        private static void Populate(string json, object target, JsonSerializerSettings settings = null)
         {
             try
             {
-                JsonConvert.PopulateObject(json, target, s_Settings);
+                JsonConvert.PopulateObject(json, target, settings ?? s_Settings);
             }
             catch (JsonException e)
             {

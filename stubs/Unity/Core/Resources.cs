@@ -34,7 +34,7 @@ namespace UnityEngine
                 if (File.Exists(file + ".json"))
                 {
                     ScriptableObject asset = ScriptableObject.CreateInstanceCore(systemTypeInstance, false);
-                    JsonUtility.FromJsonOverwrite(File.ReadAllText(file + ".json"), asset);
+                    JsonUtility.FromAssetJsonOverwrite(File.ReadAllText(file + ".json"), asset);
                     asset.Wake();
                     result = asset;
                 }

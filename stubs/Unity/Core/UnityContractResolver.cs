@@ -9,7 +9,12 @@ namespace UnityEngine
 {
     internal sealed class UnityContractResolver : DefaultContractResolver
     {
-        protected override List<MemberInfo> GetSerializableMembers(Type objectType) => new List<MemberInfo>(SerializedFields.Of(objectType, false));
+        private readonly bool m_WithReferences;
+
+        // withReferences: also the Object-reference fields, as asset files hold them (written inline here).
+        internal UnityContractResolver(bool withReferences = false) => m_WithReferences = withReferences;
+
+        protected override List<MemberInfo> GetSerializableMembers(Type objectType) => new List<MemberInfo>(SerializedFields.Of(objectType, m_WithReferences));
 
         protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
         {

@@ -5,7 +5,6 @@ using UnityEngine.UI;
 using UnityEngine.Video;
 using MPUIKIT;
 
-[DisallowMultipleComponent]
 public partial class MainMobileFlowController : MonoBehaviour
 {
     private Transform CreateAlmostTherePage(Transform parent)

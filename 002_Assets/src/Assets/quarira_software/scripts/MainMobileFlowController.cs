@@ -13,7 +13,6 @@ using UnityEngine.Networking;
 using UnityEngine.UI;
 using Random = UnityEngine.Random;
 
-[DisallowMultipleComponent]
 public partial class MainMobileFlowController : MonoBehaviour
 {
     private void HandleBleDisconnected()
