@@ -8,8 +8,8 @@ namespace SELDEREX
     /// <summary>
     /// The request queue to the device. Packets go out one at a time through ConnectionManager.instance.Send.
     /// A request that expects a response stays in flight until a frame of its response type arrives
-    /// (OnRequestCompleted) or RequestTimeoutSeconds pass (OnRequestTimedOut, OnTimeOut); other packets
-    /// complete on send. Two-byte markers {100, n} are not sent: reaching one raises OnEndMessageRecieved(n),
+    /// (OnRequestCompleted(request, response)) or RequestTimeoutSeconds pass (OnRequestTimedOut, OnTimeOut);
+    /// other packets are done once sent. Two-byte markers {100, n} are not sent: reaching one raises OnEndMessageRecieved(n),
     /// which tells the caller that the batch n it queued before the marker has gone out.
     /// </summary>
     public class MessageQueueManager : MonoBehaviour
@@ -302,12 +302,6 @@ namespace SELDEREX
                     }
 
                     manager.Send(next.Packet);
-                    if (next.ResponseType == NoResponse)
-                    {
-                        OnRequestCompleted.Invoke(next.Packet, null);
-                        // One packet without a response per frame keeps the device's input buffer from flooding.
-                        return;
-                    }
                 }
             }
             finally
