@@ -45,6 +45,17 @@ namespace UnityEngine
         }
     }
 
+    [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
+    public class InspectorNameAttribute : PropertyAttribute
+    {
+        public readonly string displayName;
+
+        public InspectorNameAttribute(string displayName)
+        {
+            this.displayName = displayName;
+        }
+    }
+
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Class | AttributeTargets.Struct, Inherited = true, AllowMultiple = true)]
     public class SpaceAttribute : PropertyAttribute
     {

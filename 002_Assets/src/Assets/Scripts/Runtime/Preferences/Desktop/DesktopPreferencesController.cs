@@ -42,7 +42,7 @@ public partial class DesktopPreferencesController : MonoBehaviour
         return stroke;
     }
 
-    private Image AddIconStrokeCentered(RectTransform parent, string name, Color color, Vector2 center, Vector2 size, float angle)
+    private Image AddIconStrokeCentered(RectTransform parent, string name, Color color, Vector2 center, Vector2 size, float angle = 0f)
     {
         RectTransform rect = CreateRect(name, parent, size, Vector2.zero);
         SetCenteredTopLeft(rect, size.x, size.y, center.x, center.y);
@@ -53,7 +53,7 @@ public partial class DesktopPreferencesController : MonoBehaviour
         return stroke;
     }
 
-    private MPUIKIT.MPImageBasic AddOutlineRect(RectTransform parent, string name, Vector2 size, Vector2 position, Color color, float outlineWidth)
+    private MPUIKIT.MPImageBasic AddOutlineRect(RectTransform parent, string name, Vector2 size, Vector2 position, Color color, float outlineWidth = 1f)
     {
         MPUIKIT.MPImageBasic image = AddRoundedRectImage(
             CreateRect(name, parent, size, position).gameObject,
@@ -151,7 +151,7 @@ public partial class DesktopPreferencesController : MonoBehaviour
         return root;
     }
 
-    private static MPUIKIT.MPImageBasic AddRoundedRectImage(GameObject target, Color color, float radius, bool raycastTarget)
+    private static MPUIKIT.MPImageBasic AddRoundedRectImage(GameObject target, Color color, float radius, bool raycastTarget = false)
     {
         MPUIKIT.MPImageBasic image = target.AddComponent<MPUIKIT.MPImageBasic>();
         image.Shape = MPUIKIT.DrawShape.Rectangle;
@@ -162,14 +162,14 @@ public partial class DesktopPreferencesController : MonoBehaviour
         return image;
     }
 
-    private static MPUIKIT.MPImageBasic AddCircleImage(GameObject target, Color color, bool raycastTarget)
+    private static MPUIKIT.MPImageBasic AddCircleImage(GameObject target, Color color, bool raycast = false)
     {
         MPUIKIT.MPImageBasic image = target.AddComponent<MPUIKIT.MPImageBasic>();
         image.Shape = MPUIKIT.DrawShape.Circle;
         image.CircleFitToRect = true;
         image.FallOffDistance = 0.5f;
         image.color = color;
-        image.raycastTarget = raycastTarget;
+        image.raycastTarget = raycast;
         return image;
     }
 

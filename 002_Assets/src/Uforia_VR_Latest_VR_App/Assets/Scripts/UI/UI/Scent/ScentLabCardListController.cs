@@ -452,11 +452,11 @@ public class ScentLabCardListController : MonoBehaviour
         {
             if (!isEnabled)
             {
-                QuariraAppDeviceSettingsProtocol.SetChannelVolume(ConnectionManager.instance, channelIndex, 0, sendSetting: true, savePreferences: false);
+                QuariraAppDeviceSettingsProtocol.SetChannelVolume(ConnectionManager.instance, channelIndex, 0, sendIfConnected: true);
             }
             return;
         }
-        QuariraAppDeviceSettingsProtocol.SetChannelEnabled(ConnectionManager.instance, channelIndex, isEnabled, sendSetting: true);
+        QuariraAppDeviceSettingsProtocol.SetChannelEnabled(ConnectionManager.instance, channelIndex, isEnabled, sendIfConnected: true);
     }
 
     private void RequestAllScentNames()

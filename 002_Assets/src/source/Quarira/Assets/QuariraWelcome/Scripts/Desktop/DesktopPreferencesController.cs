@@ -311,7 +311,7 @@ public partial class DesktopPreferencesController : MonoBehaviour
         return rect;
     }
 
-    private TMP_Text CreateText(string name, Transform parent, string text, float size, Color color, FontStyles style, DesktopTypographyWeight weight = DesktopTypographyWeight.Regular)
+    private TMP_Text CreateText(string name, Transform parent, string text, float size, Color color, FontStyles style = FontStyles.Normal, DesktopTypographyWeight weight = DesktopTypographyWeight.Regular)
     {
         GameObject gameObject = new GameObject(name, typeof(RectTransform));
         gameObject.transform.SetParent(parent, false);
