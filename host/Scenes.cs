@@ -5,7 +5,7 @@ using UnityEngine;
 namespace Quarira.Host
 {
     // One builder per scene, doing what Unity's scene load does: the objects the code looks up, with the components it reads.
-    public static class Scenes
+    public static partial class Scenes
     {
         public sealed class SceneDefinition
         {

@@ -244,7 +244,7 @@ public partial class DesktopSetupFlowController : MonoBehaviour
         }
 
         waitingForDeviceInit = true;
-        StartInitWithDelay(requestStartupValuesOnInit: true, rerunProtocolInit: true);
+        StartInitWithDelay(showLoadingBlocker: false, transitionAfterComplete: true);
     }
 
     private void HandleBleDisconnected()
@@ -351,7 +351,7 @@ public partial class DesktopSetupFlowController : MonoBehaviour
 		RefreshDetectedDeviceRows(false);
 		ApplyVisibility();
 		ApplyCopyForState(currentPageState);
-		StartInitWithDelay(requestStartupValuesOnInit: true, rerunProtocolInit: false);
+		StartInitWithDelay(showLoadingBlocker: false, transitionAfterComplete: false);
 	}
 
 	private static void DisconnectUnreadyDeviceSession()

@@ -613,7 +613,7 @@ public partial class DesktopSetupFlowController : MonoBehaviour
             StopDeferredConnectStart();
             StopConnectTimeout();
             StopDesktopDeviceSwitchRoutine();
-            StopDetectedDeviceScan(resetState: true, bleOnlyStop: true);
+            StopDetectedDeviceScan(clearSelection: true, clearDiscoveredDevices: true);
             manualBleListVisible = false;
             manualBleConnectInProgress = false;
             manualBlePairingSucceeded = false;

@@ -339,21 +339,21 @@ public partial class DesktopSetupFlowController : MonoBehaviour
         StopConnectionAttempts();
         assemblyGuideSlideIndex = 0;
         assemblyGuideReturnState = returnState;
-        SetModalState(DesktopSetupModal.None, forceApply: true);
-        SetPageState(DesktopSetupState.AssemblyVideoTutorial, forceApply: true);
+        SetModalState(DesktopSetupModal.None, force: true);
+        SetPageState(DesktopSetupState.AssemblyVideoTutorial, force: true);
     }
 
     private void ExitAssemblyGuide()
     {
         if (assemblyVideoPlayer != null)
         {
-            assemblyVideoPlayer.ApplyFlowState(shouldPlay: false, autoAdvanceEnabled: false, restartOnSelection: false);
+            assemblyVideoPlayer.ApplyFlowState(shouldPlay: false, showPressPlayOverlay: false, showVideo: false);
         }
 
         var returnState = assemblyGuideReturnState;
         assemblyGuideReturnState = DesktopSetupState.Base;
-        SetModalState(DesktopSetupModal.None, forceApply: true);
-        SetPageState(returnState, forceApply: true);
+        SetModalState(DesktopSetupModal.None, force: true);
+        SetPageState(returnState, force: true);
     }
 
     private void HandleAssemblyForwardClicked()
@@ -605,8 +605,8 @@ public partial class DesktopSetupFlowController : MonoBehaviour
 
         player.ApplyFlowState(
             shouldPlay: shouldPlay,
-            autoAdvanceEnabled: false,
-            restartOnSelection: shouldPlay);
+            showPressPlayOverlay: false,
+            showVideo: shouldPlay);
     }
 
     private void StopDesktopCalibrationVideos()

@@ -8,6 +8,7 @@ using UnityEngine.Events;
 
 public enum QuariraPreferredTransport
 {
+    Unknown = -1,
     LastUsed = 0,
     BLE = 1,
     Serial = 2,
