@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using Quarira.Stubs.Device;
+using Quarira.Stubs.Servers;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -14,6 +15,14 @@ namespace Quarira.Host
     // Does Unity's part for one run: configures the stand-in, loads the scene and carries out the user's commands.
     public sealed class HostSession
     {
+        private const string HttpMapVariable = "QUARIRA_HTTP_MAP";
+
+        private static HostSession active;
+
+        private FeedbackServer feedbackServer;
+        private FirmwareReleaseServer firmwareServer;
+        private string ownHttpMap;
+
         public HostOptions Options { get; private set; }
 
         public static HostSession Start(HostOptions options, bool virtualClock)
@@ -24,6 +33,7 @@ namespace Quarira.Host
                 throw new ArgumentException("unknown scene '" + options.Scene + "'");
             }
 
+            active?.Stop();
             UnityHost.Reset();
             UnityHost.VirtualClock = virtualClock;
             string dataPath = options.DataPath ?? Path.Combine(Path.GetTempPath(), "quarira-data");
@@ -41,9 +51,37 @@ namespace Quarira.Host
                 SimulatedIonDevice.Install();
             }
 
+            // The local servers, reached through QUARIRA_HTTP_MAP unless the user set it.
+            var session = new HostSession { Options = options, feedbackServer = FeedbackServer.Start(), firmwareServer = FirmwareReleaseServer.Start(null) };
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable(HttpMapVariable)))
+            {
+                session.ownHttpMap = session.feedbackServer.MapEntry + ";" + session.firmwareServer.MapEntry;
+                Environment.SetEnvironmentVariable(HttpMapVariable, session.ownHttpMap);
+            }
+
+            active = session;
             Scenes.RegisterAll();
             UnityHost.LoadScene(scene.Name);
-            return new HostSession { Options = options };
+            return session;
+        }
+
+        // Ends the session: stops the local servers and takes back the QUARIRA_HTTP_MAP it set.
+        public void Stop()
+        {
+            feedbackServer?.Stop();
+            firmwareServer?.Stop();
+            feedbackServer = null;
+            firmwareServer = null;
+            if (ownHttpMap != null && Environment.GetEnvironmentVariable(HttpMapVariable) == ownHttpMap)
+            {
+                Environment.SetEnvironmentVariable(HttpMapVariable, null);
+            }
+
+            ownHttpMap = null;
+            if (active == this)
+            {
+                active = null;
+            }
         }
 
         // Runs one command line; false once the session should end.

@@ -61,6 +61,7 @@ namespace Quarira.Host
                 }
             }
 
+            session.Stop();
             return 0;
         }
     }

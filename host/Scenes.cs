@@ -18,6 +18,8 @@ namespace Quarira.Host
 
         public static readonly List<SceneDefinition> All = new List<SceneDefinition>
         {
+            new SceneDefinition { Name = "MainMobile", Platform = RuntimePlatform.Android, Width = 1080, Height = 2340, Build = BuildMainMobile },
+            new SceneDefinition { Name = "Desktop", Platform = RuntimePlatform.WindowsPlayer, Width = 1440, Height = 900, Build = BuildDesktop },
         };
 
         public static SceneDefinition Find(string name)

@@ -108,7 +108,7 @@ public partial class MainMobileFlowController : MonoBehaviour
             CreateSwitch(card, SwitchX, 14.5f, out sleepTimerTrackImage, out sleepTimerKnobRect, () =>
             {
                 QuariraPreferencesService pref = QuariraPreferencesService.EnsureInstance();
-                pref.SetSleepTimer(!pref.SleepTimerEnabled, restartForActiveConnection: true);
+                pref.SetSleepTimer(!pref.SleepTimerEnabled, sendIfConnected: true);
                 Refresh();
             });
 

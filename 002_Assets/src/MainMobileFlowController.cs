@@ -148,7 +148,7 @@ public partial class MainMobileFlowController : MonoBehaviour
         BuildOnboardingProgressBar(content, 129f, ConnectedProgressFillColor);
         RectTransform card = CreateUiRect("Content", content);
         ConfigureVerticalLayout(card, 24f);
-        BuildOnboardingTextBlock(card, "Permissions missing", "To proceed, you need to grant the app permissions in your phone's settings menu. Return to the Nuvola app afterwards.", 28f, 96f);
+        BuildOnboardingTextBlock(card, "Permissions missing", "To proceed, you need to grant the app permissions in your phone's settings menu. Return to the Quarira app afterwards.", 28f, 96f);
         RectTransform buttonGroup = CreateBottomButtonGroup(page, 52f);
         permissionsOpenSettingsBtn = CreateOnboardingButton(buttonGroup, PermissionsOpenSettingsButtonName, "Open settings", true);
         return page;

@@ -187,10 +187,10 @@ public partial class MainMobileFlowController : MonoBehaviour
         yield return StartCoroutine(QuariraDeviceMetadataResolver.ResolveCriticalMetadata(
             "mobile_firmware_check",
             remainingSeconds,
+            requireFirmwareVersion: true,
             requireDeviceName: true,
-            requireDeviceType: false,
-            requireSerialNumber: false,
-            allowReadMissingFallback: true,
+            requestDeviceVersion: false,
+            useUnscaledTime: true,
             onComplete));
     }
 
@@ -246,7 +246,7 @@ public partial class MainMobileFlowController : MonoBehaviour
         if (SELDEREX.ConnectionManager.instance != null && SELDEREX.ConnectionManager.instance.isConnected)
         {
             SetPage(selectPage != null ? Page.Headset : Page.Searching);
-            BeginConnectedDeviceReadinessGate();
+            BeginConnectedDeviceReadinessGate(false);
         }
         else
         {
@@ -359,7 +359,7 @@ public partial class MainMobileFlowController : MonoBehaviour
             mobileOnboardingUiReleased ||
             pairingStartPage == null)
         {
-            EnterScanningFlow(Page.Home, retryScan: true, forceHardwareRestart: false);
+            EnterScanningFlow(Page.Home, clear: true);
         }
         else
         {
@@ -607,7 +607,7 @@ public partial class MainMobileFlowController : MonoBehaviour
             "mobile",
             "BLE",
             "preferences_pair_new_device");
-        EnterScanningFlow(Page.DeviceSettings, retryScan: true, forceHardwareRestart: false);
+        EnterScanningFlow(Page.DeviceSettings, clear: true);
     }
 
     private void HandleMobilePreferencesCalibrationPressed()
@@ -619,7 +619,7 @@ public partial class MainMobileFlowController : MonoBehaviour
         }
 
         LoadMobileCalibrationIntensityFromPreferences();
-        StartCalibrationFlow(Page.DeviceSettings, returnPage: Page.DeviceSettings);
+        StartCalibrationFlow(Page.DeviceSettings, exitPage: Page.DeviceSettings);
     }
 
     private bool EnsureMobileCalibrationFlowAvailable()
@@ -676,7 +676,7 @@ public partial class MainMobileFlowController : MonoBehaviour
     {
         SetDeviceOverlayOpen(false);
         RefreshHomeBackdrop();
-        EnterScanningFlow(Page.Home, retryScan: true, forceHardwareRestart: false);
+        EnterScanningFlow(Page.Home, clear: true);
     }
 
     private void HandleCassetteDetailPressed()
@@ -769,7 +769,7 @@ public partial class MainMobileFlowController : MonoBehaviour
             "mobile",
             "BLE",
             "manual_scan");
-        EnterScanningFlow(Page.PairingStart, retryScan: true, forceHardwareRestart: false);
+        EnterScanningFlow(Page.PairingStart, clear: true);
     }
 
     private void HandlePermissionsGrantPressed()
@@ -858,15 +858,14 @@ public partial class MainMobileFlowController : MonoBehaviour
             return;
         }
 
-        EnterScanningFlow(Page.PairingStart, retryScan: true, forceHardwareRestart: false);
+        EnterScanningFlow(Page.PairingStart, clear: true);
     }
 
     private void HandlePairingFailedRetryPressed()
     {
         EnterScanningFlow(
             pairingFailureReturnTarget,
-            retryScan: true,
-            forceHardwareRestart: false);
+            clear: true);
     }
 
     private void HandlePairingFailedBackPressed()
@@ -881,7 +880,7 @@ public partial class MainMobileFlowController : MonoBehaviour
             "nearby_devices",
             "not_required",
             "editor_or_platform_not_app_owned");
-        EnterScanningFlow(Page.PairingStart, retryScan: true, forceHardwareRestart: false);
+        EnterScanningFlow(Page.PairingStart, clear: true);
     }
 
     private void QueueNearbyDevicePermissionResolution()

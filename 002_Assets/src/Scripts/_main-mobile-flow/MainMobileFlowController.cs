@@ -10,6 +10,7 @@ public partial class MainMobileFlowController : MonoBehaviour
 {
     private void SetPage(Page page, bool force = false)
     {
+        page = NormalizeLegacyPage(page);
         if (page == Page.Home && !IsConnectedDeviceReady())
         {
             SELDEREX.ConnectionManager readinessManager = GetManager();
@@ -368,7 +369,7 @@ public partial class MainMobileFlowController : MonoBehaviour
             activeParent = indicatorState.scentLabButton != null ?
                 indicatorState.scentLabButton.transform : null;
         }
-        else if (page == Page.Preferences || page == Page.DeviceSettings)
+        else if (page == Page.Preferences || page == Page.DeviceSettings || page == Page.AppPreferences)
         {
             activeParent = indicatorState.preferencesButton != null ?
                 indicatorState.preferencesButton.transform : null;

@@ -65,7 +65,7 @@ public partial class MainMobileFlowController : MonoBehaviour
             public TMP_Text dateText;
         }
 
-        private static void SetOutline(RectTransform rect, Color color, float width)
+        private static void SetOutline(RectTransform rect, Color color, float width = 1f)
         {
             var shape = rect != null ? rect.GetComponent<MPUIKIT.MPImageBasic>() : null;
             if (shape == null)
@@ -695,6 +695,10 @@ public partial class MainMobileFlowController : MonoBehaviour
         CalibrationPositioning,
         CalibrationFlowerCheck,
         CalibrationIntensity,
-        AllDone
+        AllDone,
+        Headset,
+        Searching,
+        MobileUpToDate,
+        PermissionsCheckQuestionOne
     }
 }

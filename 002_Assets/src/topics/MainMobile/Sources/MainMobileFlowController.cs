@@ -60,12 +60,12 @@ public partial class MainMobileFlowController : MonoBehaviour
         StopScanRestartAfterDisconnectRoutine();
         StopAppleBleAvailabilityScanRoutine();
         StopAppleBleAutoConnectRecoveryRoutine();
-        StopConnectedDeviceNameFetch(restorePageStatus: false);
+        StopConnectedDeviceNameFetch(enableControls: false);
         StopCriticalMetadataWarmLoad();
         StopMobileUpdateCheckRoutine();
         StopMobilePreferencesFirmwareCheckRoutine();
-        StopMobileFirmwareUpdateRoutine(restorePageStatus: true);
-        StopMobileFirmwareRestartFlow(restorePageStatus: true, reason: "controller_disabled");
+        StopMobileFirmwareUpdateRoutine(cancelled: true);
+        StopMobileFirmwareRestartFlow(clearExpectation: true, reason: "controller_disabled");
         StopScan();
         StopHomeScrollLayoutRefreshRoutine();
         UnhookConnectionEvents();
@@ -239,7 +239,7 @@ public partial class MainMobileFlowController : MonoBehaviour
         }
         ApplyTopSafeAreaIfNeeded(force: true);
         WireButtons();
-        ApplyIntensity(logSelection: true);
+        ApplyIntensity(initialLoad: true);
         ApplyMobileOnboardingPreferenceResetForTesting();
         ApplyDefaults();
         RefreshUi();

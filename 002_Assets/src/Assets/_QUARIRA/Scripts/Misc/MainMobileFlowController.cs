@@ -230,11 +230,11 @@ public partial class MainMobileFlowController : MonoBehaviour
             yield return StartCoroutine(QuariraDeviceMetadataResolver.ResolveCriticalMetadata(
                 "mobile_firmware_restart",
                 metadataTimeout,
-                forceRefresh: true,
-                keepExistingCloudSession: false,
-                restartConnectionOnMissingMetadata: false,
-                invalidateUnsupported: true,
-                onResult: result => metadataResult = result));
+                requireFirmwareVersion: true,
+                requireDeviceName: true,
+                requestDeviceVersion: true,
+                useUnscaledTime: true,
+                onComplete: result => metadataResult = result));
 
             if (currentPage != Page.MobileFirmwareRestarting || !mobileFirmwareRestartExpected)
             {
@@ -528,9 +528,7 @@ public partial class MainMobileFlowController : MonoBehaviour
             result => firmwareBytes = result,
             SetMobileDownloadProgress,
             error => downloadError = error,
-            upToDate => alreadyUpToDate = upToDate,
-            preferCachedFirmware: false,
-            allowNetworkFallback: false));
+            upToDate => alreadyUpToDate = upToDate));
 
         if (mobileFirmwareUpdateCancelled)
         {

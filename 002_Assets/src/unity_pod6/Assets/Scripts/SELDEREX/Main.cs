@@ -66,7 +66,7 @@ public partial class MainMobileFlowController : MonoBehaviour
     {
         StopMobileDeviceSwitchRoutine();
         connectingSelected = false;
-        EnterScanningFlow(Page.Pairing);
+        EnterScanningFlow(Page.Pairing, true);
     }
 
     private void HandleConnectedOnwardsPressed()

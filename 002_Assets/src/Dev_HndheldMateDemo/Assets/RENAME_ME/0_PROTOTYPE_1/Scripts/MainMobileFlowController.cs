@@ -105,13 +105,13 @@ public partial class MainMobileFlowController : MonoBehaviour
 
         if (HasValidDeviceName(DeviceStatus.instance != null ? DeviceStatus.instance.deviceName : null))
         {
-            StopConnectedDeviceNameFetch(restoreDisabledState: true);
+            StopConnectedDeviceNameFetch(enableControls: true);
             SyncConnectedDeviceNameInputFromDevice(force: true);
-            StartSilentHomeDeviceWarmLoad(requireBleConnection: false);
+            StartSilentHomeDeviceWarmLoad(requireDeviceName: false);
             return;
         }
 
-        StopConnectedDeviceNameFetch(restoreDisabledState: false);
+        StopConnectedDeviceNameFetch(enableControls: false);
 
         connectedDeviceNameFetching = true;
         connectedDeviceNameInputEdited = false;
@@ -124,7 +124,7 @@ public partial class MainMobileFlowController : MonoBehaviour
             return;
         }
 
-        StartSilentHomeDeviceWarmLoad(requireBleConnection: true);
+        StartSilentHomeDeviceWarmLoad(requireDeviceName: true);
 
         if (isActiveAndEnabled && gameObject.activeInHierarchy)
         {
@@ -239,7 +239,7 @@ public partial class MainMobileFlowController : MonoBehaviour
         connectedDeviceNameInputEdited = false;
     }
 
-    private void SyncConnectedDeviceNameInputFromDevice(bool force)
+    private void SyncConnectedDeviceNameInputFromDevice(bool force = false)
     {
         if (connectedDeviceNameInput == null)
             return;

@@ -115,7 +115,7 @@ public partial class MainMobileFlowController : MonoBehaviour
 
         private void RefreshLedChoices(QuariraPreferencesService preferences)
         {
-            QuariraLedPreset preset = preferences != null ? preferences.GetLedPreset() : QuariraLedPreset.Balanced;
+            QuariraLedPreset preset = preferences != null ? preferences.GetLedPreset() : QuariraLedPreset.On;
             foreach (KeyValuePair<QuariraLedPreset, MPImageBasic> pair in ledChoiceImages)
             {
                 bool selected = pair.Key == preset;
@@ -665,23 +665,28 @@ public partial class MainMobileFlowController : MonoBehaviour
             return cell;
         }
 
-        private TMP_Text AddText(Transform parent, string name, string text, float x, float y, float width, float height, float size, Color color, MobileTypographyWeight weight)
+        private TMP_Text AddText(Transform parent, string name, string text, float x, float y, float width, float height, float size, Color color, MobileTypographyWeight weight = MobileTypographyWeight.Regular)
         {
             TextMeshProUGUI label = owner.CreateTmpText(name, parent, text, size, color, FontStyles.Normal, weight);
             SetTopLeft(label.rectTransform, x, y, width, height);
             return label;
         }
 
-        private static RectTransform AddCard(Transform parent, string name, float x, float y, float width, float height, float radius)
+        private static RectTransform AddCard(Transform parent, string name, float x, float y, float width, float height, float radius = 12f)
         {
             return AddRoundedRect(parent, name, x, y, width, height, SurfaceColor, radius, false);
         }
 
-        private static RectTransform AddRoundedRect(Transform parent, string name, float x, float y, float width, float height, Color color, float radius, bool raycastTarget)
+        private static RectTransform AddRoundedRect(Transform parent, string name, float x, float y, float width, float height, Color color, float radius, bool raycastTarget = true, bool clipChildren = false)
         {
             RectTransform rect = CreateUiRect(name, parent);
             SetTopLeft(rect, x, y, width, height);
             AddRoundedRectImage(rect.gameObject, color, radius, raycastTarget);
+            if (clipChildren)
+            {
+                rect.gameObject.AddComponent<RectMask2D>();
+            }
+
             return rect;
         }
     }
