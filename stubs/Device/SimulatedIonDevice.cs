@@ -106,7 +106,9 @@ namespace Quarira.Stubs.Device
 
         private SimulatedIonDevice()
         {
-            var random = new System.Random();
+            // A fixed seed: the same unit (name, serial, address) each time it is attached, as a real device keeps
+            // its identity between app launches, so a saved device is found again on the next start.
+            var random = new System.Random(0x10C4);
             string shortId = random.Next(0x1000, 0x10000).ToString("X4");
             Name = "ION-" + shortId;
             SerialNumber = "ION2" + random.Next(10000000, 100000000);

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace SELDEREX
 {
-    /// <summary>Tells whether the native Windows BLE runtime (WinRT, Windows 10+) can run on this host.</summary>
+    /// <summary>Tells whether the native Windows BLE runtime (BleWinrtDll, WinRT on Windows 10+) can run on this host.</summary>
     public static class WindowsBleRuntimeGuard
     {
         public static string DetectionWarning { get; private set; }
@@ -11,16 +11,20 @@ namespace SELDEREX
         public static bool IsUnsupportedHost(out string reason)
         {
             DetectionWarning = null;
-            RuntimePlatform platform = Application.platform;
-            if (platform != RuntimePlatform.WindowsPlayer && platform != RuntimePlatform.WindowsEditor)
-            {
-                reason = "Windows BLE is only available on Windows (platform=" + platform + ").";
-                return true;
-            }
-
             if (OperatingSystem.IsWindows() && !OperatingSystem.IsWindowsVersionAtLeast(10))
             {
                 reason = "Windows BLE requires Windows 10 or later (" + Environment.OSVersion.VersionString + ").";
+                return true;
+            }
+
+            try
+            {
+                // The plug-in answers only where its native library loads.
+                BleApi.IsBLESupported();
+            }
+            catch (Exception error) when (error is DllNotFoundException || error is EntryPointNotFoundException || error is BadImageFormatException)
+            {
+                reason = "Windows BLE runtime is not available (platform=" + Application.platform + "): " + error.Message;
                 return true;
             }
 
