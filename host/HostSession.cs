@@ -104,8 +104,16 @@ namespace Quarira.Host
                     Click(argument);
                     break;
                 case "type":
-                    string[] nameAndText = argument.Split(new[] { ' ' }, 2);
-                    Type(nameAndText[0], nameAndText.Length > 1 ? nameAndText[1] : string.Empty);
+                    // A name with spaces is quoted: type "Name Field" TEXT
+                    int nameEnd = argument.StartsWith("\"") ? argument.IndexOf('"', 1) : argument.IndexOf(' ');
+                    if (nameEnd < 0)
+                    {
+                        nameEnd = argument.Length;
+                    }
+
+                    string fieldName = argument.Substring(0, nameEnd).Trim('"');
+                    string text = nameEnd + 1 < argument.Length ? argument.Substring(nameEnd + 1).Trim() : string.Empty;
+                    Type(fieldName, text);
                     break;
                 case "key":
                     UnityHost.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), argument, true));
@@ -267,6 +275,12 @@ namespace Quarira.Host
             if (slider != null)
             {
                 return "[slider " + slider.value.ToString("0.##", CultureInfo.InvariantCulture) + "]";
+            }
+
+            var button = gameObject.GetComponent<Button>();
+            if (button != null)
+            {
+                return button.interactable ? "[button]" : "[button, disabled]";
             }
 
             var image = gameObject.GetComponent<Image>();

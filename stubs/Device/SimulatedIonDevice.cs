@@ -109,8 +109,9 @@ namespace Quarira.Stubs.Device
             // A fixed seed: the same unit (name, serial, address) each time it is attached, as a real device keeps
             // its identity between app launches, so a saved device is found again on the next start.
             var random = new System.Random(0x10C4);
-            string shortId = random.Next(0x1000, 0x10000).ToString("X4");
-            Name = "ION-" + shortId;
+            // Six characters, the most the device keeps for its name (DeviceStatus.MAX_DEVICE_NAME_LENGTH).
+            string shortId = random.Next(0x10, 0x100).ToString("X2");
+            Name = AdvertisedName = "ION-" + shortId;
             SerialNumber = "ION2" + random.Next(10000000, 100000000);
             MacAddress = 0xC47F51000000UL | (ulong)random.Next(0, 0x1000000);
             BleDeviceId = "BluetoothLE#BluetoothLEf0:0d:00:00:00:01-" +
@@ -189,7 +190,9 @@ namespace Quarira.Stubs.Device
         public volatile bool Responsive = true;
         public int ReadyPulseMs = 80;
 
+        // The name the user gives the device; the BLE advertisement keeps the factory name, so a renamed unit is still found.
         public string Name;
+        public string AdvertisedName;
         public string SerialNumber;
         public string HardwareVersion = "2.1";
         public string FirmwareVersion = "3.4.0";

@@ -552,7 +552,7 @@ public static class BleApi
             yield return new Peripheral
             {
                 Id = device.BleDeviceId,
-                Name = device.Name,
+                Name = device.AdvertisedName,
                 Mac = device.MacAddress,
                 Rssi = -58,
                 Device = device,
