@@ -72,33 +72,54 @@ namespace Quarira.Tests
         [Fact]
         public void SecondStartAfterOnboardingConnectsTheSavedDeviceAndShowsHome()
         {
-            // What completing onboarding leaves behind: the mobile flow's flag and the preferences service's
-            // onboarding record with BLE preferred and the connected device saved.
             string dataPath = NewDataPath();
-            SimulatedIonDevice device = SimulatedIonDevice.Install();
-            UnityHost.Reset();
-            UnityHost.Configure(RuntimePlatform.Android, dataPath, 1080, 2340);
-            PlayerPrefs.SetInt("quarira_mobile_onboarding_complete_v1", 1);
-            PlayerPrefs.SetInt("quarira_preferences_onboarding_complete", 1);
-            PlayerPrefs.SetInt("quarira_preferences_preferred_transport", (int)QuariraPreferredTransport.BLE);
-            PlayerPrefs.SetInt("quarira_preferences_last_transport", (int)QuariraPreferredTransport.BLE);
-            PlayerPrefs.SetString("quarira_preferences_last_ble_device_id", device.BleDeviceId);
-            PlayerPrefs.SetString("quarira_preferences_last_ble_device_name", device.Name);
-            PlayerPrefs.Save();
 
+            // First start: onboarding as a user goes through it, skipping the optional steps.
             HostSession session = StartScene(dataPath);
             string name = SimulatedIonDevice.Current.Name;
-            bool home = RunUntil(
-                () => ConnectionManager.instance != null && ConnectionManager.instance.isConnected
-                      && HostSession.Screen().Contains("Button Text Devi: \"" + name + "\""),
-                30f);
-            string screen = HostSession.Screen();
-            session.Stop();
+            try
+            {
+                Click(session, "btn - Welcome Proceed");
+                Click(session, "btn - Button Connect Quarira");
+                Click(session, "btn - Connect");
+                Click(session, "btn - Onwards");
+                Click(session, "btn - Grant Permissions");
+                Click(session, "btn - Update Available Maybe Later");
+                Click(session, "btn - Almost There Skip");
+                Click(session, "btn - All Done Lets Go");
+                Assert.True(RunUntil(() => HostSession.Screen().Contains("Button Text Devi: \"" + name + "\""), 30f), HostSession.Screen());
+                Assert.Empty(Problems());
+            }
+            finally
+            {
+                session.Stop();
+            }
 
-            Assert.True(home, "Home with the connected device was not reached; screen:\n" + screen);
-            Assert.Contains("Text Body Battery: \"", screen);
-            Assert.DoesNotContain("Welcome to Quarira!", screen);
-            Assert.Empty(Problems());
+            // Second start on the same data: scanning finds the saved device, connects and shows Home without a click.
+            session = StartScene(dataPath);
+            try
+            {
+                bool home = RunUntil(
+                    () => ConnectionManager.instance != null && ConnectionManager.instance.isConnected
+                          && HostSession.Screen().Contains("Button Text Devi: \"" + name + "\""),
+                    30f);
+                string screen = HostSession.Screen();
+                Assert.True(home, "Home with the connected device was not reached; screen:\n" + screen);
+                Assert.Contains("Text Body Battery: \"87%\"", screen);
+                Assert.DoesNotContain("Welcome to Quarira!", screen);
+                Assert.Empty(Problems());
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        // Waits for the button to show, then clicks it as the host's click command does.
+        private static void Click(HostSession session, string button)
+        {
+            Assert.True(RunUntil(() => HostSession.FindActive(button) != null, 30f), button + " did not show:\n" + HostSession.Screen());
+            session.Run("click " + button);
         }
     }
 }
