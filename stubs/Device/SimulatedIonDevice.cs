@@ -113,7 +113,7 @@ namespace Quarira.Stubs.Device
             string shortId = random.Next(0x10, 0x100).ToString("X2");
             Name = AdvertisedName = "ION-" + shortId;
             SerialNumber = "ION2" + random.Next(10000000, 100000000);
-            MacAddress = 0xC47F51000000UL | (ulong)random.Next(0, 0x1000000);
+            MacAddress = 0xC47F51000000UL | (uint)random.Next(0, 0x1000000);
             BleDeviceId = "BluetoothLE#BluetoothLEf0:0d:00:00:00:01-" +
                 string.Join(":", Enumerable.Range(0, 6).Select(i => ((MacAddress >> (8 * (5 - i))) & 0xFF).ToString("x2")));
             string[] scents = { "Lavender", "Citrus", "Rose", "Vanilla", "Pine", "Ocean", "Coffee", "Cinnamon", "Mint", "Sandalwood", "Jasmine", "Apple", "Smoke", "Rain", "Cedar", "Peach" };
