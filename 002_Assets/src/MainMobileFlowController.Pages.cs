@@ -467,21 +467,15 @@ public partial class MainMobileFlowController : MonoBehaviour
         return row;
     }
 
+    // The firmware pages start from the phone-checks-updates layout under their own name.
     private RectTransform CreateFirmwareCheckBasePage(string name, Transform parent)
     {
-        RectTransform page = CreateOnboardingPageRoot(name, parent);
-        if (page == null)
+        var page = CreatePhoneChecksUpdatesPage(parent) as RectTransform;
+        if (page != null)
         {
-            return null;
+            page.name = name;
         }
 
-        RectTransform content = CreateOnboardingMainContent(page, 58f, 96f);
-        ConfigureVerticalLayout(content, 32f);
-        BuildOnboardingProgressBar(content, 215f, ConnectedProgressFillColor);
-        RectTransform card = CreateUiRect("Content", content);
-        ConfigureVerticalLayout(card, 24f);
-        BuildUpdateCheckCard(card);
-        BuildOnboardingDeviceImage(card, "Image", new Vector2(210f, 116f));
         return page;
     }
 
