@@ -25,6 +25,9 @@ namespace Quarira.Host
 
         public HostOptions Options { get; private set; }
 
+        // The local feedback endpoint this session started (what it received).
+        public FeedbackServer Feedback => feedbackServer;
+
         public static HostSession Start(HostOptions options, bool virtualClock)
         {
             Scenes.SceneDefinition scene = Scenes.Find(options.Scene ?? string.Empty);
@@ -122,10 +125,18 @@ namespace Quarira.Host
                 case "screen":
                     UnityHost.Print(Screen());
                     break;
+                case "focus":
+                    UnityHost.SetFocus(argument != "off");
+                    UnityHost.Step();
+                    break;
+                case "lowmemory":
+                    UnityHost.RaiseLowMemory();
+                    UnityHost.Step();
+                    break;
                 case "quit":
                     return false;
                 default:
-                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, key, screen, quit)");
+                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, key, screen, focus, lowmemory, quit)");
                     break;
             }
 

@@ -64,7 +64,7 @@ namespace Quarira.Host
                 (MobileHomeContent + "/Container Mobile Hero Visual and/Text Body Battery", Label),
                 (MobileHomeContent + "/Container Mobile Hero Visual and/Icon bluetooth_connected", Picture),
                 (MobileHomeCards, new[] { typeof(CassetteStatusCardController) }),
-                (MobileHomeCards + "/Card Cassette Status Green Mobil", Plain),
+                (MobileHomeCards + "/Card Cassette Status Green Mobil/btn - Button See Cassette Detail", Press),
                 (MobileHomeCards + "/Card Cassette Action Status Yell", Plain),
                 (MobileHomeCards + "/Card Cassette Action Status Yell/Text Body Yellow", Label),
                 (MobileHomeCards + "/Card Cassette Action Status Yell/btn - Button See Cassette Detail", Press),
@@ -93,7 +93,7 @@ namespace Quarira.Host
                 (MobileCassetteRow + "/ScentUsageBar", new[] { typeof(Slider) }),
 
                 // Scent Lab: the legacy base container (kept hidden by the flow), top navigation, the card list, modals.
-                (MobileScentLab, Plain),
+                (MobileScentLab, new[] { typeof(ScentLabScentInfoModalController) }),
                 (MobileScentLab + "/Container Mobile Scent Lab", Plain),
                 (MobileScentLab + "/Navigation Top Navigation Mobile/Container Mobile Top Navigation/btn - Button Device Selector", Press),
                 (MobileScentLab + "/Navigation Top Navigation Mobile/Container Mobile Top Navigation/btn - Button Notifications", Press),
@@ -186,6 +186,7 @@ namespace Quarira.Host
                 SetSerialized(flow, "scanningRowPrefab", RowPrefab("DetectedDeviceRow_Scanning"));
                 SetSerialized(flow, "pairingRowPrefab", RowPrefab("DetectedDeviceRow_Pairing"));
                 SetSerialized(flow, "selectRowPrefab", RowPrefab("DetectedDeviceRow_Select"));
+                SetSerialized(flow, "showHomeScentIntensitySelector", true);
             }
 
             private static T Add<T>(string name) where T : Component

@@ -14,14 +14,14 @@ namespace Quarira.Tests
     // host: scene MainMobile loaded as the host loads it (Android phone, fresh or onboarded data folder).
     public class MainMobileSceneTests
     {
-        private static readonly List<string> Printed = new List<string>();
+        internal static readonly List<string> Printed = new List<string>();
 
         private static string NewDataPath()
         {
             return Path.Combine(Path.GetTempPath(), "quarira-tests", Path.GetRandomFileName());
         }
 
-        private static HostSession StartScene(string dataPath)
+        internal static HostSession StartScene(string dataPath)
         {
             UnityHost.Quiet = true;
             Printed.Clear();
@@ -30,7 +30,7 @@ namespace Quarira.Tests
         }
 
         // Steps frames at about the real frame rate (the simulated device answers on its own threads) until the condition holds.
-        private static bool RunUntil(Func<bool> condition, float seconds)
+        internal static bool RunUntil(Func<bool> condition, float seconds)
         {
             DateTime end = DateTime.UtcNow.AddSeconds(seconds);
             while (DateTime.UtcNow < end)
@@ -47,7 +47,7 @@ namespace Quarira.Tests
             return condition();
         }
 
-        private static string[] Problems()
+        internal static string[] Problems()
         {
             lock (UnityHost.Log)
             {
@@ -116,7 +116,7 @@ namespace Quarira.Tests
         }
 
         // Waits for the button to show, then clicks it as the host's click command does.
-        private static void Click(HostSession session, string button)
+        internal static void Click(HostSession session, string button)
         {
             Assert.True(RunUntil(() => HostSession.FindActive(button) != null, 30f), button + " did not show:\n" + HostSession.Screen());
             session.Run("click " + button);

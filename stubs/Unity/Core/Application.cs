@@ -105,5 +105,9 @@ namespace UnityEngine
         }
 
         internal static void RaiseQuitting() => quitting?.Invoke();
+
+        internal static void RaiseLowMemory() => lowMemory?.Invoke();
+
+        internal static void RaiseFocusChanged(bool focused) => focusChanged?.Invoke(focused);
     }
 }

@@ -80,6 +80,18 @@ namespace UnityEngine
 
         public static void PressKey(KeyCode key) => Input.PressKey(key);
 
+        // The app loses or gets back the focus, as a phone app sent to the background and back: Unity sends
+        // OnApplicationFocus and OnApplicationPause to every script and raises Application.focusChanged.
+        public static void SetFocus(bool focused)
+        {
+            PlayerLoop.Broadcast("OnApplicationFocus", focused);
+            PlayerLoop.Broadcast("OnApplicationPause", !focused);
+            Application.RaiseFocusChanged(focused);
+        }
+
+        // The system warns that memory runs low: Application.lowMemory.
+        public static void RaiseLowMemory() => Application.RaiseLowMemory();
+
         public static void SetMouse(Vector2 position, bool held) => Input.SetMouse(position, held);
 
         public static void SetTouches(params Touch[] touches) => Input.SetTouches(touches);

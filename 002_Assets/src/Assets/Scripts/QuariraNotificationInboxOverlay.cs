@@ -148,11 +148,42 @@ public class QuariraNotificationInboxOverlay : MonoBehaviour
             string label = string.IsNullOrWhiteSpace(item.LinkText) ? "Contact Support" : item.LinkText;
             Button support = CreateButton("Button Contact Support " + id, row, label, AccentColor);
             Place((RectTransform)support.transform, 16f, RowHeight - 40f, 200f, 32f);
+            string link = item.DeepLink;
             support.onClick.AddListener(() =>
             {
                 QuariraNotificationFeedbackContext.TryOfferFromNotification(inbox.Find(id));
                 Close();
+                OpenLink(link);
             });
+        }
+    }
+
+    // The item's link: a web address opens in the browser, an app route ("preferences/feedback") opens that page
+    // of the mobile app, or else of the desktop app.
+    private static void OpenLink(string link)
+    {
+        if (string.IsNullOrWhiteSpace(link))
+        {
+            return;
+        }
+
+        if (link.StartsWith("http", System.StringComparison.OrdinalIgnoreCase))
+        {
+            QuariraExternalLinks.TryOpenUrl(link);
+            return;
+        }
+
+        MainMobileFlowController mobile = FindObjectOfType<MainMobileFlowController>();
+        if (mobile != null)
+        {
+            mobile.TryOpenMobileNotificationRoute(link);
+            return;
+        }
+
+        DesktopMainMenuTabsController desktop = FindObjectOfType<DesktopMainMenuTabsController>();
+        if (desktop != null)
+        {
+            desktop.TryOpenDesktopNotificationRoute(link);
         }
     }
 

@@ -200,6 +200,7 @@ public class QuariraAppManager : MonoBehaviour
     {
         lastErrorData = errorData ?? System.Array.Empty<byte>();
         errorData = data ?? System.Array.Empty<byte>();
+        QuariraLocalNotificationManager.ReportDeviceErrorStatus(lastErrorData, errorData);
 
         bool hadNoCartridgeError = ContainsByte(lastErrorData, NO_CARTRIDGE_ERROR_CODE);
         bool hasNoCartridgeError = ContainsByte(errorData, NO_CARTRIDGE_ERROR_CODE);

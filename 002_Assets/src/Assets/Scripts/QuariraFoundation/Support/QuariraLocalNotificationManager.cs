@@ -76,6 +76,23 @@ public static partial class QuariraLocalNotificationManager
         return inbox != null && inbox.Remove(BuildDeviceErrorNotificationId(code));
     }
 
+    /// <summary>A new error status from the device (one code a byte): each code raised, each code gone cleared.</summary>
+    public static void ReportDeviceErrorStatus(byte[] previous, byte[] current)
+    {
+        foreach (byte code in previous ?? Array.Empty<byte>())
+        {
+            if (Array.IndexOf(current ?? Array.Empty<byte>(), code) < 0)
+            {
+                ClearDeviceError(code);
+            }
+        }
+
+        foreach (byte code in current ?? Array.Empty<byte>())
+        {
+            ReportDeviceError(code);
+        }
+    }
+
     private static bool IsPreferenceEnabled(string key)
     {
         return PlayerPrefs.GetInt(key, 1) == 1;

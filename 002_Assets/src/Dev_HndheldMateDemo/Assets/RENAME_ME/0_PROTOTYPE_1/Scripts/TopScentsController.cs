@@ -1,4 +1,7 @@
+using System.Collections;
 using System.Collections.Generic;
+using SELDEREX;
+using SELDEREX.API;
 using SELDEREX.Data;
 using TMPro;
 using UnityEngine;
@@ -11,9 +14,42 @@ public class TopScentsController : MonoBehaviour
 {
     private const string ScentNameTextName = "Text Body Scent";
 
+    private const float NameRequestSpacingSeconds = 0.04f;
+
+    private int rankedCount = -1;
+    private bool namesRequested;
+
     private void OnEnable()
     {
         DeviceStatus.OnInitComplete += HandleDeviceInitComplete;
+    }
+
+    // The channel names come one message at a time after the device's init: the slots follow as more are known.
+    // With no name known (none cached for this cassette yet) the card asks the device once, as the Scent Lab does.
+    private void Update()
+    {
+        int count = RankChannelsByUse().Count;
+        if (count != rankedCount)
+        {
+            RefreshTopScents();
+        }
+
+        ConnectionManager manager = ConnectionManager.instance;
+        if (count == 0 && !namesRequested && manager != null && manager.isConnected &&
+            DeviceStatus.instance != null && DeviceStatus.instance.initDataLoaded)
+        {
+            namesRequested = true;
+            StartCoroutine(RequestChannelNames());
+        }
+    }
+
+    private IEnumerator RequestChannelNames()
+    {
+        for (int i = 0; i < DeviceStatus.NUM_TUBES && ConnectionManager.instance != null; i++)
+        {
+            ConnectionManager.instance.SendData(MessageTypes.GET_SCENT_NAME, i);
+            yield return new WaitForSeconds(NameRequestSpacingSeconds);
+        }
     }
 
     private void OnDisable()
@@ -32,6 +68,7 @@ public class TopScentsController : MonoBehaviour
     public void RefreshTopScents()
     {
         List<TubeData> ranked = RankChannelsByUse();
+        rankedCount = ranked.Count;
         if (ranked.Count == 0)
         {
             return;

@@ -1,0 +1,468 @@
+using System;
+using System.IO;
+using System.Linq;
+using Quarira.Host;
+using Quarira.Stubs.Device;
+using SELDEREX;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+using static Quarira.Tests.MainMobileSceneTests;
+
+namespace Quarira.Tests
+{
+    // host: scene MainMobile after onboarding (the second start), driven from Home as a user does.
+    public class MainMobileHomeTests
+    {
+        // A data folder after one onboarding; each test starts on its own copy, so the next start goes to Home.
+        private static string onboardedData;
+
+        private static HostSession StartAtHome(string dataPath = null)
+        {
+            if (onboardedData == null)
+            {
+                string first = NewDataPath();
+                HostSession onboarding = StartScene(first);
+                try
+                {
+                    foreach (string button in new[]
+                    {
+                        "btn - Welcome Proceed", "btn - Button Connect Quarira", "btn - Connect", "btn - Onwards", "btn - Grant Permissions",
+                        "btn - Update Available Maybe Later", "btn - Almost There Skip", "btn - All Done Lets Go",
+                    })
+                    {
+                        Click(onboarding, button);
+                    }
+
+                    Assert.True(RunUntil(() => HostSession.FindActive("btn - Play Demo") != null, 30f), HostSession.Screen());
+                }
+                finally
+                {
+                    onboarding.Stop();
+                }
+
+                onboardedData = first;
+            }
+
+            if (dataPath == null)
+            {
+                dataPath = NewDataPath();
+                Directory.CreateDirectory(dataPath);
+                foreach (string file in Directory.GetFiles(onboardedData))
+                {
+                    File.Copy(file, Path.Combine(dataPath, Path.GetFileName(file)));
+                }
+            }
+
+            HostSession session = StartScene(dataPath);
+            string name = SimulatedIonDevice.Current.Name;
+            Assert.True(
+                RunUntil(() => ConnectionManager.instance != null && ConnectionManager.instance.isConnected
+                               && HostSession.Screen().Contains("Button Text Devi: \"" + name + "\""), 30f),
+                HostSession.Screen());
+            return session;
+        }
+
+        private static string NewDataPath()
+        {
+            return Path.Combine(Path.GetTempPath(), "quarira-tests", Path.GetRandomFileName());
+        }
+
+        private static string Text(string name)
+        {
+            GameObject found = HostSession.FindActive(name);
+            return found != null ? found.GetComponent<TMP_Text>().text : null;
+        }
+
+        [Fact]
+        public void HomeShowsBatteryNameConnectionAndTheDeviceSelector()
+        {
+            HostSession session = StartAtHome();
+            try
+            {
+                SimulatedIonDevice device = SimulatedIonDevice.Current;
+                TMP_Text battery = HostSession.FindActive("Text Body Battery").GetComponent<TMP_Text>();
+                Assert.Equal("87%", battery.text);
+                Assert.Equal(device.Name, Text("Button Text Omar"));
+                device.BatteryPercent = 41;
+                Assert.True(RunUntil(() => battery.text == "41%", 10f), HostSession.Screen());
+                Image connectionIcon = HostSession.FindActive("Icon bluetooth_connected").GetComponent<Image>();
+                Color connectedColor = connectionIcon.color;
+
+                // The selector overlay shows the current device; selecting it closes the overlay.
+                Click(session, "btn - Button Device Selector");
+                Assert.Equal(device.Name, Text("Button Text Curr"));
+                Click(session, "btn - Button Select Device");
+                Assert.Null(HostSession.FindActive("Button Text Curr"));
+
+                // "Add new Quarira device" leaves Home for the scan (the connected device is not listed again).
+                Click(session, "btn - Button Device Selector");
+                Click(session, "btn - Button Add new Quarira devic");
+                Assert.True(RunUntil(() => HostSession.FindActive("btn - Play Demo") == null && Text("Text Detected Devices") == "Detected Devices", 15f), HostSession.Screen());
+
+                // The device goes away: the battery is no longer known and the connection icon changes colour.
+                SimulatedIonDevice.Remove();
+                Assert.True(RunUntil(() => !ConnectionManager.instance.isConnected, 15f));
+                session.Run("wait 1");
+                Assert.NotEqual(connectedColor, connectionIcon.color);
+                Assert.Equal("--%", battery.text);
+                Assert.Empty(Problems());
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
+        public void HomeIntensityLevelIsStoredAndAppliedOnTheNextStart()
+        {
+            HostSession session = StartAtHome();
+            string dataPath = session.Options.DataPath;
+            try
+            {
+                Click(session, "btn - Button Level 2 Scent Inten");
+                Assert.Equal(2, PlayerPrefs.GetInt("quarira_mobile_scent_intensity_level"));
+                Assert.Equal(2, PlayerPrefs.GetInt("quarira_scent_intensity_level"));
+                Assert.Equal(0.5f, MainMobileFlowController.GlobalIntensityScalar);
+                Click(session, "btn - Button Level 4 Scent Inten");
+                Assert.Equal(1f, MainMobileFlowController.GlobalIntensityScalar);
+                Click(session, "btn - Button Level 1 Scent Inten");
+            }
+            finally
+            {
+                session.Stop();
+            }
+
+            session = StartAtHome(dataPath);
+            try
+            {
+                Assert.Equal(0.25f, MainMobileFlowController.GlobalIntensityScalar);
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
+        public void PlayDemoLoadsTheMinigamesSceneOrSaysItIsNotAvailable()
+        {
+            HostSession session = StartAtHome();
+            try
+            {
+                bool registered = Application.CanStreamedLevelBeLoaded("Minigames");
+                Click(session, "btn - Play Demo");
+                session.Run("wait 1");
+                if (registered)
+                {
+                    Assert.Equal("Minigames", SceneManager.GetActiveScene().name);
+                }
+                else
+                {
+                    Assert.Contains(Problems(), line => line.Contains("Scene 'Minigames' is not available"));
+                    Assert.NotNull(HostSession.FindActive("btn - Play Demo"));
+                }
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
+        public void CassetteDetailsListTheSixteenChannelsOfTheCartridge()
+        {
+            HostSession session = StartAtHome();
+            try
+            {
+                SimulatedIonDevice device = SimulatedIonDevice.Current;
+                Click(session, "btn - Button See Cassette Detail");
+                Assert.True(RunUntil(() => HostSession.Screen().Contains("Text Body Scent: \"" + device.Channels[15].ScentName + "\""), 15f), HostSession.Screen());
+                string screen = HostSession.Screen();
+                foreach (IonChannel channel in device.Channels)
+                {
+                    Assert.Contains("Text Body Scent: \"" + channel.ScentName + "\"", screen);
+                }
+
+                Assert.Equal(16, CountLines(screen, "Text Body Percent: "));
+                Assert.Contains("Text Mobile Body: \"" + device.ScentPackName + " • Best by: 04/2026\"", screen);
+                Click(session, "btn - Button Exit Modal");
+                Assert.DoesNotContain("Text Body Percent", HostSession.Screen());
+                Assert.Empty(Problems());
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
+        public void HomeScentPreviewPlaysTheMostUsedScentAndTheSharedCooldownBlocksASecondPress()
+        {
+            HostSession session = StartAtHome();
+            try
+            {
+                SimulatedIonDevice device = SimulatedIonDevice.Current;
+                Assert.True(RunUntil(() => HostSession.Screen().Contains("Text Body Scent: \"Peach\""), 10f), HostSession.Screen());
+                device.ClearRecords();
+                string[] buttons = UnityEngine.Object.FindObjectsOfType<ScentPreviewCardController>()
+                    .Select(card => PathOf(card.transform.Find("btn - Button Play Scent"))).OrderBy(path => path).ToArray();
+                Assert.Equal(3, buttons.Length);
+
+                // Two cards pressed one frame apart: only the first plays; after the cooldown a press plays again.
+                session.Run("click " + buttons[0]);
+                session.Run("click " + buttons[1]);
+                Assert.True(RunUntil(() => device.PlayedOdors.Count > 0, 5f));
+                session.Run("wait 0.5");
+                Assert.Single(device.PlayedOdors);
+                Assert.Equal((15, 255), device.PlayedOdors[0]);
+                Assert.True(RunUntil(() => GameObject.Find(buttons[1]).GetComponent<Button>().interactable, 5f));
+                session.Run("click " + buttons[1]);
+                Assert.True(RunUntil(() => device.PlayedOdors.Count == 2, 5f));
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
+        public void ScentLabNamesSixteenCardsPlaysOneAndMutesAScentOnTheDevice()
+        {
+            HostSession session = StartAtHome();
+            try
+            {
+                SimulatedIonDevice device = SimulatedIonDevice.Current;
+                Click(session, "btn - Button Navigate to Scent L");
+                Assert.True(RunUntil(() => HostSession.Screen().Contains("Text Body Scent: \"" + device.Channels[15].ScentName + "\""), 15f), HostSession.Screen());
+                string screen = HostSession.Screen();
+                Assert.All(device.Channels, channel => Assert.Contains("Text Body Scent: \"" + channel.ScentName + "\"", screen));
+                Assert.Equal(16, CountLines(screen, "btn - Button Scent Category Info"));
+
+                // Preview: the first card plays its channel on the device.
+                device.ClearRecords();
+                Click(session, "btn - Button Play Scent");
+                Assert.True(RunUntil(() => device.PlayedOdors.Count == 1, 5f));
+                int channel = device.PlayedOdors[0].Channel;
+
+                // Info modal of that card: its name; switching the scent off mutes that channel on the device.
+                Click(session, "btn - Button Scent Category Info");
+                string scent = device.Channels[channel].ScentName;
+                Assert.Equal(scent, Text("Text Scent Name"));
+                Click(session, "Toggle Scent Enabled");
+                Assert.True(RunUntil(() => device.Channels[channel].Volume == 0 || device.Channels[channel].Muted, 5f), string.Join("\n", Printed));
+                Assert.Equal(0, PlayerPrefs.GetInt("quarira_scent_enabled_" + scent.ToLowerInvariant(), 1));
+                Assert.False(HostSession.FindActive("btn - Button Intensity Level 1").GetComponent<Button>().interactable);
+                Assert.Empty(Problems());
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
+        public void DeviceSettingsShowTheDeviceAndWriteLedSleepAndIntensity()
+        {
+            HostSession session = StartAtHome();
+            try
+            {
+                SimulatedIonDevice device = SimulatedIonDevice.Current;
+                Click(session, "btn - Button Navigate to App Pre");
+                Click(session, "Current Quarira Card");
+                Assert.Equal(device.Name, Text("Device Name Value"));
+                Assert.Equal(device.SerialNumber, Text("Serial Number Value"));
+                Assert.Equal("Default intensity level is Level 4.", Text("Scent Intensity Detail"));
+
+                Click(session, "LED Dim");
+                Assert.True(RunUntil(() => device.LedBrightness == PlayerPrefs.GetInt("quarira_preferences_led_brightness_percent") && device.LedBrightness < 80, 5f), string.Join("\n", Printed));
+                string dimSummary = Text("LED Summary");
+                Click(session, "LED Off");
+                Assert.NotEqual(dimSummary, Text("LED Summary"));
+                Click(session, "Sleep 30 min");
+                Assert.True(RunUntil(() => device.SleepTimeoutMinutes == 30, 5f), string.Join("\n", Printed));
+                Assert.Contains("30 min", Text("Sleep Helper"));
+                Click(session, "Level 2 Button");
+                Assert.Equal(2, PlayerPrefs.GetInt("quarira_preferences_calibration_intensity_level"));
+                Assert.Contains("Level 2", Text("Scent Intensity Detail"));
+
+                // Auto-reconnect switch: stored off.
+                session.Run("click " + PathOf(HostSession.FindActive("Connectivity Card").transform.Find("Switch")));
+                Assert.Equal(0, PlayerPrefs.GetInt("quarira_preferences_auto_reconnect"));
+
+                // Pair New Device opens the scan; Back returns to Device Settings.
+                Click(session, "Pair New Device Row");
+                Assert.Equal("Detected Devices", Text("Text Detected Devices"));
+                Click(session, "btn - Button Mobile Back");
+                Assert.True(RunUntil(() => Text("Device Settings Title") == "Device Settings", 5f), HostSession.Screen());
+                Assert.Empty(Problems());
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
+        public void AppPreferencesStoreTogglesOpenLinksAndCopyTheSupportId()
+        {
+            HostSession session = StartAtHome();
+            try
+            {
+                Click(session, "btn - Button Navigate to App Pre");
+                Click(session, "Notifications Row");
+                foreach ((string row, string key) in new[]
+                {
+                    ("News & Promotions Row", "quarira_preferences_product_news_notifications_enabled"),
+                    ("Usage Analytics Row", "quarira_preferences_analytics_enabled"),
+                    ("Crash Reporting Row", "quarira_preferences_crash_reports_enabled"),
+                    ("Enable Notifications Row", "quarira_preferences_content_experiences_notifications_enabled"),
+                })
+                {
+                    Click(session, row);
+                    Assert.True(PlayerPrefs.GetInt(key, 1) == 0, row);
+                }
+
+                Printed.Clear();
+                Click(session, "Terms of Service Row");
+                Click(session, "Social Discord");
+                string supportId = Text("Support ID Value");
+                Click(session, "Support ID Row");
+                Assert.True(RunUntil(() => Printed.Contains("clipboard: " + supportId), 5f), string.Join("\n", Printed));
+                Assert.Contains("open url: https://northwindaroma.example/pages/terms-service", Printed);
+                Assert.Contains(Printed, line => line.StartsWith("open url: https://discord.gg/"));
+                Assert.Empty(Problems());
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
+        public void FeedbackIsRefusedWithoutTextAndSentToTheFeedbackServerWithIt()
+        {
+            HostSession session = StartAtHome();
+            try
+            {
+                Click(session, "btn - Button Navigate to App Pre");
+                Click(session, "Send Feedback Row");
+                session.Type("What happened?* Input", "   ");
+                session.Type("Steps to reproduce* Input", "1. Open the app");
+                Click(session, "Send Feedback Button");
+                session.Run("wait 1");
+                Assert.False(HostSession.FindActive("Send Feedback Button").GetComponent<Button>().interactable);
+                Assert.Empty(session.Feedback.Received);
+
+                session.Type("What happened?* Input", "The scent did not play.");
+                Click(session, "Severity High");
+                Click(session, "Send Feedback Button");
+                Assert.True(RunUntil(() => session.Feedback.Received.Count == 1, 10f), HostSession.Screen());
+                Assert.Contains("The scent did not play.", session.Feedback.Received[0]);
+                Assert.Contains("1. Open the app", session.Feedback.Received[0]);
+                Assert.Contains("\"severity\":\"High\"", session.Feedback.Received[0].Replace(" ", string.Empty));
+                Assert.Empty(Problems());
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
+        public void DeviceErrorBecomesAnUnreadNotificationThatLeadsToTheFeedbackForm()
+        {
+            HostSession session = StartAtHome();
+            try
+            {
+                Assert.Null(HostSession.FindActive("Unread Notification Indicator"));
+                SimulatedIonDevice.Current.ErrorStatus = new byte[] { 217 };
+                Assert.True(RunUntil(() => HostSession.FindActive("Unread Notification Indicator") != null, 10f), HostSession.Screen());
+
+                // The inbox lists the error and marks it read; its action opens the feedback form, prefilled.
+                Click(session, "btn - Button Notifications");
+                Assert.Equal("Battery sensor issue (Error 217)", Text("Text Notification Title"));
+                Assert.Null(HostSession.FindActive("Unread Notification Indicator"));
+                Click(session, "Button Contact Support " + QuariraLocalNotificationManager.BuildDeviceErrorNotificationId(217));
+                Assert.True(RunUntil(() => HostSession.FindActive("Send Feedback Button") != null, 5f), HostSession.Screen());
+                Assert.StartsWith("Quarira reported Battery sensor issue", HostSession.FindActive("What happened?* Input").GetComponentInChildren<TMP_InputField>().text);
+
+                // The device clears the error: the notification goes.
+                SimulatedIonDevice.Current.ErrorStatus = Array.Empty<byte>();
+                Assert.True(RunUntil(() => QuariraNotificationInboxService.Instance.Find(QuariraLocalNotificationManager.BuildDeviceErrorNotificationId(217)) == null, 10f));
+                Assert.Empty(Problems());
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
+        public void NotificationRoutesOpenTheirPages()
+        {
+            HostSession session = StartAtHome();
+            try
+            {
+                MainMobileFlowController flow = UnityEngine.Object.FindObjectOfType<MainMobileFlowController>();
+                foreach ((string route, string shown) in new[]
+                {
+                    ("scent_lab", "Link Learn More about Scent Scie"), ("preferences", "Preferences Title"),
+                    ("preferences/device_settings", "Device Settings Title"), ("preferences/app_preferences", "App Preferences Title"),
+                    ("Home", "btn - Play Demo"),
+                })
+                {
+                    Assert.True(flow.TryOpenMobileNotificationRoute(route), route);
+                    session.Run("wait 0.5");
+                    Assert.True(HostSession.FindActive(shown) != null, route + ":\n" + HostSession.Screen());
+                }
+
+                Assert.False(flow.TryOpenMobileNotificationRoute("store"));
+                Assert.NotNull(HostSession.FindActive("btn - Play Demo"));
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
+        public void LowMemoryAndFocusChangesKeepHomeRunning()
+        {
+            HostSession session = StartAtHome();
+            try
+            {
+                session.Run("focus off");
+                session.Run("wait 1");
+                session.Run("focus on");
+                session.Run("lowmemory");
+                session.Run("wait 1");
+                lock (UnityHost.Log)
+                {
+                    Assert.Contains(UnityHost.Log, line => line.Contains("OS low-memory warning received"));
+                }
+
+                Assert.True(ConnectionManager.instance.isConnected);
+                Assert.NotNull(HostSession.FindActive("btn - Play Demo"));
+                Assert.Empty(Problems());
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        private static string PathOf(Transform node)
+        {
+            return node.parent == null ? node.name : PathOf(node.parent) + "/" + node.name;
+        }
+
+        private static int CountLines(string screen, string part)
+        {
+            return screen.Split('\n').Count(line => line.Contains(part));
+        }
+    }
+}
