@@ -134,7 +134,8 @@ namespace Quarira.Host
             public static void Build()
             {
                 Add<Camera>("Main Camera").gameObject.tag = "MainCamera";
-                Add<ConnectionManager>("ConnectionManager");
+                // A phone has no desktop Companion bridge (ws://127.0.0.1:8080): the scene's manager does not look for one.
+                Add<ConnectionManager>("ConnectionManager").AutoPreferCompanionBridge = false;
                 Add<DeviceStatus>("DeviceStatus");
                 Add<QuariraAppManager>("QuariraAppManager");
                 Add<OdorCatalogDatabase>("OdorCatalogDatabase");

@@ -214,6 +214,15 @@ public static class BleApi
                     device.rssi = p.Rssi;
                     if (!_pairedScan)
                     {
+                        // The scan keeps listening: a device that came into reach since it began advertises too.
+                        foreach (Peripheral arrived in CurrentPeripherals())
+                        {
+                            if (arrived.Id != p.Id && !Adverts.Any(a => a.Item.Id == arrived.Id))
+                            {
+                                Adverts.Add(new Pending<Peripheral> { DueMs = Clock.ElapsedMilliseconds + ReadvertiseIntervalMs, Item = arrived });
+                            }
+                        }
+
                         Peripheral again = FindPeripheral(p.Id);
                         if (again != null)
                         {

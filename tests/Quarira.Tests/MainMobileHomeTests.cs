@@ -97,17 +97,22 @@ namespace Quarira.Tests
                 Click(session, "btn - Button Select Device");
                 Assert.Null(HostSession.FindActive("Button Text Curr"));
 
-                // "Add new Quarira device" leaves Home for the scan (the connected device is not listed again).
-                Click(session, "btn - Button Device Selector");
-                Click(session, "btn - Button Add new Quarira devic");
-                Assert.True(RunUntil(() => HostSession.FindActive("btn - Play Demo") == null && Text("Text Detected Devices") == "Detected Devices", 15f), HostSession.Screen());
-
                 // The device goes away: the battery is no longer known and the connection icon changes colour.
                 SimulatedIonDevice.Remove();
                 Assert.True(RunUntil(() => !ConnectionManager.instance.isConnected, 15f));
                 session.Run("wait 1");
                 Assert.NotEqual(connectedColor, connectionIcon.color);
                 Assert.Equal("--%", battery.text);
+
+                // It comes back in reach: the app reconnects it on its own (auto-reconnect) and shows it again.
+                SimulatedIonDevice.Install();
+                Assert.True(RunUntil(() => ConnectionManager.instance.isConnected && battery.text == "87%", 30f), HostSession.Screen());
+                Assert.Equal(connectedColor, connectionIcon.color);
+
+                // "Add new Quarira device" leaves Home for the scan (the connected device is not listed again).
+                Click(session, "btn - Button Device Selector");
+                Click(session, "btn - Button Add new Quarira devic");
+                Assert.True(RunUntil(() => HostSession.FindActive("btn - Play Demo") == null && Text("Text Detected Devices") == "Detected Devices", 15f), HostSession.Screen());
                 Assert.Empty(Problems());
             }
             finally
@@ -282,12 +287,19 @@ namespace Quarira.Tests
                 string dimSummary = Text("LED Summary");
                 Click(session, "LED Off");
                 Assert.NotEqual(dimSummary, Text("LED Summary"));
+
+                // The service reads the LED setting back from the device after writing it: it matches.
+                Assert.True(RunUntil(() => Logged("LED readback round-trip"), 10f), string.Join("\n", Printed));
+                Assert.False(Logged("readback did not match"));
+                Assert.Equal(1, device.LedMode);
+
                 Click(session, "Sleep 30 min");
                 Assert.True(RunUntil(() => device.SleepTimeoutMinutes == 30, 5f), string.Join("\n", Printed));
                 Assert.Contains("30 min", Text("Sleep Helper"));
                 Click(session, "Level 2 Button");
                 Assert.Equal(2, PlayerPrefs.GetInt("quarira_preferences_calibration_intensity_level"));
                 Assert.Contains("Level 2", Text("Scent Intensity Detail"));
+
 
                 // Auto-reconnect switch: stored off.
                 session.Run("click " + PathOf(HostSession.FindActive("Connectivity Card").transform.Find("Switch")));
@@ -440,10 +452,7 @@ namespace Quarira.Tests
                 session.Run("focus on");
                 session.Run("lowmemory");
                 session.Run("wait 1");
-                lock (UnityHost.Log)
-                {
-                    Assert.Contains(UnityHost.Log, line => line.Contains("OS low-memory warning received"));
-                }
+                Assert.True(Logged("OS low-memory warning received"));
 
                 Assert.True(ConnectionManager.instance.isConnected);
                 Assert.NotNull(HostSession.FindActive("btn - Play Demo"));
@@ -452,6 +461,14 @@ namespace Quarira.Tests
             finally
             {
                 session.Stop();
+            }
+        }
+
+        private static bool Logged(string part)
+        {
+            lock (UnityHost.Log)
+            {
+                return UnityHost.Log.Any(line => line.Contains(part));
             }
         }
 
