@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine's AudioSource (Unity does not run here): keeps its settings; no sound is played.
+// Stand-in for UnityEngine's AudioSource (Unity does not run here): keeps its settings and its play position
+// (time runs on the player loop's clock while playing, up to the clip's length); no sound is played.
 namespace UnityEngine
 {
     public class AudioSource : Behaviour
@@ -14,5 +15,55 @@ namespace UnityEngine
             get => m_Volume;
             set => m_Volume = Mathf.Clamp01(value);
         }
+
+        private float m_StartTime;
+        private float m_PlayedFrom;
+        private bool m_Playing;
+
+        public AudioClip clip { get; set; }
+
+        public bool isPlaying => m_Playing && CurrentTime() < (clip != null ? clip.length : 0f);
+
+        public float time
+        {
+            get => m_Playing ? UnityEngine.Mathf.Min(CurrentTime(), clip != null ? clip.length : 0f) : m_PlayedFrom;
+            set
+            {
+                m_PlayedFrom = UnityEngine.Mathf.Max(0f, value);
+                m_StartTime = Time.time;
+            }
+        }
+
+        public void Play()
+        {
+            if (!isPlaying)
+            {
+                m_PlayedFrom = clip != null && m_PlayedFrom >= clip.length ? 0f : m_PlayedFrom;
+                m_StartTime = Time.time;
+                m_Playing = clip != null;
+            }
+        }
+
+        public void Pause()
+        {
+            m_PlayedFrom = time;
+            m_Playing = false;
+        }
+
+        public void Stop()
+        {
+            m_Playing = false;
+            m_PlayedFrom = 0f;
+        }
+
+        public void SetScheduledStartTime(double time)
+        {
+        }
+
+        public void PlayOneShot(AudioClip oneShotClip)
+        {
+        }
+
+        private float CurrentTime() => m_PlayedFrom + (Time.time - m_StartTime);
     }
 }

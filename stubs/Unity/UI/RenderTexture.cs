@@ -21,6 +21,11 @@ namespace UnityEngine
             this.format = format;
         }
 
+        public RenderTexture(RenderTexture textureToCopy)
+            : this(textureToCopy.width, textureToCopy.height, textureToCopy.depth, textureToCopy.format)
+        {
+        }
+
         public int depth { get; set; }
 
         public RenderTextureFormat format { get; set; }

@@ -13,6 +13,8 @@ namespace UnityEngine.Video
 
         public ushort audioTrackCount { get; set; }
 
+        public string originalPath { get; set; } = string.Empty;
+
         public ulong frameCount => (ulong)(length * frameRate);
     }
 }

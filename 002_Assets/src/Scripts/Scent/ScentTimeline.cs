@@ -62,7 +62,7 @@ public class ScentTimeline : MonoBehaviour
 		ClearScentTimeline();
 		scentBlocks = new List<ScentBlock>();
 		Vector2 sizeDelta = contentWidthObject.sizeDelta;
-		mediaClipDurationInSeconds = Mathf.FloorToInt(Singleton<MediaPlaybackManager>.Instance.GetMediaClipDuration());
+		mediaClipDurationInSeconds = Mathf.FloorToInt((float)Singleton<MediaPlaybackManager>.Instance.GetMediaClipDuration());
 		sizeDelta.x = 228.89f * (float)mediaClipDurationInSeconds + 920f;
 		sizeDelta.y = 115f;
 		contentWidthObject.sizeDelta = sizeDelta;
@@ -256,7 +256,7 @@ public class ScentTimeline : MonoBehaviour
 		}
 		Singleton<MediaPlaybackManager>.Instance.GetVideoPlayer();
 		Singleton<UIManager>.Instance.GetSavedSceneName();
-		Singleton<UIManager>.Instance.SetSaveScenePopUpActive(value: false);
+		Singleton<UIManager>.Instance.SetSaveScenePopUpActive(false);
 	}
 
 	public void LoadScents(OMD omd)

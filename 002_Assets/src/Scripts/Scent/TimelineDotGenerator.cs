@@ -45,7 +45,7 @@ public class TimelineDotGenerator : MonoBehaviour
 	{
 		DestroyDots();
 		_ = contentWidthTransform.sizeDelta;
-		mediaClipDurationInSeconds = Mathf.FloorToInt(Singleton<MediaPlaybackManager>.Instance.GetMediaClipDuration());
+		mediaClipDurationInSeconds = Mathf.FloorToInt((float)Singleton<MediaPlaybackManager>.Instance.GetMediaClipDuration());
 		totalNumberOfDots = mediaClipDurationInSeconds + blankNumberOfDots + blankNumberOfDots;
 		CreateDots();
 		dotScrollRect.horizontalScrollbar.value = 0f;

@@ -38,7 +38,7 @@ public class TimelineSlider : MonoBehaviour
 
     private void OnEnable()
     {
-        if (Singleton<TimelineManager>.Instance.CurrentTimelineState == TimelineState.PREVIEW)
+        if (Singleton<TimelineManager>.Instance.CurrentTimelineState == TimelineManager.TimelineState.PREVIEW)
         {
             AdjustTimeSliderWithNotification(0);
         }

@@ -8,7 +8,10 @@ public class TimelineManager : Singleton<TimelineManager>
     {
         Clear,
         AddedMedia,
-        AddedScents
+        AddedScents,
+        PREVIEW,
+        Default = Clear,
+        SelectMedia = Clear
     }
 
     public TimelineState CurrentTimelineState;

@@ -1,0 +1,5 @@
+public enum ContentState
+{
+    NothingNew,
+    NewContentPending
+}

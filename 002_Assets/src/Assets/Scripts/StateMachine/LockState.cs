@@ -1,0 +1,5 @@
+public enum LockState
+{
+    Unlocked,
+    Locked
+}

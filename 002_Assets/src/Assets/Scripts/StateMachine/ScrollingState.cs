@@ -1,0 +1,5 @@
+public enum ScrollingState
+{
+    Idle,
+    Scrolling
+}

@@ -1,0 +1,5 @@
+public enum ThemeState
+{
+    Dark,
+    Light
+}
