@@ -161,10 +161,16 @@ namespace Quarira.Host
         {
             GameObject target = FindActive(name);
             TMP_InputField tmpField = target != null ? target.GetComponentInChildren<TMP_InputField>() : null;
+            Slider slider = target != null ? target.GetComponent<Slider>() : null;
             if (tmpField != null)
             {
                 tmpField.text = text;
                 tmpField.onEndEdit.Invoke(tmpField.text);
+            }
+            else if (slider != null && float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float value))
+            {
+                // A slider dragged to that value.
+                slider.value = value;
             }
             else
             {

@@ -65,7 +65,7 @@ public class ImportCSV : MonoBehaviour
             return;
         }
         
-        _importedFormula.formulaDataList.Clear();
+        _importedFormula = new SavedFormula();
         Debug.Log("Import Success");
 
         var ext = GetExension(file);

@@ -79,7 +79,7 @@ public class TimelineSlider : MonoBehaviour
 
     public void UpdateTimestamp(float timestamp)
     {
-        float seconds = Mathf.Round(timestamp);
+        float seconds = Mathf.Floor(timestamp);
         string secondsString = seconds.ToString();
         if (seconds < 10)
         {

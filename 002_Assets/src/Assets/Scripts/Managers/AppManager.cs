@@ -8,7 +8,7 @@ public class AppManager : Singleton<AppManager>
 {
     public AppStateMachine appStateMachine = new AppStateMachine();
     public UnityEvent CartridgeRefreshEvent = new UnityEvent();
-    public byte[] errorData;
+    public byte[] errorData = new byte[0];
 
     [SerializeField] private string fallbackUser = "Guest";
     [SerializeField] private Sprite fallbackIcon;
@@ -29,7 +29,7 @@ public class AppManager : Singleton<AppManager>
             return;
         }
 
-        ConnectionManager.instance.OnErrorUpdateResponse += data => errorData = data;
+        ConnectionManager.instance.OnErrorUpdateResponse += data => errorData = data ?? new byte[0];
         ConnectionManager.instance.OnBLEConnected.AddListener(CartridgeRefreshEvent.Invoke);
         ConnectionManager.instance.OnBLEConnected.AddListener(() => ShowNoConnection(false));
         ConnectionManager.instance.OnBLEDisconnected.AddListener(() => ShowNoConnection(true));

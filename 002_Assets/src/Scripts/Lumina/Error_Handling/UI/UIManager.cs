@@ -515,6 +515,7 @@ public class UIManager : Singleton<UIManager>
 
 		for (int i = 0; i < allScentsCount; ++i)
 		{
+			Instantiate(selderexLibraryScentElement, selderexLibraryScentsRoot.transform).GetComponent<SelderexLibraryScentPreivew>().InitializeUserScentPreview(allScents[i].name, allScents[i]);
 		}
 	}
 
