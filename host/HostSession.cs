@@ -115,6 +115,10 @@ namespace Quarira.Host
                     string text = nameEnd + 1 < argument.Length ? argument.Substring(nameEnd + 1).Trim() : string.Empty;
                     Type(fieldName, text);
                     break;
+                case "file":
+                    // The path the next file dialog picks (SimpleFileBrowser stand-in); "file" alone cancels it.
+                    SimpleFileBrowser.FileBrowser.AnswerPath = argument.Length > 0 ? argument : null;
+                    break;
                 case "key":
                     UnityHost.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), argument, true));
                     UnityHost.Step();
@@ -125,7 +129,7 @@ namespace Quarira.Host
                 case "quit":
                     return false;
                 default:
-                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, key, screen, quit)");
+                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, file, key, screen, quit)");
                     break;
             }
 

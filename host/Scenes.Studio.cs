@@ -182,6 +182,7 @@ namespace Quarira.Host
             private static void BuildEditor()
             {
                 var editor = Ui<EditableScentManager>(Editor);
+                editor._savedFormula = new SavedFormula();
                 Set(editor, "_inputField", Input(Editor + "/Scent Name"));
                 Set(editor, "previewButton", Ui<Button>(Editor + "/Preview"));
                 Set(editor, "saveButton", Ui<Button>(Editor + "/Save"));
@@ -482,10 +483,10 @@ namespace Quarira.Host
                 string row = Prefabs + "/User Scent Row";
                 var preview = Ui<UserScentLibraryPreview>(row);
                 Set(preview, "scentName", Txt(row + "/Name"));
-                Set(preview, "previewButton", Ui<Button>(row + "/Preview Scent"));
-                Set(preview, "deleteButton", Ui<Button>(row + "/Delete Scent"));
-                Set(preview, "addButton", Ui<Button>(row + "/Add Scent"));
-                Set(preview, "editButton", Ui<Button>(row + "/Edit Scent"));
+                Set(preview, "previewButton", Ui<Button>(row + "/Preview User Scent"));
+                Set(preview, "deleteButton", Ui<Button>(row + "/Delete User Scent"));
+                Set(preview, "addButton", Ui<Button>(row + "/Use User Scent"));
+                Set(preview, "editButton", Ui<Button>(row + "/Edit User Scent"));
                 Set(preview, "playbackStatusUIHandler", StatusIcons(row));
                 return preview.gameObject;
             }

@@ -221,5 +221,133 @@ namespace Quarira.Tests
                 Stop(session);
             }
         }
+
+        [Fact]
+        public void ScentEditorKeepsThreeChannelsPreviewsAndSavesNewAndOverwrites()
+        {
+            string dataPath = NewDataPath();
+            HostSession session = StartStudio(dataPath);
+            try
+            {
+                Assert.Equal("Rose", HostSession.FindActive("Canvas/Scent Editor/Channels/Channel 3/Channel 3 Slider/Tube Name Text").GetComponent<TMPro.TMP_Text>().text);
+                Run(session, "type \"Channel 1 Slider\" 47", "type \"Channel 3 Slider\" 30", "type \"Channel 5 Slider\" 20");
+                Assert.Equal(50, HostSession.FindActive("Channel 1 Slider").GetComponent<Slider>().value);
+                Assert.False(HostSession.FindActive("Channel 2 Slider").GetComponent<Slider>().interactable);
+                Assert.True(HostSession.FindActive("Channel 5 Slider").GetComponent<Slider>().interactable);
+
+                Run(session, "click Canvas/Scent Editor/Preview", "wait 0.5");
+                Assert.Equal(new[] { "device: play channel 0 intensity 127", "device: play channel 2 intensity 76", "device: play channel 4 intensity 51" }, Played());
+
+                Run(session, "type \"Channel 1 Note\" fresh", "type \"Canvas/Scent Editor/Scent Name\" Calm", "click Canvas/Scent Editor/Save", "wait 0.5");
+                SELDEREX.Data.SavedFormula calm = Singleton<SavedDataManager>.Instance.UserScents.Single();
+                Assert.Equal(("Calm", 127f, "fresh"), (calm.name, calm.formulaDataList[0].intensity, calm.formulaDataList[0].notes));
+                Assert.Equal(0, HostSession.FindActive("Channel 1 Slider").GetComponent<Slider>().value);
+
+                // Reopen it from My Scents, move one channel, save: the same entry is overwritten.
+                Run(session, "click Open Scent");
+                Assert.Equal(30, HostSession.FindActive("Channel 3 Slider").GetComponent<Slider>().value);
+                Run(session, "type \"Channel 3 Slider\" 100", "click Canvas/Scent Editor/Save", "wait 0.5");
+                Assert.Equal(255f, Singleton<SavedDataManager>.Instance.UserScents.Single().formulaDataList[2].intensity);
+                Assert.Contains("\"odor\":\"Rose\",\"intensity\":255.0", File.ReadAllText(Path.Combine(dataPath, "UserScenes.dat")));
+
+                // Zero clears every slider; back leaves the editor empty and in "new scent" mode.
+                Run(session, "click Open Scent", "click Zero");
+                Assert.All(Singleton<EditableScentManager>.Instance.GetSliders(), slider => Assert.Equal(0, slider.value));
+                Run(session, "click Back");
+                Assert.False(Singleton<EditableScentManager>.Instance.isEditingExistingScent);
+                Assert.Equal(string.Empty, HostSession.FindActive("Canvas/Scent Editor/Scent Name").GetComponent<TMPro.TMP_InputField>().text);
+                NoProblems();
+            }
+            finally
+            {
+                Stop(session);
+            }
+        }
+
+        [Fact]
+        public void ScentRowsPreviewAddEditDeleteAndShare()
+        {
+            string dataPath = NewDataPath();
+            HostSession session = StartStudio(dataPath);
+            try
+            {
+                Run(session, "type \"Channel 6 Slider\" 100", "type \"Canvas/Scent Editor/Scent Name\" Breeze", "click Canvas/Scent Editor/Save", "wait 0.5");
+                const string row = "Canvas/Scent Library/User Scents/User Scent Row(Clone)";
+
+                Run(session, "click " + row + "/Preview User Scent", "wait 0.5");
+                Assert.Equal(new[] { "device: play channel 5 intensity 255" }, Played());
+
+                Run(session, "click Add Video", "wait 3", "click " + row + "/Use User Scent");
+                Assert.Equal("Breeze", HostSession.FindActive("Canvas/Scent Creator/Scent Name/Text").GetComponent<TMPro.TMP_Text>().text);
+                Assert.True(HostSession.FindActive("Canvas/Scent Creator/Create").GetComponent<Button>().interactable);
+
+                Run(session, "click " + row + "/Edit User Scent");
+                Assert.Equal("Breeze", HostSession.FindActive("Canvas/Scent Editor/Scent Name").GetComponent<TMPro.TMP_InputField>().text);
+                Assert.Equal(100, HostSession.FindActive("Channel 6 Slider").GetComponent<Slider>().value);
+
+                // Share writes the formula in the format of the chosen file's extension.
+                string csv = Path.Combine(dataPath, "breeze.csv");
+                Run(session, "file " + csv, "click Share Scent", "wait 0.2");
+                Assert.Equal("Breeze, Lavender, 0, Citrus, 0, Rose, 0, Vanilla, 0, Pine, 0, Ocean, 255", File.ReadAllText(csv).Split(", Coffee")[0]);
+
+                // Delete asks first.
+                Run(session, "click " + row + "/Delete User Scent");
+                Assert.Contains("Delete this scent?", HostSession.Screen());
+                Run(session, "click Confirm Delete Scent", "wait 0.5");
+                Assert.Empty(Singleton<SavedDataManager>.Instance.UserScents);
+                Assert.False(HostSession.FindActive(row));
+                NoProblems();
+            }
+            finally
+            {
+                FileBrowser.AnswerPath = null;
+                Stop(session);
+            }
+        }
+
+        [Fact]
+        public void ScentFilesAreImportedAndScenesExported()
+        {
+            string dataPath = NewDataPath();
+            Directory.CreateDirectory(dataPath);
+            string odor = Path.Combine(dataPath, "meadow.odor");
+            File.WriteAllText(odor, "Nature Pack\n2\nMeadow\nRose, 200, Pine, 100, \n");
+            File.WriteAllText(Path.Combine(dataPath, "zest.csv"), "Zest, Citrus, 180, Mint, 60");
+            File.WriteAllText(Path.Combine(dataPath, "cozy.csvi"), "Cozy, Vanilla, 150, warm, Cinnamon, 90, spicy\n0.5\n4");
+            File.WriteAllText(Path.Combine(dataPath, "sea.json"), "{\"name\":\"Sea\",\"formulaDataList\":[{\"odor\":\"Ocean\",\"intensity\":255}]}");
+            HostSession session = StartStudio(dataPath);
+            try
+            {
+                foreach (string file in new[] { "meadow.odor", "zest.csv", "sea.json", "cozy.csvi" })
+                {
+                    Run(session, "file " + Path.Combine(dataPath, file), "click Import Scent", "wait 0.2");
+                }
+
+                // Each import is its own formula (newest first), none rewritten by the next.
+                var scents = Singleton<SavedDataManager>.Instance.UserScents;
+                Assert.Equal(new[] { "Cozy", "Sea", "Zest", "Meadow" }, scents.Select(scent => scent.name));
+                Assert.Equal(new[] { "Rose", "Pine" }, scents[3].formulaDataList.Select(entry => entry.odor));
+                Assert.Equal((90f, " spicy", 0.5f, 4f), (scents[0].formulaDataList[1].intensity, scents[0].formulaDataList[1].notes, scents[0].SendRateInternal, scents[0].BurstCountInternal));
+                Assert.Equal(60f, scents[2].formulaDataList[1].intensity);
+                Assert.Equal(255f, scents[1].formulaDataList[0].intensity);
+
+                // A .odor export of a scent with notes reads back as the same odors.
+                Run(session, "file " + odor, "click Share Scent", "wait 0.2", "click Import Scent", "wait 0.2");
+                Assert.Equal(new[] { "Vanilla", "Cinnamon" }, scents[0].formulaDataList.Select(entry => entry.odor));
+
+                // A saved scene exports as OMD JSON into the data folder.
+                AddGardenBlockAtTwoSeconds(session);
+                Run(session, "click Canvas/Timeline/Header/Save", "type \"Scene Name\" Walk", "click Save New", "click Export Scene");
+                string omd = File.ReadAllText(Path.Combine(dataPath, "OMD Exports", "Walk.omd"));
+                Assert.Contains("\"OMDSceneName\":\"Walk\"", omd);
+                Assert.Contains("\"odorName\":\"Garden\"", omd);
+                NoProblems();
+            }
+            finally
+            {
+                FileBrowser.AnswerPath = null;
+                Stop(session);
+            }
+        }
     }
 }

@@ -298,7 +298,7 @@ public class ImportCSV : MonoBehaviour
             // Iterating and writing the formulas data
             foreach (FormulaData formula in odorAsset.formulasData)
             {
-                writer.Write($"{formula.odor}, {formula.intensity}, {formula.notes}");
+                writer.Write($"{formula.odor}, {formula.intensity}, {formula.notes}, ");
             }
         }
     }
