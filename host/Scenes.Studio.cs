@@ -236,7 +236,7 @@ namespace Quarira.Host
                 Set(ui, "MyScentRoot", Ui("Canvas/My Scents/List"));
                 Wire(Ui<Button>("Canvas/My Scents/Import Scent"), import.OnImportBtnClicked);
                 Set(ui, "topMenu", Ui("Canvas/Top Menu"));
-                Wire(Ui<Button>("Canvas/Top Menu/Reset Data"), () => Singleton<UIManager>.Instance.SetResetDataPopUp(true));
+                Wire(Ui<Button>("Canvas/Home/Send Data And Reset"), () => Singleton<UIManager>.Instance.SetResetDataPopUp(true));
                 var footer = Ui<StaticFooterTransitioner>("Canvas/Footer");
                 Set(footer, "panelRect", Ui("Canvas/Footer/Panel").transform);
                 Set(footer, "shadowRect", Ui("Canvas/Footer/Shadow").transform);
@@ -384,7 +384,9 @@ namespace Quarira.Host
                 Txt(Prefabs + "/Global Intensity/Tube Name Text");
                 grid.globalIntensitySliderPrefab = intensity;
                 Wire(Ui<Button>(Settings + "/Scent Debug Panel/Close Scent Debug"), page.CloseScentDebugPanel);
-                foreach (GameObject hidden in new[] { page.ErrorDisplayPopUp, page.DevModePopUp, page.CartridgeInfoPopUp, page.ScentDebugPanel })
+                Wire(Ui<Button>("Canvas/Home/Open Settings"), () => page.gameObject.SetActive(true));
+                Wire(Ui<Button>(Settings + "/Close Settings"), () => page.gameObject.SetActive(false));
+                foreach (GameObject hidden in new[] { page.ErrorDisplayPopUp, page.DevModePopUp, page.CartridgeInfoPopUp, page.ScentDebugPanel, page.gameObject })
                 {
                     hidden.SetActive(false);
                 }

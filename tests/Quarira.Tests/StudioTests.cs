@@ -349,5 +349,156 @@ namespace Quarira.Tests
                 Stop(session);
             }
         }
+
+        private static string TextOf(string path)
+        {
+            GameObject found = HostSession.FindActive(path);
+            return found != null ? found.GetComponent<TMPro.TMP_Text>().text : null;
+        }
+
+        [Fact]
+        public void SettingsPageShowsStatusErrorsCartridgeDevModeRenamesAndPlaysChannels()
+        {
+            HostSession session = StartStudio(NewDataPath());
+            try
+            {
+                Run(session, "click Open Settings");
+                Assert.Equal("Device Status: OK", TextOf("Canvas/Settings/Device Status/Text"));
+                Run(session, "click Device Status");
+                Assert.Null(HostSession.FindActive("Canvas/Settings/Errors"));
+
+                // A device error: reopened, the page shows it and lists it with its description.
+                SimulatedIonDevice.Current.ErrorStatus = new byte[] { 101 };
+                Assert.True(RunUntil(() => Singleton<AppManager>.Instance.errorData.Length == 1, 5f));
+                Run(session, "click Close Settings", "click Open Settings", "click Device Status");
+                Assert.Equal("Device Status: Error", TextOf("Canvas/Settings/Device Status/Text"));
+                Assert.StartsWith("101 - Pressure Sensor Read Error", TextOf("Canvas/Settings/Errors/List"));
+
+                Run(session, "click Developer Mode", "click Enable Developer Mode");
+                Assert.Equal("Developer Mode: Enabled", TextOf("Canvas/Settings/Developer Mode/Text"));
+                Run(session, "click Close Settings");
+                Assert.Equal(1, PlayerPrefs.GetInt("isDevModeEnabled"));
+                Run(session, "click Open Settings", "click Developer Mode", "click Close Developer Mode");
+                Assert.Equal("Developer Mode: Disabled", TextOf("Canvas/Settings/Developer Mode/Text"));
+
+                // Cartridge: name, SKU, fill date, best-by three months after first use, one gauge per channel.
+                Run(session, "click Cartridge Info");
+                Assert.True(RunUntil(() => TextOf("Canvas/Settings/Cartridge Popup/Best By") != string.Empty, 5f));
+                Assert.Equal("Name: Nature Pack", TextOf("Canvas/Settings/Cartridge Popup/Name"));
+                Assert.Equal("SKU: " + SimulatedIonDevice.Current.CartridgeSerial, TextOf("Canvas/Settings/Cartridge Popup/SKU"));
+                Assert.Equal("Fill Date: 2025-11-03", TextOf("Canvas/Settings/Cartridge Popup/Fill Date"));
+                Assert.Equal("Best By: " + new DateTime(2026, 4, 20).ToString("d"), TextOf("Canvas/Settings/Cartridge Popup/Best By"));
+                Assert.Equal(16, HostSession.FindActive("Canvas/Settings/Channel Gauges").transform.childCount);
+
+                Run(session, "click Rename Device", "type DeviceNameInput Studio", "click SubmitButton");
+                Assert.True(RunUntil(() => Printed.Contains("device: set name = Studio"), 5f));
+
+                Run(session, "click Scent Debug", "wait 0.5", "click Canvas/Settings/Scent Debug Panel/Grid/Scent Tile 3/Button", "wait 0.5");
+                Assert.Equal(new[] { "device: play channel 2 intensity 255" }, Played());
+                NoProblems();
+            }
+            finally
+            {
+                Stop(session);
+            }
+        }
+
+        [Fact]
+        public void AccountSignUpValidatesSavesTheProfileAndSignInChecksThePassword()
+        {
+            string dataPath = NewDataPath();
+            HostSession session = StartStudio(dataPath);
+            try
+            {
+                Run(session, "wait 0.5", "click Create Account", "type UsernameField maria_k", "type FirstNameField Maria", "type LastNameField Kovacs",
+                    "type DateOfBirthField 04151990", "type EmailField maria.example.com", "type PhoneField 5551234567",
+                    "type PasswordField Scent2026", "type ConfirmPasswordField Scent2026", "click SignUpButton", "wait 0.5");
+                Assert.Equal("04/15/1990", HostSession.FindActive("DateOfBirthField").GetComponent<TMPro.TMP_InputField>().text);
+                Assert.Equal("Invalid email format.", TextOf("SignUpFeedbackText"));
+                Run(session, "type EmailField maria@example.com", "type PasswordField scent", "type ConfirmPasswordField scent", "click SignUpButton", "wait 0.5");
+                Assert.Equal("Password needs uppercase, lowercase, number, min 8 chars.", TextOf("SignUpFeedbackText"));
+                Run(session, "type PasswordField Scent2026", "type ConfirmPasswordField Scent2026", "click SignUpButton", "wait 0.5");
+                Assert.Equal("Account created & signed in!", TextOf("SignUpFeedbackText"));
+                string saved = string.Join("\n", Directory.GetFiles(Path.Combine(dataPath, "UnityServices"), "*", SearchOption.AllDirectories).Select(File.ReadAllText));
+                Assert.Contains("maria@example.com", saved);
+                Unity.Services.Authentication.AuthenticationService.Instance.SignOut(true);
+
+                Run(session, "click BackButton", "type Username maria_k", "type Password wrong-Pass1", "click Sign In", "wait 0.5");
+                Assert.DoesNotContain("Signed in as", TextOf("Feedback"));
+                Assert.False(Unity.Services.Authentication.AuthenticationService.Instance.IsSignedIn);
+                Run(session, "type Password Scent2026", "click Sign In", "wait 0.5");
+                Assert.Equal("Signed in as: " + Unity.Services.Authentication.AuthenticationService.Instance.PlayerId, TextOf("Feedback"));
+                NoProblems();
+            }
+            finally
+            {
+                Unity.Services.Authentication.AuthenticationService.Instance.SignOut(true);
+                Stop(session);
+            }
+        }
+
+        [Fact]
+        public void SendDataNeedsThePasscodeThenWipesTheUserData()
+        {
+            string dataPath = NewDataPath();
+            HostSession session = StartStudio(dataPath);
+            try
+            {
+                Run(session, "click Send Data And Reset", "type Passcode 6878", "click Send Data");
+                Assert.Equal("Nothing to send", TextOf("No Content"));
+
+                // A user scent alone is content to send.
+                Run(session, "click Close Reset", "type \"Channel 2 Slider\" 40", "type \"Canvas/Scent Editor/Scent Name\" Bright", "click Canvas/Scent Editor/Save", "wait 0.5");
+                Run(session, "click Send Data And Reset", "type Passcode 1234", "click Send Data");
+                Assert.Equal("Wrong passcode", TextOf("Wrong Pin"));
+                Assert.Single(Singleton<SavedDataManager>.Instance.UserScents);
+
+                Run(session, "type Passcode 6878", "click Send Data", "wait 0.5");
+                lock (UnityHost.Log)
+                {
+                    Assert.Contains(UnityHost.Log, line => line.StartsWith("[Log] sending") && line.Contains("\"name\": \"Bright\""));
+                }
+
+                Assert.Empty(Singleton<SavedDataManager>.Instance.UserScents);
+                Assert.Contains("\"UserScents\":[]", File.ReadAllText(Path.Combine(dataPath, "UserScenes.dat")));
+                Assert.Null(HostSession.FindActive("Canvas/My Scents/List/My Scent Row(Clone)"));
+                NoProblems();
+            }
+            finally
+            {
+                Stop(session);
+            }
+        }
+
+        [Fact]
+        public void IntroPagesShowOnceThenAreSkipped()
+        {
+            string dataPath = NewDataPath();
+            HostSession session = StartStudio(dataPath);
+            try
+            {
+                Assert.Equal("Welcome to Quarira Studio", TextOf("Canvas/Intro/Page 1/Text"));
+                Assert.Null(HostSession.FindActive("Canvas/Intro/Previous"));
+                Run(session, "click Next", "click Previous", "click Next", "click Next");
+                Assert.Equal("Save and share your scenes", TextOf("Canvas/Intro/Page 3/Text"));
+                Run(session, "click Next");
+                Assert.Null(HostSession.FindActive("Canvas/Intro"));
+            }
+            finally
+            {
+                Stop(session);
+            }
+
+            session = StartStudio(dataPath);
+            try
+            {
+                Run(session, "wait 0.5");
+                Assert.Null(HostSession.FindActive("Canvas/Intro"));
+            }
+            finally
+            {
+                Stop(session);
+            }
+        }
     }
 }

@@ -46,7 +46,7 @@ public class EmailSender : MonoBehaviour
     [UsedImplicitly]
     public void ShareJson()
     {
-        if(Singleton<SavedDataManager>.Instance.MyScenes.Count==0&&Singleton<SavedDataManager>.Instance.MyScenes.Count==0)
+        if(Singleton<SavedDataManager>.Instance.MyScenes.Count==0&&Singleton<SavedDataManager>.Instance.UserScents.Count==0)
         {
             Debug.Log($"User tried resetting application without content to send. Ignoring.");
             inputField.transform.DOShakePosition(.25f,10);
