@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's AudioSource (Unity does not run here): keeps its settings; no sound is played.
+// Stand-in for UnityEngine's AudioSource (Unity does not run here): keeps its settings; no sound is played, a one-shot prints its clip.
 namespace UnityEngine
 {
     public class AudioSource : Behaviour
@@ -14,5 +14,15 @@ namespace UnityEngine
             get => m_Volume;
             set => m_Volume = Mathf.Clamp01(value);
         }
+
+        public AudioClip clip { get; set; }
+
+        public bool isPlaying { get; private set; }
+
+        public void Play() => isPlaying = clip != null;
+
+        public void Stop() => isPlaying = false;
+
+        public void PlayOneShot(AudioClip oneShot) => UnityHost.Print("audio: " + (oneShot != null ? oneShot.name : "none"));
     }
 }
