@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's AudioClip (Unity does not run here): a named clip with a length; no samples.
+// Stand-in for UnityEngine's AudioClip (Unity does not run here): a named clip with a length; it holds no samples.
 // An asset file (Resources) writes a clip inline as {"clipName": ..., "m_Length": seconds}.
 using System.Runtime.Serialization;
 

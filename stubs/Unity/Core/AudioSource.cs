@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's AudioSource (Unity does not run here): keeps its settings and its play position
-// (time runs on the player loop's clock while playing, up to the clip's length); no sound is played.
+// (time runs on the player loop's clock while playing, up to the clip's length); no sound is played, a one-shot prints its clip.
 namespace UnityEngine
 {
     public class AudioSource : Behaviour
@@ -26,10 +26,10 @@ namespace UnityEngine
 
         public float time
         {
-            get => m_Playing ? UnityEngine.Mathf.Min(CurrentTime(), clip != null ? clip.length : 0f) : m_PlayedFrom;
+            get => m_Playing ? Mathf.Min(CurrentTime(), clip != null ? clip.length : 0f) : m_PlayedFrom;
             set
             {
-                m_PlayedFrom = UnityEngine.Mathf.Max(0f, value);
+                m_PlayedFrom = Mathf.Max(0f, value);
                 m_StartTime = Time.time;
             }
         }
@@ -60,9 +60,7 @@ namespace UnityEngine
         {
         }
 
-        public void PlayOneShot(AudioClip oneShotClip)
-        {
-        }
+        public void PlayOneShot(AudioClip oneShot) => UnityHost.Print("audio: " + (oneShot != null ? oneShot.name : "none"));
 
         private float CurrentTime() => m_PlayedFrom + (Time.time - m_StartTime);
     }
