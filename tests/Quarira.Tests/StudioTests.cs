@@ -407,6 +407,7 @@ namespace Quarira.Tests
         public void AccountSignUpValidatesSavesTheProfileAndSignInChecksThePassword()
         {
             string dataPath = NewDataPath();
+            Unity.Services.Authentication.AuthenticationService.Instance.SignOut(true);
             HostSession session = StartStudio(dataPath);
             try
             {
