@@ -18,11 +18,6 @@ namespace Quarira.Tests
     {
         private static readonly List<string> Printed = new List<string>();
 
-        private static string NewDataPath()
-        {
-            return Path.Combine(Path.GetTempPath(), "quarira-tests", Path.GetRandomFileName());
-        }
-
         // Starts the scene and waits until the simulated device is connected and has named its channels.
         private static HostSession StartStudio(string dataPath)
         {
@@ -31,7 +26,7 @@ namespace Quarira.Tests
             Printed.Clear();
             UnityHost.Print = Printed.Add;
             HostSession session = HostSession.Start(new HostOptions { Scene = "Studio", DataPath = dataPath }, virtualClock: true);
-            Assert.True(RunUntil(() => Singleton<ScentPlaybackManager>.Instance.coreOdorAssets.All(asset => asset != null), 10f));
+            Assert.True(TestWorld.RunUntil(() => Singleton<ScentPlaybackManager>.Instance.coreOdorAssets.All(asset => asset != null), 10f));
             return session;
         }
 
@@ -49,24 +44,6 @@ namespace Quarira.Tests
         {
             session.Stop();
             ClearStaticListeners();
-        }
-
-        // Steps frames at about the real frame rate (the device answers on its own threads) until the condition holds.
-        private static bool RunUntil(Func<bool> condition, float seconds)
-        {
-            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-            while (DateTime.UtcNow < end)
-            {
-                if (condition())
-                {
-                    return true;
-                }
-
-                UnityHost.Step();
-                Thread.Sleep(16);
-            }
-
-            return condition();
         }
 
         private static void Run(HostSession session, params string[] commands)
@@ -103,7 +80,7 @@ namespace Quarira.Tests
         [Fact]
         public void MediaLibraryPlaysSeeksAndGoesFullscreen()
         {
-            HostSession session = StartStudio(NewDataPath());
+            HostSession session = StartStudio(TestWorld.NewDataPath());
             try
             {
                 Run(session, "click Add Video", "wait 3");
@@ -139,7 +116,7 @@ namespace Quarira.Tests
         [Fact]
         public void ScentBlocksAreAddedEditedRemovedAndPlayedAtTheirTime()
         {
-            HostSession session = StartStudio(NewDataPath());
+            HostSession session = StartStudio(TestWorld.NewDataPath());
             try
             {
                 AddGardenBlockAtTwoSeconds(session);
@@ -173,7 +150,7 @@ namespace Quarira.Tests
         [Fact]
         public void ScenesAreSavedBrowsedBookmarkedPublishedAndDeletedAcrossRestarts()
         {
-            string dataPath = NewDataPath();
+            string dataPath = TestWorld.NewDataPath();
             HostSession session = StartStudio(dataPath);
             try
             {
@@ -225,7 +202,7 @@ namespace Quarira.Tests
         [Fact]
         public void ScentEditorKeepsThreeChannelsPreviewsAndSavesNewAndOverwrites()
         {
-            string dataPath = NewDataPath();
+            string dataPath = TestWorld.NewDataPath();
             HostSession session = StartStudio(dataPath);
             try
             {
@@ -267,7 +244,7 @@ namespace Quarira.Tests
         [Fact]
         public void ScentRowsPreviewAddEditDeleteAndShare()
         {
-            string dataPath = NewDataPath();
+            string dataPath = TestWorld.NewDataPath();
             HostSession session = StartStudio(dataPath);
             try
             {
@@ -308,7 +285,7 @@ namespace Quarira.Tests
         [Fact]
         public void ScentFilesAreImportedAndScenesExported()
         {
-            string dataPath = NewDataPath();
+            string dataPath = TestWorld.NewDataPath();
             Directory.CreateDirectory(dataPath);
             string odor = Path.Combine(dataPath, "meadow.odor");
             File.WriteAllText(odor, "Nature Pack\n2\nMeadow\nRose, 200, Pine, 100, \n");
@@ -359,7 +336,7 @@ namespace Quarira.Tests
         [Fact]
         public void SettingsPageShowsStatusErrorsCartridgeDevModeRenamesAndPlaysChannels()
         {
-            HostSession session = StartStudio(NewDataPath());
+            HostSession session = StartStudio(TestWorld.NewDataPath());
             try
             {
                 Run(session, "click Open Settings");
@@ -369,7 +346,7 @@ namespace Quarira.Tests
 
                 // A device error: reopened, the page shows it and lists it with its description.
                 SimulatedIonDevice.Current.ErrorStatus = new byte[] { 101 };
-                Assert.True(RunUntil(() => Singleton<AppManager>.Instance.errorData.Length == 1, 5f));
+                Assert.True(TestWorld.RunUntil(() => Singleton<AppManager>.Instance.errorData.Length == 1, 5f));
                 Run(session, "click Close Settings", "click Open Settings", "click Device Status");
                 Assert.Equal("Device Status: Error", TextOf("Canvas/Settings/Device Status/Text"));
                 Assert.StartsWith("101 - Pressure Sensor Read Error", TextOf("Canvas/Settings/Errors/List"));
@@ -383,7 +360,7 @@ namespace Quarira.Tests
 
                 // Cartridge: name, SKU, fill date, best-by three months after first use, one gauge per channel.
                 Run(session, "click Cartridge Info");
-                Assert.True(RunUntil(() => TextOf("Canvas/Settings/Cartridge Popup/Best By") != string.Empty, 5f));
+                Assert.True(TestWorld.RunUntil(() => TextOf("Canvas/Settings/Cartridge Popup/Best By") != string.Empty, 5f));
                 Assert.Equal("Name: Nature Pack", TextOf("Canvas/Settings/Cartridge Popup/Name"));
                 Assert.Equal("SKU: " + SimulatedIonDevice.Current.CartridgeSerial, TextOf("Canvas/Settings/Cartridge Popup/SKU"));
                 Assert.Equal("Fill Date: 2025-11-03", TextOf("Canvas/Settings/Cartridge Popup/Fill Date"));
@@ -391,7 +368,7 @@ namespace Quarira.Tests
                 Assert.Equal(16, HostSession.FindActive("Canvas/Settings/Channel Gauges").transform.childCount);
 
                 Run(session, "click Rename Device", "type DeviceNameInput Studio", "click SubmitButton");
-                Assert.True(RunUntil(() => Printed.Contains("device: set name = Studio"), 5f));
+                Assert.True(TestWorld.RunUntil(() => Printed.Contains("device: set name = Studio"), 5f));
 
                 Run(session, "click Scent Debug", "wait 0.5", "click Canvas/Settings/Scent Debug Panel/Grid/Scent Tile 3/Button", "wait 0.5");
                 Assert.Equal(new[] { "device: play channel 2 intensity 255" }, Played());
@@ -406,7 +383,7 @@ namespace Quarira.Tests
         [Fact]
         public void AccountSignUpValidatesSavesTheProfileAndSignInChecksThePassword()
         {
-            string dataPath = NewDataPath();
+            string dataPath = TestWorld.NewDataPath();
             Unity.Services.Authentication.AuthenticationService.Instance.SignOut(true);
             HostSession session = StartStudio(dataPath);
             try
@@ -441,7 +418,7 @@ namespace Quarira.Tests
         [Fact]
         public void SendDataNeedsThePasscodeThenWipesTheUserData()
         {
-            string dataPath = NewDataPath();
+            string dataPath = TestWorld.NewDataPath();
             HostSession session = StartStudio(dataPath);
             try
             {
@@ -474,7 +451,7 @@ namespace Quarira.Tests
         [Fact]
         public void IntroPagesShowOnceThenAreSkipped()
         {
-            string dataPath = NewDataPath();
+            string dataPath = TestWorld.NewDataPath();
             HostSession session = StartStudio(dataPath);
             try
             {

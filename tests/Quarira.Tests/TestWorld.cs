@@ -20,5 +20,28 @@ namespace Quarira.Tests
             UnityHost.Configure(platform, dataPath, width, height);
             return dataPath;
         }
+
+        public static string NewDataPath()
+        {
+            return Path.Combine(Path.GetTempPath(), "quarira-tests", Path.GetRandomFileName());
+        }
+
+        // Steps frames at about the real frame rate (the simulated device answers on its own threads) until the condition holds.
+        public static bool RunUntil(System.Func<bool> condition, float seconds)
+        {
+            System.DateTime end = System.DateTime.UtcNow.AddSeconds(seconds);
+            while (System.DateTime.UtcNow < end)
+            {
+                if (condition())
+                {
+                    return true;
+                }
+
+                UnityHost.Step();
+                System.Threading.Thread.Sleep(16);
+            }
+
+            return condition();
+        }
     }
 }
