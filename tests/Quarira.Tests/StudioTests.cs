@@ -105,6 +105,12 @@ namespace Quarira.Tests
                 Run(session, "click Exit Fullscreen");
                 Assert.Equal("Timeline", HostSession.FindActive("Media Screen").transform.parent.name);
                 Assert.False(HostSession.FindActive("Exit Fullscreen"));
+
+                // An audio clip plays the same way.
+                Run(session, "click Add Audio", "click Play", "wait 1");
+                Assert.Equal(MediaPlaybackManager.MediaType.Audio, Singleton<MediaPlaybackManager>.Instance.CurrentMediaType);
+                Assert.InRange(Singleton<MediaPlaybackManager>.Instance.GetTimeStamp(), 0.9f, 1.1f);
+                Assert.Equal(25, HostSession.FindActive("Time Slider").GetComponent<Slider>().maxValue);
                 NoProblems();
             }
             finally
@@ -159,7 +165,7 @@ namespace Quarira.Tests
                 Assert.Empty(Singleton<SavedDataManager>.Instance.MyScenes);
                 Run(session, "type \"Scene Name\" My Walk", "click Save New");
                 Run(session, "click Canvas/Timeline/Header/Save", "type \"Scene Name\" My Walk", "click Save New");
-                Assert.Single(Singleton<SavedDataManager>.Instance.MyScenes);
+                Assert.Equal(CategoryType.MemoryBoosting, Singleton<SavedDataManager>.Instance.MyScenes.Single().CategoryType);
                 Assert.Contains("Title: \"My Walk\"", HostSession.Screen());
 
                 // Edit it on the timeline, add a second block and overwrite the saved scene.
@@ -472,6 +478,39 @@ namespace Quarira.Tests
             {
                 Run(session, "wait 0.5");
                 Assert.Null(HostSession.FindActive("Canvas/Intro"));
+            }
+            finally
+            {
+                Stop(session);
+            }
+        }
+
+        [Fact]
+        public void ScentBlocksDoNotOverlapOrRunPastTheMedia()
+        {
+            HostSession session = StartStudio(TestWorld.NewDataPath());
+            try
+            {
+                AddGardenBlockAtTwoSeconds(session);
+
+                // At 0 s a 3-second block would run into the one at 2 s: the creator offers no "add" and creating is refused.
+                Run(session, "type \"Time Slider\" 0");
+                Assert.False(HostSession.FindActive("Add Scent Instruction").GetComponent<Button>().interactable);
+                Assert.Equal(3, HostSession.FindActive("Canvas/Scent Creator/Duration").GetComponent<Slider>().maxValue);
+                Run(session, "click Add Preset", "click Add Scent", "wait 0.5", "click Create");
+                Assert.Single(Singleton<ScentPlaybackManager>.Instance.scentTimeline.GetScentBlocks());
+
+                // After the block there is room: up to 10 s.
+                Run(session, "type \"Time Slider\" 6");
+                Assert.True(HostSession.FindActive("Add Scent Instruction").GetComponent<Button>().interactable);
+                Assert.Equal(10, HostSession.FindActive("Canvas/Scent Creator/Duration").GetComponent<Slider>().maxValue);
+
+                // A block that would run past the end of the 30 s clip is refused.
+                Run(session, "type \"Time Slider\" 28", "click Add Preset", "click Add Scent", "wait 0.5", "click Create");
+                Assert.Single(Singleton<ScentPlaybackManager>.Instance.scentTimeline.GetScentBlocks());
+                Run(session, "type \"Time Slider\" 27", "click Add Preset", "click Add Scent", "wait 0.5", "click Create");
+                Assert.Equal(2, Singleton<ScentPlaybackManager>.Instance.scentTimeline.GetScentBlocks().Count);
+                NoProblems();
             }
             finally
             {
