@@ -122,10 +122,22 @@ namespace Quarira.Host
                 case "screen":
                     UnityHost.Print(Screen());
                     break;
+                case "firmware-server":
+                    // The firmware release server's state: up, down or corrupt (downloads fail their SHA-256 check).
+                    if (firmwareServer != null && Enum.TryParse(argument, true, out FirmwareReleaseServer.State state))
+                    {
+                        firmwareServer.Mode = state;
+                    }
+                    else
+                    {
+                        UnityHost.Print("firmware-server: up, down or corrupt");
+                    }
+
+                    break;
                 case "quit":
                     return false;
                 default:
-                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, key, screen, quit)");
+                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, key, screen, firmware-server, quit)");
                     break;
             }
 

@@ -16,10 +16,21 @@ namespace Quarira.Stubs.Servers
 {
     // Serves a folder of .bin files as releases, one per file, for any repository path: the version comes from the
     // file's MCUboot header, else from the file name (ION-3.5.1.bin); the latest is the highest version. The release
-    // JSON carries the fields GitAPIData reads, and its download URLs point at this server.
+    // JSON carries the fields GitAPIData reads, and its download URLs name github.com as GitHub's do (mapped here too,
+    // so a cached release still downloads after a restart on another port).
     public sealed class FirmwareReleaseServer : LocalHttpServer
     {
         public const string ApiHost = "api.github.com";
+        public const string DownloadHost = "github.com";
+
+        // How the server behaves, as a real one can: up, down (every request answers 503), or up with corrupt downloads
+        // (the release lists the file's true size and SHA-256, the download serves it with bytes flipped).
+        public enum State
+        {
+            Up,
+            Down,
+            Corrupt
+        }
 
         // Newer than the simulated device's firmware (SimulatedIonDevice.FirmwareVersion, 3.4.0).
         public const string DefaultVersion = "3.5.0";
@@ -33,8 +44,10 @@ namespace Quarira.Stubs.Servers
 
         public string Folder { get; }
 
-        // The QUARIRA_HTTP_MAP entry that points the API host here (downloads already name this server).
-        public string MapEntry => ApiHost + "=" + BaseUrl;
+        public State Mode { get; set; }
+
+        // The QUARIRA_HTTP_MAP entries that point the API and download hosts here.
+        public string MapEntry => ApiHost + "=" + BaseUrl + ";" + DownloadHost + "=" + BaseUrl;
 
         // Null folder: "firmware-releases" under Application.persistentDataPath, given one image of DefaultVersion when it holds none.
         public static FirmwareReleaseServer Start(string folder)
@@ -58,6 +71,12 @@ namespace Quarira.Stubs.Servers
             for (int i = 0; i < parts.Length; i++)
             {
                 parts[i] = Uri.UnescapeDataString(parts[i]);
+            }
+
+            if (Mode == State.Down)
+            {
+                ReplyJson(context, 503, "{\"message\":\"Service Unavailable\"}");
+                return;
             }
 
             if (context.Request.HttpMethod == "GET" && parts.Length >= 4 && parts[0] == "repos" && parts[3] == "releases")
@@ -93,7 +112,16 @@ namespace Quarira.Stubs.Servers
                 Release release = ReadReleases().Find(r => r.Tag == parts[4] && r.FileName == parts[5]);
                 if (release != null)
                 {
-                    Reply(context, 200, "application/octet-stream", release.Bytes);
+                    byte[] bytes = release.Bytes;
+                    if (Mode == State.Corrupt)
+                    {
+                        for (int i = bytes.Length / 2; i < bytes.Length; i += 97)
+                        {
+                            bytes[i] ^= 0xFF;
+                        }
+                    }
+
+                    Reply(context, 200, "application/octet-stream", bytes);
                     return;
                 }
             }
@@ -139,7 +167,7 @@ namespace Quarira.Stubs.Servers
 
         private JObject ToJson(Release release, string repository)
         {
-            string releasePage = BaseUrl + "/" + repository + "/releases";
+            string releasePage = "https://" + DownloadHost + "/" + repository + "/releases";
             return new JObject
             {
                 ["tag_name"] = release.Tag,
