@@ -186,7 +186,8 @@ namespace Quarira.Host
             UnityHost.Step();
         }
 
-        // The active object with that exact name, or at that hierarchy path ("Canvas/Panel/Button").
+        // The active object with that exact name, or at that hierarchy path ("Canvas/Panel/Button"); else the first
+        // active text showing exactly that (rows that share one name differ in what they show).
         public static GameObject FindActive(string nameOrPath)
         {
             foreach (GameObject root in UnityHost.RootObjects)
@@ -195,6 +196,17 @@ namespace Quarira.Host
                 if (found != null)
                 {
                     return found;
+                }
+            }
+
+            foreach (GameObject root in UnityHost.RootObjects)
+            {
+                foreach (TMP_Text text in root.GetComponentsInChildren<TMP_Text>())
+                {
+                    if (text.gameObject.activeInHierarchy && text.text == nameOrPath)
+                    {
+                        return text.gameObject;
+                    }
                 }
             }
 
