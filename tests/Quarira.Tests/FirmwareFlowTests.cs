@@ -1,0 +1,241 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Quarira.Host;
+using Quarira.Stubs.Device;
+using Quarira.Stubs.Servers;
+using SELDEREX;
+using UnityEngine;
+using Xunit;
+
+namespace Quarira.Tests
+{
+    // firmware: check, download and update from the mobile onboarding, mobile Device Settings, the desktop setup flow
+    // and desktop Preferences, driven through the host against the local release server and the simulated device.
+    public class FirmwareFlowTests
+    {
+        private const string NewVersion = FirmwareReleaseServer.DefaultVersion;
+
+        private static readonly List<string> Printed = new List<string>();
+
+        private static string NewDataPath()
+        {
+            return Path.Combine(Path.GetTempPath(), "quarira-tests", Path.GetRandomFileName());
+        }
+
+        private static HostSession Start(string scene, string dataPath)
+        {
+            UnityHost.Quiet = true;
+            Printed.Clear();
+            UnityHost.Print = Printed.Add;
+            return HostSession.Start(new HostOptions { Scene = scene, DataPath = dataPath }, virtualClock: true);
+        }
+
+        // Steps frames at about the real frame rate (the device and the server answer on their own threads); each frame's
+        // screen is handed to onScreen, so pages that show only briefly are seen.
+        private static void WaitFor(Func<bool> condition, string what, float seconds = 40f, Action<string> onScreen = null)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition() && DateTime.UtcNow < end)
+            {
+                UnityHost.Step();
+                onScreen?.Invoke(HostSession.Screen());
+                Thread.Sleep(16);
+            }
+
+            Assert.True(condition(), "timed out waiting for " + what + "\n" + HostSession.Screen());
+        }
+
+        private static void WaitForScreen(string text, Action<string> onScreen = null)
+        {
+            WaitFor(() => HostSession.Screen().Contains(text), "\"" + text + "\" on screen", onScreen: onScreen);
+        }
+
+        private static void Click(HostSession session, string name)
+        {
+            WaitFor(() => HostSession.FindActive(name) != null, name);
+            session.Run("click " + name);
+        }
+
+        private static string[] Problems()
+        {
+            lock (UnityHost.Log)
+            {
+                return UnityHost.Log.Where(line => line.StartsWith("[Exception]") || line.StartsWith("[Error]")).ToArray();
+            }
+        }
+
+        // The analytics events the flows recorded, one JSON line each.
+        private static string[] Events(string name)
+        {
+            string file = Path.Combine(Application.persistentDataPath, "analytics", "events.jsonl");
+            return File.Exists(file) ? File.ReadAllLines(file).Where(line => line.Contains("\"" + name + "\"")).ToArray() : Array.Empty<string>();
+        }
+
+        private static void OnboardMobileToFirmwareCheck(HostSession session)
+        {
+            Click(session, "btn - Welcome Proceed");
+            Click(session, "btn - Button Connect Quarira");
+            Click(session, "btn - Connect");
+            Click(session, "btn - Onwards");
+            Click(session, "btn - Grant Permissions");
+        }
+
+        private static void SetUpDesktopToFirmwareCheck(HostSession session, string row)
+        {
+            Click(session, "btn - Primary Connect Quarira");
+            Click(session, row);
+            WaitForScreen("fld - Name Device: [input] \"ION-");
+            Click(session, "btn - Onwards");
+            Click(session, "btn - Secondary Skip");
+        }
+
+        private static void AssertReconnectedOnNewVersion(SimulatedIonDevice device)
+        {
+            Assert.Equal(NewVersion, device.FirmwareVersion);
+            Assert.Contains("device: restarted on firmware " + NewVersion, Printed);
+            WaitFor(() => DeviceStatus.instance != null && DeviceStatus.instance.firmwareVersion == NewVersion, "the new version read back");
+            Assert.True(ConnectionManager.instance.isConnected);
+            Assert.Equal(device.BleDeviceId, ConnectionManager.instance.GetActiveDeviceId());
+        }
+
+        [Fact]
+        public void MobileOnboardingUpdateInstallsTheReleaseAndReconnectsTheSameDevice()
+        {
+            HostSession session = Start("MainMobile", NewDataPath());
+            try
+            {
+                SimulatedIonDevice device = SimulatedIonDevice.Current;
+                OnboardMobileToFirmwareCheck(session);
+                WaitForScreen("Firmware update available");
+                var seen = new HashSet<string>();
+                Click(session, "btn - Update Available Update");
+                WaitForScreen("Text Header: \"Almost there\"", screen =>
+                {
+                    foreach (string page in new[] { "Downloading...", "Updating...", "Update complete", "Restarting your device..." })
+                    {
+                        if (screen.Contains("\"" + page + "\""))
+                        {
+                            seen.Add(page);
+                        }
+                    }
+                });
+
+                Assert.Superset(new HashSet<string> { "Updating...", "Update complete", "Restarting your device..." }, seen);
+                Assert.Contains(Printed, line => line.StartsWith("device: received firmware " + NewVersion));
+                AssertReconnectedOnNewVersion(device);
+                Assert.Contains(Events("oss_firmware_update_result"), e => e.Contains("\"result\":\"success\""));
+                Assert.Empty(Problems());
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
+        public void MobileOnboardingWithoutNetworkRetriesCancelsAndSkips()
+        {
+            HostSession session = Start("MainMobile", NewDataPath());
+            try
+            {
+                SimulatedIonDevice device = SimulatedIonDevice.Current;
+                session.Run("firmware-server down");
+                OnboardMobileToFirmwareCheck(session);
+                Click(session, "btn - No Internet Retry");
+                WaitFor(() => Events("oss_firmware_check_result").Length == 2, "the second check");
+                Assert.All(Events("oss_firmware_check_result"), e => Assert.Contains("network_or_api_error", e));
+
+                // Back online: Retry finds the update; Cancel while downloading returns to the offer.
+                session.Run("firmware-server up");
+                Click(session, "btn - No Internet Retry");
+                Click(session, "btn - Update Available Update");
+                session.Run("click btn - Update Download Cancel");
+                WaitForScreen("Firmware update available");
+                Assert.Contains(Events("oss_firmware_update_choice"), e => e.Contains("\"cancel\""));
+
+                // A corrupt download fails its SHA-256 check: the flow offers Retry / Skip as for no network.
+                session.Run("firmware-server corrupt");
+                Click(session, "btn - Update Available Update");
+                WaitFor(() => HostSession.FindActive("btn - No Internet Skip") != null, "No Internet after the corrupt download");
+                Assert.Contains(UnityHost.Log, line => line.Contains("SHA-256 digest does not match"));
+                Click(session, "btn - No Internet Skip");
+                WaitForScreen("Text Header: \"Almost there\"");
+                Assert.Null(device.ReceivedFirmwareImage);
+                Assert.Equal("3.4.0", device.FirmwareVersion);
+                Assert.Empty(Problems());
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
+        public void MobileOnboardingImageTheDeviceRejectsShowsUpdateFailedAndRetriesWithTheSameBytes()
+        {
+            string dataPath = NewDataPath();
+            Directory.CreateDirectory(Path.Combine(dataPath, "firmware-releases"));
+            File.WriteAllBytes(Path.Combine(dataPath, "firmware-releases", "ION-3.6.0.bin"), new byte[3000]);
+            HostSession session = Start("MainMobile", dataPath);
+            try
+            {
+                OnboardMobileToFirmwareCheck(session);
+                Click(session, "btn - Update Available Update");
+                Click(session, "btn - Update Failed Retry");
+                WaitFor(() => Events("oss_firmware_update_result").Length == 2, "the retried upload");
+                WaitForScreen("Text Header: \"Update Failed\"");
+                Assert.Single(Events("oss_firmware_download_result"), e => e.Contains("\"started\""));
+                Assert.All(Events("oss_firmware_update_result"), e => Assert.Contains("dfu_failed", e));
+                Click(session, "btn - Update Failed Maybe Later");
+                WaitForScreen("Text Header: \"Almost there\"");
+                Assert.Equal("3.4.0", SimulatedIonDevice.Current.FirmwareVersion);
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
+        public void MobileDeviceSettingsShowsTheReleaseChecksOnceAndInstalls()
+        {
+            HostSession session = Start("MainMobile", NewDataPath());
+            try
+            {
+                SimulatedIonDevice device = SimulatedIonDevice.Current;
+                OnboardMobileToFirmwareCheck(session);
+                Click(session, "btn - Update Available Maybe Later");
+                Click(session, "btn - Almost There Skip");
+                Click(session, "btn - All Done Lets Go");
+                Click(session, "btn - Button Navigate to App Pre");
+                Click(session, "Current Quarira Card");
+                WaitForScreen("Firmware Update Header: \"Update available\"");
+                string screen = HostSession.Screen();
+                Assert.Contains("Firmware Update Version Badge: \"v" + NewVersion + "\"", screen);
+                Assert.Contains("Firmware Update From Version: \"from v3.4.0\"", screen);
+                Assert.Contains("Bullet Text: \"Firmware v" + NewVersion + " (ION-" + NewVersion + ".bin).\"", screen);
+
+                // The automatic check runs once within its cooldown.
+                Func<int> checks = () => UnityHost.Log.Count(line => line.Contains("source=preferences_firmware_check, active=1"));
+                int checksBefore = checks();
+                Click(session, "btn - Button Navigate to Home");
+                Click(session, "btn - Button Navigate to App Pre");
+                session.Run("wait 1");
+                Assert.Equal(checksBefore, checks());
+
+                Click(session, "Current Quarira Card");
+                Click(session, "Firmware Update Install Button");
+                WaitFor(() => device.FirmwareVersion == NewVersion, "the install");
+                AssertReconnectedOnNewVersion(device);
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+    }
+}
