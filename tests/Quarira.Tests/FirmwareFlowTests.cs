@@ -237,5 +237,99 @@ namespace Quarira.Tests
                 session.Stop();
             }
         }
+        [Fact]
+        public void DesktopSetupUpdatesOverBluetoothAndReconnects()
+        {
+            HostSession session = Start("Desktop", NewDataPath());
+            try
+            {
+                SimulatedIonDevice device = SimulatedIonDevice.Current;
+                SetUpDesktopToFirmwareCheck(session, device.Name);
+                var seen = new HashSet<string>();
+                Click(session, "btn - Button Primary Update");
+                WaitFor(() => HostSession.FindActive("btn - Button Skip") != null, "the calibration step", onScreen: screen =>
+                {
+                    foreach (string page in new[] { "Downloading firmware", "Updating firmware", "Restarting your device..." })
+                    {
+                        if (screen.Contains("\"" + page + "\""))
+                        {
+                            seen.Add(page);
+                        }
+                    }
+                });
+
+                Assert.Superset(new HashSet<string> { "Updating firmware", "Restarting your device..." }, seen);
+                AssertReconnectedOnNewVersion(device);
+                Assert.Empty(Problems());
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
+        public void DesktopSetupOfflineThenRejectedImageRetriesAndMovesOn()
+        {
+            string dataPath = NewDataPath();
+            Directory.CreateDirectory(Path.Combine(dataPath, "firmware-releases"));
+            File.WriteAllBytes(Path.Combine(dataPath, "firmware-releases", "ION-3.6.0.bin"), new byte[3000]);
+            HostSession session = Start("Desktop", dataPath);
+            try
+            {
+                session.Run("firmware-server down");
+                SetUpDesktopToFirmwareCheck(session, SimulatedIonDevice.Current.Name);
+                WaitForScreen("Text Title: \"No internet connection\"");
+                session.Run("firmware-server up");
+                Click(session, "btn - Primary Retry");
+                Click(session, "btn - Button Primary Update");
+                Click(session, "btn - Button Retry Firmware Upda");
+                WaitFor(() => UnityHost.Log.Count(line => line.Contains("[OnboardingDfuController] Firmware update failed")) == 2, "the retried upload");
+                WaitForScreen("Text Title: \"Firmware update failed\"");
+                Click(session, "btn - Button Maybe Later");
+                WaitFor(() => HostSession.FindActive("btn - Button Skip") != null, "the calibration step");
+                Assert.Equal("3.4.0", SimulatedIonDevice.Current.FirmwareVersion);
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
+        public void DesktopPreferencesShowTheCheckResultForEachDeviceState()
+        {
+            HostSession session = Start("Desktop", NewDataPath());
+            try
+            {
+                // Over USB the setup offers no update (Bluetooth only).
+                SimulatedIonDevice device = SimulatedIonDevice.Current;
+                SetUpDesktopToFirmwareCheck(session, "Container Desktop Detected Device");
+                Click(session, "btn - Button Secondary Maybe Lat");
+                Assert.Null(HostSession.FindActive("btn - Button Primary Update"));
+                Click(session, "btn - Button Skip");
+                WaitForScreen("Text Connection : \"Connected\"");
+
+                Click(session, "btn - Button Preferences");
+                Click(session, "Check Updates");
+                WaitForScreen("Update Banner Title: \"Firmware update available\"");
+                Assert.Contains("Update Banner Details: \"A newer firmware version is available: v" + NewVersion + ".\"", HostSession.Screen());
+
+                Click(session, "Reconnect Button");
+                WaitFor(() => !ConnectionManager.instance.isConnected, "the disconnect");
+                Click(session, "Check Updates");
+                WaitForScreen("Update Banner Title: \"Connect Quarira to check updates\"");
+
+                device.FirmwareVersion = NewVersion;
+                Click(session, "Reconnect Button");
+                WaitFor(() => ConnectionManager.instance.isConnected, "the reconnect");
+                Click(session, "Check Updates");
+                WaitForScreen("Update Banner Title: \"You're up to date\"");
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
     }
 }
