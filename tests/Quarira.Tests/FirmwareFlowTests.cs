@@ -331,5 +331,117 @@ namespace Quarira.Tests
                 session.Stop();
             }
         }
+        [Fact]
+        public void PreferencesCheckReportsEachStatusAndAnUpdateBecomesANotification()
+        {
+            TestWorld.Start();
+            SimulatedIonDevice device = SimulatedIonDevice.Install();
+            string savedMap = Environment.GetEnvironmentVariable("QUARIRA_HTTP_MAP");
+            FirmwareReleaseServer server = FirmwareReleaseServer.Start(null);
+            try
+            {
+                Environment.SetEnvironmentVariable("QUARIRA_HTTP_MAP", server.MapEntry);
+                QuariraPreferencesService service = QuariraPreferencesService.EnsureInstance();
+                new GameObject("DeviceStatus").AddComponent<DeviceStatus>();
+                var manager = new GameObject("ConnectionManager").AddComponent<ConnectionManager>();
+                manager.AutoPreferCompanionBridge = false;
+                UnityHost.Step();
+                QuariraNotificationInboxService inbox = QuariraNotificationInboxService.EnsureInstance();
+                string notificationId = QuariraLocalNotificationManager.FirmwareUpdateNotificationIdPrefix + "v" + NewVersion;
+
+                Assert.Equal(QuariraFirmwareCheckStatus.DeviceOffline, Check(service).Status);
+
+                Connect(manager, device, "3.4.0");
+                server.Mode = FirmwareReleaseServer.State.Down;
+                QuariraFirmwareCheckResult failed = Check(service);
+                Assert.Equal(QuariraFirmwareCheckStatus.Failed, failed.Status);
+                Assert.Contains("503", failed.ErrorMessage);
+                Assert.Null(inbox.Find(notificationId));
+
+                server.Mode = FirmwareReleaseServer.State.Up;
+                QuariraFirmwareCheckResult available = Check(service);
+                Assert.Equal(QuariraFirmwareCheckStatus.UpdateAvailable, available.Status);
+                Assert.Equal("3.4.0", available.DeviceFirmwareVersion);
+                Assert.Equal("Firmware update available", inbox.Find(notificationId).Title);
+                Assert.Contains("Firmware v" + NewVersion + " is ready to install. Your Quarira has 3.4.0.", inbox.Find(notificationId).Body);
+
+                Connect(manager, device, NewVersion);
+                Assert.Equal(QuariraFirmwareCheckStatus.UpToDate, Check(service).Status);
+                Assert.Null(inbox.Find(notificationId));
+
+                Connect(manager, device, "ERROR");
+                Assert.Equal(QuariraFirmwareCheckStatus.DeviceNotConnected, Check(service).Status);
+
+                // Simulation mode answers with its own release, server or not.
+                server.Mode = FirmwareReleaseServer.State.Down;
+                QuariraAppDebugSettings.IsFirmwareUpdateFlowSimulationEnabled = true;
+                QuariraFirmwareCheckResult simulated = Check(service);
+                Assert.Equal(QuariraFirmwareCheckStatus.UpdateAvailable, simulated.Status);
+                Assert.Equal(QuariraAppDebugSettings.SimulatedFirmwareVersion, simulated.LatestRelease.version);
+            }
+            finally
+            {
+                server.Stop();
+                Environment.SetEnvironmentVariable("QUARIRA_HTTP_MAP", savedMap);
+            }
+        }
+
+        // (Re)connects over BLE with the device reporting that firmware version.
+        private static void Connect(ConnectionManager manager, SimulatedIonDevice device, string firmwareVersion)
+        {
+            if (manager.isConnected)
+            {
+                manager.Disconnect();
+                WaitFor(() => !manager.isConnected, "the disconnect");
+            }
+
+            device.FirmwareVersion = firmwareVersion;
+            Assert.True(manager.BeginBleAutoConnectToDevice(device.BleDeviceId, device.Name));
+            WaitFor(() => manager.isConnected && manager.CanAcceptNextOdorCommand, "the connect");
+        }
+
+        private static QuariraFirmwareCheckResult Check(QuariraPreferencesService service)
+        {
+            QuariraFirmwareCheckResult result = null;
+            service.StartCoroutine(service.CheckFirmwareUpdateStatus(2f, r => result = r));
+            WaitFor(() => result != null, "the check");
+            return result;
+        }
+
+        [Fact]
+        public void SimulationModeRunsTheMobileUpdatePagesWithoutServerOrUpload()
+        {
+            string dataPath = NewDataPath();
+            Directory.CreateDirectory(dataPath);
+            File.WriteAllText(Path.Combine(dataPath, "PlayerPrefs.json"), "{\"quarira_debug_firmware_update_flow_simulation\": 1}");
+            HostSession session = Start("MainMobile", dataPath);
+            try
+            {
+                session.Run("firmware-server down");
+                OnboardMobileToFirmwareCheck(session);
+                var seen = new HashSet<string>();
+                Click(session, "btn - Update Available Update");
+                WaitForScreen("Text Header: \"Almost there\"", screen =>
+                {
+                    foreach (string page in new[] { "Downloading...", "Updating...", "Update complete", "Restarting your device..." })
+                    {
+                        if (screen.Contains("\"" + page + "\""))
+                        {
+                            seen.Add(page);
+                        }
+                    }
+                });
+
+                Assert.Equal(4, seen.Count);
+                Assert.Null(SimulatedIonDevice.Current.ReceivedFirmwareImage);
+                Assert.Equal("3.4.0", SimulatedIonDevice.Current.FirmwareVersion);
+                Assert.Empty(Events("oss_firmware_download_result"));
+                Assert.Empty(Problems());
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
     }
 }
