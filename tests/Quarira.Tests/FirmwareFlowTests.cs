@@ -19,6 +19,10 @@ namespace Quarira.Tests
     {
         private const string NewVersion = FirmwareReleaseServer.DefaultVersion;
 
+        private const string AlmostThere = "Text Header: \"Almost there\"";
+
+        private static readonly string[] MobileUpdatePages = { "Downloading...", "Updating...", "Update complete", "Restarting your device..." };
+
         private static readonly List<string> Printed = new List<string>();
 
         private static string NewDataPath()
@@ -58,6 +62,23 @@ namespace Quarira.Tests
         {
             WaitFor(() => HostSession.FindActive(name) != null, name);
             session.Run("click " + name);
+        }
+
+        // Waits for the end condition and returns which of the page titles showed on the way.
+        private static HashSet<string> PagesShownUntil(Func<bool> end, string what, params string[] pages)
+        {
+            var seen = new HashSet<string>();
+            WaitFor(end, what, onScreen: screen => seen.UnionWith(pages.Where(page => screen.Contains("\"" + page + "\""))));
+            return seen;
+        }
+
+        // A data folder whose release server offers a newer version that is not an image the device accepts.
+        private static string DataPathWithRejectedRelease()
+        {
+            string dataPath = NewDataPath();
+            Directory.CreateDirectory(Path.Combine(dataPath, "firmware-releases"));
+            File.WriteAllBytes(Path.Combine(dataPath, "firmware-releases", "ION-3.6.0.bin"), new byte[3000]);
+            return dataPath;
         }
 
         private static string[] Problems()
@@ -111,18 +132,8 @@ namespace Quarira.Tests
                 SimulatedIonDevice device = SimulatedIonDevice.Current;
                 OnboardMobileToFirmwareCheck(session);
                 WaitForScreen("Firmware update available");
-                var seen = new HashSet<string>();
                 Click(session, "btn - Update Available Update");
-                WaitForScreen("Text Header: \"Almost there\"", screen =>
-                {
-                    foreach (string page in new[] { "Downloading...", "Updating...", "Update complete", "Restarting your device..." })
-                    {
-                        if (screen.Contains("\"" + page + "\""))
-                        {
-                            seen.Add(page);
-                        }
-                    }
-                });
+                HashSet<string> seen = PagesShownUntil(() => HostSession.Screen().Contains(AlmostThere), AlmostThere, MobileUpdatePages);
 
                 Assert.Superset(new HashSet<string> { "Updating...", "Update complete", "Restarting your device..." }, seen);
                 Assert.Contains(Printed, line => line.StartsWith("device: received firmware " + NewVersion));
@@ -163,7 +174,7 @@ namespace Quarira.Tests
                 WaitFor(() => HostSession.FindActive("btn - No Internet Skip") != null, "No Internet after the corrupt download");
                 Assert.Contains(UnityHost.Log, line => line.Contains("SHA-256 digest does not match"));
                 Click(session, "btn - No Internet Skip");
-                WaitForScreen("Text Header: \"Almost there\"");
+                WaitForScreen(AlmostThere);
                 Assert.Null(device.ReceivedFirmwareImage);
                 Assert.Equal("3.4.0", device.FirmwareVersion);
                 Assert.Empty(Problems());
@@ -177,10 +188,7 @@ namespace Quarira.Tests
         [Fact]
         public void MobileOnboardingImageTheDeviceRejectsShowsUpdateFailedAndRetriesWithTheSameBytes()
         {
-            string dataPath = NewDataPath();
-            Directory.CreateDirectory(Path.Combine(dataPath, "firmware-releases"));
-            File.WriteAllBytes(Path.Combine(dataPath, "firmware-releases", "ION-3.6.0.bin"), new byte[3000]);
-            HostSession session = Start("MainMobile", dataPath);
+            HostSession session = Start("MainMobile", DataPathWithRejectedRelease());
             try
             {
                 OnboardMobileToFirmwareCheck(session);
@@ -191,7 +199,7 @@ namespace Quarira.Tests
                 Assert.Single(Events("oss_firmware_download_result"), e => e.Contains("\"started\""));
                 Assert.All(Events("oss_firmware_update_result"), e => Assert.Contains("dfu_failed", e));
                 Click(session, "btn - Update Failed Maybe Later");
-                WaitForScreen("Text Header: \"Almost there\"");
+                WaitForScreen(AlmostThere);
                 Assert.Equal("3.4.0", SimulatedIonDevice.Current.FirmwareVersion);
             }
             finally
@@ -245,18 +253,9 @@ namespace Quarira.Tests
             {
                 SimulatedIonDevice device = SimulatedIonDevice.Current;
                 SetUpDesktopToFirmwareCheck(session, device.Name);
-                var seen = new HashSet<string>();
                 Click(session, "btn - Button Primary Update");
-                WaitFor(() => HostSession.FindActive("btn - Button Skip") != null, "the calibration step", onScreen: screen =>
-                {
-                    foreach (string page in new[] { "Downloading firmware", "Updating firmware", "Restarting your device..." })
-                    {
-                        if (screen.Contains("\"" + page + "\""))
-                        {
-                            seen.Add(page);
-                        }
-                    }
-                });
+                HashSet<string> seen = PagesShownUntil(
+                    () => HostSession.FindActive("btn - Button Skip") != null, "the calibration step", "Downloading firmware", "Updating firmware", "Restarting your device...");
 
                 Assert.Superset(new HashSet<string> { "Updating firmware", "Restarting your device..." }, seen);
                 AssertReconnectedOnNewVersion(device);
@@ -271,10 +270,7 @@ namespace Quarira.Tests
         [Fact]
         public void DesktopSetupOfflineThenRejectedImageRetriesAndMovesOn()
         {
-            string dataPath = NewDataPath();
-            Directory.CreateDirectory(Path.Combine(dataPath, "firmware-releases"));
-            File.WriteAllBytes(Path.Combine(dataPath, "firmware-releases", "ION-3.6.0.bin"), new byte[3000]);
-            HostSession session = Start("Desktop", dataPath);
+            HostSession session = Start("Desktop", DataPathWithRejectedRelease());
             try
             {
                 session.Run("firmware-server down");
@@ -419,18 +415,8 @@ namespace Quarira.Tests
             {
                 session.Run("firmware-server down");
                 OnboardMobileToFirmwareCheck(session);
-                var seen = new HashSet<string>();
                 Click(session, "btn - Update Available Update");
-                WaitForScreen("Text Header: \"Almost there\"", screen =>
-                {
-                    foreach (string page in new[] { "Downloading...", "Updating...", "Update complete", "Restarting your device..." })
-                    {
-                        if (screen.Contains("\"" + page + "\""))
-                        {
-                            seen.Add(page);
-                        }
-                    }
-                });
+                HashSet<string> seen = PagesShownUntil(() => HostSession.Screen().Contains(AlmostThere), AlmostThere, MobileUpdatePages);
 
                 Assert.Equal(4, seen.Count);
                 Assert.Null(SimulatedIonDevice.Current.ReceivedFirmwareImage);
