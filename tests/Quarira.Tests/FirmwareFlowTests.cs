@@ -246,6 +246,30 @@ namespace Quarira.Tests
             }
         }
         [Fact]
+        public void MobileUpToDateDeviceSkipsTheOfferAndTheManualCheckSaysSo()
+        {
+            HostSession session = Start("MainMobile", NewDataPath());
+            try
+            {
+                SimulatedIonDevice.Current.FirmwareVersion = NewVersion;
+                OnboardMobileToFirmwareCheck(session);
+                Click(session, "btn - Almost There Skip");
+                Assert.Contains(Events("oss_firmware_check_result"), e => e.Contains("up_to_date"));
+                Click(session, "btn - All Done Lets Go");
+                Click(session, "btn - Button Navigate to App Pre");
+                Click(session, "Current Quarira Card");
+                WaitForScreen("Firmware Banner Title: \"Quarira is up to date\"");
+                Click(session, "Firmware Status Banner");
+                WaitForScreen("Device Settings Status: \"Quarira firmware is up to date.\"");
+                Assert.Null(HostSession.FindActive("Firmware Update Install Button"));
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
         public void DesktopSetupUpdatesOverBluetoothAndReconnects()
         {
             HostSession session = Start("Desktop", NewDataPath());
