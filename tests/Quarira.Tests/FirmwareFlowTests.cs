@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -325,8 +324,9 @@ namespace Quarira.Tests
                 // Over USB the setup offers no update (Bluetooth only).
                 SimulatedIonDevice device = SimulatedIonDevice.Current;
                 SetUpDesktopToFirmwareCheck(session, "Container Desktop Detected Device");
-                Click(session, "btn - Button Secondary Maybe Lat");
+                WaitForScreen("Text Title: \"A firmware update is available\"");
                 Assert.Null(HostSession.FindActive("btn - Button Primary Update"));
+                Click(session, "btn - Button Secondary Maybe Lat");
                 Click(session, "btn - Button Skip");
                 WaitForScreen("Text Connection : \"Connected\"");
 
