@@ -126,10 +126,22 @@ namespace Quarira.Host
                 case "screen":
                     UnityHost.Print(Screen());
                     break;
+                case "firmware-server":
+                    // The firmware release server's state: up, down or corrupt (downloads fail their SHA-256 check).
+                    if (firmwareServer != null && Enum.TryParse(argument, true, out FirmwareReleaseServer.State state))
+                    {
+                        firmwareServer.Mode = state;
+                    }
+                    else
+                    {
+                        UnityHost.Print("firmware-server: up, down or corrupt");
+                    }
+
+                    break;
                 case "quit":
                     return false;
                 default:
-                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, file, key, screen, quit)");
+                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, file, key, screen, firmware-server, quit)");
                     break;
             }
 
@@ -184,7 +196,8 @@ namespace Quarira.Host
             UnityHost.Step();
         }
 
-        // The active object with that exact name, or at that hierarchy path ("Canvas/Panel/Button").
+        // The active object with that exact name, or at that hierarchy path ("Canvas/Panel/Button"); else the first
+        // active text showing exactly that (rows that share one name differ in what they show).
         public static GameObject FindActive(string nameOrPath)
         {
             foreach (GameObject root in UnityHost.RootObjects)
@@ -193,6 +206,17 @@ namespace Quarira.Host
                 if (found != null)
                 {
                     return found;
+                }
+            }
+
+            foreach (GameObject root in UnityHost.RootObjects)
+            {
+                foreach (TMP_Text text in root.GetComponentsInChildren<TMP_Text>())
+                {
+                    if (text.gameObject.activeInHierarchy && text.text == nameOrPath)
+                    {
+                        return text.gameObject;
+                    }
                 }
             }
 
