@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Quarira.Stubs.Device;
 using Quarira.Stubs.Servers;
@@ -137,6 +138,15 @@ namespace Quarira.Host
                     UnityHost.RaiseLowMemory();
                     UnityHost.Step();
                     break;
+                case "device-error":
+                    // The simulated device reports these status codes (none: it clears them).
+                    if (SimulatedIonDevice.Current != null)
+                    {
+                        SimulatedIonDevice.Current.ErrorStatus = argument.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+                            .Select(code => byte.Parse(code, CultureInfo.InvariantCulture)).ToArray();
+                    }
+
+                    break;
                 case "firmware-server":
                     // The firmware release server's state: up, down or corrupt (downloads fail their SHA-256 check).
                     if (firmwareServer != null && Enum.TryParse(argument, true, out FirmwareReleaseServer.State state))
@@ -152,7 +162,7 @@ namespace Quarira.Host
                 case "quit":
                     return false;
                 default:
-                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, file, key, screen, focus, lowmemory, firmware-server, quit)");
+                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, file, key, screen, focus, lowmemory, device-error, firmware-server, quit)");
                     break;
             }
 

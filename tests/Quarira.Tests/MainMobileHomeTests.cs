@@ -65,6 +65,20 @@ namespace Quarira.Tests
             return session;
         }
 
+        // Runs the test's steps on a session started at Home, and stops the session after them.
+        private static void AtHome(Action<HostSession> steps)
+        {
+            HostSession session = StartAtHome();
+            try
+            {
+                steps(session);
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
         private static string NewDataPath()
         {
             return Path.Combine(Path.GetTempPath(), "quarira-tests", Path.GetRandomFileName());
@@ -79,8 +93,7 @@ namespace Quarira.Tests
         [Fact]
         public void HomeShowsBatteryNameConnectionAndTheDeviceSelector()
         {
-            HostSession session = StartAtHome();
-            try
+            AtHome(session =>
             {
                 SimulatedIonDevice device = SimulatedIonDevice.Current;
                 TMP_Text battery = HostSession.FindActive("Text Body Battery").GetComponent<TMP_Text>();
@@ -114,20 +127,16 @@ namespace Quarira.Tests
                 Click(session, "btn - Button Add new Quarira devic");
                 Assert.True(RunUntil(() => HostSession.FindActive("btn - Play Demo") == null && Text("Text Detected Devices") == "Detected Devices", 15f), HostSession.Screen());
                 Assert.Empty(Problems());
-            }
-            finally
-            {
-                session.Stop();
-            }
+            });
         }
 
         [Fact]
         public void HomeIntensityLevelIsStoredAndAppliedOnTheNextStart()
         {
-            HostSession session = StartAtHome();
-            string dataPath = session.Options.DataPath;
-            try
+            string dataPath = null;
+            AtHome(session =>
             {
+                dataPath = session.Options.DataPath;
                 Click(session, "btn - Button Level 2 Scent Inten");
                 Assert.Equal(2, PlayerPrefs.GetInt("quarira_mobile_scent_intensity_level"));
                 Assert.Equal(2, PlayerPrefs.GetInt("quarira_scent_intensity_level"));
@@ -135,28 +144,17 @@ namespace Quarira.Tests
                 Click(session, "btn - Button Level 4 Scent Inten");
                 Assert.Equal(1f, MainMobileFlowController.GlobalIntensityScalar);
                 Click(session, "btn - Button Level 1 Scent Inten");
-            }
-            finally
-            {
-                session.Stop();
-            }
+            });
 
-            session = StartAtHome(dataPath);
-            try
-            {
-                Assert.Equal(0.25f, MainMobileFlowController.GlobalIntensityScalar);
-            }
-            finally
-            {
-                session.Stop();
-            }
+            // The next start on the same data applies the stored level.
+            StartAtHome(dataPath).Stop();
+            Assert.Equal(0.25f, MainMobileFlowController.GlobalIntensityScalar);
         }
 
         [Fact]
         public void PlayDemoLoadsTheMinigamesSceneOrSaysItIsNotAvailable()
         {
-            HostSession session = StartAtHome();
-            try
+            AtHome(session =>
             {
                 bool registered = Application.CanStreamedLevelBeLoaded("Minigames");
                 Click(session, "btn - Play Demo");
@@ -170,45 +168,28 @@ namespace Quarira.Tests
                     Assert.Contains(Problems(), line => line.Contains("Scene 'Minigames' is not available"));
                     Assert.NotNull(HostSession.FindActive("btn - Play Demo"));
                 }
-            }
-            finally
-            {
-                session.Stop();
-            }
+            });
         }
 
         [Fact]
         public void CassetteDetailsListTheSixteenChannelsOfTheCartridge()
         {
-            HostSession session = StartAtHome();
-            try
+            AtHome(session =>
             {
                 SimulatedIonDevice device = SimulatedIonDevice.Current;
-                Click(session, "btn - Button See Cassette Detail");
-                Assert.True(RunUntil(() => HostSession.Screen().Contains("Text Body Scent: \"" + device.Channels[15].ScentName + "\""), 15f), HostSession.Screen());
-                string screen = HostSession.Screen();
-                foreach (IonChannel channel in device.Channels)
-                {
-                    Assert.Contains("Text Body Scent: \"" + channel.ScentName + "\"", screen);
-                }
-
+                string screen = ClickUntilAllScentsShow(session, "btn - Button See Cassette Detail");
                 Assert.Equal(16, CountLines(screen, "Text Body Percent: "));
                 Assert.Contains("Text Mobile Body: \"" + device.ScentPackName + " • Best by: 04/2026\"", screen);
                 Click(session, "btn - Button Exit Modal");
                 Assert.DoesNotContain("Text Body Percent", HostSession.Screen());
                 Assert.Empty(Problems());
-            }
-            finally
-            {
-                session.Stop();
-            }
+            });
         }
 
         [Fact]
         public void HomeScentPreviewPlaysTheMostUsedScentAndTheSharedCooldownBlocksASecondPress()
         {
-            HostSession session = StartAtHome();
-            try
+            AtHome(session =>
             {
                 SimulatedIonDevice device = SimulatedIonDevice.Current;
                 Assert.True(RunUntil(() => HostSession.Screen().Contains("Text Body Scent: \"Peach\""), 10f), HostSession.Screen());
@@ -227,24 +208,16 @@ namespace Quarira.Tests
                 Assert.True(RunUntil(() => GameObject.Find(buttons[1]).GetComponent<Button>().interactable, 5f));
                 session.Run("click " + buttons[1]);
                 Assert.True(RunUntil(() => device.PlayedOdors.Count == 2, 5f));
-            }
-            finally
-            {
-                session.Stop();
-            }
+            });
         }
 
         [Fact]
         public void ScentLabNamesSixteenCardsPlaysOneAndMutesAScentOnTheDevice()
         {
-            HostSession session = StartAtHome();
-            try
+            AtHome(session =>
             {
                 SimulatedIonDevice device = SimulatedIonDevice.Current;
-                Click(session, "btn - Button Navigate to Scent L");
-                Assert.True(RunUntil(() => HostSession.Screen().Contains("Text Body Scent: \"" + device.Channels[15].ScentName + "\""), 15f), HostSession.Screen());
-                string screen = HostSession.Screen();
-                Assert.All(device.Channels, channel => Assert.Contains("Text Body Scent: \"" + channel.ScentName + "\"", screen));
+                string screen = ClickUntilAllScentsShow(session, "btn - Button Navigate to Scent L");
                 Assert.Equal(16, CountLines(screen, "btn - Button Scent Category Info"));
 
                 // Preview: the first card plays its channel on the device.
@@ -262,18 +235,13 @@ namespace Quarira.Tests
                 Assert.Equal(0, PlayerPrefs.GetInt("quarira_scent_enabled_" + scent.ToLowerInvariant(), 1));
                 Assert.False(HostSession.FindActive("btn - Button Intensity Level 1").GetComponent<Button>().interactable);
                 Assert.Empty(Problems());
-            }
-            finally
-            {
-                session.Stop();
-            }
+            });
         }
 
         [Fact]
         public void DeviceSettingsShowTheDeviceAndWriteLedSleepAndIntensity()
         {
-            HostSession session = StartAtHome();
-            try
+            AtHome(session =>
             {
                 SimulatedIonDevice device = SimulatedIonDevice.Current;
                 Click(session, "btn - Button Navigate to App Pre");
@@ -311,18 +279,13 @@ namespace Quarira.Tests
                 Click(session, "btn - Button Mobile Back");
                 Assert.True(RunUntil(() => Text("Device Settings Title") == "Device Settings", 5f), HostSession.Screen());
                 Assert.Empty(Problems());
-            }
-            finally
-            {
-                session.Stop();
-            }
+            });
         }
 
         [Fact]
         public void AppPreferencesStoreTogglesOpenLinksAndCopyTheSupportId()
         {
-            HostSession session = StartAtHome();
-            try
+            AtHome(session =>
             {
                 Click(session, "btn - Button Navigate to App Pre");
                 Click(session, "Notifications Row");
@@ -347,18 +310,13 @@ namespace Quarira.Tests
                 Assert.Contains("open url: https://northwindaroma.example/pages/terms-service", Printed);
                 Assert.Contains(Printed, line => line.StartsWith("open url: https://discord.gg/"));
                 Assert.Empty(Problems());
-            }
-            finally
-            {
-                session.Stop();
-            }
+            });
         }
 
         [Fact]
         public void FeedbackIsRefusedWithoutTextAndSentToTheFeedbackServerWithIt()
         {
-            HostSession session = StartAtHome();
-            try
+            AtHome(session =>
             {
                 Click(session, "btn - Button Navigate to App Pre");
                 Click(session, "Send Feedback Row");
@@ -377,18 +335,13 @@ namespace Quarira.Tests
                 Assert.Contains("1. Open the app", session.Feedback.Received[0]);
                 Assert.Contains("\"severity\":\"High\"", session.Feedback.Received[0].Replace(" ", string.Empty));
                 Assert.Empty(Problems());
-            }
-            finally
-            {
-                session.Stop();
-            }
+            });
         }
 
         [Fact]
         public void DeviceErrorBecomesAnUnreadNotificationThatLeadsToTheFeedbackForm()
         {
-            HostSession session = StartAtHome();
-            try
+            AtHome(session =>
             {
                 Assert.Null(HostSession.FindActive("Unread Notification Indicator"));
                 SimulatedIonDevice.Current.ErrorStatus = new byte[] { 217 };
@@ -406,18 +359,13 @@ namespace Quarira.Tests
                 SimulatedIonDevice.Current.ErrorStatus = Array.Empty<byte>();
                 Assert.True(RunUntil(() => QuariraNotificationInboxService.Instance.Find(QuariraLocalNotificationManager.BuildDeviceErrorNotificationId(217)) == null, 10f));
                 Assert.Empty(Problems());
-            }
-            finally
-            {
-                session.Stop();
-            }
+            });
         }
 
         [Fact]
         public void NotificationRoutesOpenTheirPages()
         {
-            HostSession session = StartAtHome();
-            try
+            AtHome(session =>
             {
                 MainMobileFlowController flow = UnityEngine.Object.FindObjectOfType<MainMobileFlowController>();
                 foreach ((string route, string shown) in new[]
@@ -434,20 +382,16 @@ namespace Quarira.Tests
 
                 Assert.False(flow.TryOpenMobileNotificationRoute("store"));
                 Assert.NotNull(HostSession.FindActive("btn - Play Demo"));
-            }
-            finally
-            {
-                session.Stop();
-            }
+            });
         }
 
         [Fact]
         public void LowMemoryAndFocusChangesKeepHomeRunning()
         {
-            HostSession session = StartAtHome();
-            try
+            AtHome(session =>
             {
                 session.Run("focus off");
+                Assert.False(Application.isFocused);
                 session.Run("wait 1");
                 session.Run("focus on");
                 session.Run("lowmemory");
@@ -457,11 +401,16 @@ namespace Quarira.Tests
                 Assert.True(ConnectionManager.instance.isConnected);
                 Assert.NotNull(HostSession.FindActive("btn - Play Demo"));
                 Assert.Empty(Problems());
-            }
-            finally
-            {
-                session.Stop();
-            }
+            });
+        }
+
+        // Clicks the button, then waits until the screen names the scent of each of the device's 16 channels.
+        private static string ClickUntilAllScentsShow(HostSession session, string button)
+        {
+            Click(session, button);
+            string[] names = SimulatedIonDevice.Current.Channels.Select(channel => "Text Body Scent: \"" + channel.ScentName + "\"").ToArray();
+            Assert.True(RunUntil(() => names.All(HostSession.Screen().Contains), 15f), HostSession.Screen());
+            return HostSession.Screen();
         }
 
         private static bool Logged(string part)

@@ -34,7 +34,7 @@ namespace UnityEngine
 
         public static bool isEditor => false;
 
-        public static bool isFocused => true;
+        public static bool isFocused { get; internal set; } = true;
 
         public static bool isMobilePlatform => platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer;
 
@@ -108,6 +108,10 @@ namespace UnityEngine
 
         internal static void RaiseLowMemory() => lowMemory?.Invoke();
 
-        internal static void RaiseFocusChanged(bool focused) => focusChanged?.Invoke(focused);
+        internal static void RaiseFocusChanged(bool focused)
+        {
+            isFocused = focused;
+            focusChanged?.Invoke(focused);
+        }
     }
 }

@@ -46,6 +46,7 @@ namespace UnityEngine
             }
 
             QuitRequested = false;
+            Application.isFocused = true;
         }
 
         public static void Configure(RuntimePlatform platform, string persistentDataPath, int screenWidth, int screenHeight)

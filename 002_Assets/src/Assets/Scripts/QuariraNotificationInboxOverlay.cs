@@ -8,7 +8,8 @@ using UnityEngine.UI;
 /// runtime under the given parent: a full-screen dimmer (tap to close), a panel
 /// with the inbox items listed for that surface, newest first, each with a
 /// dismiss button and, for device errors, a "contact support" button that hands
-/// the error to the feedback form. Opening it marks the listed items read, which
+/// the error to the feedback form and opens the error's link (the feedback page,
+/// or the store). Opening it marks the listed items read, which
 /// clears the unread dot. The list follows InboxChanged while the panel is open.
 /// </summary>
 public class QuariraNotificationInboxOverlay : MonoBehaviour

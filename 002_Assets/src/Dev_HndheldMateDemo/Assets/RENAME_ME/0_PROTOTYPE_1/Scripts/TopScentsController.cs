@@ -25,7 +25,7 @@ public class TopScentsController : MonoBehaviour
     }
 
     // The channel names come one message at a time after the device's init: the slots follow as more are known.
-    // With no name known (none cached for this cassette yet) the card asks the device once, as the Scent Lab does.
+    // With no name known (none cached for this cassette yet) the card asks the device once a connection, as the Scent Lab does.
     private void Update()
     {
         int count = RankChannelsByUse().Count;
@@ -35,8 +35,9 @@ public class TopScentsController : MonoBehaviour
         }
 
         ConnectionManager manager = ConnectionManager.instance;
-        if (count == 0 && !namesRequested && manager != null && manager.isConnected &&
-            DeviceStatus.instance != null && DeviceStatus.instance.initDataLoaded)
+        bool connected = manager != null && manager.isConnected;
+        namesRequested &= connected;
+        if (count == 0 && !namesRequested && connected && DeviceStatus.instance != null && DeviceStatus.instance.initDataLoaded)
         {
             namesRequested = true;
             StartCoroutine(RequestChannelNames());
