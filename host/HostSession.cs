@@ -48,7 +48,7 @@ namespace Quarira.Host
             }
             else
             {
-                SimulatedIonDevice.Install();
+                SimulatedIonDevice.Install(DeviceFlashPath(dataPath));
             }
 
             // The local servers, reached through QUARIRA_HTTP_MAP unless the user set it.
@@ -119,13 +119,19 @@ namespace Quarira.Host
                     UnityHost.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), argument, true));
                     UnityHost.Step();
                     break;
+                case "swipe":
+                    Swipe(argument);
+                    break;
+                case "device":
+                    SwitchDevice(argument);
+                    break;
                 case "screen":
                     UnityHost.Print(Screen());
                     break;
                 case "quit":
                     return false;
                 default:
-                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, key, screen, quit)");
+                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, key, swipe, device, screen, quit)");
                     break;
             }
 
@@ -155,6 +161,43 @@ namespace Quarira.Host
             }
 
             UnityHost.Step();
+        }
+
+        // A finger drawn across the middle of the screen (left: right to left), a frame per touch phase.
+        public void Swipe(string direction)
+        {
+            float width = UnityEngine.Screen.width;
+            float y = UnityEngine.Screen.height / 2f;
+            float from = direction == "left" ? width * 0.8f : width * 0.2f;
+            float to = direction == "left" ? width * 0.2f : width * 0.8f;
+            foreach ((float x, TouchPhase phase) in new[] { (from, TouchPhase.Began), ((from + to) / 2f, TouchPhase.Moved), (to, TouchPhase.Ended) })
+            {
+                UnityHost.SetTouches(new Touch { fingerId = 0, position = new Vector2(x, y), phase = phase });
+                UnityHost.Step();
+            }
+
+            UnityHost.SetTouches();
+            UnityHost.Step();
+        }
+
+        // The user switches the simulated device off (out of reach) or on again (with what its flash kept).
+        public void SwitchDevice(string state)
+        {
+            if (state == "off")
+            {
+                SimulatedIonDevice.Remove();
+            }
+            else if (state == "on" && SimulatedIonDevice.Current == null)
+            {
+                SimulatedIonDevice.Install(DeviceFlashPath(UnityEngine.Application.persistentDataPath));
+            }
+
+            UnityHost.Step();
+        }
+
+        private static string DeviceFlashPath(string dataPath)
+        {
+            return Path.Combine(dataPath, "simulated-ion-device.json");
         }
 
         public void Type(string name, string text)

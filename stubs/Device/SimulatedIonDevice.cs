@@ -669,9 +669,10 @@ namespace Quarira.Stubs.Device
             link.SendFrame(frame);
         }
 
-        private static void Stored(string name, object value)
+        private void Stored(string name, object value)
         {
             UnityHost.Print("device: set " + name + " = " + value);
+            SaveFlash();
         }
 
         private static byte[] ThreeBytes(int value)
