@@ -26,7 +26,11 @@ namespace Quarira.Tests
             UnityHost.Quiet = true;
             Printed.Clear();
             UnityHost.Print = Printed.Add;
-            return HostSession.Start(new HostOptions { Scene = "MainMobile", DataPath = dataPath }, virtualClock: true);
+            HostSession session = HostSession.Start(new HostOptions { Scene = "MainMobile", DataPath = dataPath }, virtualClock: true);
+
+            // The phone has no desktop companion bridge; a bridge another program runs on 127.0.0.1:8080 stays out.
+            ConnectionManager.instance.AutoPreferCompanionBridge = false;
+            return session;
         }
 
         // Steps frames at about the real frame rate (the simulated device answers on its own threads) until the condition holds.
@@ -188,8 +192,7 @@ namespace Quarira.Tests
             HostSession session = StartScene(NewDataPath());
             try
             {
-                Click(session, "btn - Welcome Proceed");
-                Click(session, "btn - Button Connect Quarira");
+                Onboard(session, OnboardingButtons.Take(2));
                 Assert.True(RunUntil(() => HostSession.FindActive("btn - Connect") != null, 30f), HostSession.Screen());
 
                 // The device is listed, then switched off: the tap connects to nothing.
@@ -225,9 +228,7 @@ namespace Quarira.Tests
             HostSession session = StartScene(NewDataPath());
             try
             {
-                Click(session, "btn - Welcome Proceed");
-                Click(session, "btn - Button Connect Quarira");
-                Click(session, "btn - Connect");
+                Onboard(session, OnboardingButtons.Take(3));
                 string factoryName = SimulatedIonDevice.Current.Name;
                 Assert.True(RunUntil(() => HostSession.Screen().Contains("[input] \"" + factoryName + "\""), 30f), HostSession.Screen());
 
@@ -249,11 +250,7 @@ namespace Quarira.Tests
             HostSession session = StartScene(NewDataPath());
             try
             {
-                Click(session, "btn - Welcome Proceed");
-                Click(session, "btn - Button Connect Quarira");
-                Click(session, "btn - Connect");
-                Click(session, "btn - Onwards");
-                Click(session, "btn - Grant Permissions");
+                Onboard(session, OnboardingButtons.Take(5));
                 Assert.True(RunUntil(() => HostSession.FindActive("btn - Update Available Maybe Later") != null, 30f), HostSession.Screen());
                 Assert.Equal(1, PlayerPrefs.GetInt("quarira_notifications_permission_granted", -1));
                 Assert.Equal(1, PlayerPrefs.GetInt("quarira_preferences_notifications_enabled", -1));
@@ -270,12 +267,7 @@ namespace Quarira.Tests
             HostSession session = StartScene(NewDataPath());
             try
             {
-                Click(session, "btn - Welcome Proceed");
-                Click(session, "btn - Button Connect Quarira");
-                Click(session, "btn - Connect");
-                Click(session, "btn - Onwards");
-                Click(session, "btn - Grant Permissions");
-                Click(session, "btn - Update Available Maybe Later");
+                Onboard(session, OnboardingButtons.Take(6));
                 Click(session, "btn - Almost There Calibrate");
                 SimulatedIonDevice device = SimulatedIonDevice.Current;
 
@@ -344,24 +336,21 @@ namespace Quarira.Tests
         public void TheDeviceKeepsItsNameLedAndSleepSettingsAcrossHostStarts()
         {
             string dataPath = NewDataPath();
+            string stored;
             HostSession session = StartScene(dataPath);
             try
             {
-                Click(session, "btn - Welcome Proceed");
-                Click(session, "btn - Button Connect Quarira");
-                Click(session, "btn - Connect");
+                Onboard(session, OnboardingButtons.Take(3));
                 Assert.True(RunUntil(() => HostSession.Screen().Contains("[input] \"ION-"), 30f), HostSession.Screen());
                 session.Run("type \"fld - Mobile Name Device\" Den");
-                Click(session, "btn - Onwards");
-                Click(session, "btn - Grant Permissions");
-                Click(session, "btn - Update Available Maybe Later");
-                Click(session, "btn - Almost There Skip");
-                Click(session, "btn - All Done Lets Go");
+                Onboard(session, OnboardingButtons.Skip(3));
                 Click(session, "btn - Button Navigate to App Pre");
                 Click(session, "Current Quarira Card");
                 Click(session, "LED Dim");
                 Click(session, "Sleep 30 min");
                 Assert.True(RunUntil(() => SimulatedIonDevice.Current.SleepTimeoutMinutes == 30, 10f));
+                stored = DeviceSettings(SimulatedIonDevice.Current);
+                Assert.NotEqual(stored, DeviceSettings(SimulatedIonDevice.Install()));
             }
             finally
             {
@@ -372,14 +361,19 @@ namespace Quarira.Tests
             session = StartScene(dataPath);
             try
             {
-                SimulatedIonDevice device = SimulatedIonDevice.Current;
-                Assert.Equal(("Den", 30), (device.Name, (int)device.SleepTimeoutMinutes));
+                Assert.Equal(stored, DeviceSettings(SimulatedIonDevice.Current));
+                Assert.StartsWith("Den,", stored);
                 Assert.True(RunUntil(() => HostSession.Screen().Contains("Button Text Devi: \"Den\""), 30f), HostSession.Screen());
             }
             finally
             {
                 session.Stop();
             }
+        }
+
+        private static string DeviceSettings(SimulatedIonDevice device)
+        {
+            return string.Join(",", device.Name, device.LedMode, device.LedBrightness, device.SleepTimeoutMinutes);
         }
 
         // The index of the highlighted assembly-guide dot.
@@ -399,16 +393,18 @@ namespace Quarira.Tests
         }
 
         // Onboarding as a user goes through it, skipping the optional steps.
-        private static void Onboard(HostSession session)
+        private static readonly string[] OnboardingButtons =
         {
-            Click(session, "btn - Welcome Proceed");
-            Click(session, "btn - Button Connect Quarira");
-            Click(session, "btn - Connect");
-            Click(session, "btn - Onwards");
-            Click(session, "btn - Grant Permissions");
-            Click(session, "btn - Update Available Maybe Later");
-            Click(session, "btn - Almost There Skip");
-            Click(session, "btn - All Done Lets Go");
+            "btn - Welcome Proceed", "btn - Button Connect Quarira", "btn - Connect", "btn - Onwards", "btn - Grant Permissions",
+            "btn - Update Available Maybe Later", "btn - Almost There Skip", "btn - All Done Lets Go",
+        };
+
+        private static void Onboard(HostSession session, IEnumerable<string> buttons = null)
+        {
+            foreach (string button in buttons ?? OnboardingButtons)
+            {
+                Click(session, button);
+            }
         }
 
         // Waits for the button to show and take clicks, then clicks it as the host's click command does.
