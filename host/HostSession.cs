@@ -21,9 +21,13 @@ namespace Quarira.Host
 
         private FeedbackServer feedbackServer;
         private FirmwareReleaseServer firmwareServer;
+        private DonationRelayServer donationRelay;
         private string ownHttpMap;
 
         public HostOptions Options { get; private set; }
+
+        // The local donation relay of the running session (the Tiltify scene's config points at it).
+        public static DonationRelayServer DonationRelay => active?.donationRelay;
 
         public static HostSession Start(HostOptions options, bool virtualClock)
         {
@@ -52,7 +56,7 @@ namespace Quarira.Host
             }
 
             // The local servers, reached through QUARIRA_HTTP_MAP unless the user set it.
-            var session = new HostSession { Options = options, feedbackServer = FeedbackServer.Start(), firmwareServer = FirmwareReleaseServer.Start(null) };
+            var session = new HostSession { Options = options, feedbackServer = FeedbackServer.Start(), firmwareServer = FirmwareReleaseServer.Start(null), donationRelay = DonationRelayServer.Start() };
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable(HttpMapVariable)))
             {
                 session.ownHttpMap = session.feedbackServer.MapEntry + ";" + session.firmwareServer.MapEntry;
@@ -70,8 +74,10 @@ namespace Quarira.Host
         {
             feedbackServer?.Stop();
             firmwareServer?.Stop();
+            donationRelay?.Stop();
             feedbackServer = null;
             firmwareServer = null;
+            donationRelay = null;
             if (ownHttpMap != null && Environment.GetEnvironmentVariable(HttpMapVariable) == ownHttpMap)
             {
                 Environment.SetEnvironmentVariable(HttpMapVariable, null);
@@ -122,10 +128,17 @@ namespace Quarira.Host
                 case "screen":
                     UnityHost.Print(Screen());
                     break;
+                case "donate":
+                    // donate AMOUNT NAME: the local relay pushes one donation to the clients following it.
+                    string[] donation = argument.Split(new[] { ' ' }, 2);
+                    int reached = donationRelay.Donate(decimal.Parse(donation[0], CultureInfo.InvariantCulture), donation.Length > 1 ? donation[1] : "Anonymous");
+                    UnityHost.Print("relay: donation " + donation[0] + " USD sent to " + reached + " client(s)");
+                    UnityHost.Step();
+                    break;
                 case "quit":
                     return false;
                 default:
-                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, key, screen, quit)");
+                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, key, screen, donate, quit)");
                     break;
             }
 
@@ -141,6 +154,12 @@ namespace Quarira.Host
                 return;
             }
 
+            Click(target, name);
+        }
+
+        // Clicks that object through the EventSystem as a pointer press and release would.
+        public void Click(GameObject target, string name)
+        {
             var eventData = new PointerEventData(EventSystem.current) { position = Vector2.zero };
             GameObject pressed = ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.pointerDownHandler);
             eventData.pointerPress = ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);

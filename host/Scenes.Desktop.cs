@@ -154,7 +154,8 @@ namespace Quarira.Host
             {
                 Ui("Canvas", typeof(Canvas), typeof(GraphicRaycaster));
                 AddEventSystem();
-                Ui<ConnectionManager>("ConnectionManager");
+                // The app hosts the game-link bridge, so its own ConnectionManager does not use the Companion bridge.
+                Ui<ConnectionManager>("ConnectionManager").AutoPreferCompanionBridge = false;
                 Ui<DeviceStatus>("DeviceStatus");
                 Ui<QuariraAppManager>("QuariraAppManager");
                 Ui<OdorCatalogDatabase>("OdorCatalogDatabase");
@@ -181,6 +182,11 @@ namespace Quarira.Host
                 {
                     Ui(HomeRoot + "/" + path, components);
                 }
+
+                // The game-link bridge (port from QUARIRA_BRIDGE_PORT, else the scene's 8080) and its status label and icon.
+                Ui(HomeRoot + "/" + HomeTopNav + "/Game Link Status/Text Game Link Status", TmpType);
+                Ui(HomeRoot + "/" + HomeTopNav + "/Game Link Status/Icon Game Link", typeof(Image));
+                Ui<QuariraWebSocketBridge>("Game Link Bridge").SetPort(int.TryParse(Environment.GetEnvironmentVariable("QUARIRA_BRIDGE_PORT"), out int port) ? port : 8080);
 
                 home.AddComponent<ScentLabScentInfoModalController>();
                 home.AddComponent<DesktopHomeScreenController>();

@@ -177,7 +177,7 @@ namespace JamesFrowen.SimpleWeb
                 if (length >= 126)
                 {
                     length = 0;
-                    foreach (byte b in ReadExactly(head[1] == 126 ? 2 : 8))
+                    foreach (byte b in ReadExactly((head[1] & 0x7F) == 126 ? 2 : 8))
                     {
                         length = (length << 8) | b;
                     }

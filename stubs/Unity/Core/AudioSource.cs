@@ -9,6 +9,16 @@ namespace UnityEngine
 
         public bool mute { get; set; }
 
+        public AudioClip clip { get; set; }
+
+        public float spatialBlend { get; set; }
+
+        public bool isPlaying { get; private set; }
+
+        public void Play() => isPlaying = clip != null;
+
+        public void Stop() => isPlaying = false;
+
         public float volume
         {
             get => m_Volume;

@@ -76,6 +76,12 @@ namespace UnityEngine
             set => m_LocalRotation = m_Parent is null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
         }
 
+        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
+        {
+            this.position = position;
+            this.rotation = rotation;
+        }
+
         public Vector3 eulerAngles
         {
             get => rotation.eulerAngles;
