@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's AudioClip (Unity does not run here): a named clip of a given length, without samples.
+// Stand-in for UnityEngine's AudioClip (Unity does not run here): a named clip with a length; it holds no samples.
 namespace UnityEngine
 {
     public class AudioClip : Object

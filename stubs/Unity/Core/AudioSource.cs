@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's AudioSource (Unity does not run here): keeps its settings; no sound is played.
+// Stand-in for UnityEngine's AudioSource (Unity does not run here): keeps its settings; no sound is played, a one-shot prints its clip.
 namespace UnityEngine
 {
     public class AudioSource : Behaviour
@@ -8,6 +8,12 @@ namespace UnityEngine
         public bool playOnAwake { get; set; } = true;
 
         public bool mute { get; set; }
+
+        public float volume
+        {
+            get => m_Volume;
+            set => m_Volume = Mathf.Clamp01(value);
+        }
 
         public AudioClip clip { get; set; }
 
@@ -19,10 +25,6 @@ namespace UnityEngine
 
         public void Stop() => isPlaying = false;
 
-        public float volume
-        {
-            get => m_Volume;
-            set => m_Volume = Mathf.Clamp01(value);
-        }
+        public void PlayOneShot(AudioClip oneShot) => UnityHost.Print("audio: " + (oneShot != null ? oneShot.name : "none"));
     }
 }
