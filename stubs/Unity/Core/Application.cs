@@ -30,7 +30,7 @@ namespace UnityEngine
             : RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? RuntimePlatform.OSXPlayer
             : RuntimePlatform.LinuxPlayer;
 
-        public static bool isPlaying => true;
+        public static bool isPlaying => UnityHost.Playing;
 
         public static bool isEditor => false;
 

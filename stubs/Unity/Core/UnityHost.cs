@@ -15,6 +15,9 @@ namespace UnityEngine
 
         public static bool QuitRequested { get; set; }
 
+        // What Application.isPlaying answers: true in play mode (every run); a test may set false to act as the editor outside it.
+        public static bool Playing { get; set; } = true;
+
         public static Action<string> Print { get; set; } = Console.WriteLine;
 
         public static List<string> Log { get; } = new List<string>();
@@ -46,6 +49,7 @@ namespace UnityEngine
             }
 
             QuitRequested = false;
+            Playing = true;
         }
 
         public static void Configure(RuntimePlatform platform, string persistentDataPath, int screenWidth, int screenHeight)

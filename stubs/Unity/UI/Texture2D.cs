@@ -180,6 +180,21 @@ namespace UnityEngine
             return true;
         }
 
+        // Reads from the screen, which is a blank (opaque black) frame here: nothing is rendered.
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
+        {
+            int xMin = Mathf.Max(0, Mathf.FloorToInt(source.xMin));
+            int yMin = Mathf.Max(0, Mathf.FloorToInt(source.yMin));
+            int xMax = Mathf.Min(Screen.width, Mathf.CeilToInt(source.xMax));
+            int yMax = Mathf.Min(Screen.height, Mathf.CeilToInt(source.yMax));
+            var black = new Color32(0, 0, 0, 255);
+            for (int y = Mathf.Max(0, destY); y < Mathf.Min(m_Height, destY + yMax - yMin); y++)
+            {
+                int x0 = Mathf.Max(0, destX);
+                Array.Fill(m_Pixels, black, y * m_Width + x0, Mathf.Max(0, Mathf.Min(m_Width, destX + xMax - xMin) - x0));
+            }
+        }
+
         public void Apply()
         {
         }
