@@ -146,7 +146,13 @@ namespace Quarira.Tests
                 Assert.Equal(total, manifest.Value<long>("totalBytes"));
 
                 // Asked for more than the limits: clamped to 10 s and 600 frames.
-                UnityQaOperationStatus whole = WaitForDone(UnityQaRuntimeOperationRunner.StartFrameCapture(null, Target(ConnectButton), false, 60f, 0, 0, 0, 0));
+                UnityQaActionResult longCapture = UnityQaRuntimeOperationRunner.StartFrameCapture(null, Target(ConnectButton), false, 60f, 0, 0, 0, 0);
+                session.Run("wait 0.1");
+                UnityQaOperationStatus progress = UnityQaRuntimeOperationRunner.GetStatus(((UnityQaOperationStatus)longCapture.data).operationId);
+                Assert.False(progress.isDone);
+                Assert.StartsWith("Captured ", progress.message);
+                Assert.InRange(((UnityQaFrameCaptureSummary)progress.data).capturedFrames, 1, 10);
+                UnityQaOperationStatus whole = WaitForDone(longCapture);
                 JObject wholeManifest = JObject.Parse(File.ReadAllText(((UnityQaFrameCaptureSummary)whole.data).manifestPath));
                 Assert.Equal(10f, wholeManifest.Value<float>("requestedDurationSeconds"));
                 Assert.Equal(600, wholeManifest.Value<int>("maxFrames"));
