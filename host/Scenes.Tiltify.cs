@@ -1,4 +1,5 @@
 using System.IO;
+using System.Reflection;
 using Newtonsoft.Json.Linq;
 using Quarira.Stubs.Servers;
 using SELDEREX;
@@ -30,7 +31,10 @@ namespace Quarira.Host
             manager.EnableSerial = true;
             manager.SerialAutoConnect = true;
             Ui<OdorCatalogDatabase>("OdorCatalogDatabase");
-            Ui<TiltifyCookieDonationManager>("Tiltify Cookie Donations");
+            // The inspector's config path: the data folder, searched before Documents/Quarira and the executable's folder.
+            var donations = Ui<TiltifyCookieDonationManager>("Tiltify Cookie Donations");
+            typeof(TiltifyCookieDonationManager).GetField("configFilePathOverride", BindingFlags.Instance | BindingFlags.NonPublic)
+                .SetValue(donations, Application.persistentDataPath);
         }
     }
 }
