@@ -88,7 +88,7 @@ namespace Quarira.Tests
                 Assert.True(row.success, row.message);
                 UnityQaOperationStatus named = WaitForDone(UnityQaRuntimeOperationRunner.StartClickAndWaitVisible(Target(DetectedDeviceRow), Target("fld - Name Device"), false, 15f, 0.1f));
                 Assert.True(named.success, named.message);
-                Assert.Contains("fld - Name Device: [input] \"ION-", HostSession.Screen());
+                Assert.Contains("Text Title: \"Let’s personalize your Quarira\"", HostSession.Screen());
 
                 // A disabled or missing click target fails at once with the driver's reason.
                 UnityQaActionResult gone = UnityQaRuntimeOperationRunner.StartClickAndWaitVisible(Target("No Such Button"), Target("fld - Name Device"), false, 1f, 0.1f);
