@@ -17,7 +17,6 @@ using Quarira.Stubs.Servers;
 using SELDEREX;
 using SELDEREX.API;
 using SELDEREX.Data;
-using TMPro;
 using UnityEngine;
 using Xunit;
 
@@ -79,9 +78,8 @@ namespace Quarira.Tests
             File.WriteAllText(Path.Combine(dataPath, "PlayerPrefs.json"), "{\"quarira_desktop_onboarding_complete_v1\":1}");
             HostSession session = StartScene("Desktop", dataPath, FreePort());
             string deviceName = SimulatedIonDevice.Current.Name;
-            Func<TMP_Text> row = () => UnityEngine.Object.FindObjectsOfType<TMP_Text>().FirstOrDefault(t => t.name == "Text Device Name" && t.text == deviceName);
-            Assert.True(RunUntil(() => row() != null), "the device row did not appear\n" + HostSession.Screen());
-            session.Click(row().gameObject, deviceName);
+            Assert.True(RunUntil(() => HostSession.Screen().Contains("Text Device Name: \"" + deviceName + "\"")), "the device row did not appear\n" + HostSession.Screen());
+            session.Run("click " + deviceName);
             Assert.True(RunUntil(() => ConnectionManager.instance.CanAcceptNextOdorCommand && HostSession.Screen().Contains("Text Connection : \"Connected\"")),
                 "the device did not connect\n" + HostSession.Screen());
             bridge = UnityEngine.Object.FindObjectOfType<QuariraWebSocketBridge>();
