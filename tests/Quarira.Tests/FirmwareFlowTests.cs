@@ -235,9 +235,13 @@ namespace Quarira.Tests
                 Assert.Equal(checksBefore, checks());
 
                 Click(session, "Current Quarira Card");
+                // Install Update rebuilds the released onboarding firmware pages and returns to Device Settings.
                 Click(session, "Firmware Update Install Button");
-                WaitFor(() => device.FirmwareVersion == NewVersion, "the install");
+                HashSet<string> seen = PagesShownUntil(
+                    () => device.FirmwareVersion == NewVersion && HostSession.FindActive("Device Settings Title") != null, "Device Settings after the install", MobileUpdatePages);
+                Assert.Superset(new HashSet<string> { "Updating...", "Update complete", "Restarting your device..." }, seen);
                 AssertReconnectedOnNewVersion(device);
+                Assert.Empty(Problems());
             }
             finally
             {

@@ -500,6 +500,7 @@ public partial class MainMobileFlowController : MonoBehaviour
             return;
         }
 
+        EnsureMobileFirmwareUpdateFlowAvailable();
         mobilePreferencesView?.SetFirmwareInstallInProgress(true);
         mobilePreferencesView?.ShowDeviceStatus("Downloading firmware update...");
         QuariraAnalyticsService.RecordFirmwareUpdateChoice("mobile_preferences", "update");
@@ -664,6 +665,26 @@ public partial class MainMobileFlowController : MonoBehaviour
         ApplyCalibrationIntensityResponsiveFit();
         RebindCalibrationButtons();
         return true;
+    }
+
+    private void EnsureMobileFirmwareUpdateFlowAvailable()
+    {
+        // The onboarding firmware pages are released after onboarding; Install Update rebuilds them and returns here.
+        mobileFirmwareUpdateExitPage = Page.DeviceSettings;
+        if (bleRoot == null || mobileUpdateDownloadingPage != null)
+        {
+            return;
+        }
+
+        mobileUpdateAvailablePage = CreateMobileUpdateAvailablePage(bleRoot);
+        mobileUpdateDownloadingPage = CreateMobileUpdateDownloadingPage(bleRoot);
+        mobileUpdateUpdatingPage = CreateMobileUpdateUpdatingPage(bleRoot);
+        mobileUpdateCompletePage = CreateMobileUpdateCompletePage(bleRoot);
+        mobileFirmwareRestartingPage = CreateMobileFirmwareRestartingPage(bleRoot);
+        mobileNoInternetPage = CreateMobileNoInternetPage(bleRoot);
+        mobileUpdateFailedPage = CreateMobileUpdateFailedPage(bleRoot);
+        NormalizeMobileLayout();
+        RebindGeneratedOnboardingButtons();
     }
 
     private void HandleOverlaySelectPressed()

@@ -121,6 +121,7 @@ public partial class MainMobileFlowController : MonoBehaviour
     private Page scanningBackTarget = Page.PairingStart;
     private Page calibrationCompletionPage = Page.AllDone;
     private Page calibrationExitPage = Page.AlmostThere;
+    private Page mobileFirmwareUpdateExitPage = Page.AlmostThere;
     private Vector2Int lastAppliedAndroidSystemBarScreenSize = new Vector2Int(-1, -1);
 
     private static T FindNamedComponentInChildren<T>(Transform root, string partialName)

@@ -64,7 +64,7 @@ public partial class MainMobileFlowController : MonoBehaviour
         mobileFirmwareRestartRoutine = null;
         if (currentPage != Page.MobileFirmwareRestarting || !mobileFirmwareRestartSimulation) yield break;
         StopMobileFirmwareRestartFlow(true, "simulated_restart_complete");
-        SetPage(Page.AlmostThere);
+        SetPage(mobileFirmwareUpdateExitPage);
     }
 
     private void NotifyMobileFirmwareRestartExpected()
@@ -126,7 +126,7 @@ public partial class MainMobileFlowController : MonoBehaviour
         if (!mobileFirmwareRestartExpected)
         {
             StopMobileFirmwareRestartFlow(clearExpectation: true, reason: "restart_not_required");
-            SetPage(Page.AlmostThere);
+            SetPage(mobileFirmwareUpdateExitPage);
             return;
         }
 
@@ -354,7 +354,7 @@ public partial class MainMobileFlowController : MonoBehaviour
         mobileFirmwareRestartRecovery.MarkReady(firmwareVersion);
 
         Debug.Log($"[{nameof(MainMobileFlowController)}] Firmware restart reconnect is ready. firmwareVersion='{firmwareVersion}'. Mobile onboarding retains reconnect ownership until it hands off to the completed app.");
-        SetPage(Page.AlmostThere);
+        SetPage(mobileFirmwareUpdateExitPage);
     }
 
     private void HandleMobileFirmwareRestartTimeout(string reason)

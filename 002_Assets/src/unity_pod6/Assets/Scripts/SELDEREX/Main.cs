@@ -155,7 +155,7 @@ public partial class MainMobileFlowController : MonoBehaviour
     private void HandleMobileFirmwareUpdateMaybeLaterPressed()
     {
         QuariraAnalyticsService.RecordFirmwareUpdateChoice("mobile_onboarding", "maybe_later");
-        SetPage(Page.AlmostThere);
+        SetPage(mobileFirmwareUpdateExitPage);
     }
 
     private void HandleMobileFirmwareUpdatePressed()
@@ -185,7 +185,7 @@ public partial class MainMobileFlowController : MonoBehaviour
         }
         else
         {
-            SetPage(Page.AlmostThere);
+            SetPage(mobileFirmwareUpdateExitPage);
         }
     }
 
