@@ -21,9 +21,13 @@ namespace Quarira.Host
 
         private FeedbackServer feedbackServer;
         private FirmwareReleaseServer firmwareServer;
+        private DonationRelayServer donationRelay;
         private string ownHttpMap;
 
         public HostOptions Options { get; private set; }
+
+        // The local donation relay of the running session (the Tiltify scene's config points at it).
+        public static DonationRelayServer DonationRelay => active?.donationRelay;
 
         public static HostSession Start(HostOptions options, bool virtualClock)
         {
@@ -52,7 +56,7 @@ namespace Quarira.Host
             }
 
             // The local servers, reached through QUARIRA_HTTP_MAP unless the user set it.
-            var session = new HostSession { Options = options, feedbackServer = FeedbackServer.Start(), firmwareServer = FirmwareReleaseServer.Start(null) };
+            var session = new HostSession { Options = options, feedbackServer = FeedbackServer.Start(), firmwareServer = FirmwareReleaseServer.Start(null), donationRelay = DonationRelayServer.Start() };
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable(HttpMapVariable)))
             {
                 session.ownHttpMap = session.feedbackServer.MapEntry + ";" + session.firmwareServer.MapEntry;
@@ -70,8 +74,10 @@ namespace Quarira.Host
         {
             feedbackServer?.Stop();
             firmwareServer?.Stop();
+            donationRelay?.Stop();
             feedbackServer = null;
             firmwareServer = null;
+            donationRelay = null;
             if (ownHttpMap != null && Environment.GetEnvironmentVariable(HttpMapVariable) == ownHttpMap)
             {
                 Environment.SetEnvironmentVariable(HttpMapVariable, null);
@@ -132,6 +138,13 @@ namespace Quarira.Host
                 case "screen":
                     UnityHost.Print(Screen());
                     break;
+                case "donate":
+                    // donate AMOUNT NAME: the local relay pushes one donation to the clients following it.
+                    string[] donation = argument.Split(new[] { ' ' }, 2);
+                    int reached = donationRelay.Donate(decimal.Parse(donation[0], CultureInfo.InvariantCulture), donation.Length > 1 ? donation[1] : "Anonymous");
+                    UnityHost.Print("relay: donation " + donation[0] + " USD sent to " + reached + " client(s)");
+                    UnityHost.Step();
+                    break;
                 case "firmware-server":
                     // The firmware release server's state: up, down or corrupt (downloads fail their SHA-256 check).
                     if (firmwareServer != null && Enum.TryParse(argument, true, out FirmwareReleaseServer.State state))
@@ -147,7 +160,7 @@ namespace Quarira.Host
                 case "quit":
                     return false;
                 default:
-                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, file, key, swipe, device, screen, firmware-server, quit)");
+                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, file, key, swipe, device, screen, firmware-server, donate, quit)");
                     break;
             }
 

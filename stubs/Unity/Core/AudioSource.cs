@@ -22,6 +22,8 @@ namespace UnityEngine
 
         public AudioClip clip { get; set; }
 
+        public float spatialBlend { get; set; }
+
         public bool isPlaying => m_Playing && CurrentTime() < (clip != null ? clip.length : 0f);
 
         public float time
