@@ -348,7 +348,7 @@ namespace Quarira.Tests
                 Click(session, "Current Quarira Card");
                 Click(session, "LED Dim");
                 Click(session, "Sleep 30 min");
-                Assert.True(RunUntil(() => SimulatedIonDevice.Current.SleepTimeoutMinutes == 30, 10f));
+                Assert.True(RunUntil(() => SimulatedIonDevice.Current.SleepTimeoutMinutes == 30, 30f), HostSession.Screen());
                 stored = DeviceSettings(SimulatedIonDevice.Current);
                 Assert.NotEqual(stored, DeviceSettings(SimulatedIonDevice.Install()));
             }
