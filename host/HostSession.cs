@@ -9,6 +9,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using UIDocument = UnityEngine.UIElements.UIDocument;
 
 namespace Quarira.Host
 {
@@ -135,6 +136,12 @@ namespace Quarira.Host
         public void Click(string name)
         {
             GameObject target = FindActive(name);
+            if (target == null && UiToolkitView.Click(name))
+            {
+                UnityHost.Step();
+                return;
+            }
+
             if (target == null)
             {
                 UnityHost.Print("click: no active object named " + name);
@@ -237,6 +244,12 @@ namespace Quarira.Host
             if (state != null)
             {
                 output.Append(' ', depth * 2).Append(node.name).Append(": ").Append(state).Append('\n');
+            }
+
+            UIDocument document = node.GetComponent<UIDocument>();
+            if (document != null)
+            {
+                UiToolkitView.Append(document, depth + 1, output);
             }
 
             for (int i = 0; i < node.childCount; i++)

@@ -20,6 +20,8 @@ namespace Quarira.Host
         {
             new SceneDefinition { Name = "MainMobile", Platform = RuntimePlatform.Android, Width = 1080, Height = 2340, Build = BuildMainMobile },
             new SceneDefinition { Name = "Desktop", Platform = RuntimePlatform.WindowsPlayer, Width = 1440, Height = 900, Build = BuildDesktop },
+            new SceneDefinition { Name = "Minigames", Platform = RuntimePlatform.Android, Width = 1080, Height = 2340, Build = BuildMinigames },
+            new SceneDefinition { Name = "ScentMatch", Platform = RuntimePlatform.Android, Width = 1080, Height = 2340, Build = BuildScentMatch },
         };
 
         public static SceneDefinition Find(string name)

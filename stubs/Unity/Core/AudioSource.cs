@@ -9,6 +9,20 @@ namespace UnityEngine
 
         public bool mute { get; set; }
 
+        public bool loop { get; set; }
+
+        public AudioClip clip { get; set; }
+
+        public bool isPlaying { get; private set; }
+
+        public void Play() => isPlaying = clip != null;
+
+        public void Stop() => isPlaying = false;
+
+        public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
+        {
+        }
+
         public float volume
         {
             get => m_Volume;

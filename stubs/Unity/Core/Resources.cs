@@ -15,7 +15,7 @@ namespace UnityEngine
 
         public static Object Load(string path) => Load(path, typeof(Object));
 
-        // A ScriptableObject from path.json; a TextAsset from a text file; art as a blank placeholder if path.png exists.
+        // A ScriptableObject from path.json; a UI Toolkit view from path.uxml; a TextAsset from a text file; art as a blank placeholder if path.png exists.
         public static Object Load(string path, Type systemTypeInstance)
         {
             string key = path + "|" + systemTypeInstance.FullName;
@@ -38,6 +38,10 @@ namespace UnityEngine
                     asset.Wake();
                     result = asset;
                 }
+            }
+            else if (systemTypeInstance == typeof(UIElements.VisualTreeAsset) && File.Exists(file + ".uxml"))
+            {
+                result = new UIElements.VisualTreeAsset(File.ReadAllText(file + ".uxml"));
             }
             else if (systemTypeInstance.IsAssignableFrom(typeof(TextAsset)))
             {

@@ -52,5 +52,16 @@ namespace UnityEngine
             localPoint = new Vector2(local.x, local.y);
             return true;
         }
+
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
+        {
+            return ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out Vector2 local) && rect.rect.Contains(local);
+        }
+
+        // World space is the space of a root canvas left at the origin: the screen's centre is (0, 0).
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint)
+        {
+            return new Vector2(worldPoint.x + (Screen.width * 0.5f), worldPoint.y + (Screen.height * 0.5f));
+        }
     }
 }

@@ -1,0 +1,5 @@
+public enum TaltelioHotspotInteractionType
+{
+    NavigationPath = 0,
+    ScentProp
+}

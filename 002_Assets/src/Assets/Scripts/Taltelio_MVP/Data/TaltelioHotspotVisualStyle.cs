@@ -1,0 +1,5 @@
+public enum TaltelioHotspotVisualStyle
+{
+    Standard = 0,
+    DebugOnlyAnswer
+}

@@ -1,0 +1,5 @@
+public enum TaltelioPenaltyType
+{
+    None = 0,
+    Mistake
+}

@@ -1,0 +1,49 @@
+using System.Reflection;
+using SELDEREX;
+using UnityEngine;
+using UnityEngine.UIElements;
+
+namespace Quarira.Host
+{
+    // Scenes Minigames and ScentMatch: UI Toolkit screens whose views (Resources/Minigames/*.uxml) their UIDocuments
+    // clone, the device connection, the scent catalog and the scent debug overlay.
+    public static partial class Scenes
+    {
+        // The menu and the Scent Match screen, switched by the ScreenManager (the menu first).
+        private static void BuildMinigames()
+        {
+            AddGameServices();
+            var screens = new GameObject("ScreenManager").AddComponent<ScreenManager>();
+            GameObject menu = AddUiToolkitScreen<MinigamesMenu>("Screen_MinigamesMenu", "MinigamesMenu", screens.transform);
+            AddUiToolkitScreen<ScentMatchGame>("Screen_ScentMatch", "ScentMatchGame", screens.transform);
+            typeof(ScreenManager).GetField("firstScreen", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(screens, menu);
+        }
+
+        // The standalone Scent Match scene; its exit loads MainMobile.
+        private static void BuildScentMatch()
+        {
+            AddGameServices();
+            AddUiToolkitScreen<ScentMatchApp>("ScentMatchApp", "ScentMatchApp", null).SetActive(true);
+        }
+
+        private static void AddGameServices()
+        {
+            new GameObject("ConnectionManager").AddComponent<ConnectionManager>();
+            new GameObject("OdorCatalogDatabase").AddComponent<OdorCatalogDatabase>();
+            var overlay = new GameObject("ScentDebugOverlay");
+            overlay.AddComponent<UIDocument>();
+            overlay.AddComponent<ScentDebugOverlay>();
+        }
+
+        // An inactive object with a UIDocument showing Resources/Minigames/VIEW.uxml and the screen's controller.
+        private static GameObject AddUiToolkitScreen<T>(string name, string view, Transform parent) where T : Component
+        {
+            var screen = new GameObject(name);
+            screen.SetActive(false);
+            screen.transform.SetParent(parent, false);
+            screen.AddComponent<UIDocument>().visualTreeAsset = Resources.Load<VisualTreeAsset>("Minigames/" + view);
+            screen.AddComponent<T>();
+            return screen;
+        }
+    }
+}

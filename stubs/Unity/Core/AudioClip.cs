@@ -1,0 +1,27 @@
+// Stand-in for UnityEngine's AudioClip (Unity does not run here): keeps its samples and format; nothing is heard.
+namespace UnityEngine
+{
+    public class AudioClip : Object
+    {
+        private float[] m_Data = new float[0];
+
+        public int samples { get; private set; }
+
+        public int channels { get; private set; }
+
+        public int frequency { get; private set; }
+
+        public float length => frequency > 0 ? samples / (float)frequency : 0f;
+
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
+        {
+            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, m_Data = new float[lengthSamples * channels] };
+        }
+
+        public bool SetData(float[] data, int offsetSamples)
+        {
+            System.Array.Copy(data, 0, m_Data, offsetSamples * channels, System.Math.Min(data.Length, m_Data.Length - (offsetSamples * channels)));
+            return true;
+        }
+    }
+}
