@@ -23,6 +23,7 @@ namespace Quarira.Host
         private FeedbackServer feedbackServer;
         private FirmwareReleaseServer firmwareServer;
         private string ownHttpMap;
+        private GameObject hovered;
 
         public HostOptions Options { get; private set; }
 
@@ -149,6 +150,19 @@ namespace Quarira.Host
             }
 
             var eventData = new PointerEventData(EventSystem.current) { position = Vector2.zero };
+
+            // The pointer leaves what it was over and enters the target before pressing, as a mouse does.
+            if (hovered != target)
+            {
+                if (hovered != null)
+                {
+                    ExecuteEvents.ExecuteHierarchy(hovered, eventData, ExecuteEvents.pointerExitHandler);
+                }
+
+                ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.pointerEnterHandler);
+                hovered = target;
+            }
+
             GameObject pressed = ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.pointerDownHandler);
             eventData.pointerPress = ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
             ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.pointerUpHandler);

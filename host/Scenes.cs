@@ -22,6 +22,7 @@ namespace Quarira.Host
             new SceneDefinition { Name = "Desktop", Platform = RuntimePlatform.WindowsPlayer, Width = 1440, Height = 900, Build = BuildDesktop },
             new SceneDefinition { Name = "Minigames", Platform = RuntimePlatform.Android, Width = 1080, Height = 2340, Build = BuildMinigames },
             new SceneDefinition { Name = "ScentMatch", Platform = RuntimePlatform.Android, Width = 1080, Height = 2340, Build = BuildScentMatch },
+            new SceneDefinition { Name = "Taltelio", Platform = RuntimePlatform.WindowsPlayer, Width = 1920, Height = 1080, Build = BuildTaltelio },
         };
 
         public static SceneDefinition Find(string name)

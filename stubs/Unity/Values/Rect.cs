@@ -4,13 +4,14 @@ using System.Globalization;
 
 namespace UnityEngine
 {
+    // Serialized as Unity writes it: x, y, width, height.
     [Serializable]
     public struct Rect : IEquatable<Rect>
     {
-        private float m_XMin;
-        private float m_YMin;
-        private float m_Width;
-        private float m_Height;
+        [SerializeField, Newtonsoft.Json.JsonProperty("x")] private float m_XMin;
+        [SerializeField, Newtonsoft.Json.JsonProperty("y")] private float m_YMin;
+        [SerializeField, Newtonsoft.Json.JsonProperty("width")] private float m_Width;
+        [SerializeField, Newtonsoft.Json.JsonProperty("height")] private float m_Height;
 
         public Rect(float x, float y, float width, float height)
         {
