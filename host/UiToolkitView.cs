@@ -62,7 +62,7 @@ namespace Quarira.Host
 
         private static bool IsShown(VisualElement element) => element.style.display.value != DisplayStyle.None;
 
-        // The document's shown elements that have a name, a class or a text, indented by depth.
+        // The document's shown elements that have a name, a class, a text or some transparency, indented by depth.
         public static void Append(UIDocument document, int depth, StringBuilder output)
         {
             if (document.isActiveAndEnabled && document.rootVisualElement != null)
@@ -75,13 +75,13 @@ namespace Quarira.Host
         {
             string text = (element as TextElement)?.text;
             string classes = string.Join(" ", element.GetClasses());
-            if (!string.IsNullOrEmpty(element.name) || classes.Length > 0 || !string.IsNullOrEmpty(text))
+            float opacity = element.style.opacity.value;
+            if (!string.IsNullOrEmpty(element.name) || classes.Length > 0 || !string.IsNullOrEmpty(text) || opacity < 1f)
             {
                 output.Append(' ', depth * 2).Append(string.IsNullOrEmpty(element.name) ? "#" + index : element.name);
                 output.Append(classes.Length > 0 ? " (" + classes + ")" : string.Empty).Append(':');
                 output.Append(element is Button ? " [button]" : string.Empty);
                 output.Append(string.IsNullOrEmpty(text) ? string.Empty : " \"" + text + "\"");
-                float opacity = element.style.opacity.value;
                 output.Append(opacity < 1f ? " [opacity " + opacity.ToString("0.##", CultureInfo.InvariantCulture) + "]" : string.Empty).Append('\n');
             }
 

@@ -572,6 +572,8 @@ public class ScentMatchApp : MonoBehaviour
             resmellsThisTurn++;
             totalResmells++;
             card.clickCount++;
+            if (resmellsThisTurn >= MaxResmellsPerTurn)
+                card.element.RemoveFromClassList("card--resmellable");
 
             score = Mathf.Max(0, score - ResmellPenalty);
             UpdateHUD();
