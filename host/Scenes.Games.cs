@@ -1,4 +1,4 @@
-using System.Reflection;
+using System.Collections.Generic;
 using SELDEREX;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -16,7 +16,7 @@ namespace Quarira.Host
             var screens = new GameObject("ScreenManager").AddComponent<ScreenManager>();
             GameObject menu = AddUiToolkitScreen<MinigamesMenu>("Screen_MinigamesMenu", "MinigamesMenu", screens.transform);
             AddUiToolkitScreen<ScentMatchGame>("Screen_ScentMatch", "ScentMatchGame", screens.transform);
-            typeof(ScreenManager).GetField("firstScreen", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(screens, menu);
+            SetFields(screens, new Dictionary<string, object> { ["firstScreen"] = menu });
         }
 
         // The standalone Scent Match scene; its exit loads MainMobile.

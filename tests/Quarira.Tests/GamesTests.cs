@@ -219,9 +219,9 @@ namespace Quarira.Tests
                 List<int[]> pairs = Pairs();
 
                 // A device that stays busy after the play holds the card until it reports ready.
-                SimulatedIonDevice.Current.ReadyPulseMs = 4000;
+                SimulatedIonDevice.Current.ReadyPulseMs = 1500;
                 session.Run("click card-grid/#" + pairs[0][0]);
-                Assert.True(RunUntil(() => Text("cooldown-label") == "Waiting for device..."), HostSession.Screen());
+                Assert.True(RunUntil(() => Text("cooldown-label") == "Waiting for device...", 20f, 2), HostSession.Screen());
                 Assert.Contains("card--reveal", Classes("card-grid/#" + pairs[0][0]));
                 SimulatedIonDevice.Current.ReadyPulseMs = 80;
                 Assert.True(RunUntil(() => Classes("card-grid/#" + pairs[0][0]).Contains("card--up")), HostSession.Screen());
