@@ -201,7 +201,6 @@ namespace Quarira.Tests
                 session.Stop();
             }
         }
-    
 
         [Fact]
         public void ScentMatchAppWaitsForTheDeviceLimitsResmellsAndKeepsTheBestScore()
@@ -264,7 +263,6 @@ namespace Quarira.Tests
                 session.Stop();
             }
         }
-    
 
         [Fact]
         public void TaltelioMenuBlocksPlayUntilTheScannedDeviceIsConnected()
