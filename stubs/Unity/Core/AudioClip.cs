@@ -1,9 +1,11 @@
-// Stand-in for UnityEngine's AudioClip (Unity does not run here): keeps its samples and format; nothing is heard.
+// Stand-in for UnityEngine's AudioClip (Unity does not run here): a named clip with a length and the samples set on it; nothing is heard.
 namespace UnityEngine
 {
     public class AudioClip : Object
     {
         private float[] m_Data = new float[0];
+
+        public float length { get; set; }
 
         public int samples { get; private set; }
 
@@ -11,11 +13,17 @@ namespace UnityEngine
 
         public int frequency { get; private set; }
 
-        public float length => frequency > 0 ? samples / (float)frequency : 0f;
-
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
-            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, m_Data = new float[lengthSamples * channels] };
+            return new AudioClip
+            {
+                name = name,
+                samples = lengthSamples,
+                channels = channels,
+                frequency = frequency,
+                length = frequency > 0 ? lengthSamples / (float)frequency : 0f,
+                m_Data = new float[lengthSamples * channels],
+            };
         }
 
         public bool SetData(float[] data, int offsetSamples)

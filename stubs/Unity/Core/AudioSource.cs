@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's AudioSource (Unity does not run here): keeps its settings; no sound is played.
+// Stand-in for UnityEngine's AudioSource (Unity does not run here): keeps its settings; no sound is played, a one-shot prints its clip.
 namespace UnityEngine
 {
     public class AudioSource : Behaviour
@@ -11,6 +11,12 @@ namespace UnityEngine
 
         public bool loop { get; set; }
 
+        public float volume
+        {
+            get => m_Volume;
+            set => m_Volume = Mathf.Clamp01(value);
+        }
+
         public AudioClip clip { get; set; }
 
         public bool isPlaying { get; private set; }
@@ -19,14 +25,6 @@ namespace UnityEngine
 
         public void Stop() => isPlaying = false;
 
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
-        {
-        }
-
-        public float volume
-        {
-            get => m_Volume;
-            set => m_Volume = Mathf.Clamp01(value);
-        }
+        public void PlayOneShot(AudioClip oneShot, float volumeScale = 1f) => UnityHost.Print("audio: " + (oneShot != null ? oneShot.name : "none"));
     }
 }
