@@ -254,8 +254,10 @@ namespace Quarira.Tests
                 Run(session, "click btn-again", "wait 0.1");
                 Assert.Equal("Best: 385 pts", Text("best-master"));
                 Assert.Equal("High Score: 385 pts", Text("highscore"));
+                Assert.Equal(ScreenOrientation.LandscapeRight, Screen.orientation);
                 Run(session, "click btn-exit", "wait 0.5");
                 Assert.Equal("MainMobile", SceneManager.GetActiveScene().name);
+                Assert.Equal(ScreenOrientation.Portrait, Screen.orientation);
                 Assert.Empty(Problems());
             }
             finally
