@@ -117,6 +117,10 @@ namespace Quarira.Host
                     string text = nameEnd + 1 < argument.Length ? argument.Substring(nameEnd + 1).Trim() : string.Empty;
                     Type(fieldName, text);
                     break;
+                case "file":
+                    // The path the next file dialog picks (SimpleFileBrowser stand-in); "file" alone cancels it.
+                    SimpleFileBrowser.FileBrowser.AnswerPath = argument.Length > 0 ? argument : null;
+                    break;
                 case "key":
                     UnityHost.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), argument, true));
                     UnityHost.Step();
@@ -124,10 +128,22 @@ namespace Quarira.Host
                 case "screen":
                     UnityHost.Print(Screen());
                     break;
+                case "firmware-server":
+                    // The firmware release server's state: up, down or corrupt (downloads fail their SHA-256 check).
+                    if (firmwareServer != null && Enum.TryParse(argument, true, out FirmwareReleaseServer.State state))
+                    {
+                        firmwareServer.Mode = state;
+                    }
+                    else
+                    {
+                        UnityHost.Print("firmware-server: up, down or corrupt");
+                    }
+
+                    break;
                 case "quit":
                     return false;
                 default:
-                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, key, screen, quit)");
+                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, file, key, screen, firmware-server, quit)");
                     break;
             }
 
@@ -182,10 +198,16 @@ namespace Quarira.Host
         {
             GameObject target = FindActive(name);
             TMP_InputField tmpField = target != null ? target.GetComponentInChildren<TMP_InputField>() : null;
+            Slider slider = target != null ? target.GetComponent<Slider>() : null;
             if (tmpField != null)
             {
                 tmpField.text = text;
                 tmpField.onEndEdit.Invoke(tmpField.text);
+            }
+            else if (slider != null && float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float value))
+            {
+                // A slider dragged to that value.
+                slider.value = value;
             }
             else
             {
@@ -195,7 +217,8 @@ namespace Quarira.Host
             UnityHost.Step();
         }
 
-        // The active object with that exact name, or at that hierarchy path ("Canvas/Panel/Button").
+        // The active object with that exact name, or at that hierarchy path ("Canvas/Panel/Button"); else the first
+        // active text showing exactly that (rows that share one name differ in what they show).
         public static GameObject FindActive(string nameOrPath)
         {
             foreach (GameObject root in UnityHost.RootObjects)
@@ -204,6 +227,17 @@ namespace Quarira.Host
                 if (found != null)
                 {
                     return found;
+                }
+            }
+
+            foreach (GameObject root in UnityHost.RootObjects)
+            {
+                foreach (TMP_Text text in root.GetComponentsInChildren<TMP_Text>())
+                {
+                    if (text.gameObject.activeInHierarchy && text.text == nameOrPath)
+                    {
+                        return text.gameObject;
+                    }
                 }
             }
 

@@ -1,11 +1,20 @@
 // Stand-in for UnityEngine's AudioClip (Unity does not run here): a named clip with a length and the samples set on it; nothing is heard.
+// An asset file (Resources) writes a clip inline as {"clipName": ..., "m_Length": seconds}.
+using System.Runtime.Serialization;
+
 namespace UnityEngine
 {
     public class AudioClip : Object
     {
+        private string clipName;
+        private float m_Length = 10f;
         private float[] m_Data = new float[0];
 
-        public float length { get; set; }
+        public float length
+        {
+            get => m_Length;
+            set => m_Length = value;
+        }
 
         public int samples { get; private set; }
 
@@ -30,6 +39,15 @@ namespace UnityEngine
         {
             System.Array.Copy(data, 0, m_Data, offsetSamples * channels, System.Math.Min(data.Length, m_Data.Length - (offsetSamples * channels)));
             return true;
+        }
+
+        [OnDeserialized]
+        private void OnAssetRead(StreamingContext context)
+        {
+            if (!string.IsNullOrEmpty(clipName))
+            {
+                name = clipName;
+            }
         }
     }
 }

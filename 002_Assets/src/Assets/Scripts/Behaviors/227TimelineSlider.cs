@@ -38,7 +38,7 @@ public class TimelineSlider : MonoBehaviour
 
     private void OnEnable()
     {
-        if (Singleton<TimelineManager>.Instance.CurrentTimelineState == TimelineState.PREVIEW)
+        if (Singleton<TimelineManager>.Instance.CurrentTimelineState == TimelineManager.TimelineState.PREVIEW)
         {
             AdjustTimeSliderWithNotification(0);
         }
@@ -79,7 +79,7 @@ public class TimelineSlider : MonoBehaviour
 
     public void UpdateTimestamp(float timestamp)
     {
-        float seconds = Mathf.Round(timestamp);
+        float seconds = Mathf.Floor(timestamp);
         string secondsString = seconds.ToString();
         if (seconds < 10)
         {
