@@ -10,6 +10,8 @@ namespace UnityEngine
 
         public bool mute { get; set; }
 
+        public bool loop { get; set; }
+
         public float volume
         {
             get => m_Volume;
@@ -62,7 +64,7 @@ namespace UnityEngine
         {
         }
 
-        public void PlayOneShot(AudioClip oneShot) => UnityHost.Print("audio: " + (oneShot != null ? oneShot.name : "none"));
+        public void PlayOneShot(AudioClip oneShot, float volumeScale = 1f) => UnityHost.Print("audio: " + (oneShot != null ? oneShot.name : "none"));
 
         private float CurrentTime() => m_PlayedFrom + (Time.time - m_StartTime);
     }
