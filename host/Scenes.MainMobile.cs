@@ -134,7 +134,8 @@ namespace Quarira.Host
             public static void Build()
             {
                 Add<Camera>("Main Camera").gameObject.tag = "MainCamera";
-                Add<ConnectionManager>("ConnectionManager");
+                // On the phone nothing answers at the desktop companion bridge's 127.0.0.1:8080 (a desktop scene here may).
+                Add<ConnectionManager>("ConnectionManager").AutoPreferCompanionBridge = false;
                 Add<DeviceStatus>("DeviceStatus");
                 Add<QuariraAppManager>("QuariraAppManager");
                 Add<OdorCatalogDatabase>("OdorCatalogDatabase");

@@ -26,11 +26,7 @@ namespace Quarira.Tests
             UnityHost.Quiet = true;
             Printed.Clear();
             UnityHost.Print = Printed.Add;
-            HostSession session = HostSession.Start(new HostOptions { Scene = "MainMobile", DataPath = dataPath }, virtualClock: true);
-
-            // The phone has no desktop companion bridge; a bridge another program runs on 127.0.0.1:8080 stays out.
-            ConnectionManager.instance.AutoPreferCompanionBridge = false;
-            return session;
+            return HostSession.Start(new HostOptions { Scene = "MainMobile", DataPath = dataPath }, virtualClock: true);
         }
 
         // Steps frames at about the real frame rate (the simulated device answers on its own threads) until the condition holds.
