@@ -10,6 +10,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using UIDocument = UnityEngine.UIElements.UIDocument;
 
 namespace Quarira.Host
 {
@@ -22,12 +23,17 @@ namespace Quarira.Host
 
         private FeedbackServer feedbackServer;
         private FirmwareReleaseServer firmwareServer;
+        private DonationRelayServer donationRelay;
         private string ownHttpMap;
+        private GameObject hovered;
 
         public HostOptions Options { get; private set; }
 
         // The local feedback endpoint this session started (what it received).
         public FeedbackServer Feedback => feedbackServer;
+
+        // The local donation relay of the running session (the Tiltify scene's config points at it).
+        public static DonationRelayServer DonationRelay => active?.donationRelay;
 
         public static HostSession Start(HostOptions options, bool virtualClock)
         {
@@ -52,11 +58,11 @@ namespace Quarira.Host
             }
             else
             {
-                SimulatedIonDevice.Install();
+                SimulatedIonDevice.Install(DeviceFlashPath(dataPath));
             }
 
             // The local servers, reached through QUARIRA_HTTP_MAP unless the user set it.
-            var session = new HostSession { Options = options, feedbackServer = FeedbackServer.Start(), firmwareServer = FirmwareReleaseServer.Start(null) };
+            var session = new HostSession { Options = options, feedbackServer = FeedbackServer.Start(), firmwareServer = FirmwareReleaseServer.Start(null), donationRelay = DonationRelayServer.Start() };
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable(HttpMapVariable)))
             {
                 session.ownHttpMap = session.feedbackServer.MapEntry + ";" + session.firmwareServer.MapEntry;
@@ -74,8 +80,10 @@ namespace Quarira.Host
         {
             feedbackServer?.Stop();
             firmwareServer?.Stop();
+            donationRelay?.Stop();
             feedbackServer = null;
             firmwareServer = null;
+            donationRelay = null;
             if (ownHttpMap != null && Environment.GetEnvironmentVariable(HttpMapVariable) == ownHttpMap)
             {
                 Environment.SetEnvironmentVariable(HttpMapVariable, null);
@@ -127,6 +135,12 @@ namespace Quarira.Host
                     UnityHost.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), argument, true));
                     UnityHost.Step();
                     break;
+                case "swipe":
+                    Swipe(argument);
+                    break;
+                case "device":
+                    SwitchDevice(argument);
+                    break;
                 case "screen":
                     UnityHost.Print(Screen());
                     break;
@@ -147,6 +161,13 @@ namespace Quarira.Host
                     }
 
                     break;
+                case "donate":
+                    // donate AMOUNT NAME: the local relay pushes one donation to the clients following it.
+                    string[] donation = argument.Split(new[] { ' ' }, 2);
+                    int reached = donationRelay.Donate(decimal.Parse(donation[0], CultureInfo.InvariantCulture), donation.Length > 1 ? donation[1] : "Anonymous");
+                    UnityHost.Print("relay: donation " + donation[0] + " USD sent to " + reached + " client(s)");
+                    UnityHost.Step();
+                    break;
                 case "firmware-server":
                     // The firmware release server's state: up, down or corrupt (downloads fail their SHA-256 check).
                     if (firmwareServer != null && Enum.TryParse(argument, true, out FirmwareReleaseServer.State state))
@@ -162,7 +183,7 @@ namespace Quarira.Host
                 case "quit":
                     return false;
                 default:
-                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, file, key, screen, focus, lowmemory, device-error, firmware-server, quit)");
+                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, file, key, swipe, device, screen, focus, lowmemory, device-error, firmware-server, donate, quit)");
                     break;
             }
 
@@ -172,6 +193,12 @@ namespace Quarira.Host
         public void Click(string name)
         {
             GameObject target = FindActive(name);
+            if (target == null && UiToolkitView.Click(name))
+            {
+                UnityHost.Step();
+                return;
+            }
+
             if (target == null)
             {
                 UnityHost.Print("click: no active object named " + name);
@@ -179,6 +206,19 @@ namespace Quarira.Host
             }
 
             var eventData = new PointerEventData(EventSystem.current) { position = Vector2.zero };
+
+            // The pointer leaves what it was over and enters the target before pressing, as a mouse does.
+            if (hovered != target)
+            {
+                if (hovered != null)
+                {
+                    ExecuteEvents.ExecuteHierarchy(hovered, eventData, ExecuteEvents.pointerExitHandler);
+                }
+
+                ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.pointerEnterHandler);
+                hovered = target;
+            }
+
             GameObject pressed = ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.pointerDownHandler);
             eventData.pointerPress = ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
             ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.pointerUpHandler);
@@ -192,6 +232,43 @@ namespace Quarira.Host
             }
 
             UnityHost.Step();
+        }
+
+        // A finger drawn across the middle of the screen (left: right to left), a frame per touch phase.
+        public void Swipe(string direction)
+        {
+            float width = UnityEngine.Screen.width;
+            float y = UnityEngine.Screen.height / 2f;
+            float from = direction == "left" ? width * 0.8f : width * 0.2f;
+            float to = direction == "left" ? width * 0.2f : width * 0.8f;
+            foreach ((float x, TouchPhase phase) in new[] { (from, TouchPhase.Began), ((from + to) / 2f, TouchPhase.Moved), (to, TouchPhase.Ended) })
+            {
+                UnityHost.SetTouches(new Touch { fingerId = 0, position = new Vector2(x, y), phase = phase });
+                UnityHost.Step();
+            }
+
+            UnityHost.SetTouches();
+            UnityHost.Step();
+        }
+
+        // The user switches the simulated device off (out of reach) or on again (with what its flash kept).
+        public void SwitchDevice(string state)
+        {
+            if (state == "off")
+            {
+                SimulatedIonDevice.Remove();
+            }
+            else if (state == "on" && SimulatedIonDevice.Current == null)
+            {
+                SimulatedIonDevice.Install(DeviceFlashPath(UnityEngine.Application.persistentDataPath));
+            }
+
+            UnityHost.Step();
+        }
+
+        private static string DeviceFlashPath(string dataPath)
+        {
+            return Path.Combine(dataPath, "simulated-ion-device.json");
         }
 
         public void Type(string name, string text)
@@ -292,6 +369,12 @@ namespace Quarira.Host
             if (state != null)
             {
                 output.Append(' ', depth * 2).Append(node.name).Append(": ").Append(state).Append('\n');
+            }
+
+            UIDocument document = node.GetComponent<UIDocument>();
+            if (document != null)
+            {
+                UiToolkitView.Append(document, depth + 1, output);
             }
 
             for (int i = 0; i < node.childCount; i++)

@@ -134,7 +134,7 @@ namespace Quarira.Host
             public static void Build()
             {
                 Add<Camera>("Main Camera").gameObject.tag = "MainCamera";
-                // A phone has no desktop Companion bridge (ws://127.0.0.1:8080): the scene's manager does not look for one.
+                // On the phone nothing answers at the desktop companion bridge's 127.0.0.1:8080 (a desktop scene here may).
                 Add<ConnectionManager>("ConnectionManager").AutoPreferCompanionBridge = false;
                 Add<DeviceStatus>("DeviceStatus");
                 Add<QuariraAppManager>("QuariraAppManager");

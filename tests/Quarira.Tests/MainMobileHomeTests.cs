@@ -27,15 +27,7 @@ namespace Quarira.Tests
                 HostSession onboarding = StartScene(first);
                 try
                 {
-                    foreach (string button in new[]
-                    {
-                        "btn - Welcome Proceed", "btn - Button Connect Quarira", "btn - Connect", "btn - Onwards", "btn - Grant Permissions",
-                        "btn - Update Available Maybe Later", "btn - Almost There Skip", "btn - All Done Lets Go",
-                    })
-                    {
-                        Click(onboarding, button);
-                    }
-
+                    Onboard(onboarding);
                     Assert.True(RunUntil(() => HostSession.FindActive("btn - Play Demo") != null, 30f), HostSession.Screen());
                 }
                 finally
@@ -79,11 +71,6 @@ namespace Quarira.Tests
             }
         }
 
-        private static string NewDataPath()
-        {
-            return Path.Combine(Path.GetTempPath(), "quarira-tests", Path.GetRandomFileName());
-        }
-
         private static string Text(string name)
         {
             GameObject found = HostSession.FindActive(name);
@@ -111,14 +98,14 @@ namespace Quarira.Tests
                 Assert.Null(HostSession.FindActive("Button Text Curr"));
 
                 // The device goes away: the battery is no longer known and the connection icon changes colour.
-                SimulatedIonDevice.Remove();
+                session.Run("device off");
                 Assert.True(RunUntil(() => !ConnectionManager.instance.isConnected, 15f));
                 session.Run("wait 1");
                 Assert.NotEqual(connectedColor, connectionIcon.color);
                 Assert.Equal("--%", battery.text);
 
                 // It comes back in reach: the app reconnects it on its own (auto-reconnect) and shows it again.
-                SimulatedIonDevice.Install();
+                session.Run("device on");
                 Assert.True(RunUntil(() => ConnectionManager.instance.isConnected && battery.text == "87%", 30f), HostSession.Screen());
                 Assert.Equal(connectedColor, connectionIcon.color);
 
@@ -322,7 +309,7 @@ namespace Quarira.Tests
                 Click(session, "Send Feedback Row");
                 session.Type("What happened?* Input", "   ");
                 session.Type("Steps to reproduce* Input", "1. Open the app");
-                Click(session, "Send Feedback Button");
+                session.Run("click Send Feedback Button");
                 session.Run("wait 1");
                 Assert.False(HostSession.FindActive("Send Feedback Button").GetComponent<Button>().interactable);
                 Assert.Empty(session.Feedback.Received);
