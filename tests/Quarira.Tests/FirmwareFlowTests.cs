@@ -235,6 +235,14 @@ namespace Quarira.Tests
                 Assert.Equal(checksBefore, checks());
 
                 Click(session, "Current Quarira Card");
+                // Offline, No network's Retry shows the check page again, then the offer; Maybe later returns to Device Settings.
+                session.Run("firmware-server down");
+                Click(session, "Firmware Update Install Button");
+                Click(session, "btn - No Internet Retry");
+                WaitFor(() => HostSession.FindActive("Mobile Screen Phone Checks Updates") != null, "the check page");
+                Click(session, "btn - Update Available Maybe Later");
+                session.Run("firmware-server up");
+
                 // Install Update rebuilds the released onboarding firmware pages and returns to Device Settings.
                 Click(session, "Firmware Update Install Button");
                 HashSet<string> seen = PagesShownUntil(

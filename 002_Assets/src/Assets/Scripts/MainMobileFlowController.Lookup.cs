@@ -362,7 +362,7 @@ public partial class MainMobileFlowController : MonoBehaviour
         return Mathf.Clamp(level, 1, 4) / 4f;
     }
 
-    private static Page NormalizeLegacyPage(Page page)
+    private Page NormalizeLegacyPage(Page page)
     {
         // Page names from another form of the flow stand for the pages this flow shows.
         switch (page)
@@ -372,7 +372,7 @@ public partial class MainMobileFlowController : MonoBehaviour
             case Page.Searching:
                 return Page.Scanning;
             case Page.MobileUpToDate:
-                return Page.AlmostThere;
+                return mobileFirmwareUpdateExitPage;
             case Page.PermissionsCheckQuestionOne:
                 return Page.PermissionsCheck;
             default:

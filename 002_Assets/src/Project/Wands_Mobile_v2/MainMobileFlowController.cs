@@ -63,7 +63,7 @@ public partial class MainMobileFlowController : MonoBehaviour
                 errorReason: "skip_mobile_firmware_check");
             if (currentPage == Page.PhoneChecksUpdates)
             {
-                SetPage(Page.AlmostThere);
+                SetPage(mobileFirmwareUpdateExitPage);
             }
             yield break;
         }
@@ -102,7 +102,7 @@ public partial class MainMobileFlowController : MonoBehaviour
                     errorReason: "device_metadata_" + reason);
                 if (currentPage == Page.PhoneChecksUpdates)
                 {
-                    SetPage(Page.AlmostThere);
+                    SetPage(mobileFirmwareUpdateExitPage);
                 }
                 yield break;
             }
@@ -676,6 +676,7 @@ public partial class MainMobileFlowController : MonoBehaviour
             return;
         }
 
+        phoneChecksUpdatesPage = CreatePhoneChecksUpdatesPage(bleRoot);
         mobileUpdateAvailablePage = CreateMobileUpdateAvailablePage(bleRoot);
         mobileUpdateDownloadingPage = CreateMobileUpdateDownloadingPage(bleRoot);
         mobileUpdateUpdatingPage = CreateMobileUpdateUpdatingPage(bleRoot);
