@@ -9,6 +9,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using UIDocument = UnityEngine.UIElements.UIDocument;
 
 namespace Quarira.Host
 {
@@ -23,6 +24,7 @@ namespace Quarira.Host
         private FirmwareReleaseServer firmwareServer;
         private DonationRelayServer donationRelay;
         private string ownHttpMap;
+        private GameObject hovered;
 
         public HostOptions Options { get; private set; }
 
@@ -164,6 +166,12 @@ namespace Quarira.Host
         public void Click(string name)
         {
             GameObject target = FindActive(name);
+            if (target == null && UiToolkitView.Click(name))
+            {
+                UnityHost.Step();
+                return;
+            }
+
             if (target == null)
             {
                 UnityHost.Print("click: no active object named " + name);
@@ -171,6 +179,19 @@ namespace Quarira.Host
             }
 
             var eventData = new PointerEventData(EventSystem.current) { position = Vector2.zero };
+
+            // The pointer leaves what it was over and enters the target before pressing, as a mouse does.
+            if (hovered != target)
+            {
+                if (hovered != null)
+                {
+                    ExecuteEvents.ExecuteHierarchy(hovered, eventData, ExecuteEvents.pointerExitHandler);
+                }
+
+                ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.pointerEnterHandler);
+                hovered = target;
+            }
+
             GameObject pressed = ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.pointerDownHandler);
             eventData.pointerPress = ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
             ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.pointerUpHandler);
@@ -284,6 +305,12 @@ namespace Quarira.Host
             if (state != null)
             {
                 output.Append(' ', depth * 2).Append(node.name).Append(": ").Append(state).Append('\n');
+            }
+
+            UIDocument document = node.GetComponent<UIDocument>();
+            if (document != null)
+            {
+                UiToolkitView.Append(document, depth + 1, output);
             }
 
             for (int i = 0; i < node.childCount; i++)
