@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using Quarira.Stubs.Device;
 using Quarira.Stubs.Servers;
@@ -25,6 +26,9 @@ namespace Quarira.Host
 
         public HostOptions Options { get; private set; }
 
+        // The local feedback endpoint of this session (what the app posted to it).
+        public FeedbackServer Feedback => feedbackServer;
+
         public static HostSession Start(HostOptions options, bool virtualClock)
         {
             Scenes.SceneDefinition scene = Scenes.Find(options.Scene ?? string.Empty);
@@ -35,6 +39,9 @@ namespace Quarira.Host
 
             active?.Stop();
             UnityHost.Reset();
+
+            // A launch starts with no device metadata being read (a session stopped mid-read leaves its phase open in this static).
+            typeof(QuariraDeviceBootstrapCoordinator).GetField("activeCriticalMetadataPhaseCount", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0);
             UnityHost.VirtualClock = virtualClock;
             string dataPath = options.DataPath ?? Path.Combine(Path.GetTempPath(), "quarira-data");
             UnityHost.Configure(
@@ -42,6 +49,7 @@ namespace Quarira.Host
                 dataPath,
                 options.ScreenWidth > 0 ? options.ScreenWidth : scene.Width,
                 options.ScreenHeight > 0 ? options.ScreenHeight : scene.Height);
+            BleApi.BluetoothEnabled = true;
             if (options.NoDevice)
             {
                 SimulatedIonDevice.Remove();
@@ -119,13 +127,28 @@ namespace Quarira.Host
                     UnityHost.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), argument, true));
                     UnityHost.Step();
                     break;
+                case "bluetooth":
+                    BleApi.BluetoothEnabled = argument != "off";
+                    break;
+                case "device":
+                    // The simulated device is switched off (it goes out of reach) or on again (the same unit).
+                    if (argument == "off")
+                    {
+                        SimulatedIonDevice.Remove();
+                    }
+                    else if (SimulatedIonDevice.Current == null)
+                    {
+                        SimulatedIonDevice.Install();
+                    }
+
+                    break;
                 case "screen":
                     UnityHost.Print(Screen());
                     break;
                 case "quit":
                     return false;
                 default:
-                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, key, screen, quit)");
+                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, key, bluetooth, device, screen, quit)");
                     break;
             }
 
@@ -134,7 +157,7 @@ namespace Quarira.Host
 
         public void Click(string name)
         {
-            GameObject target = FindActive(name);
+            GameObject target = FindActive(name) ?? FindShowing(name);
             if (target == null)
             {
                 UnityHost.Print("click: no active object named " + name);
@@ -183,6 +206,23 @@ namespace Quarira.Host
                 if (found != null)
                 {
                     return found;
+                }
+            }
+
+            return null;
+        }
+
+        // The first active object that shows that exact text (rows that all share one name, say).
+        private static GameObject FindShowing(string text)
+        {
+            foreach (GameObject root in UnityHost.RootObjects)
+            {
+                foreach (Transform node in root.GetComponentsInChildren<Transform>())
+                {
+                    if (node.gameObject.activeInHierarchy && DescribeState(node.gameObject) == "\"" + text + "\"")
+                    {
+                        return node.gameObject;
+                    }
                 }
             }
 

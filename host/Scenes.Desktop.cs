@@ -68,6 +68,7 @@ namespace Quarira.Host
                 ("Container Primary/OnBoardingProgressBarSlider", new[] { typeof(Slider) }),
                 ("Container Modal 1 Button/Container Actions/Button Primary Turn BLE On", Type.EmptyTypes),
                 ("Container Modal 1 Button/Container Actions/btn - Secondary No", new[] { ButtonType }),
+                ("Container Modal 1 Button/Container Actions/btn - Secondary No/Text", new[] { TmpType }),
                 ("Container Modal 2 Buttons/Button Primary/btn - Primary Allow Notification", new[] { ButtonType }),
                 ("Container Modal 2 Buttons/Button Primary/btn - Secondary Don't Allow", new[] { ButtonType }),
                 ("Overlay Backdrop", new[] { typeof(Image) }),
@@ -100,6 +101,8 @@ namespace Quarira.Host
                 ("Desktop Overlay", new[] { typeof(Image), ButtonType }),
                 (CassetteGauge + "/Content Header/btn - Button Icon Close", new[] { ButtonType }),
                 (CassetteGauge + "/Container Scent Category Gauge I", new[] { typeof(CassetteGaugePanelController) }),
+                (CassetteGauge + "/Content Header/Text Body Casset", new[] { TmpType }),
+                (CassetteGauge + "/Content Footer/Text Body Casset", new[] { TmpType }),
                 ("Modal Actions Scent Category Inf/Container Scent Category Info an/Content Header/Button Icon Close", new[] { ButtonType }),
                 (HomeDeviceItems + "/btn - Button Current Device", new[] { ButtonType }),
                 (HomeDeviceItems + "/btn - Button Current Device/Button Text Devi", new[] { TmpType }),
@@ -182,8 +185,20 @@ namespace Quarira.Host
                     Ui(HomeRoot + "/" + path, components);
                 }
 
+                // The cassette modal's gauge rows, one per channel (ScentGaugeStatusItem finds its parts by name).
+                for (int channel = 1; channel <= 16; channel++)
+                {
+                    string row = HomeRoot + "/" + CassetteGauge + "/Container Scent Category Gauge I/Gauge Row " + channel + "/Content Scent Gauge Status";
+                    Ui(row, typeof(Image), typeof(ScentGaugeStatusItem));
+                    Ui(row + "/Text Body Scent", TmpType);
+                    Ui(row + "/Text Body Percen", TmpType);
+                    Ui(row + "/ScentUsageBar", typeof(Slider));
+                }
+
                 home.AddComponent<ScentLabScentInfoModalController>();
-                home.AddComponent<DesktopHomeScreenController>();
+                var homeScreen = home.AddComponent<DesktopHomeScreenController>();
+                SetSerialized(homeScreen, "bleConnectedSprite", Placeholder("bluetooth_connected"));
+                SetSerialized(homeScreen, "serialConnectedSprite", Placeholder("usb_connected"));
                 Ui(HomeRoot + "/" + HomeLeftNav, typeof(DesktopMainMenuTabsController));
                 Ui(HomeRoot + "/" + HomeRight, typeof(CassetteStatusCardController));
                 Ui(HomeRoot + "/" + ScentLab, typeof(ScentLabCardListController));
@@ -230,6 +245,7 @@ namespace Quarira.Host
                         cardImage = Ui<MPImageBasic>(card + "/Card"),
                         labelText = Ui<Text>(card + "/Text Level"),
                     });
+                    cards[level - 1].labelText.text = "Level " + level;
                 }
 
                 SetSerialized(flow, "desktopCalibrationIntensityCards", cards);
@@ -247,6 +263,14 @@ namespace Quarira.Host
                 Ui(name + "/Check", typeof(Image));
                 row.SetActive(false);
                 return row.GetComponent<MobileDetectedDeviceRowView>();
+            }
+
+            // A blank placeholder for the scene's sprite asset of that name.
+            private static Sprite Placeholder(string name)
+            {
+                Sprite sprite = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero);
+                sprite.name = name;
+                return sprite;
             }
 
             // Sets a private [SerializeField] field, as the scene file does for the component's inspector values.

@@ -144,9 +144,12 @@ public static class BleApi
         return true;
     }
 
+    /// <summary>The computer's Bluetooth radio: the host's "bluetooth off" command (or a test) turns it off.</summary>
+    public static volatile bool BluetoothEnabled = true;
+
     public static bool IsBluetoothEnabled()
     {
-        return true;
+        return BluetoothEnabled;
     }
 
     public static void RegisterDeviceDisconnectCallback_Unity(DeviceDisconnectCallback callback)
@@ -214,8 +217,8 @@ public static class BleApi
                     device.rssi = p.Rssi;
                     if (!_pairedScan)
                     {
-                        Peripheral again = FindPeripheral(p.Id);
-                        if (again != null)
+                        // Whatever advertises now is heard again (a device switched on during the scan too).
+                        foreach (Peripheral again in CurrentPeripherals().Where(c => Adverts.All(a => a.Item.Id != c.Id)))
                         {
                             Adverts.Add(new Pending<Peripheral> { DueMs = Clock.ElapsedMilliseconds + ReadvertiseIntervalMs, Item = again });
                         }
@@ -635,7 +638,19 @@ public static class BleApi
             }
         }
 
-        QueueCallback(() => _disconnectCallback?.Invoke(deviceId));
+        QueueCallback(() =>
+        {
+            // Reported late, after a new connection to the same device: that one is not lost.
+            lock (Gate)
+            {
+                if (Links.ContainsKey(deviceId))
+                {
+                    return;
+                }
+            }
+
+            _disconnectCallback?.Invoke(deviceId);
+        });
     }
 
     private static void QueueData(string deviceId, string characteristic, byte[] data)

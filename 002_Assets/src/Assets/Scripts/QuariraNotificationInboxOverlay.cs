@@ -7,9 +7,10 @@ using UnityEngine.UI;
 /// The notification inbox panel that the bell buttons open. Show builds it at
 /// runtime under the given parent: a full-screen dimmer (tap to close), a panel
 /// with the inbox items listed for that surface, newest first, each with a
-/// dismiss button and, for device errors, a "contact support" button that hands
-/// the error to the feedback form. Opening it marks the listed items read, which
-/// clears the unread dot. The list follows InboxChanged while the panel is open.
+/// dismiss button and, where the item links somewhere, a button that opens its
+/// route (a device error is handed to the feedback form first). Opening it
+/// marks the listed items read, which clears the unread dot. The list follows
+/// InboxChanged while the panel is open.
 /// </summary>
 public class QuariraNotificationInboxOverlay : MonoBehaviour
 {
@@ -143,17 +144,33 @@ public class QuariraNotificationInboxOverlay : MonoBehaviour
         dismiss.onClick.AddListener(() => inbox.Dismiss(id));
 
         int errorCode;
-        if (QuariraDeviceErrorCatalog.TryParseNotificationErrorCode(id, out errorCode))
+        bool deviceError = QuariraDeviceErrorCatalog.TryParseNotificationErrorCode(id, out errorCode);
+        if (deviceError || !string.IsNullOrWhiteSpace(item.DeepLink))
         {
             string label = string.IsNullOrWhiteSpace(item.LinkText) ? "Contact Support" : item.LinkText;
-            Button support = CreateButton("Button Contact Support " + id, row, label, AccentColor);
+            Button support = CreateButton((deviceError ? "Button Contact Support " : "Button Open ") + id, row, label, AccentColor);
             Place((RectTransform)support.transform, 16f, RowHeight - 40f, 200f, 32f);
+            string route = item.DeepLink;
             support.onClick.AddListener(() =>
             {
                 QuariraNotificationFeedbackContext.TryOfferFromNotification(inbox.Find(id));
                 Close();
+                OpenRoute(route);
             });
         }
+    }
+
+    // The item's deep link, opened by the app that shows the inbox (desktop tabs or the mobile flow).
+    private static bool OpenRoute(string route)
+    {
+        DesktopMainMenuTabsController desktopTabs = FindObjectOfType<DesktopMainMenuTabsController>();
+        if (desktopTabs != null)
+        {
+            return desktopTabs.TryOpenDesktopNotificationRoute(route);
+        }
+
+        MainMobileFlowController mobileFlow = FindObjectOfType<MainMobileFlowController>();
+        return mobileFlow != null && mobileFlow.TryOpenMobileNotificationRoute(route);
     }
 
     private static RectTransform CreateRect(string name, Transform parent)
