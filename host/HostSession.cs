@@ -10,6 +10,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using UIDocument = UnityEngine.UIElements.UIDocument;
 
 namespace Quarira.Host
 {
@@ -22,12 +23,17 @@ namespace Quarira.Host
 
         private FeedbackServer feedbackServer;
         private FirmwareReleaseServer firmwareServer;
+        private DonationRelayServer donationRelay;
         private string ownHttpMap;
+        private GameObject hovered;
 
         public HostOptions Options { get; private set; }
 
         // The local feedback endpoint of this session (what the app posted to it).
         public FeedbackServer Feedback => feedbackServer;
+
+        // The local donation relay of the running session (the Tiltify scene's config points at it).
+        public static DonationRelayServer DonationRelay => active?.donationRelay;
 
         public static HostSession Start(HostOptions options, bool virtualClock)
         {
@@ -60,7 +66,7 @@ namespace Quarira.Host
             }
 
             // The local servers, reached through QUARIRA_HTTP_MAP unless the user set it.
-            var session = new HostSession { Options = options, feedbackServer = FeedbackServer.Start(), firmwareServer = FirmwareReleaseServer.Start(null) };
+            var session = new HostSession { Options = options, feedbackServer = FeedbackServer.Start(), firmwareServer = FirmwareReleaseServer.Start(null), donationRelay = DonationRelayServer.Start() };
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable(HttpMapVariable)))
             {
                 session.ownHttpMap = session.feedbackServer.MapEntry + ";" + session.firmwareServer.MapEntry;
@@ -73,13 +79,16 @@ namespace Quarira.Host
             return session;
         }
 
-        // Ends the session: stops the local servers and takes back the QUARIRA_HTTP_MAP it set.
+        // Ends the session: Bluetooth back on, stops the local servers and takes back the QUARIRA_HTTP_MAP it set.
         public void Stop()
         {
+            BleApi.BluetoothEnabled = true;
             feedbackServer?.Stop();
             firmwareServer?.Stop();
+            donationRelay?.Stop();
             feedbackServer = null;
             firmwareServer = null;
+            donationRelay = null;
             if (ownHttpMap != null && Environment.GetEnvironmentVariable(HttpMapVariable) == ownHttpMap)
             {
                 Environment.SetEnvironmentVariable(HttpMapVariable, null);
@@ -123,6 +132,10 @@ namespace Quarira.Host
                     string text = nameEnd + 1 < argument.Length ? argument.Substring(nameEnd + 1).Trim() : string.Empty;
                     Type(fieldName, text);
                     break;
+                case "file":
+                    // The path the next file dialog picks (SimpleFileBrowser stand-in); "file" alone cancels it.
+                    SimpleFileBrowser.FileBrowser.AnswerPath = argument.Length > 0 ? argument : null;
+                    break;
                 case "key":
                     UnityHost.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), argument, true));
                     UnityHost.Step();
@@ -145,10 +158,29 @@ namespace Quarira.Host
                 case "screen":
                     UnityHost.Print(Screen());
                     break;
+                case "donate":
+                    // donate AMOUNT NAME: the local relay pushes one donation to the clients following it.
+                    string[] donation = argument.Split(new[] { ' ' }, 2);
+                    int reached = donationRelay.Donate(decimal.Parse(donation[0], CultureInfo.InvariantCulture), donation.Length > 1 ? donation[1] : "Anonymous");
+                    UnityHost.Print("relay: donation " + donation[0] + " USD sent to " + reached + " client(s)");
+                    UnityHost.Step();
+                    break;
+                case "firmware-server":
+                    // The firmware release server's state: up, down or corrupt (downloads fail their SHA-256 check).
+                    if (firmwareServer != null && Enum.TryParse(argument, true, out FirmwareReleaseServer.State state))
+                    {
+                        firmwareServer.Mode = state;
+                    }
+                    else
+                    {
+                        UnityHost.Print("firmware-server: up, down or corrupt");
+                    }
+
+                    break;
                 case "quit":
                     return false;
                 default:
-                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, key, bluetooth, device, screen, quit)");
+                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, file, key, screen, firmware-server, donate, bluetooth, device, quit)");
                     break;
             }
 
@@ -157,7 +189,13 @@ namespace Quarira.Host
 
         public void Click(string name)
         {
-            GameObject target = FindActive(name) ?? FindShowing(name);
+            GameObject target = FindActive(name);
+            if (target == null && UiToolkitView.Click(name))
+            {
+                UnityHost.Step();
+                return;
+            }
+
             if (target == null)
             {
                 UnityHost.Print("click: no active object named " + name);
@@ -165,6 +203,19 @@ namespace Quarira.Host
             }
 
             var eventData = new PointerEventData(EventSystem.current) { position = Vector2.zero };
+
+            // The pointer leaves what it was over and enters the target before pressing, as a mouse does.
+            if (hovered != target)
+            {
+                if (hovered != null)
+                {
+                    ExecuteEvents.ExecuteHierarchy(hovered, eventData, ExecuteEvents.pointerExitHandler);
+                }
+
+                ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.pointerEnterHandler);
+                hovered = target;
+            }
+
             GameObject pressed = ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.pointerDownHandler);
             eventData.pointerPress = ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
             ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.pointerUpHandler);
@@ -184,10 +235,16 @@ namespace Quarira.Host
         {
             GameObject target = FindActive(name);
             TMP_InputField tmpField = target != null ? target.GetComponentInChildren<TMP_InputField>() : null;
+            Slider slider = target != null ? target.GetComponent<Slider>() : null;
             if (tmpField != null)
             {
                 tmpField.text = text;
                 tmpField.onEndEdit.Invoke(tmpField.text);
+            }
+            else if (slider != null && float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float value))
+            {
+                // A slider dragged to that value.
+                slider.value = value;
             }
             else
             {
@@ -197,7 +254,8 @@ namespace Quarira.Host
             UnityHost.Step();
         }
 
-        // The active object with that exact name, or at that hierarchy path ("Canvas/Panel/Button").
+        // The active object with that exact name, or at that hierarchy path ("Canvas/Panel/Button"); else the first
+        // active text showing exactly that (rows that share one name differ in what they show).
         public static GameObject FindActive(string nameOrPath)
         {
             foreach (GameObject root in UnityHost.RootObjects)
@@ -209,19 +267,13 @@ namespace Quarira.Host
                 }
             }
 
-            return null;
-        }
-
-        // The first active object that shows that exact text (rows that all share one name, say).
-        private static GameObject FindShowing(string text)
-        {
             foreach (GameObject root in UnityHost.RootObjects)
             {
-                foreach (Transform node in root.GetComponentsInChildren<Transform>())
+                foreach (TMP_Text text in root.GetComponentsInChildren<TMP_Text>())
                 {
-                    if (node.gameObject.activeInHierarchy && DescribeState(node.gameObject) == "\"" + text + "\"")
+                    if (text.gameObject.activeInHierarchy && text.text == nameOrPath)
                     {
-                        return node.gameObject;
+                        return text.gameObject;
                     }
                 }
             }
@@ -277,6 +329,12 @@ namespace Quarira.Host
             if (state != null)
             {
                 output.Append(' ', depth * 2).Append(node.name).Append(": ").Append(state).Append('\n');
+            }
+
+            UIDocument document = node.GetComponent<UIDocument>();
+            if (document != null)
+            {
+                UiToolkitView.Append(document, depth + 1, output);
             }
 
             for (int i = 0; i < node.childCount; i++)
