@@ -112,6 +112,7 @@ public static class BleApi
     private static DeviceConnectedCallback _connectedCallback;
     private static DataChangedCallback_Unity _dataCallback;
     private static string _error = "Ok";
+    private static volatile int _callbackGeneration;
 
     private static bool _scanning;
     private static bool _pairedScan;
@@ -155,6 +156,7 @@ public static class BleApi
     public static void RegisterDeviceDisconnectCallback_Unity(DeviceDisconnectCallback callback)
     {
         _disconnectCallback = callback;
+        _callbackGeneration++;
     }
 
     public static void RegisterDeviceConnectedCallback_Unity(DeviceConnectedCallback callback)
@@ -638,18 +640,14 @@ public static class BleApi
             }
         }
 
+        // Reported to the callback registered when the link was lost, not to one an app registers afterwards.
+        int generation = _callbackGeneration;
         QueueCallback(() =>
         {
-            // Reported late, after a new connection to the same device: that one is not lost.
-            lock (Gate)
+            if (generation == _callbackGeneration)
             {
-                if (Links.ContainsKey(deviceId))
-                {
-                    return;
-                }
+                _disconnectCallback?.Invoke(deviceId);
             }
-
-            _disconnectCallback?.Invoke(deviceId);
         });
     }
 

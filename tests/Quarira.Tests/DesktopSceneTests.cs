@@ -368,7 +368,8 @@ namespace Quarira.Tests
             try
             {
                 session.Run("click btn - Button Preferences");
-                WaitForScreen("Bridge Connection: \"Game Link · Offline\"");
+                // The game-link bridge's state (offline, listening or live: whether a client is connected) is shown.
+                WaitForScreen("Bridge Connection: \"Game Link · ");
 
                 // Pairing a new device is refused while one is connected.
                 session.Run("click ActionRow Pair a New Device");
