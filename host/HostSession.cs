@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using Quarira.Stubs.Device;
 using Quarira.Stubs.Servers;
@@ -28,6 +29,9 @@ namespace Quarira.Host
 
         public HostOptions Options { get; private set; }
 
+        // The local feedback endpoint of this session (what the app posted to it).
+        public FeedbackServer Feedback => feedbackServer;
+
         // The local donation relay of the running session (the Tiltify scene's config points at it).
         public static DonationRelayServer DonationRelay => active?.donationRelay;
 
@@ -41,6 +45,9 @@ namespace Quarira.Host
 
             active?.Stop();
             UnityHost.Reset();
+
+            // A launch starts with no device metadata being read (a session stopped mid-read leaves its phase open in this static).
+            typeof(QuariraDeviceBootstrapCoordinator).GetField("activeCriticalMetadataPhaseCount", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0);
             UnityHost.VirtualClock = virtualClock;
             string dataPath = options.DataPath ?? Path.Combine(Path.GetTempPath(), "quarira-data");
             UnityHost.Configure(
@@ -48,6 +55,7 @@ namespace Quarira.Host
                 dataPath,
                 options.ScreenWidth > 0 ? options.ScreenWidth : scene.Width,
                 options.ScreenHeight > 0 ? options.ScreenHeight : scene.Height);
+            BleApi.BluetoothEnabled = true;
             if (options.NoDevice)
             {
                 SimulatedIonDevice.Remove();
@@ -71,9 +79,10 @@ namespace Quarira.Host
             return session;
         }
 
-        // Ends the session: stops the local servers and takes back the QUARIRA_HTTP_MAP it set.
+        // Ends the session: Bluetooth back on, stops the local servers and takes back the QUARIRA_HTTP_MAP it set.
         public void Stop()
         {
+            BleApi.BluetoothEnabled = true;
             feedbackServer?.Stop();
             firmwareServer?.Stop();
             donationRelay?.Stop();
@@ -131,6 +140,9 @@ namespace Quarira.Host
                     UnityHost.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), argument, true));
                     UnityHost.Step();
                     break;
+                case "bluetooth":
+                    BleApi.BluetoothEnabled = argument != "off";
+                    break;
                 case "swipe":
                     Swipe(argument);
                     break;
@@ -162,7 +174,7 @@ namespace Quarira.Host
                 case "quit":
                     return false;
                 default:
-                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, file, key, swipe, device, screen, firmware-server, donate, quit)");
+                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, file, key, swipe, bluetooth, device, screen, firmware-server, donate, quit)");
                     break;
             }
 

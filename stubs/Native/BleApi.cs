@@ -112,6 +112,7 @@ public static class BleApi
     private static DeviceConnectedCallback _connectedCallback;
     private static DataChangedCallback_Unity _dataCallback;
     private static string _error = "Ok";
+    private static volatile int _callbackGeneration;
 
     private static bool _scanning;
     private static bool _pairedScan;
@@ -144,14 +145,18 @@ public static class BleApi
         return true;
     }
 
+    /// <summary>The computer's Bluetooth radio: the host's "bluetooth off" command (or a test) turns it off.</summary>
+    public static volatile bool BluetoothEnabled = true;
+
     public static bool IsBluetoothEnabled()
     {
-        return true;
+        return BluetoothEnabled;
     }
 
     public static void RegisterDeviceDisconnectCallback_Unity(DeviceDisconnectCallback callback)
     {
         _disconnectCallback = callback;
+        _callbackGeneration++;
     }
 
     public static void RegisterDeviceConnectedCallback_Unity(DeviceConnectedCallback callback)
@@ -214,8 +219,8 @@ public static class BleApi
                     device.rssi = p.Rssi;
                     if (!_pairedScan)
                     {
-                        Peripheral again = FindPeripheral(p.Id);
-                        if (again != null)
+                        // Whatever advertises now is heard again (a device switched on during the scan too).
+                        foreach (Peripheral again in CurrentPeripherals().Where(c => Adverts.All(a => a.Item.Id != c.Id)))
                         {
                             Adverts.Add(new Pending<Peripheral> { DueMs = Clock.ElapsedMilliseconds + ReadvertiseIntervalMs, Item = again });
                         }
@@ -635,7 +640,15 @@ public static class BleApi
             }
         }
 
-        QueueCallback(() => _disconnectCallback?.Invoke(deviceId));
+        // Reported to the callback registered when the link was lost, not to one an app registers afterwards.
+        int generation = _callbackGeneration;
+        QueueCallback(() =>
+        {
+            if (generation == _callbackGeneration)
+            {
+                _disconnectCallback?.Invoke(deviceId);
+            }
+        });
     }
 
     private static void QueueData(string deviceId, string characteristic, byte[] data)
