@@ -115,6 +115,11 @@ namespace Quarira.Host
                     string text = nameEnd + 1 < argument.Length ? argument.Substring(nameEnd + 1).Trim() : string.Empty;
                     Type(fieldName, text);
                     break;
+                case "hold":
+                    // hold NAME SECONDS: presses the object, keeps it pressed while frames run, then lets go.
+                    int split = argument.LastIndexOf(' ');
+                    Hold(argument.Substring(0, split).Trim('"'), float.Parse(argument.Substring(split + 1), CultureInfo.InvariantCulture));
+                    break;
                 case "key":
                     UnityHost.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), argument, true));
                     UnityHost.Step();
@@ -134,6 +139,11 @@ namespace Quarira.Host
 
         public void Click(string name)
         {
+            Hold(name, 0f);
+        }
+
+        public void Hold(string name, float seconds)
+        {
             GameObject target = FindActive(name);
             if (target == null)
             {
@@ -143,6 +153,11 @@ namespace Quarira.Host
 
             var eventData = new PointerEventData(EventSystem.current) { position = Vector2.zero };
             GameObject pressed = ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.pointerDownHandler);
+            if (seconds > 0f)
+            {
+                UnityHost.RunFor(seconds);
+            }
+
             eventData.pointerPress = ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
             ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.pointerUpHandler);
             if (eventData.pointerPress != null)
@@ -165,6 +180,19 @@ namespace Quarira.Host
             {
                 tmpField.text = text;
                 tmpField.onEndEdit.Invoke(tmpField.text);
+            }
+            else if (target != null && float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float value) &&
+                (target.GetComponent<Slider>() != null || target.GetComponent<Scrollbar>() != null))
+            {
+                // A slider or scrollbar is set to the typed value, as dragging it there does.
+                if (target.GetComponent<Slider>() != null)
+                {
+                    target.GetComponent<Slider>().value = value;
+                }
+                else
+                {
+                    target.GetComponent<Scrollbar>().value = value;
+                }
             }
             else
             {

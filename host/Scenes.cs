@@ -20,6 +20,7 @@ namespace Quarira.Host
         {
             new SceneDefinition { Name = "MainMobile", Platform = RuntimePlatform.Android, Width = 1080, Height = 2340, Build = BuildMainMobile },
             new SceneDefinition { Name = "Desktop", Platform = RuntimePlatform.WindowsPlayer, Width = 1440, Height = 900, Build = BuildDesktop },
+            new SceneDefinition { Name = "Admin", Platform = RuntimePlatform.WindowsPlayer, Width = 1280, Height = 800, Build = BuildAdmin },
         };
 
         public static SceneDefinition Find(string name)

@@ -58,6 +58,10 @@ namespace UnityEngine
 
         public static bool GetKeyUp(KeyCode key) => key == KeyCode.Mouse0 ? GetMouseButtonUp(0) : !s_Keys.Contains(key) && s_PreviousKeys.Contains(key);
 
+        // The default input manager's "Vertical" button: the up and down arrows (and W/S).
+        public static bool GetButtonUp(string buttonName) => buttonName == "Vertical" &&
+            (GetKeyUp(KeyCode.UpArrow) || GetKeyUp(KeyCode.DownArrow) || GetKeyUp(KeyCode.W) || GetKeyUp(KeyCode.S));
+
         public static float GetAxis(string axisName) => 0f;
 
         public static float GetAxisRaw(string axisName) => 0f;

@@ -10,7 +10,7 @@ namespace SELDEREX
     /// A request that expects a response stays in flight until a frame of its response type arrives
     /// (OnRequestCompleted(request, response)) or RequestTimeoutSeconds pass (OnRequestTimedOut, OnTimeOut);
     /// other packets are done once sent. Two-byte markers {100, n} are not sent: reaching one raises OnEndMessageRecieved(n),
-    /// which tells the caller that the batch n it queued before the marker has gone out.
+    /// which tells the caller that the batch n it queued before the marker has gone out, and hands batch n to the MFG tab that queued it.
     /// </summary>
     public class MessageQueueManager : MonoBehaviour
     {
@@ -255,6 +255,23 @@ namespace SELDEREX
             }
         }
 
+        /// <summary>The admin app's MFG tabs queue {100, n} after their reads (n = 1..4, 10) and writes (n = 5..8).</summary>
+        private static void EndOfBatch(int batch)
+        {
+            switch (batch)
+            {
+                case 1: MfgGeneral.instance.LoadComplete(); break;
+                case 2: MfgScentNames.instance.LoadComplete(); break;
+                case 3: MfgFrequency.instance.LoadComplete(); break;
+                case 4: MfgMaxT.instance.LoadComplete(); break;
+                case 5: MfgGeneral.instance.OnSubmit(); break;
+                case 6: MfgScentNames.instance.OnSubmit(); break;
+                case 7: MfgFrequency.instance.OnSubmit(); break;
+                case 8: MfgMaxT.instance.OnSubmit(); break;
+                case 10: MFGMixer.instance.LoadComplete(); break;
+            }
+        }
+
         private static bool IsEndMarker(byte[] packet)
         {
             return packet.Length == 2 && packet[0] == EndMessageMarker;
@@ -291,6 +308,7 @@ namespace SELDEREX
                     if (IsEndMarker(next.Packet))
                     {
                         OnEndMessageRecieved.Invoke(next.Packet[1]);
+                        EndOfBatch(next.Packet[1]);
                         continue;
                     }
 

@@ -11,12 +11,25 @@ public class MyScreen_Device_Status : MyScreen
     [SerializeField] private TextMeshProUGUI scentPackText;
     [SerializeField] private TextMeshProUGUI cartridgeSerialText;
     [SerializeField] private CanvasGroup refreshOverlay;
+    [SerializeField] private GameObject portrait;
+    [SerializeField] private GameObject landscape;
 
     public static MyScreen_Device_Status instance;
 
     private void Awake()
     {
         instance = this;
+    }
+
+    // Opening the screen reads the connected device afresh (DeviceStatus ends its read with FadeAwayRefresh).
+    public override void Init()
+    {
+        if (SELDEREX.ConnectionManager.instance != null && SELDEREX.ConnectionManager.instance.isConnected)
+        {
+            DeviceStatus.instance.Init();
+        }
+
+        UpdateData();
     }
 
     public void UpdateData()
@@ -53,6 +66,16 @@ public class MyScreen_Device_Status : MyScreen
         }
 
         DOTweenModuleUI.DOFade(refreshOverlay, 0f, 0.25f).OnComplete(() => refreshOverlay.gameObject.SetActive(false));
+    }
+
+    public void ChangeOrientation()
+    {
+        bool isPortrait = Orientation.instance.isPortrait;
+        if (portrait != null && landscape != null)
+        {
+            portrait.SetActive(isPortrait);
+            landscape.SetActive(!isPortrait);
+        }
     }
 
     private static void SetText(TextMeshProUGUI label, string value)

@@ -68,7 +68,7 @@ public class PieMixer : Odorant
         StartCoroutine(SmellLoop());
         odorantCommands = new OdorantCommand[DeviceStatus.instance.tubeData.Length];
 
-        for (int i = 0; i < DeviceStatus.instance.tubeData.Length - 1; i++)
+        for (int i = 0; i < DeviceStatus.instance.tubeData.Length; i++)
         {
             OdorantCommand = new OdorantCommand(odorAssets[i], OdorantAlgorithm.Constant, Intensity);
             odorantCommands[i] = OdorantCommand;
@@ -280,7 +280,7 @@ public class PieMixer : Odorant
 
     public void PlayScent()
     {
-        for (int i = 0; i < DeviceStatus.instance.tubeData.Length - 1; i++)
+        for (int i = 0; i < DeviceStatus.instance.tubeData.Length; i++)
         {
             float timestamp = DeviceStatus.instance.tubeData[i].sMaxT;
             maxTPercent = timestamp/maxValue;

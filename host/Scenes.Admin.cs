@@ -1,0 +1,395 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using SELDEREX;
+using SELDEREX.Data;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using static Quarira.Host.SceneBuilder;
+
+namespace Quarira.Host
+{
+    // Scene Admin: the older ION admin app. The Screen_* objects that ScreenManager switches, each with the script and the
+    // serialized references it reads, the loading overlay, the hamburger menu and the device managers. Buttons carry the
+    // handlers the scene wires to them (onClick, and pointer down/up for the calibration Test button).
+    public static partial class Scenes
+    {
+        private static void BuildAdmin()
+        {
+            AdminScene.Build();
+        }
+
+        private static class AdminScene
+        {
+            private const string Screens = "Canvas/Screens";
+            private const string Mfg = Screens + "/Screen_MFG/MFG_Menu";
+            private const int Tubes = 16;
+
+            public static void Build()
+            {
+                GameObject canvas = Ui("Canvas", typeof(Canvas), typeof(GraphicRaycaster));
+                AddEventSystem();
+                Ui<ConnectionManager>("ConnectionManager");
+                Ui<DeviceStatus>("DeviceStatus").pinkInternalColor = new Color(1f, 0.4f, 0.7f);
+                Ui<QuariraAppManager>("QuariraAppManager");
+
+                var screens = Ui<ScreenManager>(Screens);
+                BuildMainMenu();
+                BuildConnect();
+                Ui(Screens + "/Screen_BLE", typeof(MyScreen_Ble), typeof(OSPairTest));
+                BuildDeviceStatus();
+                Ui<MyScreen>(Screens + "/Screen_MFG").internalApp = true;
+                BuildMfg();
+                BuildCalibrate();
+                Ui<MyScreen>(Screens + "/Screen_CESDemo");
+                Set(screens, "firstScreen", Ui(Screens + "/Screen_Main_Menu"));
+                foreach (Transform screen in screens.transform)
+                {
+                    screen.gameObject.SetActive(screen.name == "Screen_Main_Menu");
+                }
+
+                BuildLoadingLogo();
+                BuildHamburgerMenu();
+                GameObject connected = Ui("Canvas/Connected", typeof(CanvasGroup), typeof(Connected));
+                Set(connected.GetComponent<Connected>(), "loadingText", Ui<TextMeshProUGUI>("Canvas/Connected/Text"));
+
+                var orientation = canvas.AddComponent<Orientation>();
+                orientation.deviceScreen = Ui(Screens + "/Screen_Device_Status");
+                orientation.mainMenuScreen = Ui(Screens + "/Screen_Main_Menu");
+                orientation.mixer = Ui(Mfg + "/Mixer");
+                foreach (string part in new[] { "landscapeBG", "portraitBG", "landscapeSmoke", "portraitSmoke" })
+                {
+                    Set(orientation, part, Ui("Canvas/Background/" + part));
+                }
+
+                GameObject introBackground = Ui("Canvas/Background/Intro", typeof(BgOrientation));
+                foreach (string part in new[] { "landscapeBG", "portraitBG", "landscapeSmoke", "portraitSmoke" })
+                {
+                    Set(introBackground.GetComponent<BgOrientation>(), part, Ui("Canvas/Background/Intro/" + part));
+                }
+
+                Set(orientation, "screenIntroBG", introBackground);
+            }
+
+            // Main menu: one button per screen (named after it), in a portrait and a landscape layout.
+            private static void BuildMainMenu()
+            {
+                const string menu = Screens + "/Screen_Main_Menu";
+                var mainMenu = Ui(menu, typeof(MyScreen), typeof(MainMenu)).GetComponent<MainMenu>();
+                var active = new List<Button>();
+                foreach (string layout in new[] { "Portrait", "Landscape" })
+                {
+                    Set(mainMenu, layout.ToLowerInvariant(), Ui(menu + "/" + layout));
+                    foreach (string name in new[] { "Connect", "Device_Status", "MFG", "Calibrate", "Privacy_Policy" })
+                    {
+                        Button button = Press(menu + "/" + layout + "/" + name);
+                        var menuButton = button.gameObject.AddComponent<MainMenuButton>();
+                        Set(menuButton, "text", Label(menu + "/" + layout + "/" + name + "/Text", null));
+                        Set(menuButton, "internalColor", new Color(1f, 0.4f, 0.7f));
+                        button.onClick.AddListener(menuButton.OnClick);
+                        if (name == "MFG")
+                        {
+                            button.onClick.AddListener(() => MFG_Menu.instance.Init());
+                        }
+
+                        if (name != "Connect" && name != "Privacy_Policy")
+                        {
+                            active.Add(button);
+                        }
+                    }
+
+                    Set(mainMenu, "ConnectBtn_" + layout[0], Ui(menu + "/" + layout + "/Connect"));
+                }
+
+                Set(mainMenu, "connectionActiveButtons", active.ToArray());
+            }
+
+            private static void BuildConnect()
+            {
+                const string connect = Screens + "/Screen_Connect";
+                var screen = Ui<MyScreen_Connect>(connect);
+                Set(screen, "serialButton", Ui(connect + "/Serial"));
+                Button ble = Press(connect + "/BLE");
+                Label(connect + "/BLE/Text", "BLUETOOTH");
+                var connectButton = ble.gameObject.AddComponent<ConnectButton>();
+                Set(connectButton, "screenToLoad", Ui(Screens + "/Screen_BLE"));
+                ble.onClick.AddListener(connectButton.LoadScreen);
+            }
+
+            private static void BuildDeviceStatus()
+            {
+                const string status = Screens + "/Screen_Device_Status";
+                var screen = Ui<MyScreen_Device_Status>(status);
+                foreach (string field in new[] { "deviceNameText", "firmwareVersionText", "batteryText", "scentPackText", "cartridgeSerialText" })
+                {
+                    Set(screen, field, Label(status + "/" + field, null));
+                }
+
+                Set(screen, "portrait", Ui(status + "/Portrait"));
+                Set(screen, "landscape", Ui(status + "/Landscape"));
+            }
+
+            // The MFG screen: tab buttons and the five tabs that MFG_Menu switches.
+            private static void BuildMfg()
+            {
+                var menu = Ui<MFG_Menu>(Mfg);
+                var tabs = new List<GameObject>();
+                foreach (string tab in new[] { "General", "Scents", "Frequency", "MaxT", "Mixer" })
+                {
+                    Button button = Press(Mfg + "/Tabs/" + tab);
+                    button.onClick.AddListener(button.gameObject.AddComponent<MFGButton>().OnClick);
+                    tabs.Add(Ui(Mfg + "/" + tab));
+                }
+
+                Set(menu, "mfgScreens", tabs.ToArray());
+                menu.defaultMFG = tabs[0];
+                Set(menu, "defaultButton", Ui(Mfg + "/Tabs/General"));
+
+                const string general = Mfg + "/General";
+                var mfgGeneral = Ui<MfgGeneral>(general);
+                Set(mfgGeneral, "deviceNameTF", Label(general + "/Device_Name", null));
+                Set(mfgGeneral, "firmwareVersionTF", Label(general + "/Firmware_Version", null));
+                foreach (string field in new[] { "ionSerialTF", "deviceVersionTF", "cartridgeSerialTF", "catridgeFillDateTF" })
+                {
+                    Set(mfgGeneral, field, Ui<TMP_InputField>(general + "/" + field));
+                }
+
+                Press(general + "/Submit").onClick.AddListener(mfgGeneral.Submit);
+                Press(general + "/Set_Defaults").onClick.AddListener(mfgGeneral.SetDefaults);
+
+                BuildScents();
+                BuildValueTab<MfgFrequency, MfgFrequency_UI>("Frequency", mfgFrequency => mfgFrequency.Submit, mfgFrequency => mfgFrequency.SetDefault, mfgFrequency => mfgFrequency.ToggleDefault);
+                BuildValueTab<MfgMaxT, MfgMaxT_UI>("MaxT", mfgMaxT => mfgMaxT.Submit, mfgMaxT => mfgMaxT.SetDefault, null);
+                BuildMixer();
+                foreach (GameObject tab in tabs)
+                {
+                    tab.SetActive(false);
+                }
+            }
+
+            private static void BuildScents()
+            {
+                const string scents = Mfg + "/Scents";
+                var mfgScents = Ui<MfgScentNames>(scents);
+                var rows = new List<GameObject>();
+                for (int i = 0; i < Tubes; i++)
+                {
+                    string row = scents + "/Scent_" + i;
+                    var ui = Ui<MfgScentName_UI>(row);
+                    Set(ui, "tubeNumTF", Label(row + "/Tube", null));
+                    ui.scentNameTF = Ui<TMP_InputField>(row + "/Scent_Name_" + i);
+                    Set(ui, "burstCountTF", Label(row + "/Bursts", null));
+                    Set(ui, "fill", Ui<Image>(row + "/Fill"));
+                    rows.Add(ui.gameObject);
+                }
+
+                Set(mfgScents, "scentList", rows);
+                Set(mfgScents, "scentPackList", new List<ScentPack>
+                {
+                    new ScentPack("Nature Pack", new List<string>(SimulatedScentNames())),
+                    new ScentPack("Default", new List<string> { "Scent 1", "Scent 2", "Scent 3", "Scent 4", "Scent 5", "Scent 6", "Scent 7", "Scent 8", "Scent 9", "Scent 10", "Scent 11", "Scent 12", "Scent 13", "Scent 14", "Scent 15", "Scent 16" }),
+                });
+                GameObject dropDown = Ui(scents + "/Scent_Pack", typeof(FlashVT_DropDown.DropDownSelection));
+                Label(scents + "/Scent_Pack/Text", null);
+                Set(mfgScents, "scentPackDropDown", dropDown);
+                Set(mfgScents, "scentPackSelectButton", dropDown);
+                Set(mfgScents, "customScentPackInput", Ui<TMP_InputField>(scents + "/Custom_Scent_Pack"));
+                Ui(scents + "/Reset_Bursts", typeof(Toggle)).GetComponent<Toggle>().onValueChanged.AddListener(_ => mfgScents.ToggleBursts());
+                Press(scents + "/Submit").onClick.AddListener(mfgScents.Submit);
+            }
+
+            // The Frequency and MaxT tabs: one row per tube (scent name and value), a default value, Set Default and Submit.
+            private static void BuildValueTab<TTab, TRow>(string name, Func<TTab, UnityAction> submit, Func<TTab, UnityAction> setDefault, Func<TTab, UnityAction> toggleDefault)
+                where TTab : MonoBehaviour where TRow : MonoBehaviour
+            {
+                string path = Mfg + "/" + name;
+                var tab = Ui<TTab>(path);
+                var rows = new List<GameObject>();
+                for (int i = 0; i < Tubes; i++)
+                {
+                    string row = path + "/Scents/" + name + "_" + i;
+                    var ui = Ui<TRow>(row);
+                    Set(ui, "scentName", Label(row + "/Scent", null));
+                    Set(ui, "valueTF", Ui<TMP_InputField>(row + "/" + name + "_Value_" + i));
+                    rows.Add(ui.gameObject);
+                }
+
+                Set(tab, "tMaxTList", rows);
+                Set(tab, "scents", Ui(path + "/Scents"));
+                Set(tab, "block", Ui(path + "/Block"));
+                Ui(path + "/Block").SetActive(false);
+                Set(tab, "defaultValue", Ui<TMP_InputField>(path + "/Default_Value"));
+                Press(path + "/Submit").onClick.AddListener(submit(tab));
+                Press(path + "/Set_Default").onClick.AddListener(setDefault(tab));
+                if (toggleDefault != null)
+                {
+                    Press(path + "/Default").onClick.AddListener(toggleDefault(tab));
+                }
+            }
+
+            // The Mixer tab: 16 rows (name, % input, bar, drag handle) and the pie mixer with one slice per tube.
+            private static void BuildMixer()
+            {
+                const string mixer = Mfg + "/Mixer";
+                var mfgMixer = Ui<MFGMixer>(mixer);
+                Set(mfgMixer, "portrait", Ui(mixer + "/Portrait"));
+                Set(mfgMixer, "landscape", Ui(mixer + "/Landscape"));
+                const string pie = mixer + "/Pie_Mixer";
+                GameObject pieObject = Ui(pie);
+                var rows = new GameObject[Tubes];
+                var assets = new OdorAsset[Tubes];
+                string[] scents = SimulatedScentNames();
+                for (int i = 0; i < Tubes; i++)
+                {
+                    string row = mixer + "/Rows/Mixer_Row_" + i;
+                    var mixerRow = Ui<MixerRow>(row);
+                    Set(mixerRow, "scentNameTF", Label(row + "/Scent", null));
+                    Set(mixerRow, "scentValueIF", Ui<TMP_InputField>(row + "/Mixer_Value_" + i));
+                    Set(mixerRow, "bar", Ui<Image>(row + "/Bar"));
+                    Set(mixerRow, "handle", Ui<Image>(row + "/Bar/Handle"));
+                    var handle = Ui<MixerHandle>(row + "/Bar/Handle");
+                    Set(handle, "mixerRow", mixerRow);
+                    Set(mixerRow, "mixerHandle", handle);
+                    rows[i] = mixerRow.gameObject;
+
+                    string slice = pie + "/Slices/Slice_Holder_" + i + "/Slice_" + i;
+                    Ui(slice, typeof(Image), typeof(Slice));
+                    Set(Ui<Slice>(slice), "fill", Ui<Image>(slice + "/Fill"));
+                    Ui<Image>(slice + "/Fill").color = Color.HSVToRGB(i / (float)Tubes, 0.6f, 0.9f);
+                    Set(Ui<Slice>(slice), "selected", Ui(slice + "/Selected"));
+                    Set(Ui<Slice>(slice), "grayed", Ui(slice + "/Grayed"));
+                    Ui(slice + "/Selected").SetActive(false);
+
+                    assets[i] = ScriptableObject.CreateInstance<OdorAsset>();
+                    assets[i].odorName = scents[i];
+                    assets[i].formulasData.Add(new FormulaData(scents[i], 255));
+                }
+
+                Set(mfgMixer, "scentRowArray", rows);
+                var pieMixer = pieObject.AddComponent<PieMixer>();
+                pieMixer.odorAssets = assets;
+                Set(pieMixer, "ionButtonImage", Ui<Image>(pie + "/ION_Button"));
+                Set(pieMixer, "slices", new List<GameObject>());
+                Set(pieMixer, "x", Ui(pie + "/X"));
+                Ui(pie + "/X").SetActive(false);
+                Press(pie + "/Play").onClick.AddListener(pieMixer.PlayMixer);
+                Press(pie + "/Stop").onClick.AddListener(pieMixer.StopMixer);
+                Press(pie + "/Fill_All").onClick.AddListener(pieMixer.FillAll);
+                Press(pie + "/Clear_All").onClick.AddListener(pieMixer.ClearAll);
+                Press(pie + "/Select_Multiple").onClick.AddListener(pieMixer.ToggleSelectMultiple);
+                Press(pie + "/Random").onClick.AddListener(pieMixer.CreateRandomColor);
+                Ui(pie + "/Scaler", typeof(Image), typeof(ScalerHandle));
+            }
+
+            // Tube calibration: a button per tube opens the panel for it; the scrollbar sets sMaxT; holding Test bursts.
+            private static void BuildCalibrate()
+            {
+                const string screen = Screens + "/Screen_Calibrate";
+                Ui<MyScreen>(screen);
+                var calibrate = Ui<Calibrate>(screen + "/Calibrate");
+                calibrate.scrollbar = Ui<Scrollbar>(screen + "/Calibrate/Scrollbar");
+                calibrate.scrollHandle = Ui<Image>(screen + "/Calibrate/Scrollbar/Handle");
+                calibrate.scrollText = Label(screen + "/Calibrate/Percent", null);
+                calibrate.scentText = Label(screen + "/Calibrate/Scent", null);
+                GameObject burst = Ui("Test_Animation", typeof(Image));
+                burst.SetActive(false);
+                calibrate.testAnimationPrefab = burst;
+                Ui(screen + "/Calibrate/Test_Animation_Holder");
+                calibrate.scrollbar.onValueChanged.AddListener(calibrate.OnChange);
+                calibrate.scrollbar.onValueChanged.AddListener(_ => calibrate.SnapScroll());
+                Press(screen + "/Calibrate/Reset").onClick.AddListener(calibrate.Reset);
+                var trigger = Press(screen + "/Calibrate/Test").gameObject.AddComponent<EventTrigger>();
+                trigger.triggers.Add(Trigger(EventTriggerType.PointerDown, calibrate.OnButtonDown));
+                trigger.triggers.Add(Trigger(EventTriggerType.PointerUp, calibrate.OnButtonUp));
+                for (int i = 0; i < Tubes; i++)
+                {
+                    int tube = i;
+                    Press(screen + "/Tubes/Tube_" + i).onClick.AddListener(() => calibrate.Init(tube));
+                }
+            }
+
+            private static void BuildLoadingLogo()
+            {
+                const string root = "Canvas/LoadingLogo";
+                var logo = Ui(root, typeof(CanvasGroup), typeof(LoadingLogo)).GetComponent<LoadingLogo>();
+                Set(logo, "background", Ui(root + "/Background"));
+                Set(logo, "logo", Ui(root + "/Logo"));
+                Set(logo, "tri", Ui(root + "/Tri"));
+                Set(logo, "loadingText", Label(root + "/Loading_Text", null));
+                Set(logo, "extraText", Label(root + "/Extra_Text", null));
+                Set(logo, "scanning", Ui<ScanningRotate>(root + "/Scanning"));
+                var circle = Ui<FirmwareLoadingCircle>(root + "/Firmware_Circle");
+                Set(circle, "circle", Ui<Image>(root + "/Firmware_Circle"));
+                Set(logo, "firmwareCircle", circle);
+                foreach (string part in new[] { "Background", "Logo", "Tri", "Scanning", "Firmware_Circle" })
+                {
+                    Ui(root + "/" + part).SetActive(false);
+                }
+            }
+
+            // The side menu (BACK, Main Menu, DEBUG, CLOSE, UPDATE) and the button that opens it.
+            private static void BuildHamburgerMenu()
+            {
+                const string root = "Canvas/Hamburger_Menu";
+                var hamburger = Ui<HamburgerMenu>(root);
+                hamburger.menu = Ui(root + "/Menu");
+                Set(hamburger, "buttons", Ui(root + "/Menu/Buttons"));
+                foreach (string name in new[] { "BACK", "Main Menu", "DEBUG", "CLOSE", "UPDATE" })
+                {
+                    Button button = Press(root + "/Menu/Buttons/" + name);
+                    var item = button.gameObject.AddComponent<HamburgerButton>();
+                    Set(item, "buttonName", name);
+                    Set(item, "text", Label(root + "/Menu/Buttons/" + name + "/Text", null));
+                    button.onClick.AddListener(item.OnClick);
+                    string field = name == "Main Menu" ? "mainMenuButton" : name.ToLowerInvariant() + "Button";
+                    Set(hamburger, field, button.gameObject);
+                }
+
+                Set(hamburger, "blockButton", Ui(root + "/Block"));
+                Ui(root + "/Block").SetActive(false);
+                Press("Canvas/Hamburger_Button").gameObject.AddComponent<HamburgerMenuButton>();
+            }
+
+            private static string[] SimulatedScentNames()
+            {
+                return new[] { "Lavender", "Citrus", "Rose", "Vanilla", "Pine", "Ocean", "Coffee", "Cinnamon", "Mint", "Sandalwood", "Jasmine", "Apple", "Smoke", "Rain", "Cedar", "Peach" };
+            }
+
+            private static Button Press(string path)
+            {
+                return Ui(path, typeof(Image), typeof(Button)).GetComponent<Button>();
+            }
+
+            private static TextMeshProUGUI Label(string path, string text)
+            {
+                var label = Ui<TextMeshProUGUI>(path);
+                label.text = text ?? string.Empty;
+                return label;
+            }
+
+            private static EventTrigger.Entry Trigger(EventTriggerType type, UnityAction action)
+            {
+                var entry = new EventTrigger.Entry { eventID = type };
+                entry.callback.AddListener(_ => action());
+                return entry;
+            }
+
+            // A serialized field as the scene file holds it (private [SerializeField] fields of the script or its bases).
+            private static void Set(object target, string field, object value)
+            {
+                Type type = target.GetType();
+                FieldInfo info = type.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                while (info == null && type.BaseType != null)
+                {
+                    type = type.BaseType;
+                    info = type.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic);
+                }
+
+                (info ?? throw new MissingFieldException(target.GetType().Name, field)).SetValue(target, value);
+            }
+        }
+    }
+}
