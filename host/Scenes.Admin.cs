@@ -42,8 +42,9 @@ namespace Quarira.Host
                 Ui(Screens + "/Screen_BLE", typeof(MyScreen_Ble), typeof(OSPairTest));
                 BuildDeviceStatus();
                 Ui<MyScreen>(Screens + "/Screen_MFG").internalApp = true;
-                BuildMfg();
-                BuildCalibrate();
+                OdorAsset[] odors = TubeOdors();
+                BuildMfg(odors);
+                BuildCalibrate(odors);
                 Ui<MyScreen>(Screens + "/Screen_CESDemo");
                 Set(screens, "firstScreen", Ui(Screens + "/Screen_Main_Menu"));
                 foreach (Transform screen in screens.transform)
@@ -133,7 +134,7 @@ namespace Quarira.Host
             }
 
             // The MFG screen: tab buttons and the five tabs that MFG_Menu switches.
-            private static void BuildMfg()
+            private static void BuildMfg(OdorAsset[] odors)
             {
                 var menu = Ui<MFG_Menu>(Mfg);
                 var tabs = new List<GameObject>();
@@ -163,7 +164,7 @@ namespace Quarira.Host
                 BuildScents();
                 BuildValueTab<MfgFrequency, MfgFrequency_UI>("Frequency", mfgFrequency => mfgFrequency.Submit, mfgFrequency => mfgFrequency.SetDefault, mfgFrequency => mfgFrequency.ToggleDefault);
                 BuildValueTab<MfgMaxT, MfgMaxT_UI>("MaxT", mfgMaxT => mfgMaxT.Submit, mfgMaxT => mfgMaxT.SetDefault, null);
-                BuildMixer();
+                BuildMixer(odors);
                 foreach (GameObject tab in tabs)
                 {
                     tab.SetActive(false);
@@ -231,7 +232,7 @@ namespace Quarira.Host
             }
 
             // The Mixer tab: 16 rows (name, % input, bar, drag handle) and the pie mixer with one slice per tube.
-            private static void BuildMixer()
+            private static void BuildMixer(OdorAsset[] odors)
             {
                 const string mixer = Mfg + "/Mixer";
                 var mfgMixer = Ui<MFGMixer>(mixer);
@@ -240,8 +241,6 @@ namespace Quarira.Host
                 const string pie = mixer + "/Pie_Mixer";
                 GameObject pieObject = Ui(pie);
                 var rows = new GameObject[Tubes];
-                var assets = new OdorAsset[Tubes];
-                string[] scents = SimulatedScentNames();
                 for (int i = 0; i < Tubes; i++)
                 {
                     string row = mixer + "/Rows/Mixer_Row_" + i;
@@ -262,15 +261,11 @@ namespace Quarira.Host
                     Set(Ui<Slice>(slice), "selected", Ui(slice + "/Selected"));
                     Set(Ui<Slice>(slice), "grayed", Ui(slice + "/Grayed"));
                     Ui(slice + "/Selected").SetActive(false);
-
-                    assets[i] = ScriptableObject.CreateInstance<OdorAsset>();
-                    assets[i].odorName = scents[i];
-                    assets[i].formulasData.Add(new FormulaData(scents[i], 255));
                 }
 
                 Set(mfgMixer, "scentRowArray", rows);
                 var pieMixer = pieObject.AddComponent<PieMixer>();
-                pieMixer.odorAssets = assets;
+                pieMixer.odorAssets = odors;
                 Set(pieMixer, "ionButtonImage", Ui<Image>(pie + "/ION_Button"));
                 Set(pieMixer, "slices", new List<GameObject>());
                 Set(pieMixer, "x", Ui(pie + "/X"));
@@ -285,7 +280,7 @@ namespace Quarira.Host
             }
 
             // Tube calibration: a button per tube opens the panel for it; the scrollbar sets sMaxT; holding Test bursts.
-            private static void BuildCalibrate()
+            private static void BuildCalibrate(OdorAsset[] odors)
             {
                 const string screen = Screens + "/Screen_Calibrate";
                 Ui<MyScreen>(screen);
@@ -299,7 +294,7 @@ namespace Quarira.Host
                 calibrate.testAnimationPrefab = burst;
                 Ui(screen + "/Calibrate/Test_Animation_Holder");
                 calibrate.scrollbar.onValueChanged.AddListener(calibrate.OnChange);
-                calibrate.scrollbar.onValueChanged.AddListener(_ => calibrate.SnapScroll());
+                calibrate.scrollbar.gameObject.AddComponent<EventTrigger>().triggers.Add(Trigger(EventTriggerType.PointerUp, calibrate.SnapScroll));
                 Press(screen + "/Calibrate/Reset").onClick.AddListener(calibrate.Reset);
                 var trigger = Press(screen + "/Calibrate/Test").gameObject.AddComponent<EventTrigger>();
                 trigger.triggers.Add(Trigger(EventTriggerType.PointerDown, calibrate.OnButtonDown));
@@ -307,7 +302,11 @@ namespace Quarira.Host
                 for (int i = 0; i < Tubes; i++)
                 {
                     int tube = i;
-                    Press(screen + "/Tubes/Tube_" + i).onClick.AddListener(() => calibrate.Init(tube));
+                    Press(screen + "/Tubes/Tube_" + i).onClick.AddListener(() =>
+                    {
+                        calibrate.odorAsset = odors[tube];
+                        calibrate.Init(tube);
+                    });
                 }
             }
 
@@ -351,6 +350,21 @@ namespace Quarira.Host
                 Set(hamburger, "blockButton", Ui(root + "/Block"));
                 Ui(root + "/Block").SetActive(false);
                 Press("Canvas/Hamburger_Button").gameObject.AddComponent<HamburgerMenuButton>();
+            }
+
+            // One odor asset per tube (the scent the simulated cartridge holds there), as the scene's inspector assigns them.
+            private static OdorAsset[] TubeOdors()
+            {
+                string[] scents = SimulatedScentNames();
+                var odors = new OdorAsset[Tubes];
+                for (int i = 0; i < Tubes; i++)
+                {
+                    odors[i] = ScriptableObject.CreateInstance<OdorAsset>();
+                    odors[i].odorName = scents[i];
+                    odors[i].formulasData.Add(new FormulaData(scents[i], 255));
+                }
+
+                return odors;
             }
 
             private static string[] SimulatedScentNames()

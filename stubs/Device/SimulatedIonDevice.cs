@@ -430,6 +430,8 @@ namespace Quarira.Stubs.Device
                 case ChannelData:
                     if (ch != null)
                     {
+                        // The channel's scent name comes with its data (DeviceStatus reads tube names from it).
+                        Reply(link, READ_SCENT_NAME, Prepend((byte)channel, Encoding.UTF8.GetBytes(ch.ScentName ?? string.Empty)));
                         Reply(link, CHANNEL_DATA_RESPONSE, Prepend((byte)channel,
                             ThreeBytes(ch.BurstCount).Concat(ThreeBytes(ch.SMaxT)).Concat(ThreeBytes(ch.TMaxT)).Concat(ThreeBytes(ch.Frequency)).ToArray()));
                     }

@@ -222,6 +222,31 @@ public class DeviceStatus : MonoBehaviour
                 }
                 break;
 
+            case MessageTypes.CHANNEL_DATA_RESPONSE:
+            case MessageTypes.TMAXT_RESPONSE:
+            case MessageTypes.FREQ_RESPONSE:
+                if (tubeData != null && packet.Length >= 8 && packet[4] < tubeData.Length)
+                {
+                    // [ch, 3-byte values]: tMaxT, frequency, or bursts, sMaxT, tMaxT and frequency for channel data.
+                    int tube = packet[4];
+                    int Value(int i) => packet[5 + 3 * i] << 16 | packet[6 + 3 * i] << 8 | packet[7 + 3 * i];
+                    if (messageType == MessageTypes.TMAXT_RESPONSE)
+                        SaveLocalTMaxT(tube, Value(0));
+                    else if (messageType == MessageTypes.FREQ_RESPONSE)
+                        SaveLocalFreq(tube, Value(0));
+                    else if (packet.Length >= 17)
+                    {
+                        SaveLocalSMaxT(tube, Value(1));
+                        SaveLocalTMaxT(tube, Value(2));
+                        SaveLocalFreq(tube, Value(3));
+                    }
+                }
+                break;
+
+            case MessageTypes.DEVICE_VERSION_RESPONSE:
+                SaveLocalDeviceVersion(Encoding.UTF8.GetString(packet, 4, length).TrimEnd('\0'));
+                break;
+
             case MessageTypes.DeviceSerialNumber:
                 {
                     string str = Encoding.UTF8.GetString(packet, 4, length).TrimEnd('\0');
