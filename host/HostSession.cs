@@ -21,6 +21,7 @@ namespace Quarira.Host
 
         private FeedbackServer feedbackServer;
         private FirmwareReleaseServer firmwareServer;
+        private OtaVersionServer otaServer;
         private string ownHttpMap;
 
         public HostOptions Options { get; private set; }
@@ -52,10 +53,10 @@ namespace Quarira.Host
             }
 
             // The local servers, reached through QUARIRA_HTTP_MAP unless the user set it.
-            var session = new HostSession { Options = options, feedbackServer = FeedbackServer.Start(), firmwareServer = FirmwareReleaseServer.Start(null) };
+            var session = new HostSession { Options = options, feedbackServer = FeedbackServer.Start(), firmwareServer = FirmwareReleaseServer.Start(null), otaServer = OtaVersionServer.Start(null) };
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable(HttpMapVariable)))
             {
-                session.ownHttpMap = session.feedbackServer.MapEntry + ";" + session.firmwareServer.MapEntry;
+                session.ownHttpMap = session.feedbackServer.MapEntry + ";" + session.firmwareServer.MapEntry + ";" + session.otaServer.MapEntry;
                 Environment.SetEnvironmentVariable(HttpMapVariable, session.ownHttpMap);
             }
 
@@ -70,8 +71,10 @@ namespace Quarira.Host
         {
             feedbackServer?.Stop();
             firmwareServer?.Stop();
+            otaServer?.Stop();
             feedbackServer = null;
             firmwareServer = null;
+            otaServer = null;
             if (ownHttpMap != null && Environment.GetEnvironmentVariable(HttpMapVariable) == ownHttpMap)
             {
                 Environment.SetEnvironmentVariable(HttpMapVariable, null);
@@ -120,6 +123,10 @@ namespace Quarira.Host
                     int split = argument.LastIndexOf(' ');
                     Hold(argument.Substring(0, split).Trim('"'), float.Parse(argument.Substring(split + 1), CultureInfo.InvariantCulture));
                     break;
+                case "file":
+                    // The path the next file dialog picks (SimpleFileBrowser stand-in); "file" alone cancels it.
+                    SimpleFileBrowser.FileBrowser.AnswerPath = argument.Length > 0 ? argument : null;
+                    break;
                 case "key":
                     UnityHost.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), argument, true));
                     UnityHost.Step();
@@ -127,10 +134,22 @@ namespace Quarira.Host
                 case "screen":
                     UnityHost.Print(Screen());
                     break;
+                case "firmware-server":
+                    // The firmware release server's state: up, down or corrupt (downloads fail their SHA-256 check).
+                    if (firmwareServer != null && Enum.TryParse(argument, true, out FirmwareReleaseServer.State state))
+                    {
+                        firmwareServer.Mode = state;
+                    }
+                    else
+                    {
+                        UnityHost.Print("firmware-server: up, down or corrupt");
+                    }
+
+                    break;
                 case "quit":
                     return false;
                 default:
-                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, key, screen, quit)");
+                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, hold, file, key, screen, firmware-server, quit)");
                     break;
             }
 
@@ -176,23 +195,22 @@ namespace Quarira.Host
         {
             GameObject target = FindActive(name);
             TMP_InputField tmpField = target != null ? target.GetComponentInChildren<TMP_InputField>() : null;
+            Slider slider = target != null ? target.GetComponent<Slider>() : null;
+            Scrollbar scrollbar = target != null ? target.GetComponent<Scrollbar>() : null;
             if (tmpField != null)
             {
                 tmpField.text = text;
                 tmpField.onEndEdit.Invoke(tmpField.text);
             }
-            else if (target != null && float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float value) &&
-                (target.GetComponent<Slider>() != null || target.GetComponent<Scrollbar>() != null))
+            else if (slider != null && float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float value))
             {
-                // A slider or scrollbar is set to the typed value, as dragging it there does.
-                if (target.GetComponent<Slider>() != null)
-                {
-                    target.GetComponent<Slider>().value = value;
-                }
-                else
-                {
-                    target.GetComponent<Scrollbar>().value = value;
-                }
+                // A slider dragged to that value.
+                slider.value = value;
+            }
+            else if (scrollbar != null && float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float position))
+            {
+                // A scrollbar dragged to that value.
+                scrollbar.value = position;
             }
             else
             {
@@ -202,7 +220,8 @@ namespace Quarira.Host
             UnityHost.Step();
         }
 
-        // The active object with that exact name, or at that hierarchy path ("Canvas/Panel/Button").
+        // The active object with that exact name, or at that hierarchy path ("Canvas/Panel/Button"); else the first
+        // active text showing exactly that (rows that share one name differ in what they show).
         public static GameObject FindActive(string nameOrPath)
         {
             foreach (GameObject root in UnityHost.RootObjects)
@@ -211,6 +230,17 @@ namespace Quarira.Host
                 if (found != null)
                 {
                     return found;
+                }
+            }
+
+            foreach (GameObject root in UnityHost.RootObjects)
+            {
+                foreach (TMP_Text text in root.GetComponentsInChildren<TMP_Text>())
+                {
+                    if (text.gameObject.activeInHierarchy && text.text == nameOrPath)
+                    {
+                        return text.gameObject;
+                    }
                 }
             }
 

@@ -32,11 +32,13 @@ namespace Quarira.Host
             {
                 GameObject canvas = Ui("Canvas", typeof(Canvas), typeof(GraphicRaycaster));
                 AddEventSystem();
-                Ui<ConnectionManager>("ConnectionManager");
+                // The admin app talks to the ION itself, not through a companion bridge app.
+                Ui<ConnectionManager>("ConnectionManager").AutoPreferCompanionBridge = false;
                 Ui<DeviceStatus>("DeviceStatus").pinkInternalColor = new Color(1f, 0.4f, 0.7f);
                 Ui<QuariraAppManager>("QuariraAppManager");
 
                 var screens = Ui<ScreenManager>(Screens);
+                BuildIntro();
                 BuildMainMenu();
                 BuildConnect();
                 Ui(Screens + "/Screen_BLE", typeof(MyScreen_Ble), typeof(OSPairTest));
@@ -46,10 +48,10 @@ namespace Quarira.Host
                 BuildMfg(odors);
                 BuildCalibrate(odors);
                 Ui<MyScreen>(Screens + "/Screen_CESDemo");
-                Set(screens, "firstScreen", Ui(Screens + "/Screen_Main_Menu"));
+                Set(screens, "firstScreen", Ui(Screens + "/Screen_Intro"));
                 foreach (Transform screen in screens.transform)
                 {
-                    screen.gameObject.SetActive(screen.name == "Screen_Main_Menu");
+                    screen.gameObject.SetActive(screen.name == "Screen_Intro");
                 }
 
                 BuildLoadingLogo();
@@ -75,11 +77,68 @@ namespace Quarira.Host
                 Set(orientation, "screenIntroBG", introBackground);
             }
 
+            // The intro: logo and text, the pop-ups it opens (each with its buttons), skip and the firmware check.
+            private static void BuildIntro()
+            {
+                const string intro = Screens + "/Screen_Intro";
+                var animation = Ui<IntroAnimation>(intro);
+                Set(Ui<IntroDeviceScan>(intro), "intro", animation);
+                Set(animation, "logo", Ui(intro + "/Logo"));
+                Set(animation, "text", Label(intro + "/Text", null));
+                Set(animation, "disconnectArrow", Ui(intro + "/Disconnect_Arrow"));
+                Set(animation, "skipButton", Press(intro + "/Skip"));
+                Press(intro + "/Skip").onClick.AddListener(animation.SkipIntro);
+                Press(intro + "/Check_Firmware").onClick.AddListener(Ui<FirmwareVersion>(intro).CheckVersion);
+
+                var wifi = Popup(animation, "popUpWifiInfo", intro + "/PopUp_Wifi").AddComponent<WifiInfoPopUp>();
+                Set(wifi, "ssidText", Ui<TMP_InputField>(intro + "/PopUp_Wifi/SSID"));
+                Set(wifi, "pwText", Ui<TMP_InputField>(intro + "/PopUp_Wifi/Password"));
+                Set(animation, "ssid", Ui<TMP_InputField>(intro + "/PopUp_Wifi/SSID"));
+                Set(animation, "pw", Ui<TMP_InputField>(intro + "/PopUp_Wifi/Password"));
+                Press(intro + "/PopUp_Wifi/Save_Wifi").onClick.AddListener(wifi.SaveWifi);
+
+                Popup(animation, "popUpTurnOnBle", intro + "/PopUp_Turn_On_Ble");
+                Press(intro + "/PopUp_Turn_On_Ble/OK_Ble").onClick.AddListener(animation.HandleOkTurnOnBle);
+                var multiple = Popup(animation, "popUpMultipleIons", intro + "/PopUp_Multiple_Ions").AddComponent<PopUpMultipleIons>();
+                Set(multiple, "buttonHolder", Ui(intro + "/PopUp_Multiple_Ions/Ions").transform);
+                // The row prefab: an asset outside the canvas (kept under an inactive holder so that it neither shows nor wakes).
+                Button row = Press("Prefabs/Ion_Button");
+                Set(row.gameObject.AddComponent<PopUpIonButton>(), "text", Label("Prefabs/Ion_Button/Text", null));
+                Ui("Prefabs").SetActive(false);
+                Set(multiple, "buttonPrefab", row);
+                var lastIon = Popup(animation, "popUpLastIon", intro + "/PopUp_Last_Ion").AddComponent<PopUpLastIon>();
+                Set(lastIon, "messageTF", Label(intro + "/PopUp_Last_Ion/Message", null));
+                Press(intro + "/PopUp_Last_Ion/Cancel_Last").onClick.AddListener(animation.CancelLastConnect);
+                Popup(animation, "popUpFirmware", intro + "/PopUp_Firmware");
+                Press(intro + "/PopUp_Firmware/OK_Firmware").onClick.AddListener(animation.HandleOKUpdateFirmwareCompete);
+                Popup(animation, "popUpFirmwareError", intro + "/PopUp_Firmware_Error");
+                Label(intro + "/PopUp_Firmware_Error/Main_Text", null);
+                Press(intro + "/PopUp_Firmware_Error/Default_Button");
+                Popup(animation, "popUpBigSurError", intro + "/PopUp_BigSur");
+                Press(intro + "/PopUp_BigSur/Cancel_BigSur").onClick.AddListener(animation.CancelBigSur);
+                Press(intro + "/PopUp_BigSur/Device_Settings").onClick.AddListener(animation.LoadDeviceSettings);
+                Popup(animation, "popUpNoCartridge", intro + "/PopUp_No_Cartridge");
+                Press(intro + "/PopUp_No_Cartridge/Refresh_Cartridge").onClick.AddListener(animation.RefreshCartridge);
+                Popup(animation, "popBG", intro + "/Pop_BG");
+                foreach (string hidden in new[] { "PopUp_Wifi", "PopUp_Turn_On_Ble", "PopUp_Multiple_Ions", "PopUp_Last_Ion", "PopUp_Firmware", "PopUp_Firmware_Error", "PopUp_BigSur", "PopUp_No_Cartridge", "Pop_BG", "Disconnect_Arrow" })
+                {
+                    Ui(intro + "/" + hidden).SetActive(false);
+                }
+            }
+
+            private static GameObject Popup(IntroAnimation animation, string field, string path)
+            {
+                GameObject popup = Ui(path, typeof(CanvasGroup));
+                Set(animation, field, popup);
+                return popup;
+            }
+
             // Main menu: one button per screen (named after it), in a portrait and a landscape layout.
             private static void BuildMainMenu()
             {
                 const string menu = Screens + "/Screen_Main_Menu";
                 var mainMenu = Ui(menu, typeof(MyScreen), typeof(MainMenu)).GetComponent<MainMenu>();
+                Ui(menu + "/Ion_Name", typeof(TextMeshProUGUI), typeof(UpdateIONName));
                 var active = new List<Button>();
                 foreach (string layout in new[] { "Portrait", "Landscape" })
                 {

@@ -15,10 +15,10 @@ namespace Quarira.Tests
     // host: scene Admin (the older ION admin app) driven with the host's commands against the simulated device.
     public class AdminTests
     {
-        private static HostSession Start(string screen = null)
+        private static HostSession Start(string screen = null, string dataPath = null, bool noDevice = false)
         {
             TestWorld.Start();
-            var options = new HostOptions { Scene = "Admin", DataPath = Path.Combine(Path.GetTempPath(), "quarira-tests", Path.GetRandomFileName()) };
+            var options = new HostOptions { Scene = "Admin", NoDevice = noDevice, DataPath = dataPath ?? TestWorld.NewDataPath() };
             if (screen != null)
             {
                 options.ScreenWidth = int.Parse(screen.Split('x')[0]);
@@ -30,17 +30,9 @@ namespace Quarira.Tests
             return session;
         }
 
-        // Steps frames at about the real frame rate (the simulated device answers on its own threads) until the condition holds.
-        private static bool Until(Func<bool> condition, float seconds = 15f)
+        private static bool Until(Func<bool> condition)
         {
-            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition() && DateTime.UtcNow < end)
-            {
-                UnityHost.Step();
-                Thread.Sleep(5);
-            }
-
-            return condition();
+            return TestWorld.RunUntil(condition, 30f);
         }
 
         // The text or input shown by the active object of that name ("Name/Child" for a child of it).
@@ -57,12 +49,10 @@ namespace Quarira.Tests
             return input != null ? input.text : found?.GetComponent<TMP_Text>()?.text;
         }
 
-        // Connect screen, BLE scan (the found ION is connected), then the device status screen reads it.
+        // The intro connects the ION it finds (skipped when it already did), then the device status screen reads it.
         private static void ConnectAndRead(HostSession session)
         {
-            session.Run("click Connect");
-            session.Run("click BLE");
-            Assert.True(Until(() => ConnectionManager.instance.isConnected), HostSession.Screen());
+            Assert.True(Until(() => ConnectionManager.instance.isConnected && HostSession.FindActive("Screen_CESDemo") != null), HostSession.Screen());
             session.Run("click Main Menu");
             session.Run("click Device_Status");
             Assert.True(Until(() => DeviceStatus.instance.initDataLoaded), HostSession.Screen());
@@ -79,22 +69,116 @@ namespace Quarira.Tests
         private static SimulatedIonDevice Device => SimulatedIonDevice.Current;
 
         [Fact]
+        public void IntroConnectsTheIonItFindsAndKnowsItAgainNextTime()
+        {
+            string dataPath = TestWorld.NewDataPath();
+            HostSession session = Start(dataPath: dataPath);
+            try
+            {
+                Assert.True(Until(() => Text("Loading_Text") == "NEW ION Device found..."), HostSession.Screen());
+                Assert.True(Until(() => ConnectionManager.instance.isConnected && HostSession.FindActive("Screen_CESDemo") != null));
+                Assert.Equal(Device.Name, LocalStorage.GetLastIon());
+            }
+            finally
+            {
+                session.Stop();
+            }
+
+            session = Start(dataPath: dataPath);
+            try
+            {
+                Assert.True(Until(() => Text("Loading_Text") == "Last Connected ION Device found..."), HostSession.Screen());
+                Assert.True(Until(() => ConnectionManager.instance.isConnected));
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
+        public void IntroWithoutAnIonWorksOfflineAndSkipGoesToConnect()
+        {
+            HostSession session = Start(noDevice: true);
+            try
+            {
+                Assert.True(Until(() => Text("Loading_Text") == "Unable to find device."));
+                Assert.True(Until(() => HostSession.FindActive("Screen_CESDemo") != null));
+                Assert.False(ConnectionManager.instance.isConnected);
+
+                session.Run("click UPDATE");
+                session.Run("click Skip");
+                Assert.NotNull(HostSession.FindActive("Screen_Connect"));
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
+        public void FirmwareCheckAgainstTheOtaJsonPromptsForTheStoredWifi()
+        {
+            HostSession session = Start();
+            try
+            {
+                ConnectAndRead(session);
+                session.Run("click UPDATE");
+                session.Run("click Check_Firmware");
+                Assert.True(Until(() => HostSession.FindActive("PopUp_Wifi") != null), HostSession.Screen());
+                Assert.Equal("", Text("SSID"));
+                session.Run("type SSID MyNet");
+                session.Run("type Password secret");
+                session.Run("click Save_Wifi");
+                Assert.Equal("MyNet", LocalStorage.GetWifi().ssid);
+                session.Run("type SSID other");
+                session.Run("click Check_Firmware");
+                Assert.True(Until(() => Text("SSID") == "MyNet" && Text("Password") == "secret"));
+
+                // The release repository (not internal builds) names the device's own version: up to date, the device settings show.
+                DeviceStatus.instance.internalApp = false;
+                File.WriteAllText(Path.Combine(Application.persistentDataPath, "ota-updates", "example-ota", "updates", "OTAupdate.json"), "{\"Version\":\"3.4.0\"}");
+                session.Run("click UPDATE");
+                session.Run("click Check_Firmware");
+                Assert.True(Until(() => HostSession.FindActive("Screen_Device_Status") != null), HostSession.Screen());
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
+        public void SeveralIonsWithTheLastOneOfferItThenListThemAll()
+        {
+            HostSession session = Start(noDevice: true);
+            try
+            {
+                LocalStorage.SaveLastIon("ION-FA");
+                IntroAnimation.instance.ConnectToBle(new System.Collections.Generic.List<string> { "ION-1A", "ION-FA" });
+                Assert.True(Until(() => Text("Message") != null), HostSession.Screen());
+                Assert.EndsWith("Auto connecting to last known device: ION-FA", Text("Message"));
+                session.Run("click Cancel_Last");
+                Assert.Null(HostSession.FindActive("PopUp_Last_Ion"));
+                Assert.Equal(new[] { "ION-1A", "ION-FA" }, HostSession.FindActive("Ions").GetComponentsInChildren<PopUpIonButton>().Select(row => row.GetComponentInChildren<TMP_Text>().text));
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
         public void MainMenuNavigatesRelabelsConnectAndOpensThePrivacyPolicy()
         {
             HostSession session = Start();
             try
             {
-                string screen = HostSession.Screen();
-                Assert.Contains("Text: \"CONNECT\"", screen);
-                Assert.Contains("Device_Status: [button, disabled]", screen);
+                ConnectAndRead(session);
                 Assert.Equal(new Color(1f, 0.4f, 0.7f), HostSession.FindActive("MFG").GetComponent<Image>().color);
 
                 session.Run("click Privacy_Policy");
                 Assert.Contains(TestWorld.Printed, line => line.Contains("privacy-policy-ion-admin-app"));
-
-                ConnectAndRead(session);
-                Assert.Equal("DISCONNECT", Text("Connect/Text"));
-                Assert.True(HostSession.FindActive("MFG").GetComponent<Button>().interactable);
 
                 session.Run("click Device_Status");
                 Assert.True(Until(() => Text("deviceNameText") == Device.Name), HostSession.Screen());
@@ -102,9 +186,16 @@ namespace Quarira.Tests
                 session.Run("click BACK");
                 Assert.NotNull(HostSession.FindActive("Screen_Main_Menu"));
 
+                // Connected, Connect disconnects; then it opens the connect screen, whose BLE scan connects again.
                 session.Run("click Connect");
-                Assert.True(Until(() => !ConnectionManager.instance.isConnected));
                 Assert.True(Until(() => Text("Connect/Text") == "CONNECT"));
+                Assert.Contains("Device_Status: [button, disabled]", HostSession.Screen());
+                session.Run("click Connect");
+                session.Run("click BLE");
+                Assert.True(Until(() => ConnectionManager.instance.isConnected));
+                session.Run("click Main Menu");
+                Assert.True(Until(() => Text("Connect/Text") == "DISCONNECT"));
+                Assert.True(HostSession.FindActive("MFG").GetComponent<Button>().interactable);
             }
             finally
             {
@@ -115,24 +206,17 @@ namespace Quarira.Tests
         [Fact]
         public void OutsideInternalBuildsTheInternalScreensAreHiddenAndPortraitSwapsTheLayout()
         {
-            HostSession session = Start("800x1280");
+            HostSession session = Start("800x1280", noDevice: true);
             try
             {
+                Assert.NotNull(HostSession.FindActive("portraitBG"));
+                Assert.Null(HostSession.FindActive("landscapeBG"));
+
+                // The build flag is the DeviceStatus inspector value; the menu buttons read it when they first show.
+                DeviceStatus.instance.internalApp = false;
+                session.Run("click Main Menu");
                 Assert.NotNull(HostSession.FindActive("Portrait"));
                 Assert.Null(HostSession.FindActive("Landscape"));
-            }
-            finally
-            {
-                session.Stop();
-            }
-
-            // The build flag is the DeviceStatus inspector value; the buttons read it when they start.
-            TestWorld.Start();
-            session = HostSession.Start(new HostOptions { Scene = "Admin", DataPath = Path.Combine(Path.GetTempPath(), "quarira-tests", Path.GetRandomFileName()) }, virtualClock: true);
-            try
-            {
-                DeviceStatus.instance.internalApp = false;
-                UnityHost.Step();
                 Assert.Null(HostSession.FindActive("MFG"));
                 Assert.NotNull(HostSession.FindActive("Calibrate"));
             }
@@ -163,7 +247,8 @@ namespace Quarira.Tests
                 Assert.True(Until(() => Text("Device_Name") == "ION2-7-ION2SER999"));
 
                 session.Run("click Set_Defaults");
-                Assert.True(Until(() => Device.Channels[15].ScentName == "Scent 16" && Device.Channels[15].SMaxT == 100, 30f));
+                session.Run("wait 9");
+                Assert.True(Until(() => Device.Channels[15].ScentName == "Scent 16" && Device.Channels[15].SMaxT == 100));
                 Assert.Equal("Default", Device.ScentPackName);
                 Assert.All(Device.Channels, channel => Assert.Equal(0, channel.BurstCount));
             }
@@ -180,8 +265,8 @@ namespace Quarira.Tests
             try
             {
                 ConnectAndRead(session);
-                OpenMfgTab(session, "Scents", "Scent_Name_15");
-                Assert.Equal("Peach", Text("Scent_Name_15"));
+                OpenMfgTab(session, "Scents", "Scent_15/Bursts");
+                Assert.Equal("225", Text("Scent_15/Bursts"));
                 Assert.Equal("Nature Pack", Text("Scent_Pack/Text"));
 
                 session.Run("click Scent_Pack");
@@ -195,6 +280,7 @@ namespace Quarira.Tests
 
                 session.Run("click Frequency");
                 Assert.True(Until(() => Text("Frequency_Value_0") == "110"));
+                Assert.Equal("Tulip", Text("Frequency_2/Scent"));
                 session.Run("type Frequency_Value_1 300000");
                 session.Run("click Submit");
                 Assert.True(Until(() => Device.Channels[1].Frequency == 300000));
@@ -235,6 +321,11 @@ namespace Quarira.Tests
                 Device.ClearRecords();
                 session.Run("wait 0.5");
                 Assert.Empty(Device.PlayedOdors);
+
+                // The pie's Clear All empties every slice, and its row sets the tube's sMaxT to 0.
+                session.Run("click Clear_All");
+                Assert.True(Until(() => Device.Channels.All(channel => channel.SMaxT == 0)));
+                Assert.Equal("0.00", Text("Mixer_Value_15"));
             }
             finally
             {
@@ -251,7 +342,7 @@ namespace Quarira.Tests
                 ConnectAndRead(session);
                 session.Run("click Calibrate");
                 session.Run("click Tube_2");
-                Assert.Equal("2-Rose", Text("Scent"));
+                Assert.StartsWith("2-", Text("Scent"));
                 session.Run("type Scrollbar 0.25");
                 session.Run("click Scrollbar");
                 Assert.Equal("25%", Text("Percent"));

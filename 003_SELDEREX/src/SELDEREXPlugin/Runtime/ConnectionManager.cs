@@ -2202,6 +2202,10 @@ namespace SELDEREX
                     try
                     {
                         activeDeviceName = str;
+                        // The device of that name found in the last scan.
+                        CrossPlatformDevice device = discoveredDevices?.FirstOrDefault(d => d != null && d.deviceName == str);
+                        if (device != null)
+                            ConnectToDevice(device.nativeDeviceRef);
                     }
                     catch (Exception e)
                     {

@@ -105,6 +105,8 @@ public class ScreenManager : MonoBehaviour
 
     private static void InitScreen(GameObject screen, string specialMess)
     {
+        // The intro screen runs its connect sequence each time it is loaded.
+        screen.GetComponent<IntroAnimation>()?.Init();
         MyScreen myScreen = screen.GetComponent<MyScreen>();
         if (myScreen == null)
         {
