@@ -9,6 +9,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using UIDocument = UnityEngine.UIElements.UIDocument;
 
 namespace Quarira.Host
 {
@@ -22,9 +23,14 @@ namespace Quarira.Host
         private FeedbackServer feedbackServer;
         private FirmwareReleaseServer firmwareServer;
         private OtaVersionServer otaServer;
+        private DonationRelayServer donationRelay;
         private string ownHttpMap;
+        private GameObject hovered;
 
         public HostOptions Options { get; private set; }
+
+        // The local donation relay of the running session (the Tiltify scene's config points at it).
+        public static DonationRelayServer DonationRelay => active?.donationRelay;
 
         public static HostSession Start(HostOptions options, bool virtualClock)
         {
@@ -53,7 +59,7 @@ namespace Quarira.Host
             }
 
             // The local servers, reached through QUARIRA_HTTP_MAP unless the user set it.
-            var session = new HostSession { Options = options, feedbackServer = FeedbackServer.Start(), firmwareServer = FirmwareReleaseServer.Start(null), otaServer = OtaVersionServer.Start(null) };
+            var session = new HostSession { Options = options, feedbackServer = FeedbackServer.Start(), firmwareServer = FirmwareReleaseServer.Start(null), otaServer = OtaVersionServer.Start(null), donationRelay = DonationRelayServer.Start() };
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable(HttpMapVariable)))
             {
                 session.ownHttpMap = session.feedbackServer.MapEntry + ";" + session.firmwareServer.MapEntry + ";" + session.otaServer.MapEntry;
@@ -72,9 +78,11 @@ namespace Quarira.Host
             feedbackServer?.Stop();
             firmwareServer?.Stop();
             otaServer?.Stop();
+            donationRelay?.Stop();
             feedbackServer = null;
             firmwareServer = null;
             otaServer = null;
+            donationRelay = null;
             if (ownHttpMap != null && Environment.GetEnvironmentVariable(HttpMapVariable) == ownHttpMap)
             {
                 Environment.SetEnvironmentVariable(HttpMapVariable, null);
@@ -134,6 +142,13 @@ namespace Quarira.Host
                 case "screen":
                     UnityHost.Print(Screen());
                     break;
+                case "donate":
+                    // donate AMOUNT NAME: the local relay pushes one donation to the clients following it.
+                    string[] donation = argument.Split(new[] { ' ' }, 2);
+                    int reached = donationRelay.Donate(decimal.Parse(donation[0], CultureInfo.InvariantCulture), donation.Length > 1 ? donation[1] : "Anonymous");
+                    UnityHost.Print("relay: donation " + donation[0] + " USD sent to " + reached + " client(s)");
+                    UnityHost.Step();
+                    break;
                 case "firmware-server":
                     // The firmware release server's state: up, down or corrupt (downloads fail their SHA-256 check).
                     if (firmwareServer != null && Enum.TryParse(argument, true, out FirmwareReleaseServer.State state))
@@ -149,7 +164,7 @@ namespace Quarira.Host
                 case "quit":
                     return false;
                 default:
-                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, hold, file, key, screen, firmware-server, quit)");
+                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, hold, file, key, screen, firmware-server, donate, quit)");
                     break;
             }
 
@@ -164,6 +179,12 @@ namespace Quarira.Host
         public void Hold(string name, float seconds)
         {
             GameObject target = FindActive(name);
+            if (target == null && UiToolkitView.Click(name))
+            {
+                UnityHost.Step();
+                return;
+            }
+
             if (target == null)
             {
                 UnityHost.Print("click: no active object named " + name);
@@ -171,6 +192,19 @@ namespace Quarira.Host
             }
 
             var eventData = new PointerEventData(EventSystem.current) { position = Vector2.zero };
+
+            // The pointer leaves what it was over and enters the target before pressing, as a mouse does.
+            if (hovered != target)
+            {
+                if (hovered != null)
+                {
+                    ExecuteEvents.ExecuteHierarchy(hovered, eventData, ExecuteEvents.pointerExitHandler);
+                }
+
+                ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.pointerEnterHandler);
+                hovered = target;
+            }
+
             GameObject pressed = ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.pointerDownHandler);
             if (seconds > 0f)
             {
@@ -295,6 +329,12 @@ namespace Quarira.Host
             if (state != null)
             {
                 output.Append(' ', depth * 2).Append(node.name).Append(": ").Append(state).Append('\n');
+            }
+
+            UIDocument document = node.GetComponent<UIDocument>();
+            if (document != null)
+            {
+                UiToolkitView.Append(document, depth + 1, output);
             }
 
             for (int i = 0; i < node.childCount; i++)
