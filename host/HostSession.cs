@@ -23,6 +23,7 @@ namespace Quarira.Host
 
         private FeedbackServer feedbackServer;
         private FirmwareReleaseServer firmwareServer;
+        private OtaVersionServer otaServer;
         private DonationRelayServer donationRelay;
         private string ownHttpMap;
         private GameObject hovered;
@@ -66,10 +67,10 @@ namespace Quarira.Host
             }
 
             // The local servers, reached through QUARIRA_HTTP_MAP unless the user set it.
-            var session = new HostSession { Options = options, feedbackServer = FeedbackServer.Start(), firmwareServer = FirmwareReleaseServer.Start(null), donationRelay = DonationRelayServer.Start() };
+            var session = new HostSession { Options = options, feedbackServer = FeedbackServer.Start(), firmwareServer = FirmwareReleaseServer.Start(null), otaServer = OtaVersionServer.Start(null), donationRelay = DonationRelayServer.Start() };
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable(HttpMapVariable)))
             {
-                session.ownHttpMap = session.feedbackServer.MapEntry + ";" + session.firmwareServer.MapEntry;
+                session.ownHttpMap = session.feedbackServer.MapEntry + ";" + session.firmwareServer.MapEntry + ";" + session.otaServer.MapEntry;
                 Environment.SetEnvironmentVariable(HttpMapVariable, session.ownHttpMap);
             }
 
@@ -85,9 +86,11 @@ namespace Quarira.Host
             BleApi.BluetoothEnabled = true;
             feedbackServer?.Stop();
             firmwareServer?.Stop();
+            otaServer?.Stop();
             donationRelay?.Stop();
             feedbackServer = null;
             firmwareServer = null;
+            otaServer = null;
             donationRelay = null;
             if (ownHttpMap != null && Environment.GetEnvironmentVariable(HttpMapVariable) == ownHttpMap)
             {
@@ -132,6 +135,11 @@ namespace Quarira.Host
                     string text = nameEnd + 1 < argument.Length ? argument.Substring(nameEnd + 1).Trim() : string.Empty;
                     Type(fieldName, text);
                     break;
+                case "hold":
+                    // hold NAME SECONDS: presses the object, keeps it pressed while frames run, then lets go.
+                    int split = argument.LastIndexOf(' ');
+                    Hold(argument.Substring(0, split).Trim('"'), float.Parse(argument.Substring(split + 1), CultureInfo.InvariantCulture));
+                    break;
                 case "file":
                     // The path the next file dialog picks (SimpleFileBrowser stand-in); "file" alone cancels it.
                     SimpleFileBrowser.FileBrowser.AnswerPath = argument.Length > 0 ? argument : null;
@@ -174,7 +182,7 @@ namespace Quarira.Host
                 case "quit":
                     return false;
                 default:
-                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, file, key, swipe, bluetooth, device, screen, firmware-server, donate, quit)");
+                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, hold, file, key, swipe, bluetooth, device, screen, firmware-server, donate, quit)");
                     break;
             }
 
@@ -182,6 +190,11 @@ namespace Quarira.Host
         }
 
         public void Click(string name)
+        {
+            Hold(name, 0f);
+        }
+
+        public void Hold(string name, float seconds)
         {
             GameObject target = FindActive(name);
             if (target == null && UiToolkitView.Click(name))
@@ -211,6 +224,11 @@ namespace Quarira.Host
             }
 
             GameObject pressed = ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.pointerDownHandler);
+            if (seconds > 0f)
+            {
+                UnityHost.RunFor(seconds);
+            }
+
             eventData.pointerPress = ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
             ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.pointerUpHandler);
             if (eventData.pointerPress != null)
@@ -267,6 +285,7 @@ namespace Quarira.Host
             GameObject target = FindActive(name);
             TMP_InputField tmpField = target != null ? target.GetComponentInChildren<TMP_InputField>() : null;
             Slider slider = target != null ? target.GetComponent<Slider>() : null;
+            Scrollbar scrollbar = target != null ? target.GetComponent<Scrollbar>() : null;
             if (tmpField != null)
             {
                 tmpField.text = text;
@@ -276,6 +295,11 @@ namespace Quarira.Host
             {
                 // A slider dragged to that value.
                 slider.value = value;
+            }
+            else if (scrollbar != null && float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float position))
+            {
+                // A scrollbar dragged to that value.
+                scrollbar.value = position;
             }
             else
             {

@@ -1,0 +1,64 @@
+using System.Collections;
+using System.Collections.Generic;
+using SELDEREX;
+using UnityEngine;
+
+/// <summary>
+/// Hands the intro's BLE scan on to IntroAnimation while Screen_Intro shows: the ION devices found in the scan window
+/// go to ConnectToBle (one name, or the list when several answer), none to NoDevicesFound; the connection to HandleConnected.
+/// </summary>
+public class IntroDeviceScan : MonoBehaviour
+{
+    [SerializeField] private IntroAnimation intro;
+    [SerializeField] private float scanSeconds = 3f;
+
+    private readonly List<string> found = new List<string>();
+    private Coroutine window;
+
+    private void Start()
+    {
+        ConnectionManager.instance.OnBLEInit.AddListener(OnScanStarted);
+        ConnectionManager.instance.OnNewDeviceFound.AddListener(device => found.Add(device.deviceName));
+        ConnectionManager.instance.OnBLEConnected.AddListener(() =>
+        {
+            if (intro.isActiveAndEnabled)
+            {
+                intro.HandleConnected();
+            }
+        });
+    }
+
+    private void OnScanStarted()
+    {
+        if (!intro.isActiveAndEnabled)
+        {
+            return;
+        }
+
+        if (window != null)
+        {
+            StopCoroutine(window);
+        }
+
+        found.Clear();
+        window = StartCoroutine(ScanWindow());
+    }
+
+    private IEnumerator ScanWindow()
+    {
+        yield return new WaitForSeconds(scanSeconds);
+        window = null;
+        if (found.Count == 0)
+        {
+            intro.NoDevicesFound();
+        }
+        else if (found.Count == 1)
+        {
+            intro.ConnectToBle(found[0]);
+        }
+        else
+        {
+            intro.ConnectToBle(new List<string>(found));
+        }
+    }
+}
