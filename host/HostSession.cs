@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using Quarira.Stubs.Device;
 using Quarira.Stubs.Servers;
@@ -23,13 +24,14 @@ namespace Quarira.Host
 
         private FeedbackServer feedbackServer;
         private FirmwareReleaseServer firmwareServer;
+        private OtaVersionServer otaServer;
         private DonationRelayServer donationRelay;
         private string ownHttpMap;
         private GameObject hovered;
 
         public HostOptions Options { get; private set; }
 
-        // The local feedback endpoint this session started (what it received).
+        // The local feedback endpoint of this session (what the app posted to it).
         public FeedbackServer Feedback => feedbackServer;
 
         // The local donation relay of the running session (the Tiltify scene's config points at it).
@@ -45,6 +47,9 @@ namespace Quarira.Host
 
             active?.Stop();
             UnityHost.Reset();
+
+            // A launch starts with no device metadata being read (a session stopped mid-read leaves its phase open in this static).
+            typeof(QuariraDeviceBootstrapCoordinator).GetField("activeCriticalMetadataPhaseCount", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0);
             UnityHost.VirtualClock = virtualClock;
             string dataPath = options.DataPath ?? Path.Combine(Path.GetTempPath(), "quarira-data");
             UnityHost.Configure(
@@ -52,6 +57,7 @@ namespace Quarira.Host
                 dataPath,
                 options.ScreenWidth > 0 ? options.ScreenWidth : scene.Width,
                 options.ScreenHeight > 0 ? options.ScreenHeight : scene.Height);
+            BleApi.BluetoothEnabled = true;
             if (options.NoDevice)
             {
                 SimulatedIonDevice.Remove();
@@ -62,10 +68,10 @@ namespace Quarira.Host
             }
 
             // The local servers, reached through QUARIRA_HTTP_MAP unless the user set it.
-            var session = new HostSession { Options = options, feedbackServer = FeedbackServer.Start(), firmwareServer = FirmwareReleaseServer.Start(null), donationRelay = DonationRelayServer.Start() };
+            var session = new HostSession { Options = options, feedbackServer = FeedbackServer.Start(), firmwareServer = FirmwareReleaseServer.Start(null), otaServer = OtaVersionServer.Start(null), donationRelay = DonationRelayServer.Start() };
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable(HttpMapVariable)))
             {
-                session.ownHttpMap = session.feedbackServer.MapEntry + ";" + session.firmwareServer.MapEntry;
+                session.ownHttpMap = session.feedbackServer.MapEntry + ";" + session.firmwareServer.MapEntry + ";" + session.otaServer.MapEntry;
                 Environment.SetEnvironmentVariable(HttpMapVariable, session.ownHttpMap);
             }
 
@@ -75,14 +81,17 @@ namespace Quarira.Host
             return session;
         }
 
-        // Ends the session: stops the local servers and takes back the QUARIRA_HTTP_MAP it set.
+        // Ends the session: Bluetooth back on, stops the local servers and takes back the QUARIRA_HTTP_MAP it set.
         public void Stop()
         {
+            BleApi.BluetoothEnabled = true;
             feedbackServer?.Stop();
             firmwareServer?.Stop();
+            otaServer?.Stop();
             donationRelay?.Stop();
             feedbackServer = null;
             firmwareServer = null;
+            otaServer = null;
             donationRelay = null;
             if (ownHttpMap != null && Environment.GetEnvironmentVariable(HttpMapVariable) == ownHttpMap)
             {
@@ -127,6 +136,11 @@ namespace Quarira.Host
                     string text = nameEnd + 1 < argument.Length ? argument.Substring(nameEnd + 1).Trim() : string.Empty;
                     Type(fieldName, text);
                     break;
+                case "hold":
+                    // hold NAME SECONDS: presses the object, keeps it pressed while frames run, then lets go.
+                    int split = argument.LastIndexOf(' ');
+                    Hold(argument.Substring(0, split).Trim('"'), float.Parse(argument.Substring(split + 1), CultureInfo.InvariantCulture));
+                    break;
                 case "file":
                     // The path the next file dialog picks (SimpleFileBrowser stand-in); "file" alone cancels it.
                     SimpleFileBrowser.FileBrowser.AnswerPath = argument.Length > 0 ? argument : null;
@@ -134,6 +148,9 @@ namespace Quarira.Host
                 case "key":
                     UnityHost.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), argument, true));
                     UnityHost.Step();
+                    break;
+                case "bluetooth":
+                    BleApi.BluetoothEnabled = argument != "off";
                     break;
                 case "swipe":
                     Swipe(argument);
@@ -183,7 +200,7 @@ namespace Quarira.Host
                 case "quit":
                     return false;
                 default:
-                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, file, key, swipe, device, screen, focus, lowmemory, device-error, firmware-server, donate, quit)");
+                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, hold, file, key, swipe, bluetooth, device, screen, focus, lowmemory, device-error, firmware-server, donate, quit)");
                     break;
             }
 
@@ -191,6 +208,11 @@ namespace Quarira.Host
         }
 
         public void Click(string name)
+        {
+            Hold(name, 0f);
+        }
+
+        public void Hold(string name, float seconds)
         {
             GameObject target = FindActive(name);
             if (target == null && UiToolkitView.Click(name))
@@ -220,6 +242,11 @@ namespace Quarira.Host
             }
 
             GameObject pressed = ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.pointerDownHandler);
+            if (seconds > 0f)
+            {
+                UnityHost.RunFor(seconds);
+            }
+
             eventData.pointerPress = ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
             ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.pointerUpHandler);
             if (eventData.pointerPress != null)
@@ -276,6 +303,7 @@ namespace Quarira.Host
             GameObject target = FindActive(name);
             TMP_InputField tmpField = target != null ? target.GetComponentInChildren<TMP_InputField>() : null;
             Slider slider = target != null ? target.GetComponent<Slider>() : null;
+            Scrollbar scrollbar = target != null ? target.GetComponent<Scrollbar>() : null;
             if (tmpField != null)
             {
                 tmpField.text = text;
@@ -285,6 +313,11 @@ namespace Quarira.Host
             {
                 // A slider dragged to that value.
                 slider.value = value;
+            }
+            else if (scrollbar != null && float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float position))
+            {
+                // A scrollbar dragged to that value.
+                scrollbar.value = position;
             }
             else
             {
