@@ -50,6 +50,8 @@ namespace Quarira.Host
 
             // A launch starts with no device metadata being read (a session stopped mid-read leaves its phase open in this static).
             typeof(QuariraDeviceBootstrapCoordinator).GetField("activeCriticalMetadataPhaseCount", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0);
+            // ...and reads the cartridge cache from its own PlayerPrefs, as a new process does (a stopped session leaves it loaded in statics).
+            typeof(CartridgeDataCache).GetField("loaded", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             UnityHost.VirtualClock = virtualClock;
             string dataPath = options.DataPath ?? Path.Combine(Path.GetTempPath(), "quarira-data");
             UnityHost.Configure(

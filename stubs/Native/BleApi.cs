@@ -689,9 +689,11 @@ public static class BleApi
         }
     }
 
-    /// <summary>Native callbacks arrive in order on one background thread, as the DLL's do on its own threads.</summary>
+    /// <summary>Native callbacks arrive in order on one background thread, as the DLL's do on its own threads; one still
+    /// queued when the app registers its callbacks again (a new run) is dropped, not handed to the new ones.</summary>
     private static void QueueCallback(Action callback)
     {
+        int generation = _callbackGeneration;
         lock (CallbackGate)
         {
             if (_callbackThread == null)
@@ -701,7 +703,13 @@ public static class BleApi
             }
         }
 
-        Callbacks.Add(callback);
+        Callbacks.Add(() =>
+        {
+            if (generation == _callbackGeneration)
+            {
+                callback();
+            }
+        });
     }
 
     private static void RunCallbacks()

@@ -2,6 +2,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using UnityEngine.SceneManagement;
 
@@ -24,6 +26,8 @@ namespace UnityEngine
 
         public static bool Quiet { get; set; }
 
+        private static readonly Dictionary<Assembly, MethodInfo[]> StaticResets = new Dictionary<Assembly, MethodInfo[]>();
+
         public static string ResourcesPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "Resources");
 
         public static IReadOnlyCollection<string> SceneNames => SceneManager.RegisteredNames;
@@ -43,6 +47,7 @@ namespace UnityEngine
         public static void Reset()
         {
             PlayerLoop.Reset();
+            ResetStatics();
             lock (Log)
             {
                 Log.Clear();
@@ -51,6 +56,29 @@ namespace UnityEngine
             QuitRequested = false;
             Application.isFocused = true;
             Playing = true;
+        }
+
+        // A new play session in the same process, as Unity's Enter Play Mode without a domain reload: it runs every
+        // [RuntimeInitializeOnLoadMethod(SubsystemRegistration)] method, where scripts reset their static state.
+        private static void ResetStatics()
+        {
+            const BindingFlags Statics = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+            string stubs = typeof(UnityHost).Assembly.GetName().Name;
+            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && a.GetReferencedAssemblies().Any(r => r.Name == stubs)))
+            {
+                if (!StaticResets.TryGetValue(assembly, out MethodInfo[] methods))
+                {
+                    methods = assembly.GetTypes().SelectMany(t => t.GetMethods(Statics))
+                        .Where(m => m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()?.loadType == RuntimeInitializeLoadType.SubsystemRegistration)
+                        .ToArray();
+                    StaticResets[assembly] = methods;
+                }
+
+                foreach (MethodInfo method in methods)
+                {
+                    method.Invoke(null, null);
+                }
+            }
         }
 
         public static void Configure(RuntimePlatform platform, string persistentDataPath, int screenWidth, int screenHeight)

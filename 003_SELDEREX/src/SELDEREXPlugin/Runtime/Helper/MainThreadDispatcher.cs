@@ -13,6 +13,17 @@ namespace SELDEREX.Helper
         private static readonly ConcurrentQueue<Action> actions = new ConcurrentQueue<Action>();
         private static MainThreadDispatcher host;
 
+        // A new play session (Enter Play Mode without a domain reload) drops what the last one queued and never ran.
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+        private static void ResetStaticRuntimeState()
+        {
+            while (actions.TryDequeue(out _))
+            {
+            }
+
+            host = null;
+        }
+
         public static void Init()
         {
             if (host != null)

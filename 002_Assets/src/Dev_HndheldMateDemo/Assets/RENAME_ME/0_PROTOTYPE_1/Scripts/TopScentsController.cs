@@ -16,7 +16,7 @@ public class TopScentsController : MonoBehaviour
 
     private const float NameRequestSpacingSeconds = 0.04f;
 
-    private int rankedCount = -1;
+    private string rankedOrder;
     private bool namesRequested;
 
     private void OnEnable()
@@ -28,8 +28,9 @@ public class TopScentsController : MonoBehaviour
     // With no name known (none cached for this cassette yet) the card asks the device once a connection, as the Scent Lab does.
     private void Update()
     {
-        int count = RankChannelsByUse().Count;
-        if (count != rankedCount)
+        List<TubeData> ranked = RankChannelsByUse();
+        int count = ranked.Count;
+        if (Order(ranked) != rankedOrder)
         {
             RefreshTopScents();
         }
@@ -69,7 +70,7 @@ public class TopScentsController : MonoBehaviour
     public void RefreshTopScents()
     {
         List<TubeData> ranked = RankChannelsByUse();
-        rankedCount = ranked.Count;
+        rankedOrder = Order(ranked);
         if (ranked.Count == 0)
         {
             return;
@@ -139,6 +140,12 @@ public class TopScentsController : MonoBehaviour
 
         ranked.Sort((a, b) => a.burstCount != b.burstCount ? b.burstCount.CompareTo(a.burstCount) : a.tube.CompareTo(b.tube));
         return ranked;
+    }
+
+    // The ranked names in order: burst counts that arrive after the names re-rank the slots.
+    private static string Order(List<TubeData> ranked)
+    {
+        return string.Join("|", ranked.ConvertAll(channel => channel.name));
     }
 
     private static List<TMP_Text> CollectNameLabels(Transform root)
