@@ -143,6 +143,12 @@ namespace Quarira.Host
                     int split = argument.LastIndexOf(' ');
                     Hold(argument.Substring(0, split).Trim('"'), float.Parse(argument.Substring(split + 1), CultureInfo.InvariantCulture));
                     break;
+                case "drag":
+                    // drag NAME DX DY: presses the object where it stands, draws the pointer DX, DY pixels over a few frames, lets go.
+                    string[] drag = argument.Split(' ');
+                    Drag(string.Join(" ", drag.Take(drag.Length - 2)).Trim('"'), new Vector2(
+                        float.Parse(drag[drag.Length - 2], CultureInfo.InvariantCulture), float.Parse(drag[drag.Length - 1], CultureInfo.InvariantCulture)));
+                    break;
                 case "file":
                     // The path the next file dialog picks (SimpleFileBrowser stand-in); "file" alone cancels it.
                     SimpleFileBrowser.FileBrowser.AnswerPath = argument.Length > 0 ? argument : null;
@@ -202,7 +208,7 @@ namespace Quarira.Host
                 case "quit":
                     return false;
                 default:
-                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, hold, file, key, swipe, bluetooth, device, screen, focus, lowmemory, device-error, firmware-server, donate, quit)");
+                    UnityHost.Print("unknown command: " + parts[0] + " (wait, click, type, hold, drag, file, key, swipe, bluetooth, device, screen, focus, lowmemory, device-error, firmware-server, donate, quit)");
                     break;
             }
 
@@ -263,6 +269,33 @@ namespace Quarira.Host
             UnityHost.Step();
         }
 
+        public void Drag(string name, Vector2 delta)
+        {
+            GameObject target = FindActive(name);
+            if (target == null)
+            {
+                UnityHost.Print("drag: no active object named " + name);
+                return;
+            }
+
+            Vector2 start = RectTransformUtility.WorldToScreenPoint(null, target.transform.position);
+            var eventData = new PointerEventData(EventSystem.current) { position = start };
+            ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.pointerDownHandler);
+            ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.beginDragHandler);
+            eventData.dragging = true;
+            for (int step = 1; step <= 4; step++)
+            {
+                UnityHost.Step();
+                eventData.position = start + delta * (step / 4f);
+                ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.dragHandler);
+            }
+
+            eventData.dragging = false;
+            ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.endDragHandler);
+            ExecuteEvents.ExecuteHierarchy(target, eventData, ExecuteEvents.pointerUpHandler);
+            UnityHost.Step();
+        }
+
         // A finger drawn across the middle of the screen (left: right to left), a frame per touch phase.
         public void Swipe(string direction)
         {
@@ -280,7 +313,7 @@ namespace Quarira.Host
             UnityHost.Step();
         }
 
-        // The user switches the simulated device off (out of reach) or on again (with what its flash kept).
+        // The user switches the simulated device off (out of reach) or on again (with what its flash kept), or a second ION comes in reach.
         public void SwitchDevice(string state)
         {
             if (state == "off")
@@ -290,6 +323,10 @@ namespace Quarira.Host
             else if (state == "on" && SimulatedIonDevice.Current == null)
             {
                 SimulatedIonDevice.Install(DeviceFlashPath(UnityEngine.Application.persistentDataPath));
+            }
+            else if (state == "second")
+            {
+                SimulatedIonDevice.InstallSecond();
             }
 
             UnityHost.Step();

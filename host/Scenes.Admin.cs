@@ -103,7 +103,10 @@ namespace Quarira.Host
                 Set(multiple, "buttonHolder", Ui(intro + "/PopUp_Multiple_Ions/Ions").transform);
                 // The row prefab: an asset outside the canvas (kept under an inactive holder so that it neither shows nor wakes).
                 Button row = Press("Prefabs/Ion_Button");
-                Set(row.gameObject.AddComponent<PopUpIonButton>(), "text", Label("Prefabs/Ion_Button/Text", null));
+                var ionButton = row.gameObject.AddComponent<PopUpIonButton>();
+                Set(ionButton, "text", Label("Prefabs/Ion_Button/Text", null));
+                // A persistent call, as the prefab holds it: each row instantiated from it connects its own ION.
+                UnityEditor.Events.UnityEventTools.AddPersistentListener(row.onClick, ionButton.Connect);
                 Ui("Prefabs").SetActive(false);
                 Set(multiple, "buttonPrefab", row);
                 var lastIon = Popup(animation, "popUpLastIon", intro + "/PopUp_Last_Ion").AddComponent<PopUpLastIon>();

@@ -93,6 +93,7 @@ namespace Quarira.Stubs.Device
 
         private static readonly object InstallGate = new object();
         private static SimulatedIonDevice _current;
+        private static SimulatedIonDevice _second;
 
         private readonly object _gate = new object();
         private readonly List<IonLink> _links = new List<IonLink>();
@@ -104,11 +105,11 @@ namespace Quarira.Stubs.Device
         private volatile bool _ready = true;
         private int _readyPulse;
 
-        private SimulatedIonDevice()
+        private SimulatedIonDevice(int seed = 0x10C4)
         {
             // A fixed seed: the same unit (name, serial, address) each time it is attached, as a real device keeps
             // its identity between app launches, so a saved device is found again on the next start.
-            var random = new System.Random(0x10C4);
+            var random = new System.Random(seed);
             // Six characters, the most the device keeps for its name (DeviceStatus.MAX_DEVICE_NAME_LENGTH).
             string shortId = random.Next(0x10, 0x100).ToString("X2");
             Name = AdvertisedName = "ION-" + shortId;
@@ -158,26 +159,52 @@ namespace Quarira.Stubs.Device
             return device;
         }
 
-        /// <summary>Detaches the device: its BLE connection and serial port go away.</summary>
+        /// <summary>A second ION in reach (another unit, factory state), or null: it answers BLE scans and connections as the first does.</summary>
+        public static SimulatedIonDevice Second
+        {
+            get
+            {
+                lock (InstallGate)
+                {
+                    return _second;
+                }
+            }
+        }
+
+        public static SimulatedIonDevice InstallSecond()
+        {
+            var device = new SimulatedIonDevice(0x2A17);
+            lock (InstallGate)
+            {
+                _second = device;
+            }
+
+            return device;
+        }
+
+        /// <summary>Detaches the devices: their BLE connections and serial port go away.</summary>
         public static void Remove()
         {
-            SimulatedIonDevice device;
+            SimulatedIonDevice device, second;
             lock (InstallGate)
             {
                 device = _current;
+                second = _second;
                 _current = null;
+                _second = null;
             }
 
-            if (device == null)
-            {
-                return;
-            }
+            device?.Detach();
+            second?.Detach();
+        }
 
+        private void Detach()
+        {
             IonLink[] links;
-            lock (device._gate)
+            lock (_gate)
             {
-                links = device._links.ToArray();
-                device._links.Clear();
+                links = _links.ToArray();
+                _links.Clear();
             }
 
             foreach (IonLink link in links)
@@ -432,6 +459,7 @@ namespace Quarira.Stubs.Device
                     {
                         Reply(link, CHANNEL_DATA_RESPONSE, Prepend((byte)channel,
                             ThreeBytes(ch.BurstCount).Concat(ThreeBytes(ch.SMaxT)).Concat(ThreeBytes(ch.TMaxT)).Concat(ThreeBytes(ch.Frequency)).ToArray()));
+                        Reply(link, READ_SCENT_NAME, Prepend((byte)channel, Encoding.UTF8.GetBytes(ch.ScentName ?? string.Empty)));
                     }
                     break;
                 case TMaxT:

@@ -551,8 +551,7 @@ public static class BleApi
     private static IEnumerable<Peripheral> CurrentPeripherals()
     {
         yield return Headphones;
-        SimulatedIonDevice device = SimulatedIonDevice.Current;
-        if (device != null)
+        foreach (SimulatedIonDevice device in new[] { SimulatedIonDevice.Current, SimulatedIonDevice.Second }.Where(device => device != null))
         {
             yield return new Peripheral
             {

@@ -149,18 +149,42 @@ namespace Quarira.Tests
         }
 
         [Fact]
-        public void SeveralIonsWithTheLastOneOfferItThenListThemAll()
+        public void SeveralIonsWithTheLastOneOfferItThenListThemAllAndThePickedOneConnects()
         {
-            HostSession session = Start(noDevice: true);
+            HostSession session = Start();
             try
             {
-                LocalStorage.SaveLastIon("ION-FA");
-                IntroAnimation.instance.ConnectToBle(new System.Collections.Generic.List<string> { "ION-1A", "ION-FA" });
+                session.Run("device second");
+                LocalStorage.SaveLastIon(Device.Name);
                 Assert.True(Until(() => Text("Message") != null), HostSession.Screen());
-                Assert.EndsWith("Auto connecting to last known device: ION-FA", Text("Message"));
+                Assert.EndsWith("Auto connecting to last known device: " + Device.Name, Text("Message"));
                 session.Run("click Cancel_Last");
                 Assert.Null(HostSession.FindActive("PopUp_Last_Ion"));
-                Assert.Equal(new[] { "ION-1A", "ION-FA" }, HostSession.FindActive("Ions").GetComponentsInChildren<PopUpIonButton>().Select(row => row.GetComponentInChildren<TMP_Text>().text));
+                string second = SimulatedIonDevice.Second.Name;
+                Assert.Equal(new[] { Device.Name, second }, HostSession.FindActive("Ions").GetComponentsInChildren<PopUpIonButton>().Select(row => row.GetComponentInChildren<TMP_Text>().text));
+
+                session.Run("click " + second);
+                Assert.True(Until(() => ConnectionManager.instance.isConnected && HostSession.FindActive("Screen_CESDemo") != null), HostSession.Screen());
+                Assert.Equal(second, LocalStorage.GetLastIon());
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
+        public void AnIonWithoutACartridgeGetsTheNoCartridgePopUpAndRefreshReloadsTheDeviceStatus()
+        {
+            HostSession session = Start();
+            try
+            {
+                ConnectAndRead(session);
+                session.Run("device-error 1");
+                Assert.True(Until(() => HostSession.FindActive("PopUp_No_Cartridge") != null), HostSession.Screen());
+                session.Run("click Refresh_Cartridge");
+                Assert.Null(HostSession.FindActive("PopUp_No_Cartridge"));
+                Assert.NotNull(HostSession.FindActive("Screen_Device_Status"));
             }
             finally
             {
@@ -268,6 +292,7 @@ namespace Quarira.Tests
                 OpenMfgTab(session, "Scents", "Scent_15/Bursts");
                 Assert.Equal("225", Text("Scent_15/Bursts"));
                 Assert.Equal("Nature Pack", Text("Scent_Pack/Text"));
+                Assert.All(Enumerable.Range(0, 16), i => Assert.Equal(Device.Channels[i].ScentName, Text("Scent_Name_" + i)));
 
                 session.Run("click Scent_Pack");
                 session.Run("type Scent_Name_2 Tulip");
@@ -321,6 +346,13 @@ namespace Quarira.Tests
                 Device.ClearRecords();
                 session.Run("wait 0.5");
                 Assert.Empty(Device.PlayedOdors);
+
+                // Dragging a row's handle halfway, or a slice out from the pie's centre, sets the tube's share.
+                session.Run("drag Handle -200 0");
+                Assert.True(Until(() => Device.Channels[0].SMaxT == 100));
+                session.Run("drag Slice_7 0 200");
+                Assert.Equal("50.51", Text("Mixer_Value_7"));
+                Assert.True(Until(() => Device.Channels[7].SMaxT == 101));
 
                 // The pie's Clear All empties every slice, and its row sets the tube's sMaxT to 0.
                 session.Run("click Clear_All");

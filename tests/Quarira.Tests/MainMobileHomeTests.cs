@@ -184,6 +184,7 @@ namespace Quarira.Tests
                 string[] buttons = UnityEngine.Object.FindObjectsOfType<ScentPreviewCardController>()
                     .Select(card => PathOf(card.transform.Find("btn - Button Play Scent"))).OrderBy(path => path).ToArray();
                 Assert.Equal(3, buttons.Length);
+                Assert.True(RunUntil(() => GameObject.Find(buttons[0]).GetComponent<Button>().interactable, 10f));
 
                 // Two cards pressed one frame apart: only the first plays; after the cooldown a press plays again.
                 session.Run("click " + buttons[0]);

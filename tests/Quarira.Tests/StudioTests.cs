@@ -257,6 +257,7 @@ namespace Quarira.Tests
                 Run(session, "type \"Channel 6 Slider\" 100", "type \"Canvas/Scent Editor/Scent Name\" Breeze", "click Canvas/Scent Editor/Save", "wait 0.5");
                 const string row = "Canvas/Scent Library/User Scents/User Scent Row(Clone)";
 
+                Assert.True(TestWorld.RunUntil(() => ConnectionManager.instance.isConnected, 10f));
                 Run(session, "click " + row + "/Preview User Scent", "wait 0.5");
                 Assert.Equal(new[] { "device: play channel 5 intensity 255" }, Played());
 

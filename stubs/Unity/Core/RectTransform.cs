@@ -113,6 +113,12 @@ namespace UnityEngine
 
         internal override Vector3 GetLocalPosition()
         {
+            if (m_Parent is null)
+            {
+                // A screen-space canvas: its pivot stands at the screen point it covers, so world space is screen pixels.
+                return new Vector3(Screen.width * m_Pivot.x, Screen.height * m_Pivot.y, m_LocalPosition.z);
+            }
+
             if (IsCanvasRoot)
             {
                 return base.GetLocalPosition();

@@ -58,10 +58,10 @@ namespace UnityEngine
             return ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out Vector2 local) && rect.rect.Contains(local);
         }
 
-        // World space is the space of a root canvas left at the origin: the screen's centre is (0, 0).
+        // World space is the space of a screen-space root canvas: screen pixels.
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint)
         {
-            return new Vector2(worldPoint.x + (Screen.width * 0.5f), worldPoint.y + (Screen.height * 0.5f));
+            return new Vector2(worldPoint.x, worldPoint.y);
         }
     }
 }

@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.Events' UnityAction and UnityEvent (Unity does not run here): runtime listeners only, no persistent ones.
+// Stand-in for UnityEngine.Events' UnityAction and UnityEvent (Unity does not run here): runtime listeners, and persistent calls
+// (a target and a parameterless method, as a scene or prefab sets them up) that Instantiate copies onto the clone.
 using System;
 using System.Collections.Generic;
 
@@ -14,6 +15,19 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase
     {
         private readonly List<Delegate> m_Listeners = new List<Delegate>();
+        private List<PersistentCall> m_PersistentCalls = new List<PersistentCall>();
+
+        [Serializable]
+        private sealed class PersistentCall
+        {
+            public Object target;
+            public string methodName;
+        }
+
+        internal void AddPersistentCall(Object target, string methodName)
+        {
+            m_PersistentCalls.Add(new PersistentCall { target = target, methodName = methodName });
+        }
 
         protected void AddDelegate(Delegate listener)
         {
@@ -39,22 +53,30 @@ namespace UnityEngine.Events
 
         public int GetPersistentEventCount()
         {
-            return 0;
+            return m_PersistentCalls.Count;
         }
 
         public string GetPersistentMethodName(int index)
         {
-            return string.Empty;
+            return m_PersistentCalls[index].methodName;
         }
 
         public Object GetPersistentTarget(int index)
         {
-            return null;
+            return m_PersistentCalls[index].target;
         }
 
-        // Calls the listeners registered when Invoke started, in order; a listener removed meanwhile is skipped.
+        // Calls the persistent calls, then the listeners registered when Invoke started, in order; a listener removed meanwhile is skipped.
         protected void InvokeEach(Action<Delegate> call)
         {
+            foreach (PersistentCall persistent in m_PersistentCalls.ToArray())
+            {
+                if (persistent.target != null)
+                {
+                    persistent.target.GetType().GetMethod(persistent.methodName, Type.EmptyTypes)?.Invoke(persistent.target, null);
+                }
+            }
+
             Delegate[] snapshot = m_Listeners.ToArray();
             foreach (Delegate listener in snapshot)
             {
@@ -104,5 +126,17 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction<T0, T1, T2, T3> call) { AddDelegate(call); }
         public void RemoveListener(UnityAction<T0, T1, T2, T3> call) { RemoveDelegate(call); }
         public void Invoke(T0 arg0, T1 arg1, T2 arg2, T3 arg3) { InvokeEach(d => ((UnityAction<T0, T1, T2, T3>)d)(arg0, arg1, arg2, arg3)); }
+    }
+}
+
+namespace UnityEditor.Events
+{
+    public static class UnityEventTools
+    {
+        // What the inspector does when a method is picked for an event: a persistent call on the target, saved with the scene or prefab.
+        public static void AddPersistentListener(UnityEngine.Events.UnityEvent unityEvent, UnityEngine.Events.UnityAction call)
+        {
+            unityEvent.AddPersistentCall((UnityEngine.Object)call.Target, call.Method.Name);
+        }
     }
 }

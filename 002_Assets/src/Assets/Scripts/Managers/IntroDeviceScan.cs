@@ -5,7 +5,8 @@ using UnityEngine;
 
 /// <summary>
 /// Hands the intro's BLE scan on to IntroAnimation while Screen_Intro shows: the ION devices found in the scan window
-/// go to ConnectToBle (one name, or the list when several answer), none to NoDevicesFound; the connection to HandleConnected.
+/// go to ConnectToBle (one name, or the list when several answer), none to NoDevicesFound; the connection to HandleConnected;
+/// a device that reports no cartridge to ShowNoCartidgePopUP.
 /// </summary>
 public class IntroDeviceScan : MonoBehaviour
 {
@@ -24,6 +25,13 @@ public class IntroDeviceScan : MonoBehaviour
             if (intro.isActiveAndEnabled)
             {
                 intro.HandleConnected();
+            }
+        });
+        QuariraAppManager.Instance.CartridgeRefreshEvent.AddListener(() =>
+        {
+            if (!QuariraAppManager.Instance.HasCartridgeInserted)
+            {
+                intro.ShowNoCartidgePopUP();
             }
         });
     }
