@@ -138,8 +138,7 @@ namespace Quarira.Tests
                 Run(session, "type \"Time Slider\" 0", "click Play", "wait 1.5");
                 Assert.Empty(Played());
                 Run(session, "wait 3");
-                Assert.Contains("device: play channel 2 intensity 255", Played());
-                Assert.Contains("device: play channel 0 intensity 153", Played());
+                Assert.True(TestWorld.RunUntil(() => Played().Contains("device: play channel 2 intensity 255") && Played().Contains("device: play channel 0 intensity 153"), 5f));
                 Run(session, "click Play");
 
                 // Remove it: the track is empty again.
@@ -218,7 +217,8 @@ namespace Quarira.Tests
                 Assert.False(HostSession.FindActive("Channel 2 Slider").GetComponent<Slider>().interactable);
                 Assert.True(HostSession.FindActive("Channel 5 Slider").GetComponent<Slider>().interactable);
 
-                Run(session, "click Canvas/Scent Editor/Preview", "wait 0.5");
+                Run(session, "click Canvas/Scent Editor/Preview");
+                Assert.True(TestWorld.RunUntil(() => Played().Length >= 3, 5f));
                 Assert.Equal(new[] { "device: play channel 0 intensity 127", "device: play channel 2 intensity 76", "device: play channel 4 intensity 51" }, Played());
 
                 Run(session, "type \"Channel 1 Note\" fresh", "type \"Canvas/Scent Editor/Scent Name\" Calm", "click Canvas/Scent Editor/Save", "wait 0.5");
@@ -257,8 +257,8 @@ namespace Quarira.Tests
                 Run(session, "type \"Channel 6 Slider\" 100", "type \"Canvas/Scent Editor/Scent Name\" Breeze", "click Canvas/Scent Editor/Save", "wait 0.5");
                 const string row = "Canvas/Scent Library/User Scents/User Scent Row(Clone)";
 
-                Assert.True(TestWorld.RunUntil(() => ConnectionManager.instance.isConnected, 10f));
-                Run(session, "click " + row + "/Preview User Scent", "wait 0.5");
+                Run(session, "click " + row + "/Preview User Scent");
+                Assert.True(TestWorld.RunUntil(() => Played().Length > 0, 5f));
                 Assert.Equal(new[] { "device: play channel 5 intensity 255" }, Played());
 
                 Run(session, "click Add Video", "wait 3", "click " + row + "/Use User Scent");
@@ -377,7 +377,8 @@ namespace Quarira.Tests
                 Run(session, "click Rename Device", "type DeviceNameInput Studio", "click SubmitButton");
                 Assert.True(TestWorld.RunUntil(() => Printed.Contains("device: set name = Studio"), 5f));
 
-                Run(session, "click Scent Debug", "wait 0.5", "click Canvas/Settings/Scent Debug Panel/Grid/Scent Tile 3/Button", "wait 0.5");
+                Run(session, "click Scent Debug", "wait 0.5", "click Canvas/Settings/Scent Debug Panel/Grid/Scent Tile 3/Button");
+                Assert.True(TestWorld.RunUntil(() => Played().Length > 0, 5f));
                 Assert.Equal(new[] { "device: play channel 2 intensity 255" }, Played());
                 NoProblems();
             }
