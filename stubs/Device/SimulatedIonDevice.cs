@@ -171,15 +171,13 @@ namespace Quarira.Stubs.Device
             }
         }
 
-        public static SimulatedIonDevice InstallSecond()
+        public static void InstallSecond()
         {
             var device = new SimulatedIonDevice(0x2A17);
             lock (InstallGate)
             {
                 _second = device;
             }
-
-            return device;
         }
 
         /// <summary>Detaches the devices: their BLE connections and serial port go away.</summary>
