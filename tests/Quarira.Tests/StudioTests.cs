@@ -334,6 +334,26 @@ namespace Quarira.Tests
             }
         }
 
+        [Fact]
+        public void CsvWithAMissingIntensityIsRefusedAndImportsNothing()
+        {
+            string dataPath = TestWorld.NewDataPath();
+            Directory.CreateDirectory(dataPath);
+            File.WriteAllText(Path.Combine(dataPath, "forest.csv"), "Forest,Pine,200,Cedar");
+            HostSession session = StartStudio(dataPath);
+            try
+            {
+                Run(session, "file " + Path.Combine(dataPath, "forest.csv"), "click Import Scent", "wait 0.2");
+                Assert.Empty(Singleton<SavedDataManager>.Instance.UserScents);
+                NoProblems();
+            }
+            finally
+            {
+                FileBrowser.AnswerPath = null;
+                Stop(session);
+            }
+        }
+
         private static string TextOf(string path)
         {
             GameObject found = HostSession.FindActive(path);
@@ -389,6 +409,33 @@ namespace Quarira.Tests
         }
 
         [Fact]
+        public void DeviceStatusIsJoinedToTheConnectionForGaugesAndSavedScents()
+        {
+            HostSession session = StartStudio(TestWorld.NewDataPath());
+            try
+            {
+                // Each gauge shows its channel's level and colour as the device reports them.
+                Assert.True(TestWorld.RunUntil(() => DeviceStatus.instance.initDataLoaded, 10f));
+                Run(session, "click Open Settings", "click Cartridge Info");
+                Assert.True(TestWorld.RunUntil(() => TextOf("Canvas/Settings/Cartridge Popup/Best By") != string.Empty, 5f));
+                Run(session, "wait 0.1");
+                Image gauge = HostSession.FindActive("Canvas/Settings/Channel Gauges").transform.GetChild(5).GetComponentInChildren<Image>();
+                IonChannel channel = SimulatedIonDevice.Current.Channels[5];
+                Assert.Equal(1f - channel.BurstCount / 6000f, gauge.fillAmount, 4);
+                Assert.Equal(new Color(channel.Red / 255f, channel.Green / 255f, channel.Blue / 255f), gauge.color);
+
+                // A scent saved in the editor carries the cartridge's name.
+                Run(session, "click Close Settings", "type \"Channel 2 Slider\" 40", "type \"Canvas/Scent Editor/Scent Name\" Bright", "click Canvas/Scent Editor/Save", "wait 0.5");
+                Assert.Equal("Nature Pack", Singleton<SavedDataManager>.Instance.UserScents.Single().cartridgeName);
+                NoProblems();
+            }
+            finally
+            {
+                Stop(session);
+            }
+        }
+
+        [Fact]
         public void AccountSignUpValidatesSavesTheProfileAndSignInChecksThePassword()
         {
             string dataPath = TestWorld.NewDataPath();
@@ -414,6 +461,27 @@ namespace Quarira.Tests
                 Assert.False(Unity.Services.Authentication.AuthenticationService.Instance.IsSignedIn);
                 Run(session, "type Password Scent2026", "click Sign In", "wait 0.5");
                 Assert.Equal("Signed in as: " + Unity.Services.Authentication.AuthenticationService.Instance.PlayerId, TextOf("Feedback"));
+                NoProblems();
+            }
+            finally
+            {
+                Unity.Services.Authentication.AuthenticationService.Instance.SignOut(true);
+                Stop(session);
+            }
+        }
+
+        [Fact]
+        public void ASignedUpUsersSceneShowsTheirUserName()
+        {
+            Unity.Services.Authentication.AuthenticationService.Instance.SignOut(true);
+            HostSession session = StartStudio(TestWorld.NewDataPath());
+            try
+            {
+                Run(session, "wait 0.5", "click Create Account", "type UsernameField maria_k", "type FirstNameField Maria", "type LastNameField Kovacs",
+                    "type DateOfBirthField 04151990", "type EmailField maria@example.com", "type PhoneField 5551234567",
+                    "type PasswordField Scent2026", "type ConfirmPasswordField Scent2026", "click SignUpButton", "wait 0.5");
+                Run(session, "click Add Video", "wait 3", "click Canvas/Timeline/Header/Save", "type \"Scene Name\" My Walk", "click Save New");
+                Assert.Equal("maria_k", TextOf("Canvas/My Scenes/List/Scene Card(Clone)/User"));
                 NoProblems();
             }
             finally

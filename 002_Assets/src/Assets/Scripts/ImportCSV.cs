@@ -81,7 +81,7 @@ public class ImportCSV : MonoBehaviour
         }
         else if (ext == "csv")
         {
-            LoadCSV(fileText);
+            if (!LoadCSV(fileText)) return;
         }
         else if (ext == "csvi")
         {
@@ -170,7 +170,7 @@ public class ImportCSV : MonoBehaviour
         for (int i = 0; i < parts.Count; i += 2)
         {
             odors.Add(parts[i].Trim(' ')); 
-            stength.Add(parts[i + 1].Trim(' '));
+            if (i + 1 < parts.Count) stength.Add(parts[i + 1].Trim(' '));
         }
 
         if (odors.Count != stength.Count)

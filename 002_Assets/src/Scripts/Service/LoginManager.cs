@@ -37,6 +37,8 @@ public class LoginManager : MonoBehaviour
 
     private bool isSignUpFormVisible;
 
+    public static string signedInUsername;
+
     async void Start()
     {
         Debug.Log("LoginManager: Start() called");
@@ -108,6 +110,7 @@ public class LoginManager : MonoBehaviour
         try
         {
             await AuthenticationService.Instance.SignInWithUsernamePasswordAsync(username, password);
+            signedInUsername = username;
 
             if (AuthenticationService.Instance.IsSignedIn)
             {
@@ -390,6 +393,7 @@ public class LoginManager : MonoBehaviour
         {
             // Perform sign-up
             await AuthenticationService.Instance.SignUpWithUsernamePasswordAsync(username, password);
+            signedInUsername = username;
 
             // Prepare profile data
             var profileData = new Dictionary<string, object>

@@ -30,6 +30,7 @@ public class AppManager : Singleton<AppManager>
         }
 
         ConnectionManager.instance.OnErrorUpdateResponse += data => errorData = data ?? new byte[0];
+        ConnectionManager.instance.OnBLEConnected.AddListener(DeviceStatus.instance.Init);
         ConnectionManager.instance.OnBLEConnected.AddListener(CartridgeRefreshEvent.Invoke);
         ConnectionManager.instance.OnBLEConnected.AddListener(() => ShowNoConnection(false));
         ConnectionManager.instance.OnBLEDisconnected.AddListener(() => ShowNoConnection(true));
@@ -37,7 +38,7 @@ public class AppManager : Singleton<AppManager>
 
     public string GetUsername()
     {
-        return AuthenticationService.Instance.IsSignedIn ? AuthenticationService.Instance.PlayerId : GetFallbackUser();
+        return AuthenticationService.Instance.IsSignedIn ? LoginManager.signedInUsername : GetFallbackUser();
     }
 
     public Sprite GetUserIcon()
