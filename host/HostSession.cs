@@ -350,8 +350,11 @@ namespace Quarira.Host
             }
             else if (slider != null && float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float value))
             {
-                // A slider dragged to that value.
-                slider.value = value;
+                // A slider dragged to that value (one that is not interactable does not move).
+                if (slider.IsInteractable())
+                {
+                    slider.value = value;
+                }
             }
             else if (scrollbar != null && float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float position))
             {
@@ -367,16 +370,26 @@ namespace Quarira.Host
         }
 
         // The active object with that exact name, or at that hierarchy path ("Canvas/Panel/Button"); else the first
-        // active text showing exactly that (rows that share one name differ in what they show).
+        // active text showing exactly that (rows that share one name differ in what they show). "NAME#N" is the Nth
+        // (from 0) of them, as rows built from one prefab share one name.
         public static GameObject FindActive(string nameOrPath)
         {
+            int mark = nameOrPath.LastIndexOf('#');
+            int index = 0;
+            if (mark > 0 && int.TryParse(nameOrPath.Substring(mark + 1), NumberStyles.None, CultureInfo.InvariantCulture, out index))
+            {
+                nameOrPath = nameOrPath.Substring(0, mark);
+            }
+
+            var found = new List<GameObject>();
             foreach (GameObject root in UnityHost.RootObjects)
             {
-                GameObject found = FindActive(root.transform, nameOrPath, root.name);
-                if (found != null)
-                {
-                    return found;
-                }
+                FindActive(root.transform, nameOrPath, root.name, found);
+            }
+
+            if (found.Count > 0)
+            {
+                return found.ElementAtOrDefault(index);
             }
 
             foreach (GameObject root in UnityHost.RootObjects)
@@ -385,37 +398,31 @@ namespace Quarira.Host
                 {
                     if (text.gameObject.activeInHierarchy && text.text == nameOrPath)
                     {
-                        return text.gameObject;
+                        found.Add(text.gameObject);
                     }
                 }
             }
 
-            return null;
+            return found.ElementAtOrDefault(index);
         }
 
-        private static GameObject FindActive(Transform node, string nameOrPath, string path)
+        private static void FindActive(Transform node, string nameOrPath, string path, List<GameObject> found)
         {
             if (!node.gameObject.activeInHierarchy)
             {
-                return null;
+                return;
             }
 
             if (node.name == nameOrPath || path == nameOrPath)
             {
-                return node.gameObject;
+                found.Add(node.gameObject);
             }
 
             for (int i = 0; i < node.childCount; i++)
             {
                 Transform child = node.GetChild(i);
-                GameObject found = FindActive(child, nameOrPath, path + "/" + child.name);
-                if (found != null)
-                {
-                    return found;
-                }
+                FindActive(child, nameOrPath, path + "/" + child.name, found);
             }
-
-            return null;
         }
 
         // What a person would see: the active objects showing text, input, toggle, slider or image state, indented by depth.
@@ -484,7 +491,7 @@ namespace Quarira.Host
             var slider = gameObject.GetComponent<Slider>();
             if (slider != null)
             {
-                return "[slider " + slider.value.ToString("0.##", CultureInfo.InvariantCulture) + "]";
+                return "[slider " + slider.value.ToString("0.##", CultureInfo.InvariantCulture) + (slider.interactable ? "]" : ", disabled]");
             }
 
             var button = gameObject.GetComponent<Button>();

@@ -227,6 +227,22 @@ namespace Quarira.Tests
         }
 
         [Fact]
+        public void ScentLabThirdCardPlaysAndOpensItsOwnScent()
+        {
+            AtHome(session =>
+            {
+                SimulatedIonDevice device = SimulatedIonDevice.Current;
+                ClickUntilAllScentsShow(session, "btn - Button Navigate to Scent L");
+                device.ClearRecords();
+                Click(session, "btn - Button Play Scent#2");
+                Assert.True(RunUntil(() => device.PlayedOdors.Count == 1, 5f));
+                Assert.Equal(Text("Text Body Scent#2"), device.Channels[device.PlayedOdors[0].Channel].ScentName);
+                Click(session, "btn - Button Scent Category Info#2");
+                Assert.Equal(Text("Text Body Scent#2"), Text("Text Scent Name"));
+            });
+        }
+
+        [Fact]
         public void DeviceSettingsShowTheDeviceAndWriteLedSleepAndIntensity()
         {
             AtHome(session =>

@@ -219,6 +219,29 @@ namespace Quarira.Tests
         }
 
         [Fact]
+        public void PairingConnectsTheSecondListedDevice()
+        {
+            HostSession session = StartScene(NewDataPath());
+            try
+            {
+                Onboard(session, OnboardingButtons.Take(1));
+                session.Run("device second");
+                Click(session, "btn - Button Connect Quarira");
+                Assert.True(RunUntil(() => HostSession.FindActive("btn - Connect#1") != null, 30f), HostSession.Screen());
+
+                // The second row's Connect pairs the device that row names.
+                string second = HostSession.FindActive("Text Device Name#1").GetComponent<TMPro.TMP_Text>().text;
+                session.Run("click btn - Connect#1");
+                Assert.True(RunUntil(() => HostSession.Screen().Contains("[input] \"" + second + "\""), 30f), HostSession.Screen());
+                Assert.Equal(SimulatedIonDevice.Second.Name, second);
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
         public void NamingCutsALongNameToWhatTheDeviceKeepsAndWritesIt()
         {
             HostSession session = StartScene(NewDataPath());

@@ -248,6 +248,25 @@ namespace Quarira.Tests
         }
 
         [Fact]
+        public void ScentEditorFourthChannelRefusesAValueFromTheHost()
+        {
+            HostSession session = StartStudio(TestWorld.NewDataPath());
+            try
+            {
+                Run(session, "type \"Channel 1 Slider\" 50", "type \"Channel 2 Slider\" 50", "type \"Channel 3 Slider\" 50", "type \"Channel 4 Slider\" 40");
+                Assert.Contains("Channel 4 Slider: [slider 0, disabled]", HostSession.Screen());
+                Run(session, "click Canvas/Scent Editor/Preview");
+                Assert.True(TestWorld.RunUntil(() => Played().Length >= 3, 5f));
+                Assert.Equal(new[] { "device: play channel 0 intensity 127", "device: play channel 1 intensity 127", "device: play channel 2 intensity 127" }, Played());
+                NoProblems();
+            }
+            finally
+            {
+                Stop(session);
+            }
+        }
+
+        [Fact]
         public void ScentRowsPreviewAddEditDeleteAndShare()
         {
             string dataPath = TestWorld.NewDataPath();
