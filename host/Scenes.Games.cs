@@ -19,20 +19,24 @@ namespace Quarira.Host
             SetFields(screens, new Dictionary<string, object> { ["firstScreen"] = menu });
         }
 
-        // The standalone Scent Match scene; its exit loads MainMobile.
+        // The standalone Scent Match scene; its exit loads MainMobile. Its ConnectionManager reaches the device on its own
+        // (the inspector's serial auto-connect).
         private static void BuildScentMatch()
         {
-            AddGameServices();
+            ConnectionManager manager = AddGameServices();
+            manager.EnableSerial = true;
+            manager.SerialAutoConnect = true;
             AddUiToolkitScreen<ScentMatchApp>("ScentMatchApp", "ScentMatchApp", null).SetActive(true);
         }
 
-        private static void AddGameServices()
+        private static ConnectionManager AddGameServices()
         {
-            new GameObject("ConnectionManager").AddComponent<ConnectionManager>();
+            var manager = new GameObject("ConnectionManager").AddComponent<ConnectionManager>();
             new GameObject("OdorCatalogDatabase").AddComponent<OdorCatalogDatabase>();
             var overlay = new GameObject("ScentDebugOverlay");
             overlay.AddComponent<UIDocument>();
             overlay.AddComponent<ScentDebugOverlay>();
+            return manager;
         }
 
         // An inactive object with a UIDocument showing Resources/Minigames/VIEW.uxml and the screen's controller.

@@ -144,6 +144,26 @@ namespace Quarira.Tests
         }
 
         [Fact]
+        public void AnAddedButtonHasItsClickEventAndAClickPingPongsToThePressedColour()
+        {
+            DAButton button = MakeButton(go => AddAnimator(go, "ColorAnimator", DabConfig.Instance.DefaultColorProps, DabConfig.Instance.DefaultEventAnimations));
+            int clicks = 0;
+            button.OnPointerClickEvent.AddListener(() => clicks++);
+            Send(button, ExecuteEvents.pointerClickHandler);
+            Assert.Equal(1, clicks);
+
+            float darkest = 1f;
+            for (int frame = 0; frame < 30; frame++)
+            {
+                UnityHost.Step();
+                darkest = Math.Min(darkest, button.GetComponent<Image>().color.r);
+            }
+
+            Assert.Equal(0.8f, darkest, 2);
+            Assert.Equal(1f, button.GetComponent<Image>().color.r, 3);
+        }
+
+        [Fact]
         public void GradientAnimatorLerpsKeysAndAngleAndTheMissingUiGradientIsSkipped()
         {
             Gradient from = new Gradient();

@@ -267,6 +267,28 @@ namespace Quarira.Tests
         }
 
         [Fact]
+        public void StandaloneScentMatchConnectsTheDeviceOnItsOwnAndTheResmellReplaysTheCard()
+        {
+            HostSession session = Start("ScentMatch");
+            try
+            {
+                Assert.True(RunUntil(() => ConnectionManager.instance.CanAcceptNextOdorCommand), "the device did not connect");
+                Run(session, "click card-master", "click btn-play", "wait 0.1");
+                string odor = ((Label)UiToolkitView.Find("card-grid/#0").Children().ElementAt(1)).text;
+                foreach (string state in new[] { "card--resmellable", "card--up" })
+                {
+                    int from = SimulatedIonDevice.Current.PlayedOdors.Count;
+                    Flip(session, 0, state);
+                    Assert.True(Played(from, odor, 200), odor + " did not play");
+                }
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
         public void TaltelioMenuBlocksPlayUntilTheScannedDeviceIsConnected()
         {
             HostSession session = Start("Taltelio");

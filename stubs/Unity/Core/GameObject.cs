@@ -137,6 +137,7 @@ namespace UnityEngine
             }
 
             var component = (Component)Activator.CreateInstance(componentType, true);
+            SerializedFields.GiveInstances(component);
             Attach(component);
             return component;
         }

@@ -1,4 +1,5 @@
-// Part of the stand-in for Unity's serializer (Unity does not run here): which fields Unity would serialize, for Instantiate and JsonUtility.
+// Part of the stand-in for Unity's serializer (Unity does not run here): which fields Unity would serialize, for Instantiate and JsonUtility,
+// and the instances it gives a new component's serialized class fields.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -42,6 +43,24 @@ namespace UnityEngine
                 cached = fields.ToArray();
                 s_Cache[(type, withReferences)] = cached;
                 return cached;
+            }
+        }
+
+        // As Unity's serializer does for a new component: each serialized field of a [Serializable] class (a UnityEvent,
+        // a settings class) that is null after construction gets an instance, and so on inside it (Unity stops at depth 10).
+        internal static void GiveInstances(object target, int depth = 0)
+        {
+            foreach (FieldInfo f in Of(target.GetType(), false))
+            {
+                Type t = f.FieldType;
+                bool list = t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>);
+                if (depth < 10 && t.IsClass && t != typeof(string) && !t.IsArray && !list && f.GetValue(target) == null)
+                {
+                    object value = t.GetConstructor(Flags, Type.EmptyTypes) != null
+                        ? Activator.CreateInstance(t, true) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t);
+                    GiveInstances(value, depth + 1);
+                    f.SetValue(target, value);
+                }
             }
         }
 
