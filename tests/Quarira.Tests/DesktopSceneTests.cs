@@ -396,6 +396,42 @@ namespace Quarira.Tests
         }
 
         [Fact]
+        public void DeviceSettingsPairANewDeviceListsTheIonsInReachAndPairsOverUsb()
+        {
+            string dataPath = FreshDataPath();
+            SetUp(dataPath, null);
+            HostSession session = StartHome(dataPath);
+            try
+            {
+                session.Run("click btn - Button Preferences");
+                ClickWhenActive(session, "Reconnect Button");
+                WaitForScreen("Text Connection : \"Offline\"");
+                session.Run("device second");
+                string second = Quarira.Stubs.Device.SimulatedIonDevice.Second.Name;
+                session.Run("click ActionRow Pair a New Device");
+                WaitForScreen("Text Device Name: \"" + second + "\"");
+                Assert.Contains("Text Device Name: \"" + SimulatedIonDeviceName() + "\"", HostSession.Screen());
+                session.Run("click " + second);
+                WaitForScreen("Text Connection : \"Connected\"");
+                Assert.Contains("Button Text Devi: \"" + second + "\"", HostSession.Screen());
+
+                // With Bluetooth off the pairing takes the USB port, and Home shows it connected.
+                session.Run("click Reconnect Button");
+                WaitForScreen("Text Connection : \"Offline\"");
+                session.Run("click ToggleRow Bluetooth");
+                session.Run("bluetooth off");
+                session.Run("click ActionRow Pair a New Device");
+                WaitForScreen("Text Connection : \"Connected\"");
+                Assert.True(Device.IsSerialOpen);
+                AssertNoErrorsLogged();
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
         public void AppPreferencesRefuseAnEmptyFeedbackFormAndSendAFilledOne()
         {
             string dataPath = FreshDataPath();

@@ -319,7 +319,15 @@ public partial class DesktopPreferencesController : MonoBehaviour
             return;
         }
 
+        DesktopSetupFlowController setupFlow = DesktopSetupFlowController.TryGetInstance();
+        if (conManager != null && !conManager.IsConnectingInProgress() && setupFlow != null)
+        {
+            setupFlow.StartAddDeviceFromHomeFlow();
+            return;
+        }
+
         pairNewDeviceAttemptInProgress = true;
+        explicitReconnectDeviceInitPending = true;
         connectedDeviceStatusOverride = "Starting new device pairing.";
         pairNewDeviceDetailsOverride = "Looking for a different Quarira.";
         pairNewDeviceDetailsOverrideIsWarning = false;
