@@ -164,6 +164,7 @@ namespace Quarira.Host
                 Ui<OdorCatalogDatabase>("OdorCatalogDatabase");
                 Ui<NotificationsManager>("NotificationsManager");
                 Ui("Firmware Update", typeof(IONUploadManager), typeof(MCUBootDFU), typeof(OnboardingDfuController));
+                BuildUploadTools(Ui<IONUploadManager>("Firmware Update"));
 
                 GameObject setup = Ui(SetupRoot);
                 foreach ((string path, Type[] components) in DesktopSetupObjects)
@@ -224,6 +225,28 @@ namespace Quarira.Host
                 // The setup screen shows first; the flow opens "Almost there" or Home itself.
                 almostThere.SetActive(false);
                 home.SetActive(false);
+            }
+
+            // The upload tools panel: IONUploadManager's OTA progress UI and one button per handler, wired in the inspector.
+            private static void BuildUploadTools(IONUploadManager upload)
+            {
+                const string panel = "Canvas/Upload Tools";
+                upload.OTAProgressScreen = Ui(panel + "/OTA Progress Screen");
+                upload.ProgressBar = Ui<Slider>(panel + "/OTA Progress Screen/Progress Bar");
+                upload.TMPProgressText = Ui<TextMeshProUGUI>(panel + "/OTA Progress Screen/Progress Text");
+                upload.OTAProgressScreen.SetActive(false);
+                foreach ((string name, UnityEngine.Events.UnityAction handler) in new (string, UnityEngine.Events.UnityAction)[]
+                {
+                    ("Upload FW Updates", upload.OnOTAUpdateBtnClicked),
+                    ("Debug Firmware Upload", upload.DebugFirmwareUpload),
+                    ("Debug Latest GitHub Firmware Upload", upload.DebugLatestGitHubFirmwareUpload),
+                    ("CSV Upload", upload.CSVUpload),
+                    ("CSV Multi Upload", upload.CSVMultiUploadStart),
+                    ("Get Firmware Version", upload.GetFirmwareVersion),
+                })
+                {
+                    UnityEditor.Events.UnityEventTools.AddPersistentListener(Ui<Button>(panel + "/" + name).onClick, handler);
+                }
             }
 
             // The calibration pages, authored in the scene and handed to the setup flow by reference.

@@ -221,6 +221,32 @@ namespace Quarira.Tests
         }
 
         [Fact]
+        public void UploadToolsSendEachCsvFileInTurn()
+        {
+            // The files the code names ("C:\\MyNewScent0.csv" ...), read as a path relative to the working folder here.
+            string[] files = Enumerable.Range(0, 3).Select(i => Path.GetFullPath("C:\\MyNewScent" + i + ".csv")).ToArray();
+            HostSession session = StartDesktop(FreshDataPath());
+            try
+            {
+                for (int i = 0; i < files.Length; i++)
+                {
+                    File.WriteAllText(files[i], "Blend" + i + ",Lavender," + (100 + i) + ",Citrus,50");
+                }
+
+                ReachPersonalize(session, "USB Serial");
+                session.Run("click CSV Multi Upload");
+                WaitFor(() => Device.SavedCsvFiles.Count == 3, "the three CSV files on the device");
+                Assert.Equal(new[] { "Blend0,Lavender,100,Citrus,50", "Blend1,Lavender,101,Citrus,50", "Blend2,Lavender,102,Citrus,50" }, Device.SavedCsvFiles);
+                AssertNoErrorsLogged();
+            }
+            finally
+            {
+                session.Stop();
+                Array.ForEach(files, File.Delete);
+            }
+        }
+
+        [Fact]
         public void CalibrationPreviewsFloralThenSweetAndStoresTheLevel()
         {
             HostSession session = StartDesktop(FreshDataPath());
@@ -302,6 +328,32 @@ namespace Quarira.Tests
                 session.Run("device on");
                 WaitForScreen("Text Connection : \"Connected\"");
                 Assert.True(Device.IsBleConnected);
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
+        public void UploadToolsUpdateThePickedFirmwareThenFindItUpToDate()
+        {
+            string dataPath = FreshDataPath();
+            SetUp(dataPath, null);
+            HostSession session = StartHome(dataPath);
+            try
+            {
+                string picked = Path.Combine(dataPath, "ION-picked.bin");
+                File.WriteAllBytes(picked, new byte[64]);
+                session.Run("file " + picked);
+                session.Run("click Upload FW Updates");
+                WaitForScreen("Progress Text: \"Downloading Firmware: 100.0%\"");
+                WaitFor(() => DeviceStatus.instance.firmwareVersion == Quarira.Stubs.Servers.FirmwareReleaseServer.DefaultVersion, "the new version read back");
+                Assert.Contains(Printed, line => line.StartsWith("device: received firmware " + Quarira.Stubs.Servers.FirmwareReleaseServer.DefaultVersion, StringComparison.Ordinal));
+
+                session.Run("click Upload FW Updates");
+                WaitForScreen("Progress Text: \"Firmware is already up to date\"");
+                AssertNoErrorsLogged();
             }
             finally
             {
