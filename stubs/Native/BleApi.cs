@@ -169,7 +169,7 @@ public static class BleApi
         _dataCallback = callback;
     }
 
-    /// <summary>Reports every advertising peripheral (the ION device and "Headphones"), again every second, until stopped.</summary>
+    /// <summary>Reports every advertising peripheral (the ION device and "Headphones"), again every second, until stopped; none while the radio is off.</summary>
     public static void StartDeviceScan(string[] requiredServices, ScanMode mode)
     {
         StartScan(paired: false);
@@ -550,6 +550,11 @@ public static class BleApi
 
     private static IEnumerable<Peripheral> CurrentPeripherals()
     {
+        if (!BluetoothEnabled)
+        {
+            yield break;
+        }
+
         yield return Headphones;
         foreach (SimulatedIonDevice device in new[] { SimulatedIonDevice.Current, SimulatedIonDevice.Second }.Where(device => device != null))
         {

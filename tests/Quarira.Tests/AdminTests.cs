@@ -251,6 +251,70 @@ namespace Quarira.Tests
         }
 
         [Fact]
+        public void MfgOpenedStraightAfterTheIntroReadsAndWritesTheDevice()
+        {
+            HostSession session = Start();
+            try
+            {
+                Assert.True(Until(() => ConnectionManager.instance.isConnected && HostSession.FindActive("Screen_CESDemo") != null), HostSession.Screen());
+                session.Run("click Main Menu");
+                OpenMfgTab(session, "General", "Firmware_Version");
+                Assert.Equal(Device.SerialNumber, Text("ionSerialTF"));
+                session.Run("type ionSerialTF ION2SER777");
+                session.Run("click Submit");
+                Assert.True(Until(() => Device.SerialNumber == "ION2SER777"));
+
+                OpenMfgTab(session, "Scents", "Scent_15/Bursts");
+                Assert.Equal("225", Text("Scent_15/Bursts"));
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
+        public void OfflineThenTheIonSwitchedOnUpdateScansAgainAndConnects()
+        {
+            HostSession session = Start(noDevice: true);
+            try
+            {
+                Assert.True(Until(() => HostSession.FindActive("Screen_CESDemo") != null));
+                session.Run("device on");
+                Thread.Sleep(1500);
+                session.Run("wait 0.5");
+                session.Run("click UPDATE");
+                Assert.True(Until(() => ConnectionManager.instance.isConnected && HostSession.FindActive("Screen_CESDemo") != null), HostSession.Screen());
+                session.Run("click Main Menu");
+                session.Run("click Device_Status");
+                Assert.True(Until(() => Text("deviceNameText") == Device.Name), HostSession.Screen());
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
+        public void WithBluetoothOffTheIntroAsksToTurnItOnThenFindsAndConnectsTheIon()
+        {
+            HostSession session = Start();
+            try
+            {
+                session.Run("bluetooth off");
+                Assert.True(Until(() => HostSession.FindActive("OK_Ble") != null), HostSession.Screen());
+                Assert.False(TestWorld.RunUntil(() => ConnectionManager.instance.isConnected || HostSession.FindActive("Screen_CESDemo") != null, 8f));
+                session.Run("bluetooth on");
+                session.Run("click OK_Ble");
+                Assert.True(Until(() => ConnectionManager.instance.isConnected && HostSession.FindActive("Screen_CESDemo") != null), HostSession.Screen());
+            }
+            finally
+            {
+                session.Stop();
+            }
+        }
+
+        [Fact]
         public void MfgGeneralReadsTheDeviceWritesChangesAndSetsDefaults()
         {
             HostSession session = Start();

@@ -5,8 +5,9 @@ using UnityEngine;
 
 /// <summary>
 /// Hands the intro's BLE scan on to IntroAnimation while Screen_Intro shows: the ION devices found in the scan window
-/// go to ConnectToBle (one name, or the list when several answer), none to NoDevicesFound; the connection to HandleConnected;
-/// a device that reports no cartridge to ShowNoCartidgePopUP.
+/// go to ConnectToBle (one name, or the list when several answer), none to NoDevicesFound, and the window ends the scan;
+/// the connection to DeviceStatus.Init and HandleConnected; a device that reports no cartridge to ShowNoCartidgePopUP.
+/// While Bluetooth is off no window runs: the intro's own pop-up asks to turn it on, and its OK scans again.
 /// </summary>
 public class IntroDeviceScan : MonoBehaviour
 {
@@ -24,6 +25,7 @@ public class IntroDeviceScan : MonoBehaviour
         {
             if (intro.isActiveAndEnabled)
             {
+                DeviceStatus.instance.Init();
                 intro.HandleConnected();
             }
         });
@@ -38,7 +40,7 @@ public class IntroDeviceScan : MonoBehaviour
 
     private void OnScanStarted()
     {
-        if (!intro.isActiveAndEnabled)
+        if (!intro.isActiveAndEnabled || !ConnectionManager.instance.CheckForBle())
         {
             return;
         }
@@ -56,6 +58,7 @@ public class IntroDeviceScan : MonoBehaviour
     {
         yield return new WaitForSeconds(scanSeconds);
         window = null;
+        ConnectionManager.instance.StopScan();
         if (found.Count == 0)
         {
             intro.NoDevicesFound();
