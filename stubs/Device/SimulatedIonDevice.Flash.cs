@@ -1,5 +1,5 @@
 // Stand-in for the ION device's flash: what the app writes to the device (its name, LED mode and brightness, sleep
-// timeout, master and channel volumes, channel muting) is kept in a small JSON file, so that the device has it again
+// timeout, master and channel volumes, channel muting) and the firmware version it runs are kept in a small JSON file, so that the device has it again
 // when it is attached the next time (the host keeps it in its data folder).
 using System.IO;
 using System.Linq;
@@ -31,6 +31,7 @@ namespace Quarira.Stubs.Device
             lock (_gate)
             {
                 Name = flash.Name ?? Name;
+                FirmwareVersion = flash.FirmwareVersion ?? FirmwareVersion;
                 LedMode = flash.LedMode;
                 LedBrightness = flash.LedBrightness;
                 SleepTimeoutMinutes = flash.SleepTimeoutMinutes;
@@ -55,6 +56,7 @@ namespace Quarira.Stubs.Device
                 var flash = new FlashContent
                 {
                     Name = Name,
+                    FirmwareVersion = FirmwareVersion,
                     LedMode = LedMode,
                     LedBrightness = LedBrightness,
                     SleepTimeoutMinutes = SleepTimeoutMinutes,
@@ -70,6 +72,7 @@ namespace Quarira.Stubs.Device
         private sealed class FlashContent
         {
             public string Name;
+            public string FirmwareVersion;
             public byte LedMode;
             public byte LedBrightness;
             public byte SleepTimeoutMinutes;

@@ -196,6 +196,7 @@ namespace Quarira.Stubs.Device
                 _swapPending = false;
             }
 
+            SaveFlash();
             UnityHost.Print("device: restarted on firmware " + FirmwareVersion);
         }
 

@@ -235,12 +235,22 @@ namespace Quarira.Tests
                 Assert.Equal(checksBefore, checks());
 
                 Click(session, "Current Quarira Card");
-                // Offline, No network's Retry shows the check page again, then the offer; Maybe later returns to Device Settings.
+                // Offline, No network's Retry shows the check page again, then the offer, one page at a time; Maybe later
+                // returns to Device Settings.
                 session.Run("firmware-server down");
                 Click(session, "Firmware Update Install Button");
                 Click(session, "btn - No Internet Retry");
-                WaitFor(() => HostSession.FindActive("Mobile Screen Phone Checks Updates") != null, "the check page");
+                string[] pages = { "Mobile Screen Phone Checks Updates", "Mobile Screen Update Available", "Mobile Screen No Internet" };
+                var shown = new HashSet<string>();
+                WaitFor(() => HostSession.FindActive("Mobile Screen Update Available") != null, "the offer", onScreen: _ =>
+                {
+                    string[] active = pages.Where(page => HostSession.FindActive(page) != null).ToArray();
+                    Assert.True(active.Length <= 1, string.Join(", ", active));
+                    shown.UnionWith(active);
+                });
+                Assert.Contains("Mobile Screen Phone Checks Updates", shown);
                 Click(session, "btn - Update Available Maybe Later");
+                WaitFor(() => HostSession.FindActive("Device Settings Title") != null && HostSession.FindActive("btn - Button Navigate to Home") != null, "Device Settings");
                 session.Run("firmware-server up");
 
                 // Install Update rebuilds the released onboarding firmware pages and returns to Device Settings.
@@ -249,7 +259,20 @@ namespace Quarira.Tests
                     () => device.FirmwareVersion == NewVersion && HostSession.FindActive("Device Settings Title") != null, "Device Settings after the install", MobileUpdatePages);
                 Assert.Superset(new HashSet<string> { "Updating...", "Update complete", "Restarting your device..." }, seen);
                 AssertReconnectedOnNewVersion(device);
+
+                // The device is read again: Device Settings shows the new version, offers no update, and has its Model and Serial rows.
+                WaitForScreen("Firmware Banner Detail: \"v" + NewVersion + " - Installed on this Quarira\"");
+                Assert.Contains("Serial Number Value: \"" + device.SerialNumber + "\"", HostSession.Screen());
+                Assert.Contains("Model Value: \"" + device.HardwareVersion + "\"", HostSession.Screen());
+                Assert.Null(HostSession.FindActive("Firmware Update Install Button"));
                 Assert.Empty(Problems());
+
+                // Switched off and on, the device still runs the new firmware.
+                session.Run("device off");
+                WaitFor(() => !ConnectionManager.instance.isConnected, "the device gone");
+                session.Run("device on");
+                WaitFor(() => ConnectionManager.instance.isConnected && DeviceStatus.instance.initDataLoaded, "the reconnect");
+                Assert.Equal(NewVersion, DeviceStatus.instance.firmwareVersion);
             }
             finally
             {
@@ -294,6 +317,17 @@ namespace Quarira.Tests
 
                 Assert.Superset(new HashSet<string> { "Updating firmware", "Restarting your device..." }, seen);
                 AssertReconnectedOnNewVersion(device);
+
+                // The device is read again: Skip then goes straight to Home, and Preferences show the new version.
+                WaitFor(() => DeviceStatus.instance.initDataLoaded, "the device read again");
+                Click(session, "btn - Button Skip");
+                WaitForScreen("Text Connection : \"Connected\"");
+                lock (UnityHost.Log)
+                {
+                    Assert.DoesNotContain(UnityHost.Log, line => line.Contains("Blocked Home navigation"));
+                }
+                Click(session, "btn - Button Preferences");
+                WaitForScreen("Info Value: \"" + NewVersion + "\"");
                 Assert.Empty(Problems());
             }
             finally

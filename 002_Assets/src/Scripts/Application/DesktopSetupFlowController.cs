@@ -486,6 +486,7 @@ public partial class DesktopSetupFlowController : MonoBehaviour
         firmwareRestartRecovery.MarkReady(firmwareVersion);
         StopFirmwareRestartFlow(true, "restart_ready");
         Debug.Log($"[DesktopSetupFlowController] Firmware restart reconnect is ready. firmwareVersion='{firmwareVersion}'.");
+        StartSilentDesktopDeviceWarmLoad();
         GoToNextScreen();
     }
 

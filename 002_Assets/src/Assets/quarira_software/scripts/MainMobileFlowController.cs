@@ -510,6 +510,10 @@ public partial class MainMobileFlowController : MonoBehaviour
         {
             RefreshHomeScrollLayout();
         }
+        else if (currentPage == Page.DeviceSettings)
+        {
+            HandleMobilePreferencesFirmwareCheckPressed();
+        }
     }
 
     private void HandleBatteryLevelChanged(float _)

@@ -355,6 +355,7 @@ public partial class MainMobileFlowController : MonoBehaviour
 
         Debug.Log($"[{nameof(MainMobileFlowController)}] Firmware restart reconnect is ready. firmwareVersion='{firmwareVersion}'. Mobile onboarding retains reconnect ownership until it hands off to the completed app.");
         SetPage(mobileFirmwareUpdateExitPage);
+        RequestDeviceInit(false);
     }
 
     private void HandleMobileFirmwareRestartTimeout(string reason)
