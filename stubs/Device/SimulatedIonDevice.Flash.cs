@@ -1,6 +1,6 @@
 // Stand-in for the ION device's flash: what the app writes to the device (its name, LED mode and brightness, sleep
-// timeout, master and channel volumes, channel muting) and the firmware version it runs are kept in a small JSON file, so that the device has it again
-// when it is attached the next time (the host keeps it in its data folder).
+// timeout, master and channel volumes, channel muting) and the firmware version it runs are kept in a small JSON file,
+// so that the device has it again when it is attached the next time (the host keeps it in its data folder).
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
