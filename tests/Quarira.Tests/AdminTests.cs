@@ -251,14 +251,24 @@ namespace Quarira.Tests
         }
 
         [Fact]
-        public void MfgOpenedStraightAfterTheIntroReadsAndWritesTheDevice()
+        public void MfgOpenedStraightAfterTheIntroAndAReconnectReadsAndWritesTheDevice()
         {
             HostSession session = Start();
             try
             {
                 Assert.True(Until(() => ConnectionManager.instance.isConnected && HostSession.FindActive("Screen_CESDemo") != null), HostSession.Screen());
                 session.Run("click Main Menu");
+                session.Run("click Connect");
+                session.Run("wait 2");
+                session.Run("click Connect");
+                session.Run("wait 0.5");
+                session.Run("click BLE");
+                session.Run("wait 9");
+                Assert.True(Until(() => ConnectionManager.instance.isConnected), HostSession.Screen());
+                session.Run("click Hamburger_Button");
+                session.Run("click Main Menu");
                 OpenMfgTab(session, "General", "Firmware_Version");
+                Assert.Equal("ION2-2.1-" + Device.SerialNumber, Text("Device_Name"));
                 Assert.Equal(Device.SerialNumber, Text("ionSerialTF"));
                 session.Run("type ionSerialTF ION2SER777");
                 session.Run("click Submit");

@@ -6,7 +6,7 @@ using UnityEngine;
 /// <summary>
 /// Hands the intro's BLE scan on to IntroAnimation while Screen_Intro shows: the ION devices found in the scan window
 /// go to ConnectToBle (one name, or the list when several answer), none to NoDevicesFound, and the window ends the scan;
-/// the connection to DeviceStatus.Init and HandleConnected; a device that reports no cartridge to ShowNoCartidgePopUP.
+/// every connection to DeviceStatus.Init, the intro's also to HandleConnected; a device that reports no cartridge to ShowNoCartidgePopUP.
 /// While Bluetooth is off no window runs: the intro's own pop-up asks to turn it on, and its OK scans again.
 /// </summary>
 public class IntroDeviceScan : MonoBehaviour
@@ -23,9 +23,9 @@ public class IntroDeviceScan : MonoBehaviour
         ConnectionManager.instance.OnNewDeviceFound.AddListener(device => found.Add(device.deviceName));
         ConnectionManager.instance.OnBLEConnected.AddListener(() =>
         {
+            DeviceStatus.instance.Init();
             if (intro.isActiveAndEnabled)
             {
-                DeviceStatus.instance.Init();
                 intro.HandleConnected();
             }
         });
