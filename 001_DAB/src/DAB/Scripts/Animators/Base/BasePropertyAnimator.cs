@@ -306,7 +306,7 @@ namespace FenmeFen.DAB
 
 				case DAPointerEvent.OnInteractable:
 
-					_state = DAState.Forward;
+					_state = DAState.Backward;
 					break;
 
 				// Start "Backward" animation every time we receive following events.
