@@ -595,6 +595,11 @@ public class CassetteGaugePanelController : MonoBehaviour
     {
         if (!CanRequestCartridgeInfo())
         {
+            if (isRefreshInFlight)
+            {
+                refreshDispatchRoutine = null;
+                CompleteRefreshRequest();
+            }
             yield break;
         }
 
