@@ -314,7 +314,7 @@ namespace Quarira.Tests
             string dataPath = TestWorld.NewDataPath();
             Directory.CreateDirectory(dataPath);
             string odor = Path.Combine(dataPath, "meadow.odor");
-            File.WriteAllText(odor, "Nature Pack\n2\nMeadow\nRose, 200, Pine, 100, \n");
+            File.WriteAllText(odor, "Nature Pack\n2\nMeadow\nRose, 200, Pine Needle, 100, \n");
             File.WriteAllText(Path.Combine(dataPath, "zest.csv"), "Zest, Citrus, 180, Mint, 60");
             File.WriteAllText(Path.Combine(dataPath, "cozy.csvi"), "Cozy, Vanilla, 150, warm, Cinnamon, 90, spicy\n0.5\n4");
             File.WriteAllText(Path.Combine(dataPath, "sea.json"), "{\"name\":\"Sea\",\"formulaDataList\":[{\"odor\":\"Ocean\",\"intensity\":255}]}");
@@ -329,7 +329,7 @@ namespace Quarira.Tests
                 // Each import is its own formula (newest first), none rewritten by the next.
                 var scents = Singleton<SavedDataManager>.Instance.UserScents;
                 Assert.Equal(new[] { "Cozy", "Sea", "Zest", "Meadow" }, scents.Select(scent => scent.name));
-                Assert.Equal(new[] { "Rose", "Pine" }, scents[3].formulaDataList.Select(entry => entry.odor));
+                Assert.Equal(new[] { "Rose", "Pine Needle" }, scents[3].formulaDataList.Select(entry => entry.odor));
                 Assert.Equal((90f, " spicy", 0.5f, 4f), (scents[0].formulaDataList[1].intensity, scents[0].formulaDataList[1].notes, scents[0].SendRateInternal, scents[0].BurstCountInternal));
                 Assert.Equal(60f, scents[2].formulaDataList[1].intensity);
                 Assert.Equal(255f, scents[1].formulaDataList[0].intensity);

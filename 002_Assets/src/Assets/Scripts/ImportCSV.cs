@@ -126,7 +126,7 @@ public class ImportCSV : MonoBehaviour
         int intensity = 0;
         foreach (var part in parts)
         {
-            var newPart = part.Replace(" ", string.Empty);
+            var newPart = part.Trim();
             if (!IsNumeric(newPart))
             {
                 odor = newPart;
@@ -203,11 +203,11 @@ public class ImportCSV : MonoBehaviour
         List<string> notes = new List<string>();
 
 
-        for (int i = 0; i < parts.Count; i += 3)
+        for (int i = 0; i + 1 < parts.Count; i += 3)
         {
             odors.Add(parts[i].Trim(' '));
             stength.Add(parts[i + 1].Trim(' '));
-            notes.Add(parts[i + 2]);
+            notes.Add(i + 2 < parts.Count ? parts[i + 2] : string.Empty);
         }
 
         if (odors.Count != stength.Count)
@@ -224,8 +224,8 @@ public class ImportCSV : MonoBehaviour
             _importedFormula.formulaDataList.Add(temp);
         }
 
-        _importedFormula.SendRateInternal = float.Parse(lines[1]);
-        _importedFormula.BurstCountInternal = float.Parse(lines[2]);
+        if (lines.Count > 1) _importedFormula.SendRateInternal = float.Parse(lines[1]);
+        if (lines.Count > 2) _importedFormula.BurstCountInternal = float.Parse(lines[2]);
         
         return true;
     }
