@@ -626,8 +626,12 @@ public class IntroAnimation : MonoBehaviour
 				button.onClick.AddListener(firmwareErrorAction);
 				break;
 			case 99:
+				ConnectionManager.instance.CancelFirmwareErrorTimeout();
 				HandleOKUpdateFirmwareCompete();
-				break;
+				return;
+			default:
+				ConnectionManager.instance.CancelFirmwareErrorTimeout();
+				return;
 		}
 
 		ConnectionManager.instance.CancelFirmwareErrorTimeout();
