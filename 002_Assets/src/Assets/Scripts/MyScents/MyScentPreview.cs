@@ -22,12 +22,13 @@ public class MyScentPreview : MonoBehaviour
     private void OnEnable() {
         previewStatusIconHandler.ShowPlayIconInSeconds();
         openScentButton.onClick.AddListener(EditCurrentScent);
-        shareButton.onClick.AddListener(() => { csvHandler.OnExportBtnClicked(_formula); });
+        shareButton.onClick.AddListener(ShareScent);
         previewScentButton.onClick.AddListener(PreviewScent);
     }
 
     private void OnDisable() {
         openScentButton.onClick.RemoveListener(EditCurrentScent);
+        shareButton.onClick.RemoveListener(ShareScent);
         previewScentButton.onClick.RemoveListener(PreviewScent);
     }
 
@@ -36,6 +37,10 @@ public class MyScentPreview : MonoBehaviour
         _formula = formula;
     }
     
+    private void ShareScent() {
+        csvHandler.OnExportBtnClicked(_formula);
+    }
+
     private void EditCurrentScent() {
         EditableScentManager.Instance.isEditingExistingScent = true;
         EditableScentManager.Instance.EditExistingScent(_formula);
