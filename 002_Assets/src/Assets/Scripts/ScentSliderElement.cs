@@ -48,6 +48,7 @@ public class ScentSliderElement : MonoBehaviour
                 value = 0;
                 
             IntensityInput.text = Mathf.FloorToInt(value).ToString();
+            _slider.value = Mathf.FloorToInt(value);
         }else {
             IntensityInput.text = "";
         }
