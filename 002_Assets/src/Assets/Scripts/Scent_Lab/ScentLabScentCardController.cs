@@ -20,6 +20,7 @@ public class ScentLabScentCardController : MonoBehaviour
     private static bool hasObservedNotReadySinceGuardArmed;
     private static float readyGuardArmedUnscaledTime = -1f;
     private static int lastGlobalStateRefreshFrame = -1;
+    private static bool lastObservedPlayableConnection;
     private static readonly Dictionary<string, bool> ScentEnabledByKey = new Dictionary<string, bool>(System.StringComparer.OrdinalIgnoreCase);
     private static ScentLabScentCardController activePreviewCard;
     private static readonly Dictionary<int, Sprite> PlayButtonGradientSpriteCache = new Dictionary<int, Sprite>();
@@ -95,6 +96,7 @@ public class ScentLabScentCardController : MonoBehaviour
         hasObservedNotReadySinceGuardArmed = false;
         readyGuardArmedUnscaledTime = -1f;
         lastGlobalStateRefreshFrame = -1;
+        lastObservedPlayableConnection = false;
         activePreviewCard = null;
     }
 
@@ -1027,6 +1029,12 @@ public class ScentLabScentCardController : MonoBehaviour
         lastGlobalStateRefreshFrame = frame;
         RefreshDeviceReadyGuardState();
         TryReleaseGlobalCooldownIfExpired();
+        bool playableConnection = HasPlayableCartridgeConnection();
+        if (playableConnection != lastObservedPlayableConnection)
+        {
+            lastObservedPlayableConnection = playableConnection;
+            ApplyGlobalVisualState();
+        }
     }
 
     private static bool ShouldUseDeviceReadyGuard()
