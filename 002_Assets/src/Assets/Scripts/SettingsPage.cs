@@ -112,10 +112,7 @@ public class SettingsPage : MonoBehaviour
 
     private void Start()
     {
-        MessageQueueManager.OnHandleResponse.AddListener(delegate(byte[] response)
-        {
-            OnHandleResponse(response);
-        });
+        MessageQueueManager.OnHandleResponse.AddListener(OnHandleResponse);
     }
 
     private void OnHandleResponse(byte[] packet)
@@ -191,6 +188,7 @@ public class SettingsPage : MonoBehaviour
 
     private void OnDestroy()
     {
+        MessageQueueManager.OnHandleResponse.RemoveListener(OnHandleResponse);
         PlayerPrefs.SetInt("isDevModeEnabled", Singleton<AppManager>.Instance.isDevModeEnabled ? 1 : 0);
         PlayerPrefs.Save();
     }
