@@ -212,6 +212,8 @@ namespace Quarira.Tests
             try
             {
                 Assert.Equal("Rose", HostSession.FindActive("Canvas/Scent Editor/Channels/Channel 3/Channel 3 Slider/Tube Name Text").GetComponent<TMPro.TMP_Text>().text);
+                Run(session, "type \"Channel 1 Intensity\" 30");
+                Assert.Equal((30f, "30%"), (HostSession.FindActive("Channel 1 Slider").GetComponent<Slider>().value, HostSession.FindActive("Canvas/Scent Editor/Channels/Channel 1/Channel 1 Slider/Percent").GetComponent<TMPro.TMP_Text>().text));
                 Run(session, "type \"Channel 1 Slider\" 47", "type \"Channel 3 Slider\" 30", "type \"Channel 5 Slider\" 20");
                 Assert.Equal(50, HostSession.FindActive("Channel 1 Slider").GetComponent<Slider>().value);
                 Assert.False(HostSession.FindActive("Channel 2 Slider").GetComponent<Slider>().interactable);

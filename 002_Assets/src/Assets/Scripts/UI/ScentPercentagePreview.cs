@@ -23,7 +23,7 @@ public class ScentPercentagePreview : MonoBehaviour
     #region Public Methods
 
     public void UpdatePercentage(float value) {
-        value = _slider.value;
+        percentText.text = $"{value:0}%";
     }
 
     #endregion
