@@ -65,6 +65,7 @@ public class PieMixer : Odorant
 
     public void Init()
     {
+        StopAllCoroutines();
         StartCoroutine(SmellLoop());
         odorantCommands = new OdorantCommand[DeviceStatus.instance.tubeData.Length];
 
@@ -135,7 +136,10 @@ public class PieMixer : Odorant
         {
             foreach (var slice in activeSlices)
             {
-                slicePercents.Add(new SlicePercent(slice, slice.GetComponent<Slice>().currentPercent));
+                if (slice.GetComponent<Slice>().currentPercent > 0)
+                {
+                    slicePercents.Add(new SlicePercent(slice, slice.GetComponent<Slice>().currentPercent));
+                }
             }
         }
         else
@@ -155,6 +159,10 @@ public class PieMixer : Odorant
     public void Scale(float percent)
     {
         var scalePercent = percent;
+        if (slicePercents == null || slicePercents.Count == 0)
+        {
+            return;
+        }
         slicePercents.Sort();
 
         Debug.Log(slicePercents[0].percent);
