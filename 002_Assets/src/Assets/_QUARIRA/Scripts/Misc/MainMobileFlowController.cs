@@ -732,6 +732,6 @@ public partial class MainMobileFlowController : MonoBehaviour
             mobileDownloadProgressFill,
             mobileDownloadProgressText,
             clamped,
-            $"{Mathf.RoundToInt(clamped * CalibrationIntensityImageHeight)}% of 29.87 MB");
+            $"{Mathf.RoundToInt(clamped * 100f)}% of 29.87 MB");
     }
 }
