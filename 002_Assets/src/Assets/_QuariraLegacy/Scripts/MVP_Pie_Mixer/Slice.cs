@@ -154,7 +154,7 @@ public class Slice : MonoBehaviour, IPointerDownHandler, IBeginDragHandler, IDra
     private void SetScaleFine(float distance)
     {
         float percent = 0;
-        percent = (distance - innerCircle) / (maxDist - innerCircle);
+        percent = Mathf.Clamp01((distance - innerCircle) / (maxDist - innerCircle));
 
         float scale = percent * 0.85f + 0.15f;
         fill.GetComponent<RectTransform>().localScale = new Vector2(scale, scale);
