@@ -357,7 +357,7 @@ public partial class MainMobileFlowController
             {
                 result = QuariraFeedbackSubmitResult.Failed("The feedback service could not start.");
             }
-            else if (submitTask.IsFaulted)
+            else if (submitTask.IsFaulted || submitTask.IsCanceled)
             {
                 Exception exception = submitTask.Exception != null ? submitTask.Exception.GetBaseException() : null;
                 Debug.LogWarning("[MainMobileFlowController] Mobile feedback submit failed. exception=" + (exception != null ? exception.GetType().Name : "Unknown"));

@@ -508,7 +508,7 @@ public partial class DesktopPreferencesController : MonoBehaviour
         {
             result = QuariraFeedbackSubmitResult.Failed("The feedback service could not start.");
         }
-        else if (submitTask.IsFaulted)
+        else if (submitTask.IsFaulted || submitTask.IsCanceled)
         {
             Exception baseException = submitTask.Exception == null ? null : submitTask.Exception.GetBaseException();
             Debug.LogWarning(
