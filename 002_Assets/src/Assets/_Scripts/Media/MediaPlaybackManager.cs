@@ -183,8 +183,8 @@ public class MediaPlaybackManager : Singleton<MediaPlaybackManager>
 
             VideoClip FullScreenVideo = mediaToPlay.GetVideoClip();
 
-            float videoWidth = FullScreenVideo.width;
-            float videoHeight = FullScreenVideo.height;
+            float videoWidth = FullScreenVideo != null ? FullScreenVideo.width : videoPlayer.width;
+            float videoHeight = FullScreenVideo != null ? FullScreenVideo.height : videoPlayer.height;
 
             videoPlayerSize.x = videoWidth;
             videoPlayerSize.y = videoHeight;
