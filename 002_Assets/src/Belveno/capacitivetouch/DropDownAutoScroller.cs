@@ -94,7 +94,8 @@ public class DropDownAutoScroller : MonoBehaviour
                 if (activeItems > 1)
                 {
                     // Find the scrollbar object
-                    GameObject scrollbar = GameObject.Find("Scrollbar");
+                    ScrollRect scrollRect = itemParent.GetComponentInParent<ScrollRect>();
+                    GameObject scrollbar = (scrollRect != null && scrollRect.verticalScrollbar != null) ? scrollRect.verticalScrollbar.gameObject : null;
 
                     // If the scrollbar object was found and it is active, proceed with scrolling
                     if (scrollbar != null && scrollbar.activeInHierarchy)
