@@ -66,15 +66,6 @@ public static class QuariraDeviceMetadataResolver {
                 bool firmwareReady = !requireFirmwareVersion || QuariraDeviceMetadataResult.IsValidValue(status.firmwareVersion);
                 bool nameReady = !requireDeviceName || QuariraDeviceMetadataResult.IsValidValue(status.deviceName);
 
-                if (firmwareReady && nameReady) {
-                    onComplete?.Invoke(BuildCurrentResult(
-                        QuariraDeviceMetadataStatus.Success,
-                        "success",
-                        status
-                    ));
-                    yield break;
-                }
-
                 if (TryQueueNextMetadataRequest(
                         status,
                         requireFirmwareVersion,
@@ -87,6 +78,15 @@ public static class QuariraDeviceMetadataResolver {
                         ref deviceVersionRequestQueued
                     )) {
                     requestsQueued++;
+                }
+
+                if (firmwareReady && nameReady) {
+                    onComplete?.Invoke(BuildCurrentResult(
+                        QuariraDeviceMetadataStatus.Success,
+                        "success",
+                        status
+                    ));
+                    yield break;
                 }
 
                 float deltaTime = useUnscaledTime ? Time.unscaledDeltaTime : Time.deltaTime;
