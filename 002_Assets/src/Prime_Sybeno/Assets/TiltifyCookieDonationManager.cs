@@ -1139,7 +1139,10 @@ public class TiltifyCookieDonationManager : MonoBehaviour
     {
         if (!queueDonationTriggers || minimumSecondsBetweenCookieFires <= 0f)
         {
-            FireDonationTriggerNow(donation);
+            if (FireDonationTriggerNow(donation) == CookieFireResult.DeviceNotReady)
+            {
+                EnqueueDonationTrigger(donation, "device is not ready");
+            }
             return;
         }
 
