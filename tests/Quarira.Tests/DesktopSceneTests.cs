@@ -372,6 +372,10 @@ namespace Quarira.Tests
                 session.Run("click btn - Button Scent Lab");
                 Assert.NotNull(HostSession.FindActive("Container Scent Lab Screen Cards"));
                 Assert.Null(HostSession.FindActive("Container Home Screen Menu Item "));
+                session.Run("click btn - Button Browse Games");
+                Assert.NotNull(HostSession.FindActive("Container Home Screen Menu Item "));
+                Assert.Null(HostSession.FindActive("Container Scent Lab Screen Cards"));
+                session.Run("click btn - Button Scent Lab");
                 session.Run("click btn - Button Preferences");
                 WaitForScreen("Desktop Header Preferences: \"Preferences\"");
                 Assert.Null(HostSession.FindActive("Container Scent Lab Screen Cards"));

@@ -414,6 +414,11 @@ public class DesktopMainMenuTabsController : MonoBehaviour
             scentLabButton.onClick.AddListener(OnScentLabClicked);
         }
 
+        if (browseGamesButton != null)
+        {
+            browseGamesButton.onClick.AddListener(OnBrowseGamesClicked);
+        }
+
         if (preferencesButton != null)
         {
             preferencesButton.onClick.AddListener(OnPreferencesClicked);
@@ -439,6 +444,11 @@ public class DesktopMainMenuTabsController : MonoBehaviour
             scentLabButton.onClick.RemoveListener(OnScentLabClicked);
         }
 
+        if (browseGamesButton != null)
+        {
+            browseGamesButton.onClick.RemoveListener(OnBrowseGamesClicked);
+        }
+
         if (preferencesButton != null)
         {
             preferencesButton.onClick.RemoveListener(OnPreferencesClicked);
@@ -460,6 +470,11 @@ public class DesktopMainMenuTabsController : MonoBehaviour
     private void OnScentLabClicked()
     {
         SelectTab(TabId.ScentLab);
+    }
+
+    private void OnBrowseGamesClicked()
+    {
+        SelectTab(TabId.BrowseGames);
     }
 
     private void OnPreferencesClicked()
