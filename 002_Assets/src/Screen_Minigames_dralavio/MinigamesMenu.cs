@@ -20,6 +20,7 @@ public class MinigamesMenu : MyScreen
     private Label deviceStatusLabel;
     private readonly Dictionary<string, System.Action> buttonActions = new Dictionary<string, System.Action>();
     private bool uiReady;
+    private bool manualClickHandled;
     private ScreenOrientation previousOrientation;
 
     public override void Init(string specialMess = "")
@@ -102,7 +103,15 @@ public class MinigamesMenu : MyScreen
         var button = root.Q<Button>(name);
         if (button != null)
         {
-            button.clicked += action;
+            button.clicked += () =>
+            {
+                if (manualClickHandled)
+                {
+                    manualClickHandled = false;
+                    return;
+                }
+                action();
+            };
             buttonActions[name] = action;
         }
         else
@@ -137,6 +146,7 @@ public class MinigamesMenu : MyScreen
     {
         if (Input.GetMouseButtonDown(0) && uiReady)
         {
+            manualClickHandled = false;
             HandleManualClick();
         }
     }
@@ -168,6 +178,7 @@ public class MinigamesMenu : MyScreen
                 buttonActions.TryGetValue(current.name, out System.Action action))
             {
                 Debug.Log($"[MinigamesMenu] Manual click -> button '{current.name}'");
+                manualClickHandled = true;
                 action();
                 break;
             }
