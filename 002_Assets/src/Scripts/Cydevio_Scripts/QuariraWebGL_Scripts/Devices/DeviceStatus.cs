@@ -881,6 +881,10 @@ public class DeviceStatus : MonoBehaviour
             yield return new WaitForSeconds(0.12f);
             MessageQueueManager.Add(new byte[] { 100, 0 });
         }
+        else
+        {
+            FinishRefreshError();
+        }
     }
 
     void FadeAwayConnected()
