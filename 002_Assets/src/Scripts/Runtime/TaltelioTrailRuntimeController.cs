@@ -490,7 +490,7 @@ public sealed class TaltelioTrailRuntimeController : MonoBehaviour
         if (!showDebugHotspots)
         {
             RefreshFocusedPathSelection(true);
-            if (!HasLitGameplayPathFocus())
+            if (!HasLitGameplayPathFocus() && (selectedPath == null || !selectedPath.IsScentOnly))
             {
                 ClearGameplaySelection();
                 SetStatus("Move the nose over a lit path before sniffing.");
