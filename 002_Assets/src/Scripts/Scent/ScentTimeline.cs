@@ -278,6 +278,10 @@ public class ScentTimeline : MonoBehaviour
 	{
 		ClearScentTimeline();
 		OMD oMD = default(OMD);
+		if (oMD.TimedOdors == null)
+		{
+			return;
+		}
 		foreach (TimedOdor timedOdor in oMD.TimedOdors)
 		{
 			tempScentData.ScentName = timedOdor.odorName;
