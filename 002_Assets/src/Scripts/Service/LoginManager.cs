@@ -221,6 +221,7 @@ public class LoginManager : MonoBehaviour
                     char.IsDigit(addedChar) ? addedChar : '\0';
 
                 int lastDigitCount = 0;
+                int lastTextLength = 0;
                 dobInput.onValueChanged.AddListener(val =>
                 {
                     // strip non-digits
@@ -228,8 +229,9 @@ public class LoginManager : MonoBehaviour
                     if (digits.Length > 8) digits = digits.Substring(0, 8);
 
                     int dcount = digits.Length;
-                    bool isDeletion = dcount < lastDigitCount;
+                    bool isDeletion = dcount < lastDigitCount || val.Length < lastTextLength;
                     lastDigitCount = dcount;
+                    lastTextLength = val.Length;
 
                     var sb = new System.Text.StringBuilder(digits);
 
