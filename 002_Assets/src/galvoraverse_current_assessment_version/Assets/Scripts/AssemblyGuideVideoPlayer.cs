@@ -764,7 +764,7 @@ public sealed class AssemblyGuideVideoPlayer : MonoBehaviour
         {
             if (image != null)
             {
-                Destroy(image);
+                DestroyImmediate(image);
             }
 
             if (glyph == null)
@@ -779,7 +779,7 @@ public sealed class AssemblyGuideVideoPlayer : MonoBehaviour
 
         if (glyph != null)
         {
-            Destroy(glyph);
+            DestroyImmediate(glyph);
         }
 
         if (image == null)
