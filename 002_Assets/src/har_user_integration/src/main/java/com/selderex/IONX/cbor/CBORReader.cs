@@ -31,7 +31,7 @@ internal static class CBORReader
         string error = "";
         if (cbor.ContainsKey("err"))
         {
-            error = cbor["err"].AsString();
+            error = cbor["err"].Type == CBORType.TextString ? cbor["err"].AsString() : cbor["err"].ToString();
         }
         else if (cbor.ContainsKey("errmsg"))
         {
@@ -72,7 +72,7 @@ internal static class CBORReader
         string error = "";
         if (cbor.ContainsKey("err"))
         {
-            error = cbor["err"].AsString();
+            error = cbor["err"].Type == CBORType.TextString ? cbor["err"].AsString() : cbor["err"].ToString();
         }
         else if (cbor.ContainsKey("errmsg"))
         {
