@@ -355,8 +355,8 @@ public class ScentChannelGridUI : MonoBehaviour
         int children = _buttons != null ? _buttons.Count : 0;
         int rows = Mathf.CeilToInt((float)(Mathf.Max(1, children)) / Mathf.Max(1, columns));
 
-        float totalWidth = _rt.rect.width - padding.left - padding.right - (spacing.x * (columns - 1));
-        float totalHeight = _rt.rect.height - padding.top - padding.bottom - (spacing.y * (rows - 1));
+        float totalWidth = _rt.rect.width - expanded.left - expanded.right - (_grid.spacing.x * (columns - 1));
+        float totalHeight = _rt.rect.height - expanded.top - expanded.bottom - (_grid.spacing.y * (rows - 1));
 
         if (totalWidth <= 0f || totalHeight <= 0f)
         {
