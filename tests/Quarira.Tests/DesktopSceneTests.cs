@@ -343,15 +343,20 @@ namespace Quarira.Tests
             HostSession session = StartHome(dataPath);
             try
             {
-                string picked = Path.Combine(dataPath, "ION-picked.bin");
-                File.WriteAllBytes(picked, new byte[64]);
-                session.Run("file " + picked);
-                session.Run("click Upload FW Updates");
+                session.Run("click Debug Firmware Upload");
                 WaitForScreen("Progress Text: \"Downloading Firmware: 100.0%\"");
                 WaitFor(() => DeviceStatus.instance.firmwareVersion == Quarira.Stubs.Servers.FirmwareReleaseServer.DefaultVersion, "the new version read back");
                 Assert.Contains(Printed, line => line.StartsWith("device: received firmware " + Quarira.Stubs.Servers.FirmwareReleaseServer.DefaultVersion, StringComparison.Ordinal));
 
+                // Upload FW Updates flashes the .bin picked in its dialog, not the latest release.
+                string picked = Path.Combine(dataPath, "ION-picked.bin");
+                File.WriteAllBytes(picked, Quarira.Stubs.Device.SimulatedFirmwareImage.Build("3.6.0"));
+                session.Run("file " + picked);
                 session.Run("click Upload FW Updates");
+                WaitFor(() => DeviceStatus.instance.firmwareVersion == "3.6.0", "the picked version read back");
+                Assert.Contains(Printed, line => line.StartsWith("device: received firmware 3.6.0", StringComparison.Ordinal));
+
+                session.Run("click Debug Firmware Upload");
                 WaitForScreen("Progress Text: \"Firmware is already up to date\"");
                 AssertNoErrorsLogged();
             }

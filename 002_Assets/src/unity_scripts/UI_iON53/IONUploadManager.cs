@@ -157,7 +157,23 @@ public class IONUploadManager : Singleton<IONUploadManager>
 
         FirmwareBinPath = selectedFile;
         Debug.Log($"Firmware path set to: {FirmwareBinPath}");
-        StartCoroutine(DoFirmwareDFU()); // Start DFU process
+        StartCoroutine(DoLocalFirmwareDFU(FirmwareBinPath)); // Start DFU process
+    }
+
+    // Flashes a firmware file picked by the user.
+    private IEnumerator DoLocalFirmwareDFU(string path)
+    {
+        if (OTAProgressScreen != null)
+        {
+            OTAProgressScreen.SetActive(true);
+        }
+        ConnectionManager.instance.SetIsDoingOTA(true);
+
+        byte[] localFirmwareBytes = FileBrowserHelpers.ReadBytesFromFile(path);
+        yield return StartCoroutine(MCUBootDFU.Instance.PerformDFU(localFirmwareBytes));
+
+        StartCoroutine(DoneUpdating());
+        ConnectionManager.instance.SetIsDoingOTA(false);
     }
 
     // event when import was cancelled 
