@@ -109,9 +109,10 @@ public class MfgMaxT : MonoBehaviour
             
             if (mfgMaxT_UI.valueTF.text != "")
             {
-                int value = int.Parse(mfgMaxT_UI.valueTF.text.ToString());
+                int value;
 
-                DeviceStatus.instance.SetTMaxT(i, value);
+                if (int.TryParse(mfgMaxT_UI.valueTF.text.ToString(), out value))
+                    DeviceStatus.instance.SetTMaxT(i, value);
             }
         }
 
