@@ -467,6 +467,10 @@ namespace SELDEREX
 
         private void OnDisable()
         {
+            if (instance != null && instance != this)
+            {
+                return;
+            }
             _isLifecycleShuttingDown = true;
             _serialAutoConnectAttemptId++;
             _serialLastUpdateRealtime = -1f;
