@@ -1135,7 +1135,13 @@ namespace SELDEREX
             TryUnsubscribeAllCharacteristics();
             if (disconnectSelectedDevice && !string.IsNullOrWhiteSpace(selectedDeviceId))
             {
-                TryRunNativeOperation("Windows BLE disconnect", () => BleApi.Disconnect(selectedDeviceId), checkNativeError: false, out _);
+                string disconnectingDeviceId = selectedDeviceId;
+                _expectedLocalDisconnectDeviceId = disconnectingDeviceId;
+                _expectedLocalDisconnectCallbackUntil = Time.unscaledTime + ExpectedLocalDisconnectCallbackLifetimeSeconds;
+                if (!TryRunNativeOperation("Windows BLE disconnect", () => BleApi.Disconnect(disconnectingDeviceId), checkNativeError: false, out _))
+                {
+                    ClearExpectedLocalDisconnectCallback();
+                }
             }
             ClearPendingBleWork(clearSelectedDevice: true);
         }
