@@ -128,8 +128,8 @@ public class ScentPlaybackManager : Singleton<ScentPlaybackManager>
 
 	private IEnumerator RequestScentNames()
 	{
-		int num = ((coreOdorAssets == null || coreOdorAssets.Length == 0) ? 10 : coreOdorAssets.Length);
-		for (int i = 0; i < num; i++)
+		int channelCount = ((coreOdorAssets == null || coreOdorAssets.Length == 0) ? 10 : coreOdorAssets.Length);
+		for (int i = 0; i < channelCount; i++)
 		{
 			if (ConnectionManager.instance == null || !ConnectionManager.instance.isConnected)
 			{
@@ -317,18 +317,16 @@ public class ScentPlaybackManager : Singleton<ScentPlaybackManager>
 		StartCoroutine(ScentPlayBackSpamDelay());
 		List<FormulaData> dataList = formula.formulaDataList;
 		List<OdorantCommand> odorCommands = new List<OdorantCommand>();
-		int num;
-		for (int i = 0; i < dataList.Count; i = num + 1)
+		for (int i = 0; i < dataList.Count; i++)
 		{
-			int num2 = Mathf.FloorToInt(dataList[i].intensity);
-			if (num2 > 0)
+			int intensity = Mathf.FloorToInt(dataList[i].intensity);
+			if (intensity > 0)
 			{
 				int index = coreOdorAssets.Select((OdorAsset asset, int idx) => new { asset, idx }).First(x => x.asset.odorName == dataList[i].odor).idx;
-				OdorantCommand item = new OdorantCommand(coreOdorAssets[index], OdorantAlgorithm.DynamicSSR, (byte)num2);
-                item.Intensity = (byte)num2;
+				OdorantCommand item = new OdorantCommand(coreOdorAssets[index], OdorantAlgorithm.DynamicSSR, (byte)intensity);
+                item.Intensity = (byte)intensity;
 				odorCommands.Add(item);
 			}
-			num = i;
 		}
 		float elaspedTime = 0f;
 		while (elaspedTime < duration)
@@ -384,8 +382,7 @@ public class ScentPlaybackManager : Singleton<ScentPlaybackManager>
 
 	private FormulaData? GetFormulaDataFromChannelIndex(SavedFormula formulaToSearchThrough, int channelIndex)
 	{
-		FormulaData[] array = formulaToSearchThrough.formulaDataList.ToArray();
-		foreach (FormulaData value in array)
+		foreach (FormulaData value in formulaToSearchThrough.formulaDataList)
 		{
 			if (value.odor == coreOdorAssets[channelIndex].odorName)
 			{

@@ -63,8 +63,8 @@ public class ScentTimeline : MonoBehaviour
 		scentBlocks = new List<ScentBlock>();
 		Vector2 sizeDelta = contentWidthObject.sizeDelta;
 		mediaClipDurationInSeconds = Mathf.FloorToInt((float)Singleton<MediaPlaybackManager>.Instance.GetMediaClipDuration());
-		sizeDelta.x = 228.89f * (float)mediaClipDurationInSeconds + 920f;
-		sizeDelta.y = 115f;
+		sizeDelta.x = ONE_SECOND_BLOCK_WIDTH * mediaClipDurationInSeconds + 920f;
+		sizeDelta.y = ONE_SECOND_BLOCK_HEIGHT;
 		contentWidthObject.sizeDelta = sizeDelta;
 		contentRoot.localPosition = Vector3.zero;
 		hasOverlapArray = new bool[mediaClipDurationInSeconds];
@@ -80,16 +80,16 @@ public class ScentTimeline : MonoBehaviour
 
 	private bool CheckOverlap(ScentData scentData)
 	{
-		int num = Mathf.RoundToInt(scentData.Timestamp);
-		int num2 = Mathf.RoundToInt(scentData.Duration);
-		for (int i = num; i < num + num2; i++)
+		int startTime = Mathf.RoundToInt(scentData.Timestamp);
+		int duration = Mathf.RoundToInt(scentData.Duration);
+		for (int i = startTime; i < startTime + duration; i++)
 		{
 			if (i > mediaClipDurationInSeconds - 1 || hasOverlapArray[i])
 			{
 				return true;
 			}
 		}
-		for (int j = num; j < num + num2; j++)
+		for (int j = startTime; j < startTime + duration; j++)
 		{
 			hasOverlapArray[j] = true;
 		}
@@ -142,8 +142,8 @@ public class ScentTimeline : MonoBehaviour
 
 	public int FindMaxDuration(int startTime, int startDuration)
 	{
-		int num = startTime + startDuration;
-		for (int i = num; i < num + 10; i++)
+		int endTime = startTime + startDuration;
+		for (int i = endTime; i < endTime + 10; i++)
 		{
 			if (CheckOverlapWithoutSettingArray(i, 1))
 			{
@@ -159,14 +159,14 @@ public class ScentTimeline : MonoBehaviour
 		{
 			return null;
 		}
-		int num = Mathf.RoundToInt(timeStamp);
+		int second = Mathf.RoundToInt(timeStamp);
 		foreach (ScentBlock scentBlock in scentBlocks)
 		{
-			int num2 = Mathf.RoundToInt(scentBlock.GetTimeStamp());
-			int num3 = Mathf.RoundToInt(scentBlock.GetDuration());
-			for (int i = num2; i < num2 + num3; i++)
+			int blockStartTime = Mathf.RoundToInt(scentBlock.GetTimeStamp());
+			int blockDuration = Mathf.RoundToInt(scentBlock.GetDuration());
+			for (int i = blockStartTime; i < blockStartTime + blockDuration; i++)
 			{
-				if (num == i)
+				if (second == i)
 				{
 					return scentBlock;
 				}
@@ -187,16 +187,16 @@ public class ScentTimeline : MonoBehaviour
 		{
 			ScentBlock scentBlock = Object.Instantiate(scentBlockPrefab, contentRoot);
 			scentBlock.CreatedOdor(tempScentData.ScentName, tempScentData.SavedFormula, tempScentData.Intensity, tempScentData.Duration, tempScentData.Timestamp);
-			int num = Mathf.RoundToInt(tempScentData.Timestamp);
-			int num2 = Mathf.RoundToInt(tempScentData.Duration);
-			float x = (float)num * 228.89f + 460f;
-			float w = (float)num2 * 228.89f;
+			int startTime = Mathf.RoundToInt(tempScentData.Timestamp);
+			int duration = Mathf.RoundToInt(tempScentData.Duration);
+			float x = startTime * ONE_SECOND_BLOCK_WIDTH + X_OFFSET;
+			float w = duration * ONE_SECOND_BLOCK_WIDTH;
 			scentBlock.SetPositionAndWidth(x, w);
 			scentBlocks.Add(scentBlock);
 			string scentName = tempScentData.ScentName;
 			scentBlock.SetName(scentName);
 			Singleton<ScentPlaybackManager>.Instance.DisplayEditMode();
-			Singleton<MediaPlaybackManager>.Instance.SeekToTimestampWithoutNotification(num);
+			Singleton<MediaPlaybackManager>.Instance.SeekToTimestampWithoutNotification(startTime);
 			Singleton<UIManager>.Instance.UpdateTimelineState(TimelineManager.TimelineState.AddedScents);
 			FillBackground();
 			Vibration.VibratePop();
@@ -212,19 +212,19 @@ public class ScentTimeline : MonoBehaviour
 	{
 		if (!(scentBlock == null))
 		{
-			int num = Mathf.RoundToInt(scentBlock.GetTimeStamp());
-			int num2 = Mathf.RoundToInt(scentBlock.GetDuration());
-			ClearOverlap(num, num2);
-			if (!CheckOverlap(num, newDuration))
+			int startTime = Mathf.RoundToInt(scentBlock.GetTimeStamp());
+			int duration = Mathf.RoundToInt(scentBlock.GetDuration());
+			ClearOverlap(startTime, duration);
+			if (!CheckOverlap(startTime, newDuration))
 			{
-				float x = (float)num * 228.89f + 460f;
-				float w = (float)newDuration * 228.89f;
+				float x = startTime * ONE_SECOND_BLOCK_WIDTH + X_OFFSET;
+				float w = newDuration * ONE_SECOND_BLOCK_WIDTH;
 				scentBlock.SetPositionAndWidth(x, w);
 				scentBlock.SetDuration(newDuration);
 			}
 			else
 			{
-				AddOverlap(num, num2);
+				AddOverlap(startTime, duration);
 			}
 		}
 	}
@@ -277,12 +277,12 @@ public class ScentTimeline : MonoBehaviour
 	public void Load()
 	{
 		ClearScentTimeline();
-		OMD oMD = default(OMD);
-		if (oMD.TimedOdors == null)
+		OMD omd = default(OMD);
+		if (omd.TimedOdors == null)
 		{
 			return;
 		}
-		foreach (TimedOdor timedOdor in oMD.TimedOdors)
+		foreach (TimedOdor timedOdor in omd.TimedOdors)
 		{
 			tempScentData.ScentName = timedOdor.odorName;
 			tempScentData.Duration = timedOdor.duration;
@@ -298,9 +298,9 @@ public class ScentTimeline : MonoBehaviour
 		ClearOverlap(0, mediaClipDurationInSeconds);
 		if (scentBlocks != null)
 		{
-			for (int num = scentBlocks.Count - 1; num >= 0; num--)
+			for (int i = scentBlocks.Count - 1; i >= 0; i--)
 			{
-				ScentBlock scentBlock = scentBlocks[num];
+				ScentBlock scentBlock = scentBlocks[i];
 				scentBlocks.Remove(scentBlock);
 				Object.Destroy(scentBlock.gameObject);
 			}

@@ -69,13 +69,13 @@ public class TimelineDotGenerator : MonoBehaviour
 			if (i % blankNumberOfDots == 0 && i > blankNumberOfDots - 1 && i < totalNumberOfDots - blankNumberOfDots)
 			{
 				timelineDot.DisplayImage(isVisible: false);
-				int num = i - blankNumberOfDots;
-				float num2 = 0f;
-				if (num != 0)
+				int second = i - blankNumberOfDots;
+				float timestamp = 0f;
+				if (second != 0)
 				{
-					num2 = num + 1;
+					timestamp = second + 1;
 				}
-				timelineDot.ShowTimestamp(num2);
+				timelineDot.ShowTimestamp(timestamp);
 			}
 			if (i == mediaClipDurationInSeconds + blankNumberOfDots - 1)
 			{
@@ -88,9 +88,9 @@ public class TimelineDotGenerator : MonoBehaviour
 	private void DestroyDots()
 	{
 		TimelineDot[] componentsInChildren = GetComponentsInChildren<TimelineDot>();
-		for (int num = componentsInChildren.Length - 1; num >= 0; num--)
+		for (int i = componentsInChildren.Length - 1; i >= 0; i--)
 		{
-			Object.Destroy(componentsInChildren[num].gameObject);
+			Object.Destroy(componentsInChildren[i].gameObject);
 		}
 	}
 }
