@@ -109,9 +109,7 @@ public class MfgMaxT : MonoBehaviour
             
             if (mfgMaxT_UI.valueTF.text != "")
             {
-                int value;
-
-                if (int.TryParse(mfgMaxT_UI.valueTF.text.ToString(), out value))
+                if (int.TryParse(mfgMaxT_UI.valueTF.text, out int value))
                     DeviceStatus.instance.SetTMaxT(i, value);
             }
         }
