@@ -1132,17 +1132,12 @@ namespace SELDEREX
         public void CancelPendingOperations(bool disconnectSelectedDevice)
         {
             StopDeviceScan();
-            TryUnsubscribeAllCharacteristics();
-            if (disconnectSelectedDevice && !string.IsNullOrWhiteSpace(selectedDeviceId))
+            if (disconnectSelectedDevice)
             {
-                string disconnectingDeviceId = selectedDeviceId;
-                _expectedLocalDisconnectDeviceId = disconnectingDeviceId;
-                _expectedLocalDisconnectCallbackUntil = Time.unscaledTime + ExpectedLocalDisconnectCallbackLifetimeSeconds;
-                if (!TryRunNativeOperation("Windows BLE disconnect", () => BleApi.Disconnect(disconnectingDeviceId), checkNativeError: false, out _))
-                {
-                    ClearExpectedLocalDisconnectCallback();
-                }
+                Disconnect();
+                return;
             }
+            TryUnsubscribeAllCharacteristics();
             ClearPendingBleWork(clearSelectedDevice: true);
         }
 
