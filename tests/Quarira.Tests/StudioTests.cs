@@ -336,9 +336,10 @@ namespace Quarira.Tests
                 Assert.Equal(60f, scents[2].formulaDataList[1].intensity);
                 Assert.Equal(255f, scents[1].formulaDataList[0].intensity);
 
-                // A .odor export of a scent with notes reads back as the same odors.
+                // A .odor export of a scent with notes reads back as the same odors, intensities and notes.
                 Run(session, "file " + odor, "click Share Scent", "wait 0.2", "click Import Scent", "wait 0.2");
                 Assert.Equal(new[] { "Vanilla", "Cinnamon" }, scents[0].formulaDataList.Select(entry => entry.odor));
+                Assert.Equal(new[] { (150f, "warm"), (90f, "spicy") }, scents[0].formulaDataList.Select(entry => (entry.intensity, entry.notes)));
 
                 // A saved scene exports as OMD JSON into the data folder.
                 AddGardenBlockAtTwoSeconds(session);

@@ -122,12 +122,21 @@ public class ImportCSV : MonoBehaviour
 
         //Odors start at 3
         var parts = lines[3].Split(new string[] { "," }, System.StringSplitOptions.RemoveEmptyEntries);
+        bool withNotes = parts.Length >= data.mixCount * 3; //Exports write "odor, intensity, notes, "; older ones wrote no notes
+        bool notesNext = false;
         string odor = string.Empty;
         int intensity = 0;
         foreach (var part in parts)
         {
             var newPart = part.Trim();
-            if (!IsNumeric(newPart))
+            if (notesNext)
+            {
+                var noted = data.formulasData[data.formulasData.Count - 1];
+                noted.notes = newPart;
+                data.formulasData[data.formulasData.Count - 1] = noted;
+                notesNext = false;
+            }
+            else if (!IsNumeric(newPart))
             {
                 odor = newPart;
             }
@@ -144,6 +153,7 @@ public class ImportCSV : MonoBehaviour
                     intensity = intensity
                 };
                 data.formulasData.Add(formula);
+                notesNext = withNotes;
                 odor = string.Empty;
                 intensity = 0;
             }
