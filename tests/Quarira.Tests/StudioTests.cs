@@ -400,6 +400,12 @@ namespace Quarira.Tests
                 Assert.Equal("Device Status: Error", TextOf("Canvas/Settings/Device Status/Text"));
                 Assert.StartsWith("101 - Pressure Sensor Read Error", TextOf("Canvas/Settings/Errors/List"));
 
+                // A zero byte beside an error code does not hide it.
+                SimulatedIonDevice.Current.ErrorStatus = new byte[] { 101, 0 };
+                Assert.True(TestWorld.RunUntil(() => Singleton<AppManager>.Instance.errorData.Length == 2, 5f));
+                Run(session, "click Close Settings", "click Open Settings");
+                Assert.Equal("Device Status: Error", TextOf("Canvas/Settings/Device Status/Text"));
+
                 Run(session, "click Developer Mode", "click Enable Developer Mode");
                 Assert.Equal("Developer Mode: Enabled", TextOf("Canvas/Settings/Developer Mode/Text"));
                 Run(session, "click Close Settings");

@@ -99,7 +99,7 @@ public class SettingsPage : MonoBehaviour
                 ErrorList.text += $"{b} - {errorDescription}\n";
                 list.Add(b);
             }
-            else
+            else if (Array.TrueForAll(errorData, code => code == 0))
             {
                 DeviceStatusImage.sprite = DeviceStatusOkImage;
                 DeviceStatusText.text = "Device Status: OK";
