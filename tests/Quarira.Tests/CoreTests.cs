@@ -141,6 +141,13 @@ namespace Quarira.Tests
             UnityHost.RunFor(3f);
             Assert.InRange(fill.anchoredPosition.x, 0f, 40f);
             Assert.False(bar.IsNearEnd());
+
+            // Hidden while shrinking and shown again, it keeps its full width.
+            Assert.True(TestWorld.RunUntil(() => fill.localScale.x < 0.9f, 5f));
+            track.gameObject.SetActive(false);
+            track.gameObject.SetActive(true);
+            UnityHost.RunFor(0.5f);
+            Assert.Equal(1f, fill.localScale.x, 3);
         }
 
         [Fact]

@@ -65,7 +65,10 @@ public class LoopingProgressBar : MonoBehaviour
         {
             AutoAssign();
         }
-        CacheBase();
+        if (currentScale >= 0.999f)
+        {
+            CacheBase(); // while shrinking or growing the bar's scale and position are not its base
+        }
         InitializeState();
         running = true;
     }
