@@ -2,7 +2,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-// Cancel button of the timeline header: with pending changes it asks before discarding them, else it just leaves.
+// Cancel button of the timeline header: with pending changes it asks before discarding them; with none there is nothing to discard.
 public class TimelineCancelButton : MonoBehaviour
 {
     [SerializeField] private TMP_Text cancelText;
