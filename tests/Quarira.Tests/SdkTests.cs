@@ -153,8 +153,8 @@ namespace Quarira.Tests
             manager.GlobalAutoConnect(allowBleFallback: false);
 
             Assert.True(RunUntil(() => failure != null, 15f, realPace: true));
-            // Real ports of this machine (none of them a CP210x adapter) still show up next to the absent SIM0.
-            Assert.Contains(SerialNative.GetPorts().Length == 0 ? "NoSerialPortsFound" : "NoSupportedSerialAdapterFound", failure);
+            // Only supported adapters are probed by default, so any real ports of this machine (none of them CP210x) are passed over.
+            Assert.Contains(ConnectionManager.SerialFailureNoSupportedAdapter, failure);
             Assert.False(manager.isConnected);
         }
 
